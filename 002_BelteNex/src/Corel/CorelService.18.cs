@@ -1,0 +1,48 @@
+using Corel.Interop.VGCore;
+using BelteNex.Machines;
+
+namespace BelteNex.Corel;
+
+internal sealed partial class CorelService
+{
+    private static string BuildInfoTextForAppliedFinish(JobOptions options)
+    {
+        return BuildInfoText(
+            options with
+            {
+                Quantity = 1,
+                CopyIndex = 0,
+                CopyTotal = 0
+            },
+            widthCm: null,
+            heightCm: null,
+            previewWidthCm: null,
+            previewHeightCm: null);
+    }
+
+    public (double WidthCm, double HeightCm) GetSelectionSize()
+    {
+        dynamic app = _app;
+        dynamic doc = app.ActiveDocument;
+        var previousUnit = doc.Unit;
+        try
+        {
+            // Sizes are read in inches and scaled by 2.54, so 4 in becomes 10.16 cm.
+            doc.Unit = (int)cdrUnit.cdrInch;
+            dynamic raw = GetWorkingRange();
+            double width = Convert.ToDouble(raw.SizeWidth) * 2.54;
+            double height = Convert.ToDouble(raw.SizeHeight) * 2.54;
+            return (width, height);
+        }
+        finally
+        {
+            // A failed unit restore is swallowed so it never masks the measured size or the
+            // original exception.
+            try
+            {
+                doc.Unit = previousUnit;
+            }
+            catch { }
+        }
+    }
+}

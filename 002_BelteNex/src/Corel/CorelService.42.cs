@@ -1,0 +1,101 @@
+using System;
+using Corel.Interop.VGCore;
+using BelteNex.Micro;
+using Mr = BelteNex.Micro.MicroRuntime;
+using BelteNex.Tools;
+
+namespace BelteNex.Corel
+{
+    internal sealed partial class CorelService
+    {
+        /// <summary>
+        /// Draws the finishing marks around shape range sr: bleed frame, optional artwork outline,
+        /// rotated info text in the side bleeds, and signatures in the top and bottom bleeds. The
+        /// incoming info value is always replaced.
+        /// </summary>
+        private void CloseCavalete(dynamic sr, JobOptions o, string info)
+        {
+            // Per-axis bleed falls back to the shared bleed; centimeters are divided by 2.54 to
+            // get document units in inches, e.g. 0.5 cm gives about 0.197.
+            double horizontalBleed =
+                (o.HorizontalBleedCentimeters ?? o.BleedCentimeters) / 2.54;
+            double verticalBleed =
+                (o.VerticalBleedCentimeters ?? o.BleedCentimeters) / 2.54;
+            double left = sr.LeftX - horizontalBleed;
+            double bottom = sr.BottomY - verticalBleed;
+            double width = sr.SizeWidth + (horizontalBleed * 2d);
+            double height = sr.SizeHeight + (verticalBleed * 2d);
+            // Sizes are clamped to at least 0.01 before converting back to centimeters, so the
+            // text never reports zero or negative dimensions.
+            info = BuildInfoText(
+                o,
+                Math.Max(0.01d, Convert.ToDouble(sr.SizeWidth)) * 2.54,
+                Math.Max(0.01d, Convert.ToDouble(sr.SizeHeight)) * 2.54,
+                Math.Max(0.01d, width) * 2.54,
+                Math.Max(0.01d, height) * 2.54);
+
+            MarkVisualFinish(Rectangle(
+                left,
+                bottom,
+                width,
+                height,
+                true));
+
+            if (o.AddArtworkLine)
+            {
+                MarkVisualFinish(Rectangle(
+                    sr.LeftX,
+                    sr.BottomY,
+                    sr.SizeWidth,
+                    sr.SizeHeight,
+                    false));
+            }
+            // Side text is skipped when the bleed is 0.04 or less, too narrow to hold it; it is
+            // rotated 90 degrees, centered in each bleed strip, and fits 92% of the height and 80%
+            // of the bleed.
+            if (horizontalBleed > 0.04d)
+            {
+                MarkVisualFinish(Text(
+                    info,
+                    left + (horizontalBleed / 2d),
+                    bottom + (height / 2d),
+                    8d,
+                    90d,
+                    height * 0.92d,
+                    horizontalBleed * 0.8d));
+                MarkVisualFinish(Text(
+                    info,
+                    left + width - (horizontalBleed / 2d),
+                    bottom + (height / 2d),
+                    8d,
+                    90d,
+                    height * 0.92d,
+                    horizontalBleed * 0.8d));
+            }
+
+            // The bottom mark uses the customer signature when one is set, otherwise the brand
+            // signature repeats.
+            if (verticalBleed > 0.04d)
+            {
+                double topCenter = bottom + height - (verticalBleed / 2d);
+                double bottomCenter = bottom + (verticalBleed / 2d);
+                MarkVisualFinish(BrandSignatureAt(
+                    left + (width / 2d),
+                    topCenter,
+                    0d,
+                    o));
+                MarkVisualFinish(HasCustomerSignature(o)
+                    ? SignatureAt(
+                        left + (width / 2d),
+                        bottomCenter,
+                        0d,
+                        o.SignatureLogoPath)
+                    : BrandSignatureAt(
+                        left + (width / 2d),
+                        bottomCenter,
+                        0d,
+                        o));
+            }
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System.IO.Compression;
+using System.Text.Json;
+
+namespace BelteNex.Corel;
+
+internal sealed partial class CorelService
+{
+    private object CreateCutContour(dynamic selection, JobOptions options)
+    {
+        var savedPositions = new List<object>();
+        var silhouette = CreateSolidMaskTrace(selection, savedPositions);
+        if (System.Convert.ToInt32(silhouette.Count) == 0) throw new InvalidOperationException("Não foi possível identificar a silhueta da seleção.");
+        try { silhouette = silhouette.UngroupAllEx(); } catch { }
+        var connectedShapes = new List<object>();
+        for (var index = 1; index <= System.Convert.ToInt32(silhouette.Count); index++) connectedShapes.Add(silhouette.Item(index));
+        dynamic joinedSilhouette = connectedShapes[0];
+        for (var index = 1; index < connectedShapes.Count; index++)
+        {
+            // If Weld throws, Combine is tried instead. If both fail, the piece stays out of the
+            // outline.
+            try { joinedSilhouette = joinedSilhouette.Weld(connectedShapes[index], false, false); } catch { try { joinedSilhouette = joinedSilhouette.Combine(); } catch { } }
+        }
+        var shapeRange = _app.CreateShapeRange();
+        shapeRange.Add(joinedSilhouette);
+        var comprehensiveCenterX = System.Convert.ToDouble(shapeRange.CenterX);
+        var comprehensiveCenterY = System.Convert.ToDouble(shapeRange.CenterY);
+        var comprehensiveShape = shapeRange.CreateBoundary(comprehensiveCenterX, comprehensiveCenterY, true, false);
+        // The temporary trace objects are deleted only after CreateBoundary has built the boundary
+        // from them.
+        foreach (dynamic savedPosition in savedPositions)
+        {
+            try { savedPosition.Delete(); } catch { }
+        }
+        try
+        {
+            joinedSilhouette.Delete();
+        }
+        catch { }
+        RemoveInteriorSubpaths(comprehensiveShape);
+        comprehensiveShape.Name = "FACA_CORTE";
+        comprehensiveShape.Fill.ApplyNoFill();
+        // Millimetres are converted to inches and clamped to at least 0.001 in, so a thickness of
+        // 0 or below still leaves a visible line. For example, 0.5 mm becomes about 0.0197 in.
+        comprehensiveShape.Outline.Width = Math.Max(0.001, options.ContourThicknessMillimeters / 25.4);
+        comprehensiveShape.Outline.Color.CMYKAssign(0, 100, 0, 0);
+        var offsetInches = Math.Abs(options.ContourOffsetMillimeters) / 25.4;
+        // Offsets under about 0.00025 mm count as zero and keep the traced boundary unchanged.
+        if (offsetInches > 1e-05)
+        {
+            var cutMagenta = _app.CreateColor();
+            cutMagenta.CMYKAssign(0, 100, 0, 0);
+            // A positive ContourOffsetMillimeters gives direction 1 and anything else gives 0. The
+            // magnitude comes from Math.Abs, so for example -3 mm becomes about 0.118 in, applied
+            // in direction 0.
+            var offsetDirection = options.ContourOffsetMillimeters > 0d ? 1 : 0;
+            var offsetContour = comprehensiveShape.CreateContour(offsetDirection, offsetInches, 1, 0, cutMagenta, cutMagenta, cutMagenta, 0, 0, 0, 5, 15.0);
+            var separatedContours = offsetContour.Separate();
+            var contours = new List<object>();
+            // Collects the separated contour pieces into a list; Count is compared to the index so
+            // the loop also runs for a range indexed from 1.
+            for (var index = 1; (System.Convert.ToInt32(separatedContours.Count)).CompareTo(index) >= 0; index++) contours.Add(separatedContours.Item(index));
+            // Pieces are ranked by bounding-box area. An outward offset keeps the largest piece
+            // and an inward offset keeps the smallest one.
+            dynamic cutContour = System.Linq.Enumerable.ElementAt(
+                System.Linq.Enumerable.OrderBy(contours, (dynamic shape) => System.Convert.ToDouble(shape.SizeWidth) * System.Convert.ToDouble(shape.SizeHeight)),
+                options.ContourOffsetMillimeters > 0d ? contours.Count - 1 : 0);
+            // The duplicate is taken first because every separated piece, the chosen one included,
+            // is deleted next.
+            var cutShape = cutContour.Duplicate();
+            foreach (dynamic contour in contours)
+            {
+                try { contour.Delete(); } catch { }
+            }
+            try
+            {
+                comprehensiveShape.Delete();
+            }
+            catch { }
+            comprehensiveShape = cutShape;
+            comprehensiveShape.Name = "FACA_CORTE";
+            try { comprehensiveShape.ConvertToCurves(); } catch { }
+            comprehensiveShape.Outline.Width = Math.Max(0.001, options.ContourThicknessMillimeters / 25.4);
+            comprehensiveShape.Outline.Color.CMYKAssign(0, 100, 0, 0);
+        }
+        if (options.ContourHasFill)
+            comprehensiveShape.Fill.UniformColor.CMYKAssign(0, 100, 0, 0);
+        else
+            comprehensiveShape.Fill.ApplyNoFill();
+        return comprehensiveShape;
+    }
+}

@@ -1,0 +1,34 @@
+using Microsoft.Win32;
+using System;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using VGCore;
+
+namespace BelteNex.Corel;
+
+internal sealed partial class CorelService
+{
+    /// <summary>
+    /// Returns where a new icon goes: selection centre if anything is selected, else half the
+    /// active page size, else (0, 0) when neither can be read.
+    /// </summary>
+    private (double x, double y) IconInsertCenter()
+    {
+        try
+        {
+            dynamic sel = ((dynamic)_app).ActiveSelectionRange;
+            if (Convert.ToInt32(sel.Count) > 0)
+                return ((double)Convert.ToDouble(sel.CenterX), (double)Convert.ToDouble(sel.CenterY));
+        }
+        catch { }
+        // Half of width and height, e.g. a 210 x 297 page gives (105, 148.5).
+        try
+        {
+            dynamic page = ((dynamic)_app).ActivePage;
+            double w = (double)(Convert.ToDouble(page.SizeWidth) / 2.0);
+            double h = (double)(Convert.ToDouble(page.SizeHeight) / 2.0);
+            return (w, h);
+        }
+        catch { return (0, 0); }
+    }
+}

@@ -1,0 +1,145 @@
+using System.Collections.Concurrent;
+
+namespace BelteNex.Corel;
+
+internal sealed partial class CorelService
+{
+    /// <summary>
+    /// Places the non-helper shapes of the selection in rows on the material and returns one
+    /// CutTableItem per placed shape. The list of shapes used, duplicates included, is returned
+    /// through arrangedShapes.
+    /// </summary>
+    private List<CutTableItem> ArrangeForCutTable(dynamic selection, JobOptions options, out List<object> arrangedShapes)
+    {
+        var shapes = new List<object>();
+        var hasCutTableHelpers = HasCutTableHelpers(selection);
+        // Extra copies are made only when the selection has no cut-table helpers. Otherwise each
+        // shape is placed once, whatever the quantity, and a quantity of zero or less still gives
+        // one copy.
+        var helperCopyCount = hasCutTableHelpers ? 1 : Math.Max(1, options.CutTableDuplicateQuantity);
+
+        // The selection is indexed from 1, so the loop runs from 1 to Count inclusive.
+        for (var index = 1; index <= Convert.ToInt32(selection.Count); index++)
+        {
+            var original = selection.Item(index);
+            if (IsCutTableHelper(original))
+            {
+                continue;
+            }
+
+            shapes.Add(original);
+
+            for (var copy = 2; copy <= helperCopyCount; copy++)
+            {
+                var duplicate = original.Duplicate();
+                shapes.Add(duplicate);
+            }
+        }
+
+        arrangedShapes = shapes;
+
+        // The option values are divided by 2.54 to give the document unit, despite the Cm names.
+        // For example, 60 cm becomes 23.62.
+        var materialWidthCm = options.MaterialWidthCentimeters / 2.54;
+        // A maximum height of zero or less means no height limit. The usable height is then
+        // double.MaxValue and no page checks apply.
+        var materialHeightCm = Math.Max(0, options.MaterialMaxHeightCentimeters) / 2.54;
+        var gapCm = Math.Max(0, options.NestingGapCentimeters) / 2.54;
+        var verticalGapCm = Math.Max(0, options.NestingVerticalGapCentimeters) / 2.54;
+        var leftMarginCm = Math.Max(0, options.MaterialMarginCentimeters) / 2.54;
+        var rightMarginCm = Math.Max(0, options.MaterialMarginRightCentimeters) / 2.54;
+        var topMarginCm = Math.Max(0, options.MaterialMarginTopCentimeters) / 2.54;
+        var bottomMarginCm = Math.Max(0, options.MaterialMarginBottomCentimeters) / 2.54;
+        var usableWidthCm = Math.Max(0.1, materialWidthCm - leftMarginCm - rightMarginCm);
+        var usableHeightCm = materialHeightCm > 0
+            ? Math.Max(0.1, materialHeightCm - topMarginCm - bottomMarginCm)
+            : double.MaxValue;
+
+        var pageLeftX = Convert.ToDouble(selection.LeftX);
+        // The gap between pages is four nesting gaps, and never less than 50 mm (about 1.97
+        // units).
+        var pageGap = Math.Max(gapCm * 4, 50.0 / 25.4);
+        var pageIndex = 0;
+        var pageOriginX = pageLeftX;
+        var rowStartX = pageOriginX + leftMarginCm;
+        var currentX = rowStartX;
+        var pageTopY = Convert.ToDouble(selection.TopY) - topMarginCm;
+        var currentY = pageTopY;
+        double rowHeight = 0;
+        var placedShapes = new List<(object Shape, CutTableItem Item)>();
+        var rowStartIndex = 0;
+
+        var cutOrder = options.CutTableOptimizeAll
+            ? shapes.OrderByDescending(s => Math.Max(Convert.ToDouble(((dynamic)s).SizeWidth), Convert.ToDouble(((dynamic)s).SizeHeight))).ToList()
+            : shapes;
+
+        foreach (dynamic cut in cutOrder)
+        {
+            var width = Convert.ToDouble(cut.SizeWidth);
+            var height = Convert.ToDouble(cut.SizeHeight);
+            var columnsThatFit = ColumnsThatFit(usableWidthCm, width, gapCm);
+            var columnsAfterRotation = options.CutTableAllowRotation ? ColumnsThatFit(usableWidthCm, height, gapCm) : 0;
+
+            // A shape is rotated when only the rotated shape fits, when rotation fits more
+            // columns, or when the shape is wider than the usable width.
+            if (columnsAfterRotation > 0 && (columnsThatFit == 0 || columnsAfterRotation > columnsThatFit || width > usableWidthCm))
+            {
+                TryRotateShape(cut, 90);
+                width = Convert.ToDouble(cut.SizeWidth);
+                height = Convert.ToDouble(cut.SizeHeight);
+            }
+
+            if (width > usableWidthCm)
+            {
+                throw new InvalidOperationException(
+                    $"Uma das artes tem {width * 2.54:0.##} cm de largura e não cabe no material de {options.MaterialWidthCentimeters:0.##} cm.");
+            }
+
+            // A row that is still empty never wraps, so a single shape can start each row.
+            if (currentX > rowStartX && currentX + width > rowStartX + usableWidthCm)
+            {
+                CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
+                currentX = rowStartX;
+                currentY -= rowHeight + verticalGapCm;
+                rowHeight = 0;
+                rowStartIndex = placedShapes.Count;
+            }
+
+            // A new page starts only at the beginning of a row. A shape that overflows partway
+            // through a row first wraps to a new row, then moves to the next page on this check.
+            if (options.CutTableAutoPages && materialHeightCm > 0 && currentY - height < pageTopY - usableHeightCm && currentX == rowStartX)
+            {
+                CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
+                pageIndex++;
+                pageOriginX = pageLeftX + pageIndex * (materialWidthCm + pageGap);
+                rowStartX = pageOriginX + leftMarginCm;
+                currentX = rowStartX;
+                pageTopY = Convert.ToDouble(selection.TopY) - topMarginCm;
+                currentY = pageTopY;
+                rowHeight = 0;
+                rowStartIndex = placedShapes.Count;
+            }
+            else if (!options.CutTableAutoPages && materialHeightCm > 0 && currentY - height < pageTopY - usableHeightCm)
+            {
+                throw new InvalidOperationException("A montagem ultrapassa a altura máxima configurada para o material.");
+            }
+
+            cut.LeftX = currentX;
+            cut.TopY = currentY;
+
+            var left = Convert.ToDouble(cut.LeftX);
+            // BottomY is read after moving the shape, so the item records its final position.
+            var bottom = Convert.ToDouble(cut.BottomY);
+            var contours = CreateCutTableCuts(options);
+            var item = new CutTableItem(left, bottom, width, height, contours, pageIndex);
+            placedShapes.Add((cut, item));
+
+            currentX += width + gapCm;
+            rowHeight = Math.Max(rowHeight, height);
+        }
+
+        CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
+        var tableItems = placedShapes.Select(item => item.Item).ToList();
+        return tableItems;
+    }
+}

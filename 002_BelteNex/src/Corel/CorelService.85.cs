@@ -1,0 +1,66 @@
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Windows.Forms;
+using Corel.Interop.VGCore;
+using BelteNex.Corel.Runtime;
+using BelteNex.Core.Interop;
+using BelteNex.Core.Persistence;
+using BelteNex.Core.Reporting;
+using BelteNex.Core.Secrets;
+using BelteNex.Core.Security;
+using BelteNex.Core.Services;
+using CoreDataStore = BelteNex.Core.Persistence.DataStore;
+using DataStore = BelteNex.Corel.Runtime.DataStore;
+
+namespace BelteNex.Corel;
+
+internal sealed partial class CorelService
+{
+    /// <summary>
+    /// Restores the given selection, converts it to curves inside one undo step and copies the
+    /// result; on any failure the undo step is closed and the original exception is rethrown.
+    /// </summary>
+    private void CopySelectionAsCurvesFromOriginal(dynamic document, HashSet<long> originalSelectionIds)
+    {
+        var groupAtivo = false;
+        try
+        {
+            SafeActivateDocument(document);
+            RestoreSelectionByIds(originalSelectionIds);
+            document.BeginCommandGroup("BelteNex - PDF em curvas");
+            // Set only after BeginCommandGroup succeeds, so the catch closes just a group that was
+            // actually opened.
+            groupAtivo = true;
+            ConvertActiveSelectionToCurves();
+
+            dynamic selection = ((dynamic)this._app!).ActiveSelectionRange;
+            // Conversion can leave nothing selected; copying then would put no shapes on the
+            // clipboard.
+            if (Convert.ToInt32(selection.Count) == 0)
+            {
+                throw new InvalidOperationException("Não foi possível preparar a seleção para PDF.");
+            }
+
+            selection.Copy();
+            document.EndCommandGroup();
+            groupAtivo = false;
+        }
+        catch
+        {
+            if (groupAtivo)
+            {
+                // A failure while closing the group is swallowed so the original exception is the
+                // one rethrown.
+                try
+                {
+                    document.EndCommandGroup();
+                }
+                catch
+                {
+                }
+            }
+
+            throw;
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using BelteNex.Models;
+
+namespace BelteNex.Corel;
+
+internal sealed partial class CorelService
+{
+    /// <summary>
+    /// Returns signature unchanged; rotationDegrees is not read here.
+    /// </summary>
+    private object AddClosedWithLabel(object signature, double rotationDegrees)
+    {
+        // Any marking failure is swallowed so the shape is still returned.
+        try
+        {
+            MarkVisualFinish((dynamic)signature);
+        }
+        catch
+        {
+        }
+
+        return signature;
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+
+namespace BelteNex.Corel
+{
+    internal sealed partial class CorelService
+    {
+        private string ExportPanelizedPartsIfNeeded(object range, JobOptions o, string safeOrder, string finishName, string copySuffix, string extension)
+        {
+            if (o.Product != ProductType.Lona && o.Product != ProductType.Adesivo) return null;
+            string partPrefix = o.Product == ProductType.Adesivo ? "FP_ADESIVO_PARTE_" : "FP_LONA_PARTE_";
+            string identPrefix = o.Product == ProductType.Adesivo ? "FP_ADESIVO_IDENTIFICACAO_" : "FP_LONA_IDENTIFICACAO_";
+            var parts = FindPanelizedPartRanges(range, partPrefix, identPrefix);
+
+            // Quando o grupo for realmente um painel composto por partes, exportamos cada parte.
+            if (parts.Count <= 1) return null;
+
+            var created = new List<string>();
+            string finalBase = string.IsNullOrWhiteSpace(safeOrder)
+                ? finishName
+                : "PED_" + safeOrder + "_" + o.Quantity + "UN" + copySuffix + "_" + finishName;
+
+            foreach (var part in parts.OrderBy(p => p.Index))
+            {
+                dynamic d = ((dynamic)_app).ActiveDocument;
+                // Each part must be the only selection, because the export and the size readings
+                // both use the active selection.
+                d.ClearSelection();
+                ((dynamic)part.Range).CreateSelection();
+                dynamic sr = ((dynamic)_app).ActiveSelectionRange;
+                // The selection size is taken as inches, so multiplying by 2.54 gives whole
+                // centimetres for the file name, e.g. 10 in becomes 25.4 and rounds to 25.
+                long pw = (long)Math.Round(Convert.ToDouble(sr.SizeWidth) * 2.54);
+                long ph = (long)Math.Round(Convert.ToDouble(sr.SizeHeight) * 2.54);
+                // Pixel size is inches times DPI, e.g. 10 in at 150 DPI is 1500 px; checked makes
+                // an oversized panel throw instead of wrapping.
+                int vw = checked((int)Math.Round(Convert.ToDouble(sr.SizeWidth) * o.Dpi));
+                int vh = checked((int)Math.Round(Convert.ToDouble(sr.SizeHeight) * o.Dpi));
+                string partName = SafeFilePart(part.Label);
+                string p = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, finalBase + "_" + partName + "_" + pw + "x" + ph + "_" + o.Dpi + "DPI" + extension));
+                ExportCurrentSelection(p, vw, vh, o);
+                created.Add(p);
+            }
+            // The caller gets every exported path, one per line; null means the caller should not
+            // treat this as a panel.
+            return string.Join(Environment.NewLine, created);
+        }
+    }
+}
