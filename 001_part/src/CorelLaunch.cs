@@ -56,7 +56,7 @@ internal static class CorelLaunch
                         {
                             try
                             {
-                                GetActiveObject(ref sid, nint.Zero, out app);
+                                GetActiveObject(ref sid, IntPtr.Zero, out app);
                                 bound = true;
                             }
                             catch (COMException)
@@ -66,7 +66,7 @@ internal static class CorelLaunch
                         if (!bound)
                         {
                             CLSIDFromProgID("CorelDRAW.Application.24", out var clsid);
-                            GetActiveObject(ref clsid, nint.Zero, out app);
+                            GetActiveObject(ref clsid, IntPtr.Zero, out app);
                         }
                     }
                     if (app != null)

@@ -142,7 +142,7 @@ internal static class InstallEngine
         PackageManifest manifest = Verify(stage);
         // A copy of the running setup goes into the install tree, presumably so it can be run
         // again later from there.
-        File.Copy(Environment.ProcessPath!, Path.Combine(stage, "Setup.exe"), true);
+        File.Copy(Application.ExecutablePath, Path.Combine(stage, "Setup.exe"), true);
         RequireCorelClosed();
         string addonParent = Path.Combine(Path.GetDirectoryName(corelExe)!, "Addons");
         string addon = Path.Combine(addonParent, AddonName), oldAddon = addon + ".backup-" + tag;

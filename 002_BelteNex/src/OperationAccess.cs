@@ -1,3 +1,4 @@
+using BelteNex;
 using System.Windows.Forms;
 using BelteNex.Corel;
 using BelteNex.Licensing;

@@ -19,7 +19,7 @@ internal static class Program
     private static void Main(string[] args)
     {
         // A request needs exactly one argument, the request path. Any other count exits without
-        // writing an event.
+        // writing a response.
         Application.EnableVisualStyles();
         if (args.Length != 1) return;
         var requestPath = args[0];
@@ -56,65 +56,64 @@ internal static class Program
                         if (!file.StartsWith(Path.Combine(VisionPaths.Store, "requests") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(file)) throw new InvalidOperationException("Arquivo de pacote substituído ou movido.");
                         module.FinalizePackageAfterConfirmation(File.Exists(file), r => output = r);
                     }
+                    File.WriteAllBytes(root + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = true, Message = "Concluído.", Output = output }));
                     context.ExitThread();
                     return;
                 }
                 // Properties read with GetProperty are required, and a missing one throws into the
-                // error event. TryGetProperty fields fall back to the defaults shown, such as a 30
+                // error response. TryGetProperty fields fall back to the defaults shown, such as a 30
                 // cm grommet spacing and a 2 cm edge offset.
                 var option = request.RootElement.GetProperty("options");
+                // Flags the add-on sends with every request that this JobOptions has no member for; they
+                // stay required.
+                foreach (var flag in new[] { "TileExportAfterCreation", "RemnantAddCutLine", "RemnantDynamicOrderNumber", "LonaAddIlhos", "DimensionsEnabled", "Nesting", "RegistrationMarks" }) option.GetProperty(flag).GetBoolean();
+                foreach (var text in new[] { "DimensionsPosition", "DimensionsColor" }) option.GetProperty(text).GetString();
                 var options = new JobOptions((ProductType)option.GetProperty("Product").GetInt32(),
-                    option.GetProperty("MaterialName").GetString()!, !option.TryGetProperty("MaterialWidthCentimeters", out var materialWidth)
-                        ? null : materialWidth.ValueKind == JsonValueKind.Null ? null : materialWidth.GetDouble(), option.GetProperty("Quantity").GetInt32(),
-                    option.GetProperty("BleedCentimeters").GetDouble(), option.GetProperty("Dpi").GetInt32(), option.GetProperty("TileExportAfterCreation").GetBoolean(),
-                    option.GetProperty("FabricUseAi").GetBoolean(), option.GetProperty("FabricShrinkCompensation").GetBoolean(), option.GetProperty("FabricExtraCentimeters").GetDouble(),
-                    option.GetProperty("FabricSideExtraCentimeters").GetDouble(),
-                    option.GetProperty("RemnantAddCutLine").GetBoolean(), option.GetProperty("RemnantDynamicOrderNumber").GetBoolean(),
-                    option.GetProperty("LonaAddIlhos").GetBoolean(), option.GetProperty("LonaPanelize").GetBoolean(), option.GetProperty("LonaPanelSizeCentimeters").GetDouble(), option.GetProperty("LonaPanelOverlapCentimeters").GetDouble(),
-                    option.GetProperty("DimensionsEnabled").GetBoolean(), option.GetProperty("DimensionsPosition").GetString()!, option.GetProperty("DimensionsColor").GetString()!,
-                    option.TryGetProperty("GrommetSpacingCentimeters", out var s) ? s.GetDouble() : 30, option.TryGetProperty("GrommetEdgeOffsetCentimeters", out var o) ? o.GetDouble() : 2, option.GetProperty("Nesting").GetBoolean(), option.GetProperty("RegistrationMarks").GetBoolean(),
-                    option.TryGetProperty("CutTableGeneratePrint", out var printTable) ? printTable.GetBoolean() : true,
-                    option.TryGetProperty("CutTableGenerateDxf", out var dxfTable) ? dxfTable.GetBoolean() : false,
-                    option.TryGetProperty("CutTableFinish", out var finish) ? (ProductType)finish.GetInt32() : ProductType.Adesivo,
-                    option.TryGetProperty("CutDxfFolder", out var dxfFolder) ? dxfFolder.GetString()! : "",
-                    option.GetProperty("ExportAfterCreation").GetBoolean(), option.GetProperty("ExportFolder").GetString()!, option.TryGetProperty("ExportFileName", out var fileName) ? fileName.GetString()! : "",
-                    option.TryGetProperty("HorizontalBleedCentimeters", out var horizontalBleed) && horizontalBleed.ValueKind != JsonValueKind.Null ? horizontalBleed.GetDouble() : null,
-                    option.TryGetProperty("VerticalBleedCentimeters", out var verticalBleed) && verticalBleed.ValueKind != JsonValueKind.Null ? verticalBleed.GetDouble() : null,
-                    option.TryGetProperty("ActualJobWidthCentimeters", out var actualWidth) && actualWidth.ValueKind != JsonValueKind.Null ? actualWidth.GetDouble() : null,
-                    option.TryGetProperty("RegistrationMarkDiameterMillimeters", out var registrationMarkDiameter) ? registrationMarkDiameter.GetDouble() : 20,
-                    option.TryGetProperty("NestingGapCentimeters", out var nestingGap) ? nestingGap.GetDouble() : 5,
-                    option.TryGetProperty("NestingVerticalGapCentimeters", out var verticalGap) ? verticalGap.GetDouble() : 5,
-                    option.TryGetProperty("OrderNumber", out var orderNumber) ? orderNumber.GetString()! : "",
-                    option.TryGetProperty("PanelFaces", out var panelFaces) ? panelFaces.GetInt32() : 4,
-                    option.TryGetProperty("CutOnlyMode", out var cutOnlyMode) && cutOnlyMode.GetBoolean(),
-                    option.TryGetProperty("CutOnlyTableHeightCentimeters", out var tableHeight) && tableHeight.ValueKind != JsonValueKind.Null ? tableHeight.GetDouble() : null,
-                    BelteNex.LabelSpecificationStore.FromJson(option.TryGetProperty("LabelSpecification", out var labelSpec) && labelSpec.ValueKind != JsonValueKind.Null ? labelSpec.GetRawText() : null),
-                    option.TryGetProperty("GenerateLabels", out var generateLabels) && generateLabels.GetBoolean(), option.TryGetProperty("AutoAdjustFixedProduct", out var autoAdjustFixedProduct) && autoAdjustFixedProduct.GetBoolean());
+                    MaterialName: option.GetProperty("MaterialName").GetString()!, MaterialWidthCentimeters: !option.TryGetProperty("MaterialWidthCentimeters", out var materialWidth)
+                        ? 160 : materialWidth.ValueKind == JsonValueKind.Null ? 160 : materialWidth.GetDouble(), Quantity: option.GetProperty("Quantity").GetInt32(),
+                    BleedCentimeters: option.GetProperty("BleedCentimeters").GetDouble(), Dpi: option.GetProperty("Dpi").GetInt32(),
+                    FabricUseAi: option.GetProperty("FabricUseAi").GetBoolean(), FabricShrinkCompensation: option.GetProperty("FabricShrinkCompensation").GetBoolean(), FabricExtraCentimeters: option.GetProperty("FabricExtraCentimeters").GetDouble(),
+                    FabricSideExtraCentimeters: option.GetProperty("FabricSideExtraCentimeters").GetDouble(),
+                    LonaPanelize: option.GetProperty("LonaPanelize").GetBoolean(), LonaPanelSizeCentimeters: option.GetProperty("LonaPanelSizeCentimeters").GetDouble(), LonaPanelOverlapCentimeters: option.GetProperty("LonaPanelOverlapCentimeters").GetDouble(),
+                    GrommetSpacingCentimeters: option.TryGetProperty("GrommetSpacingCentimeters", out var s) ? s.GetDouble() : 30, GrommetEdgeOffsetCentimeters: option.TryGetProperty("GrommetEdgeOffsetCentimeters", out var o) ? o.GetDouble() : 2,
+                    CutTableGeneratePrint: option.TryGetProperty("CutTableGeneratePrint", out var printTable) ? printTable.GetBoolean() : true,
+                    CutTableGenerateDxf: option.TryGetProperty("CutTableGenerateDxf", out var dxfTable) ? dxfTable.GetBoolean() : false,
+                    CutTableFinish: option.TryGetProperty("CutTableFinish", out var finish) ? (ProductType)finish.GetInt32() : ProductType.Adesivo,
+                    CutDxfFolder: option.TryGetProperty("CutDxfFolder", out var dxfFolder) ? dxfFolder.GetString()! : "",
+                    ExportJpeg: option.GetProperty("ExportAfterCreation").GetBoolean(), ExportFolder: option.GetProperty("ExportFolder").GetString()!,
+                    HorizontalBleedCentimeters: option.TryGetProperty("HorizontalBleedCentimeters", out var horizontalBleed) && horizontalBleed.ValueKind != JsonValueKind.Null ? horizontalBleed.GetDouble() : null,
+                    VerticalBleedCentimeters: option.TryGetProperty("VerticalBleedCentimeters", out var verticalBleed) && verticalBleed.ValueKind != JsonValueKind.Null ? verticalBleed.GetDouble() : null,
+                    RegistrationMarkDiameterMillimeters: option.TryGetProperty("RegistrationMarkDiameterMillimeters", out var registrationMarkDiameter) ? registrationMarkDiameter.GetDouble() : 20,
+                    NestingGapCentimeters: option.TryGetProperty("NestingGapCentimeters", out var nestingGap) ? nestingGap.GetDouble() : 5,
+                    NestingVerticalGapCentimeters: option.TryGetProperty("NestingVerticalGapCentimeters", out var verticalGap) ? verticalGap.GetDouble() : 5,
+                    OrderNumber: option.TryGetProperty("OrderNumber", out var orderNumber) ? orderNumber.GetString()! : "",
+                    LabelOutput: BelteNex.LabelSpecificationStore.FromJson(option.TryGetProperty("LabelSpecification", out var labelSpec) && labelSpec.ValueKind != JsonValueKind.Null ? labelSpec.GetRawText() : null),
+                    IsReseller: false, AddArtworkLine: false, FinalWidthCentimeters: null, FinalHeightCentimeters: null);
                 logged = options;
                 // The licence check runs before validation, so a product the licence does not
                 // cover is reported even if its settings are also invalid.
                 await OperationAccess.Ensure(options);
                 Validate(options, action!);
-                var sessionId = request.RootElement.GetProperty("sessionId").GetGuid();
+                var sessionId = request.RootElement.GetProperty("session").GetGuid();
                 var journal = new ExportJournal();
                 var equipmentId = request.RootElement.TryGetProperty("equipmentId", out var e) ? e.GetString() : null;
                 var equipmentType = request.RootElement.TryGetProperty("equipmentType", out var t) ? t.GetString() : null;
 
-                // Attaches to an already running CorelDRAW instance through the running object
-                // table. With PreserveSig false, a failure HRESULT is thrown as an exception
-                // instead of being returned.
-                Guid clsid = Guid.Parse("8C9E3A11-9EB5-11D3-B0F4-00104B100ADF");
+                // Attaches to the CorelDRAW host the add-on registered in the running object table
+                // under the session GUID. With PreserveSig false, a failure HRESULT is thrown as an
+                // exception instead of being returned.
+                Guid clsid = sessionId;
                 GetActiveObject(ref clsid, 0, out var value);
                 var app = (Corel.Interop.VGCore.Application?)value ?? throw new InvalidOperationException("CorelDRAW na sessão autenticada não está disponível.");
                 var corel = new CorelService(app);
                 // The Corel work runs off the UI thread. Each export the runner reports is
                 // journaled as it happens.
                 var result = await Task.Run(() => OnDemandRunner.Run(action!, options, corel, sessionId, (file, w, h, o) => journal.Record(file, w, h, o, equipmentId, equipmentType)));
-                // event.json is written under the request path combined as a directory.
-                File.WriteAllBytes(Path.Combine(root, "event.json"), JsonSerializer.SerializeToUtf8Bytes(new { status = "completed", message = result.Message, output = result.OutputPath }));
+                // The answer the add-on waits for is written beside the request as <request>.response.
+                File.WriteAllBytes(root + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = true, result.Message, Output = result.OutputPath }));
                 output = result.OutputPath;
-                // For "create", the final document is journaled after the event file is written.
-                if (action == "create") journal.Record(result.OutputPath, result.WidthCentimeters, result.HeightCentimeters, options, equipmentId, equipmentType);
+                // For "create", the final document is journaled after the response file is written.
+                if (action == "create" && result.OutputPath != null) journal.Record(result.OutputPath, result.WidthCentimeters, result.HeightCentimeters, options, equipmentId, equipmentType);
             }
             catch (Exception error)
             {
@@ -123,9 +122,9 @@ internal static class Program
                 {
                     var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                     Directory.CreateDirectory(Path.Combine(local, "BelteNex"));
-                    File.AppendAllText(Path.Combine(local, "BelteNex", "faixa.log"), $"{DateTimeOffset.Now:O} worker {logged.Product} {logged.MaterialName} quantity={logged.Quantity} directLabels={logged.GenerateLabels} {DocumentOrder.Read(logged.Name) ?? "sem-pedido"} error={error.Message}{Environment.NewLine}");
+                    File.AppendAllText(Path.Combine(local, "BelteNex", "faixa.log"), $"{DateTimeOffset.Now:O} worker {logged.Product} {logged.MaterialName} quantity={logged.Quantity} labels={logged.LabelOutput} {(string.IsNullOrWhiteSpace(logged.OrderNumber) ? "sem-pedido" : logged.OrderNumber)} error={error.Message}{Environment.NewLine}");
                 }
-                File.WriteAllBytes(Path.Combine(Path.GetFullPath(requestPath), "event.json"), JsonSerializer.SerializeToUtf8Bytes(new { status = "error", message = error.Message }));
+                File.WriteAllBytes(Path.GetFullPath(requestPath) + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = false, error.Message }));
             }
             finally { context.ExitThread(); }
             // Runs after ExitThread, so the message loop is already ending. The short delay comes
@@ -151,24 +150,24 @@ internal static class Program
         if (string.IsNullOrWhiteSpace(o.OrderNumber) || o.OrderNumber.Length > 80 || o.OrderNumber.Any(char.IsControl))
             throw new InvalidOperationException("Informe um pedido válido de até 80 caracteres.");
         if (o.Quantity < 1 || o.Quantity > 10000) throw new InvalidOperationException("Quantidade inválida.");
-        if (!double.IsFinite(o.BleedCentimeters) || o.BleedCentimeters < 0 || o.BleedCentimeters > 100) throw new InvalidOperationException("Área de acabamento: 0 a 100 cm.");
+        if (double.IsNaN(o.BleedCentimeters) || double.IsInfinity(o.BleedCentimeters) || o.BleedCentimeters < 0 || o.BleedCentimeters > 100) throw new InvalidOperationException("Área de acabamento: 0 a 100 cm.");
         if (o.Dpi is < 36 or > 1200) throw new InvalidOperationException("Resolução: 36 a 1200 DPI.");
         if (o.FabricExtraCentimeters < 0 || o.FabricSideExtraCentimeters < 0 || o.FabricExtraCentimeters > 100 || o.FabricSideExtraCentimeters > 100) throw new InvalidOperationException("Compensação: 0 a 100 cm.");
         // Missing bleed overrides count as 0. Each distance must be finite and fall between 0 and
         // 100000.
         double[] distances = [o.GrommetSpacingCentimeters, o.GrommetEdgeOffsetCentimeters, o.HorizontalBleedCentimeters ?? 0, o.VerticalBleedCentimeters ?? 0, o.LonaPanelSizeCentimeters, o.LonaPanelOverlapCentimeters, o.MaterialWidthCentimeters, o.NestingGapCentimeters, o.NestingVerticalGapCentimeters, o.RegistrationMarkDiameterMillimeters];
-        if (distances.Any(v => !double.IsFinite(v) || v < 0 || v > 100000)) throw new InvalidOperationException("Medidas inválidas para o fechamento.");
+        if (distances.Any(v => double.IsNaN(v) || double.IsInfinity(v) || v < 0 || v > 100000)) throw new InvalidOperationException("Medidas inválidas para o fechamento.");
         // With panelizing, a 100 cm part allows an overlap of at most 99.x cm. Overlap equal to
         // the part size is rejected.
         if (o.LonaPanelize && (o.LonaPanelSizeCentimeters <= 0 || o.LonaPanelOverlapCentimeters >= o.LonaPanelSizeCentimeters))
             throw new InvalidOperationException("A sobreposição deve ser menor que o tamanho da parte.");
         if (o.Product == ProductType.MesaCorte && !o.CutTableGeneratePrint && !o.CutTableGenerateDxf)
             throw new InvalidOperationException("Escolha impressão ou DXF para a mesa de corte.");
-        if (o.Product == ProductType.MesaCorte && o.CutTableGenerateDxf && (string.IsNullOrWhiteSpace(o.CutDxfFolder) || !Path.IsPathFullyQualified(o.CutDxfFolder)))
+        if (o.Product == ProductType.MesaCorte && o.CutTableGenerateDxf && (string.IsNullOrWhiteSpace(o.CutDxfFolder) || !Path.IsPathRooted(o.CutDxfFolder)))
             throw new InvalidOperationException("Escolha a pasta local dos arquivos DXF.");
         if (string.IsNullOrWhiteSpace(o.MaterialName)) throw new InvalidOperationException("Escolha a mídia da impressão.");
         // Only the export action requires a fully qualified output folder.
-        if (action == "export" && (string.IsNullOrWhiteSpace(o.ExportFolder) || !Path.IsPathFullyQualified(o.ExportFolder)))
+        if (action == "export" && (string.IsNullOrWhiteSpace(o.ExportFolder) || !Path.IsPathRooted(o.ExportFolder)))
             throw new InvalidOperationException("Escolha uma pasta de saída com caminho completo.");
     }
 }

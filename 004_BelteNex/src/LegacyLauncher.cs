@@ -15,10 +15,10 @@ internal static class LegacyLauncher
                 @"HKEY_LOCAL_MACHINE\SOFTWARE\BelteNex\CorelVisual",
                 "InstallDir",
                 null) as string;
-            var expected = Path.Combine(
+            var expected = Path.GetFullPath(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 "BelteNex",
-                "ComunicacaoVisual");
+                "ComunicacaoVisual"));
             // A missing key or non-string value leaves root null, which fails here. GetFullPath
             // resolves relative segments and may throw on bad characters, and the trailing
             // backslash is trimmed so "...\ComunicacaoVisual\" still matches.

@@ -1,5 +1,4 @@
 using CorelDRAW = Corel.Interop.VGCore;
-using BelteNex.Core;
 
 namespace BelteNex.Corel;
 
@@ -11,7 +10,7 @@ internal sealed partial class CorelService
     /// </summary>
     public async Task<string> ApplyVisualFinishAsync(JobOptions options, CancellationToken cancellationToken = default)
     {
-        if (options.FabricUseAi && options.Product is ProductType.Adesivo or ProductType.BacklightEspecial)
+        if (options.FabricUseAi && options.Product is ProductType.Adesivo or ProductType.Lona)
         {
             var compensation = await PrepareFabricCompensationAsync(options, cancellationToken);
             // FabricUseAi is cleared so the finish does not act on the compensation a second time.

@@ -29,7 +29,7 @@ internal sealed partial class CorelService
 
             if (options.Product == ProductType.MesaCorte)
             {
-                var cutTableOutput = PrepareAndExportCutTable(document, workingRange, options, approvePreview, out bool completed);
+                var cutTableOutput = PrepareAndExportCutTable(workingRange, options, approvePreview, out bool completed);
                 if (!completed)
                 {
                     // The command group is still open here, so this Undo runs inside it; the catch
@@ -46,7 +46,7 @@ internal sealed partial class CorelService
             if (options.Product == ProductType.Faixa &&
                 options.FinalWidthCentimeters is > 0 and var finalWidthCentimeters &&
                 options.FinalHeightCentimeters is > 0 and var finalHeightCentimeters &&
-                !HasVisualFinish(workingRange))
+                !HasVisualFinish((object)workingRange))
             {
                 // SetSize takes inches, so the centimeter sizes are divided by 2.54; for example
                 // 300 cm by 100 cm becomes about 118.11 by 39.37.

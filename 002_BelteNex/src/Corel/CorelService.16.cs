@@ -53,9 +53,9 @@ static string NormalizeProductionInfoText(string text) {
     text = System.Text.RegularExpressions.Regex.Replace(text, @"(?<=[^\s-])(?=\bEQUIPAMENTO:)", " - ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     // Collapses doubled separators and spaces left by empty or already-separated fields. Each
     // Replace makes one pass, so longer runs can survive.
-    return text.Replace(" - - ", " - ", StringComparison.Ordinal)
-               .Replace(" -  - ", " - ", StringComparison.Ordinal)
-               .Replace("  ", " ", StringComparison.Ordinal)
+    return text.Replace(" - - ", " - ")
+               .Replace(" -  - ", " - ")
+               .Replace("  ", " ")
                .Trim();
 }
 

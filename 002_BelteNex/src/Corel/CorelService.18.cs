@@ -1,5 +1,4 @@
 using Corel.Interop.VGCore;
-using BelteNex.Machines;
 
 namespace BelteNex.Corel;
 
@@ -14,10 +13,10 @@ internal sealed partial class CorelService
                 CopyIndex = 0,
                 CopyTotal = 0
             },
-            widthCm: null,
-            heightCm: null,
-            previewWidthCm: null,
-            previewHeightCm: null);
+            null,
+            null,
+            null,
+            null);
     }
 
     public (double WidthCm, double HeightCm) GetSelectionSize()

@@ -1,5 +1,4 @@
 using System;
-using BelteNex.Shared;
 
 namespace BelteNex.Corel;
 

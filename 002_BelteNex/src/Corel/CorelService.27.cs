@@ -1,6 +1,5 @@
 using System;
 using Corel.Interop.VGCore;
-using BelteNex.Lab.Worker;
 
 namespace BelteNex.Corel;
 

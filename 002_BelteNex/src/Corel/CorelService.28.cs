@@ -15,7 +15,7 @@ internal sealed partial class CorelService
             : new List<double>();
         // Custom mode with no parsable positions falls back to even spacing; three strips on 100
         // cm place marks at 25, 50 and 75 cm.
-        if (options.FaixaWoodMarkMode == FaixaWoodMarkMode.Equidistant || centimeterPositions.Count == 0)
+        if (options.FaixaWoodMarkMode == FaixaWoodMarkMode.Automatic || centimeterPositions.Count == 0)
         {
             var widthCm = artworkWidth * 2.54;
             centimeterPositions = Enumerable.Range(1, count)

@@ -2,7 +2,7 @@ using System;
 
 namespace BelteNex.Corel;
 
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
     private static void TryFlipVertical(dynamic shape)
     {

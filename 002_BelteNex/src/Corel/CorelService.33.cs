@@ -16,7 +16,7 @@ internal sealed partial class CorelService
     /// </summary>
     private void ApplyFabricExtension(dynamic sr, JobOptions o)
     {
-        if (!o.FabricShrinkCompensation || (o.Product != ProductType.Faixa && o.Product != ProductType.Baner)) return;
+        if (!o.FabricShrinkCompensation || (o.Product != ProductType.Faixa && o.Product != ProductType.Banner)) return;
         // This path is synchronous only; AI compensation must go through the async routine, so
         // reaching here with it set is an error.
         if (o.FabricUseAi) throw new InvalidOperationException("Use a rotina assincrona para compensacao com IA.");

@@ -1,7 +1,5 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using BelteNex.Domain;
-using BelteNex.Services;
 using BelteNex.Security;
 
 namespace BelteNex.Corel;

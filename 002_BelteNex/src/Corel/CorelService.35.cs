@@ -1,4 +1,3 @@
-using BelteNex.Integrations;
 
 namespace BelteNex.Corel;
 

@@ -1,5 +1,4 @@
 using Corel.Interop.VGCore;
-using BelteNex.Models;
 
 namespace BelteNex.Corel;
 

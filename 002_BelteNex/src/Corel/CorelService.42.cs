@@ -1,8 +1,5 @@
 using System;
 using Corel.Interop.VGCore;
-using BelteNex.Micro;
-using Mr = BelteNex.Micro.MicroRuntime;
-using BelteNex.Tools;
 
 namespace BelteNex.Corel
 {

@@ -1,12 +1,5 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using BelteNex.Corel.Interop;
-using BelteNex.Filesystem;
-using BelteNex.Jobs;
-using BelteNex.Logging;
-using BelteNex.Models;
-using BelteNex.Rules;
-using BelteNex.Services;
 
 namespace BelteNex.Corel;
 

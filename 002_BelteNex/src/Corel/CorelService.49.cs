@@ -5,7 +5,7 @@ namespace BelteNex.Corel;
 /// <summary>
 /// Automação do CorelDRAW.
 /// </summary>
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
     // Remove os subcaminhos internos: mantém apenas os anéis com a mesma orientação do maior anel.
         internal static void RemoveInteriorSubpaths(dynamic shape)

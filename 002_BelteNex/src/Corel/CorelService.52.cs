@@ -1,4 +1,3 @@
-using BelteNex.Models;
 
 namespace BelteNex.Corel;
 

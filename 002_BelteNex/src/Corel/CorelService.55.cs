@@ -6,7 +6,7 @@ using CoreApplication = Corel.Interop.VGCore.Application;
 
 namespace BelteNex.Corel
 {
-    internal sealed class CorelService
+    internal sealed partial class CorelService
     {
         // ---------------- helpers estáticos ----------------
 

@@ -1,4 +1,3 @@
-using BelteNex.Core;
 
 namespace BelteNex.Corel;
 

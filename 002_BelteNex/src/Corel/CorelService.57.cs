@@ -2,7 +2,7 @@ using System;
 
 namespace BelteNex.Corel;
 
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
     /// <summary>
     /// Depth-first search: true if this shape or any nested child is named FP_ACABAMENTO_VISUAL,

@@ -1,9 +1,8 @@
 namespace BelteNex.Corel;
 
 /// <summary>Controller do CorelDRAW via COM (late-binding em object).</summary>
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
-    private object _app { get; }
 
     /// <summary>
     /// Aplica o texto no shape via Text.Story.Text; fallback atribui direto em Text.Story.

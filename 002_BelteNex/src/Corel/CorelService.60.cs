@@ -97,7 +97,7 @@ internal sealed partial class CorelService
             return false;
 
         var segments = value
-            .Split(" - ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split(" - ", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
 
         // Five or more segments with at least 72 characters always split, before any width check,
         // even in a narrow column or when the measured width is unknown.
@@ -119,7 +119,7 @@ internal sealed partial class CorelService
     private static string BreakProductionInfoIntoTwoLines(string value)
     {
         string[] segments = value
-            .Split(" - ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split(" - ", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
 
         if (segments.Length < 3)
             return value;

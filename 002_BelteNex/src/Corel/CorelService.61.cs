@@ -3,9 +3,6 @@ using System.Text.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows.Forms;
-using BelteNex.Api;
-using BelteNex.Configuration;
-using BelteNex.Operations;
 
 namespace BelteNex.Corel;
 

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace BelteNex.Corel;
 
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
     private static void ScaleShapeToFit(dynamic shape, double maxWidth, double maxHeight)
     {
@@ -33,7 +33,7 @@ internal sealed class CorelService
     {
         // Only " - " separated labels with more than four non-blank trimmed parts are shortened;
         // otherwise the original string is returned untouched.
-        var parts = value.Split(" - ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        var parts = value.Split(" - ", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray().ToList();
         if (parts.Count <= 4)
             return value;
 

@@ -5,7 +5,6 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private const double SignatureLogoWidthInches = 1.574803149606299; // 40 mm
 
     private object LonaSignatureAt(double centerX, double centerY, string logoPath)
     {

@@ -1,6 +1,3 @@
-using BelteNex.V3.Upload;
-using BelteNex.Core;
-using BelteNex.Core.Models;
 
 namespace BelteNex.Corel;
 

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using VGCore;
 
 namespace BelteNex.Corel;
 

@@ -1,5 +1,3 @@
-using BelteNex.ContractsLocal;
-using BelteNex.Lab.Diagnostics;
 using System.Text.Json;
 
 namespace BelteNex.Corel;

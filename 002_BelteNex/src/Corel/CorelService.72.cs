@@ -2,7 +2,7 @@ using CorelDRAW = Corel.Interop.VGCore;
 
 namespace BelteNex.Corel;
 
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
     private static string ShapeName(dynamic shape)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Corel.Interop.VGCore;
-using BelteNex.Lab.Worker.Models;
 
 namespace BelteNex.Corel;
 

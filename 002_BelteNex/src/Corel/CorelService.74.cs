@@ -55,7 +55,7 @@ internal sealed partial class CorelService
             itemRange.Add(item);
             // Options and info text are rebuilt per piece, so each Close call gets its own copy.
             var cutOptions = CutTableFinishOptions(options);
-            var cutInfo = BuildInfoText(cutOptions, faixaHeight: null, bannerHeight: null, lonaHeight: null, cavaleteHeight: null);
+            var cutInfo = BuildInfoText(cutOptions, null, null, null, null);
             switch (cutOptions.Product)
             {
                 case ProductType.Faixa:

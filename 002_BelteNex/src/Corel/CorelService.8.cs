@@ -1,4 +1,3 @@
-using BelteNex.Shared;
 
 namespace BelteNex.Corel;
 

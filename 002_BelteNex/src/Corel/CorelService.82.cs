@@ -1,5 +1,4 @@
 using System.Drawing.Imaging;
-using BelteNex.Agent;
 
 namespace BelteNex.Corel;
 

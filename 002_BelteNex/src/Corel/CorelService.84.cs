@@ -1,5 +1,4 @@
 using VGCore = global::Corel.Interop.VGCore;
-using BelteNex.Lab.Worker;
 
 namespace BelteNex.Corel;
 

@@ -2,15 +2,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Windows.Forms;
 using Corel.Interop.VGCore;
-using BelteNex.Corel.Runtime;
-using BelteNex.Core.Interop;
-using BelteNex.Core.Persistence;
-using BelteNex.Core.Reporting;
-using BelteNex.Core.Secrets;
-using BelteNex.Core.Security;
-using BelteNex.Core.Services;
-using CoreDataStore = BelteNex.Core.Persistence.DataStore;
-using DataStore = BelteNex.Corel.Runtime.DataStore;
 
 namespace BelteNex.Corel;
 

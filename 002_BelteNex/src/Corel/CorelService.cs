@@ -13,7 +13,7 @@ internal sealed partial class CorelService
     /// <summary>
     /// Resolves the running application on first use unless one was passed in.
     /// </summary>
-    private object _app => _application ?? (_application = ActiveObject.Get("CorelDRAW.Application"));
+    private dynamic _app => _application ?? (_application = ActiveObject.Get("CorelDRAW.Application"));
     public CorelService(object? application = null) => _application = application;
 
     public string? TryGetOrderNumberFromDocumentName()

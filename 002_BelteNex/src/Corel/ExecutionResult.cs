@@ -1,4 +1,3 @@
-global using Corel.Interop.VGCore;
 
 namespace BelteNex.Corel;
 

@@ -55,7 +55,36 @@ internal sealed class LicenseClient : IDisposable
             : ValidateAsync(stored, force: true, allowCachedFallback: true);
     }
 
-    public Task<EntitlementResult> ValidateOrActivateAsync() => ValidateStoredOnlineAsync();
+    public async Task<EntitlementResult> ValidateOrActivateAsync()
+    {
+        var stored = _store.Load();
+        if (stored is not null)
+        {
+            var current = await ValidateAsync(stored, true);
+            if (current.Allowed) return current;
+            // These statuses mean the stored email or key cannot work here, so the licence is
+            // wiped and activation is offered again. Outage statuses fall through and return the
+            // result as it is.
+            if (current.Status is "invalid" or "not_found" or "company_required" or "device_mismatch")
+            {
+                _store.Clear();
+                MessageBox.Show(
+                    current.Status == "device_mismatch"
+                        ? "Este computador não está ativo nesta licença. Vamos abrir a ativação para entrar novamente ou liberar este computador."
+                        : "A licença salva neste computador não foi localizada neste ambiente. Vamos abrir a ativação para informar o e-mail e a chave corretos.",
+                    "BelteNex — Licença", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                using var retryDialog = new ActivationForm(LookupActivationProfileAsync);
+                if (retryDialog.ShowDialog() != DialogResult.OK) return EntitlementResult.Denied("Ativação cancelada.", "invalid");
+                return await ActivateAsync(retryDialog.Email, retryDialog.LicenseKey, retryDialog.RegisteredCompanyName, retryDialog.RegionCode);
+            }
+            return current;
+        }
+
+        using var dialog = new ActivationForm(LookupActivationProfileAsync);
+        if (dialog.ShowDialog() != DialogResult.OK) return EntitlementResult.Denied("Ativação cancelada.", "invalid");
+        return await ActivateAsync(dialog.Email, dialog.LicenseKey, dialog.RegisteredCompanyName, dialog.RegionCode);
+    }
+
 
     public async Task<EntitlementResult> RevalidateBeforeOperationAsync()
     {
@@ -541,10 +570,10 @@ internal sealed class LicenseClient : IDisposable
     {
         // Rate limiting and 5xx responses become HttpRequestException, so callers treat them like
         // network failures and can use the cached receipt.
-        if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
-            throw new HttpRequestException("Licensing rate limited", null, response.StatusCode);
+        if ((int)response.StatusCode == 429)
+            throw new HttpRequestException("Licensing rate limited", null);
         if ((int)response.StatusCode >= 500)
-            throw new HttpRequestException("Licensing service unavailable", null, response.StatusCode);
+            throw new HttpRequestException("Licensing service unavailable", null);
         var json = await response.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
         var allowed = response.IsSuccessStatusCode && json.TryGetProperty("allowed", out var v) && v.GetBoolean();
         var message = json.TryGetProperty("message", out var m) ? m.GetString() ?? "Licença inválida." : "Licença inválida.";

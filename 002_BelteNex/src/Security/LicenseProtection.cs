@@ -107,8 +107,8 @@ internal sealed class SecureLicenseStore
         try
         {
             var ok = protect
-                ? CryptProtectData(ref input, "BelteNex", nint.Zero, nint.Zero, nint.Zero, 0, ref output)
-                : CryptUnprotectData(ref input, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 0, ref output);
+                ? CryptProtectData(ref input, "BelteNex", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, ref output)
+                : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, ref output);
             if (!ok) throw new Win32Exception(Marshal.GetLastWin32Error());
             // The output buffer is owned by DPAPI and must be copied into managed memory before
             // LocalFree in finally releases it.
@@ -119,7 +119,7 @@ internal sealed class SecureLicenseStore
         {
             // Runs even when the call throws, so the unmanaged input copy never leaks.
             input.Free();
-            if (output.pbData != nint.Zero) LocalFree(output.pbData);
+            if (output.pbData != IntPtr.Zero) LocalFree(output.pbData);
         }
     }
 
@@ -141,8 +141,8 @@ internal sealed class SecureLicenseStore
         public void Free()
         {
             // Zeroing after free makes a second Free harmless.
-            if (pbData != nint.Zero) Marshal.FreeHGlobal(pbData);
-            pbData = nint.Zero;
+            if (pbData != IntPtr.Zero) Marshal.FreeHGlobal(pbData);
+            pbData = IntPtr.Zero;
         }
     }
 }

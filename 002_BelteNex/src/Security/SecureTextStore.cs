@@ -72,8 +72,8 @@ internal class SecureTextStore
         try
         {
             var ok = protect
-                ? CryptProtectData(ref input, _description, nint.Zero, nint.Zero, nint.Zero, 0, ref output)
-                : CryptUnprotectData(ref input, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 0, ref output);
+                ? CryptProtectData(ref input, _description, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, ref output)
+                : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, ref output);
             // Capture the error right after the call, before other interop can overwrite it.
             if (!ok) throw new Win32Exception(Marshal.GetLastWin32Error());
             var result = new byte[output.cbData];
@@ -83,7 +83,7 @@ internal class SecureTextStore
         finally
         {
             input.Free();
-            if (output.pbData != nint.Zero) LocalFree(output.pbData);
+            if (output.pbData != IntPtr.Zero) LocalFree(output.pbData);
         }
     }
 
@@ -97,7 +97,7 @@ internal class SecureTextStore
             pbData = Marshal.AllocHGlobal(data.Length);
             Marshal.Copy(data, 0, pbData, data.Length);
         }
-        public void Free() { if (pbData != nint.Zero) Marshal.FreeHGlobal(pbData); pbData = nint.Zero; }
+        public void Free() { if (pbData != IntPtr.Zero) Marshal.FreeHGlobal(pbData); pbData = IntPtr.Zero; }
     }
 }
 

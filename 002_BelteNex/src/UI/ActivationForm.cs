@@ -24,15 +24,14 @@ internal sealed class ActivationForm : Form
 
     public ActivationForm(Func<string, string, Task<ActivationProfile>> lookupProfile)
     {
-        _email = new() { PlaceholderText = "seu@email.com" };
+        _email = new();
         _companyName = new()
         {
-            PlaceholderText = "Preenchido automaticamente",
             ReadOnly = true,
             TabStop = false,
             BackColor = SystemColors.ControlLightLight
         };
-        _key = new() { PlaceholderText = "XXXX-XXXX-XXXX-XXXX", CharacterCasing = CharacterCasing.Upper };
+        _key = new() { CharacterCasing = CharacterCasing.Upper };
         _region = new() { DropDownStyle = ComboBoxStyle.DropDownList };
         _companyStatus = new() { AutoSize = true, ForeColor = Color.DimGray };
         _lookupTimer = new() { Interval = 600 };

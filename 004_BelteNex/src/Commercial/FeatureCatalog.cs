@@ -45,7 +45,7 @@ internal static class FeatureCatalog
     /// Pairs each id with a display group and label. It matches Development one for one, so add any
     /// new id to both lists.
     /// </summary>
-    public static readonly (string Id, string Group, string Label)[] Items =
+    public static readonly (string Key, string Category, string Label)[] Items =
     [
         (VisualBanner, "Comunicação visual", "Banner com bolsa"),
         (VisualFaixa, "Comunicação visual", "Faixa com acabamento"),

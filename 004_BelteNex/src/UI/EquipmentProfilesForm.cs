@@ -10,14 +10,15 @@ internal sealed record EquipmentProfile(
     string? DxfFolder,
     double MaterialWidthCentimeters,
     int Dpi,
-    int OutputFormatIndex);
+    int OutputFormatIndex,
+    List<string>? MaterialNames = null);
 
 internal sealed record EquipmentSettings(string? SelectedEquipmentId, string? CustomerLogoPath, string? CustomerLogoHash, string? BrandLogoPath, string? BrandLogoHash, List<EquipmentProfile> Profiles);
 
 internal static class EquipmentSettingsStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
-    public static string FolderPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelteNex");
+    public static string FolderPath => BelteNex.Laboratorio.RuntimePaths.StoreRoot;
     private static string FilePath => Path.Combine(FolderPath, "equipment-profiles.json");
 
     public static EquipmentSettings Load()
@@ -33,9 +34,10 @@ internal static class EquipmentSettingsStore
         catch { return new EquipmentSettings(null, null, null, null, null, []); }
     }
     /// <summary>
-    /// The folder is created first because WriteAllText does not create directories.
+    /// The folder is created first because WriteAllText does not create directories. The previous
+    /// file is kept as .bak; a failed backup does not stop the save.
     /// </summary>
-    public static void Save(EquipmentSettings settings) { Directory.CreateDirectory(FolderPath); File.WriteAllText(FilePath, JsonSerializer.Serialize(settings, JsonOptions)); }
+    public static void Save(EquipmentSettings settings) { Directory.CreateDirectory(FolderPath); if (File.Exists(FilePath)) try { File.Copy(FilePath, FilePath + ".bak", overwrite: true); } catch { } File.WriteAllText(FilePath, JsonSerializer.Serialize(settings, JsonOptions)); }
 }
 
 internal sealed class EquipmentProfilesForm : Form

@@ -18,17 +18,18 @@ internal sealed partial class MainForm : Form
             product == ProductType.Lona && _resize.Checked ? (double)_height.Value : null,
             structure ? (double)_structureWidth.Value : null, structure ? (double)_structureHeight.Value : null,
             structure ? (double)_tubeFace.Value : 0, structure ? (double)_structureGap.Value : 0,
-            _structureMeasurement.SelectedIndex == 1 ? StructureMeasurementMode.ExteriorCenters : StructureMeasurementMode.InternalPrint,
+            _structureMeasurement.SelectedIndex == 1 ? StructureMeasurementMode.External : StructureMeasurementMode.Internal,
             product == ProductType.Lona ? (double)_grommetSpacing.Value : 0, product == ProductType.Lona ? (double)_grommetEdge.Value : 0,
             _companyName.Text.Trim(), structure,
+            LonaCornerReinforcementMarks: false, LonaCornerReinforcementSpacingCentimeters: 5,
             exportEachCopy,
             0,
             0,
-            ((int)product is 4 or 5 || product == ProductType.Imagem) && _convertCmyk.Checked,
+            (product is ProductType.Adesivo or ProductType.Etiqueta || product == ProductType.Imagem) && _convertCmyk.Checked,
             product == ProductType.Etiqueta ? (double)_contourOffset.Value : 0, product == ProductType.Etiqueta ? (double)_contourThickness.Value : 0.2,
             product == ProductType.Etiqueta && _contourFill.Checked,
-            _outputFormat.SelectedIndex == 1 ? ProductionFormat.Ai : _outputFormat.SelectedIndex == 2 ? ProductionFormat.Svg : ProductionFormat.Cdr,
-            _labelOutput.SelectedIndex == 1 ? LabelOutputMode.MinimumArea : LabelOutputMode.Standard,
+            _outputFormat.SelectedIndex == 1 ? ProductionFormat.Pdf : _outputFormat.SelectedIndex == 2 ? ProductionFormat.Tiff : ProductionFormat.Jpeg,
+            _labelOutput.SelectedIndex == 1 ? LabelOutputMode.ArtworkAndCutSeparate : LabelOutputMode.ArtworkAndCutTogether,
             _material.SelectedIndex switch { 0 => NoFinishMaterial.Lona, 2 => NoFinishMaterial.VinilTransparente, 3 => NoFinishMaterial.VinilPerfurado, 4 => NoFinishMaterial.LonaBacklight, 5 => NoFinishMaterial.LonaFrontlight, 6 => NoFinishMaterial.LonaBlackout, 7 => NoFinishMaterial.Tecido, 8 => NoFinishMaterial.Papel, 9 => NoFinishMaterial.Outro, _ => NoFinishMaterial.Adesivo }, product == ProductType.Adesivo && _boundaryLine.Checked, (double)_boundaryThickness.Value,
             product == ProductType.Cavalete ? (double)_cavaleteHorizontalBleed.Value : null, product == ProductType.Cavalete ? (double)_cavaleteVerticalBleed.Value : null,
             _cutDxfFolder.Text, (double)_cutMaterialWidth.Value, (double)_cutMaterialMaxHeight.Value, (double)_cutGap.Value, (double)_cutVerticalGap.Value, (double)_cutMargin.Value,
@@ -72,7 +73,7 @@ internal sealed partial class MainForm : Form
     /// reads the first or last finish instead of throwing; the list must not be empty.
     /// </summary>
     private string SelectedFinishName =>
-        _availableFinishes[Math.Max(0, Math.Min(_product.SelectedIndex, _availableFinishes.Count - 1))].Name;
+        _availableFinishes[Math.Max(0, Math.Min(_product.SelectedIndex, _availableFinishes.Count - 1))].Label;
 
     private bool IsCutTableMode => SelectedProduct == ProductType.MesaCorte;
 
@@ -115,7 +116,7 @@ internal sealed partial class MainForm : Form
     private ProductType CutTableFinish() =>
         SelectedProduct != ProductType.MesaCorte
             ? SelectedProduct
-            : _availableCutFinishes[Math.Max(0, _cutFinish.SelectedIndex)].ProductId;
+            : _availableCutFinishes[Math.Max(0, _cutFinish.SelectedIndex)].Type;
 
     /// <summary>
     /// Colours travel as "R,G,B" decimal text with alpha dropped; for example pure red becomes

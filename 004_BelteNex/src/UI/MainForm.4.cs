@@ -72,7 +72,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void SaveSelectedEquipmentFolders(string? printFolder, string? dxfFolder)
+    private void SaveSelectedEquipmentFolders(string? printFolder = null, string? dxfFolder = null)
     {
         if (_equipment.SelectedItem is not EquipmentProfile selected || string.IsNullOrWhiteSpace(selected.Id))
         {

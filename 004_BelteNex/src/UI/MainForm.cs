@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
-using BelteNex.Bleed;
 using BelteNex.Corel;
 using BelteNex.Licensing;
 using Microsoft.Win32;
@@ -234,7 +233,7 @@ sealed partial class MainForm : Form
             var chosen = ChooseFolderWithExplorer(Directory.Exists(_folder.Text) ? _folder.Text : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Escolha a pasta de exportação");
             // The chosen folder is also saved into the selected equipment profile, so the next
             // time that equipment is selected it restores this folder.
-            if (chosen is not null) { _folder.Text = chosen; SaveSelectedEquipmentFolders(outputFolder: chosen); }
+            if (chosen is not null) { _folder.Text = chosen; SaveSelectedEquipmentFolders(printFolder: chosen); }
         };
         // The starting folder falls back in order: the current DXF folder, then the export folder,
         // then the desktop. A path that no longer exists is skipped.
@@ -304,7 +303,7 @@ sealed partial class MainForm : Form
         // Resizing, a DPI change and first show all recompute the layout. Shown is needed because
         // the final client size is not known until then.
         ClientSizeChanged += (_,_) => { UpdateResponsiveLayout(); UpdateFormLayout(); };
-        DpiChanged += (_, _) => { UpdateResponsiveLayout(); UpdateFormLayout(); };
+        SubscribeDpiChanged();
         Shown += (_, _) => { UpdateResponsiveLayout(); UpdateFormLayout(); };
         _ad.LinkClicked += (_,_) => OpenAdvertisement(); _adBanner.Click += (_, _) => OpenAdvertisement(); UpdateFormLayout();
         // The default export folder is set before LoadEquipmentSettings, so a folder saved with

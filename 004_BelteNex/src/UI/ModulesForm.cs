@@ -7,7 +7,7 @@ namespace BelteNex.UI;
 
 internal sealed class ModulesForm : Form
 {
-    public ModulesForm(IReadOnlySet<string> enabledFeatures)
+    public ModulesForm(ISet<string> enabledFeatures)
     {
         Text = "Módulos do BelteNex";
         Width = 580;

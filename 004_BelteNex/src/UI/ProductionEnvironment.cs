@@ -1,6 +1,4 @@
 using System.Text.Json;
-using BelteNex.Imaging;
-using BelteNex.Visual;
 
 namespace BelteNex.UI;
 
