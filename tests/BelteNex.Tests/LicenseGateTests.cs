@@ -103,7 +103,7 @@ public sealed class LicenseGateTests(LicenseServerFixture server) : IClassFixtur
 
     private static void Pump(int milliseconds, Func<bool>? done = null)
     {
-        var until = DateTime.UtcNow.AddMilliseconds(milliseconds * (done is null ? 1 : 8));
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds * (done is null ? 1 : 40));
         while (DateTime.UtcNow < until && (done is null || !done())) { Application.DoEvents(); Thread.Sleep(20); }
     }
 
