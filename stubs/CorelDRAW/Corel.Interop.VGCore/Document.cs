@@ -9,17 +9,16 @@ namespace Corel.Interop.VGCore
 {
     public interface IVGDocument
     {
-        ExportFilter ExportBitmap(string FileName, cdrFilter Filter, cdrExportRange Range, cdrImageType ImageType, int Width, int Height,
-            double ResolutionX, double ResolutionY, cdrAntiAliasingType AntiAliasingType, bool UseColorProfile, bool Transparent,
-            bool MaintainLayers, bool MaintainAspect, cdrCompressionType Compression, StructPaletteOptions PaletteOptions, Rect ExportArea);
-        ExportFilter ExportEx(string FileName, cdrFilter Filter, cdrExportRange Range, StructExportOptions Options, StructPaletteOptions PaletteOptions);
-        void Export(string FileName, cdrFilter Filter, cdrExportRange Range, StructExportOptions Options, StructPaletteOptions PaletteOptions);
-        void PublishToPDF(string FileName);
+        Filter ExportBitmap(string file, cdrFilter filter, cdrExportRange range, cdrImageType type, int width, int height, double dpiX, double dpiY,
+            cdrAntiAliasingType antiAliasing, bool useProfile, bool transparent, bool layers, bool aspect, cdrCompressionType compression, StructPaletteOptions palette, Rect area);
+        Filter ExportEx(string file, cdrFilter filter, cdrExportRange range, StructExportOptions options, StructPaletteOptions palette);
+        void Export(string file, cdrFilter filter, cdrExportRange range, StructExportOptions options, StructPaletteOptions palette);
+        void PublishToPDF(string file);
     }
 
     public interface IVGLayer
     {
-        ImportFilter ImportEx(string FileName, cdrFilter Filter, StructImportOptions Options);
+        Filter ImportEx(string file, cdrFilter filter, StructImportOptions options);
     }
 
     public class Document : IVGDocument
@@ -27,7 +26,7 @@ namespace Corel.Interop.VGCore
         internal readonly Application App;
         internal readonly List<Page> PageList = new List<Page>();
         internal List<Shape> Selected = new List<Shape>();
-        private readonly Stack<List<Page>> _undo = new Stack<List<Page>>();
+        private readonly Stack<(List<Page> pages, List<long> selected)> _undo = new Stack<(List<Page>, List<long>)>();
         private int _unit = (int)cdrUnit.cdrInch;
         private Page _activePage;
 
@@ -55,11 +54,11 @@ namespace Corel.Interop.VGCore
         public bool Saved { get => !Dirty; set => Dirty = !value; }
         public PDFSettings PDFSettings { get; } = new PDFSettings();
 
-        /// <summary>The unit coordinates, sizes and outline widths are read and written in (a cdrUnit value).</summary>
-        public int Unit
+        /// <summary>The unit (a cdrUnit value, as any number type) coordinates, sizes and outline widths are read and written in.</summary>
+        public object Unit
         {
             get => _unit;
-            set { Units.PerInch(value); _unit = value; }
+            set { int unit = Convert.ToInt32(value); Units.PerInch(unit); _unit = unit; }
         }
 
         public Page ActivePage => _activePage;
@@ -78,34 +77,34 @@ namespace Corel.Interop.VGCore
         public void Close(object saveChanges = null) => App.Remove(this);
         public void ClearSelection() => Selected.Clear();
 
-        /// <summary>Keeps the document as it stands, so Undo brings it back.</summary>
-        public void BeginCommandGroup(string name = "") => _undo.Push(PageList.Select(p => p.CloneTo(this)).ToList());
+        /// <summary>Keeps the document and its selection as they stand, so Undo brings them back.</summary>
+        public void BeginCommandGroup(string name = "") => _undo.Push((PageList.Select(p => p.CloneTo(this)).ToList(), Selected.Select(s => s.StaticID).ToList()));
         public void EndCommandGroup() { }
 
         public void Undo()
         {
             if (_undo.Count == 0) return;
             int index = PageList.IndexOf(_activePage);
+            var (pages, selected) = _undo.Pop();
             PageList.Clear();
-            PageList.AddRange(_undo.Pop());
+            PageList.AddRange(pages);
             _activePage = PageList[Math.Max(0, Math.Min(index, PageList.Count - 1))];
-            Selected.Clear();
+            Selected = _activePage.LayerList.SelectMany(l => l.Items).Where(s => selected.Contains(s.StaticID)).ToList();
         }
 
         internal void Touch() => Dirty = true;
 
-        public ExportFilter ExportBitmap(string FileName, cdrFilter Filter, cdrExportRange Range, cdrImageType ImageType, int Width, int Height,
-            double ResolutionX, double ResolutionY, cdrAntiAliasingType AntiAliasingType, bool UseColorProfile, bool Transparent,
-            bool MaintainLayers, bool MaintainAspect, cdrCompressionType Compression, StructPaletteOptions PaletteOptions, Rect ExportArea)
-            => new ExportFilter(this, FileName, Filter, Range, Width, Height, ResolutionX, Transparent, ImageType == cdrImageType.cdrCMYKColorImage);
+        public Filter ExportBitmap(string file, cdrFilter filter, cdrExportRange range, cdrImageType type, int width, int height, double dpiX, double dpiY,
+            cdrAntiAliasingType antiAliasing, bool useProfile, bool transparent, bool layers, bool aspect, cdrCompressionType compression, StructPaletteOptions palette, Rect area)
+            => new Filter(() => Render.Export(this, file, filter, range, width, height, dpiX, transparent));
 
-        public ExportFilter ExportEx(string FileName, cdrFilter Filter, cdrExportRange Range, StructExportOptions Options, StructPaletteOptions PaletteOptions)
-            => new ExportFilter(this, FileName, Filter, Range, 0, 0, 0, false, false);
+        public Filter ExportEx(string file, cdrFilter filter, cdrExportRange range, StructExportOptions options, StructPaletteOptions palette)
+            => new Filter(() => Render.Export(this, file, filter, range, 0, 0, 0, false));
 
-        public void Export(string FileName, cdrFilter Filter, cdrExportRange Range, StructExportOptions Options, StructPaletteOptions PaletteOptions)
-            => ExportEx(FileName, Filter, Range, Options, PaletteOptions).Finish();
+        public void Export(string file, cdrFilter filter, cdrExportRange range, StructExportOptions options, StructPaletteOptions palette)
+            => ExportEx(file, filter, range, options, palette).Finish();
 
-        public void PublishToPDF(string FileName) => ExportEx(FileName, cdrFilter.cdrPDF, cdrExportRange.cdrAllPages, null, null).Finish();
+        public void PublishToPDF(string file) => ExportEx(file, cdrFilter.cdrPDF, cdrExportRange.cdrAllPages, null, null).Finish();
     }
 
     public class Pages : IEnumerable
@@ -205,7 +204,16 @@ namespace Corel.Interop.VGCore
             Doc.Selected = pasted;
         }
 
-        public ImportFilter ImportEx(string FileName, cdrFilter Filter, StructImportOptions Options) => new ImportFilter(this, FileName);
+        public Filter ImportEx(string file, cdrFilter filter, StructImportOptions options) => new Filter(() => Import(file));
+
+        /// <summary>Places the image at its own size, centred on the page, and selects it.</summary>
+        private void Import(string file)
+        {
+            if (!Render.TryReadImageSize(file, out var w, out var h, Doc.App)) throw new InvalidOperationException("Formato de arquivo não suportado para importação: " + file);
+            var shape = Insert(Shape.Leaf(ShapeKind.Bitmap, Page.Width / 2, Page.Height / 2, w, h));
+            shape.Bitmap.File = System.IO.Path.GetFullPath(file);
+            Doc.Selected = new List<Shape> { shape };
+        }
     }
 
     /// <summary>A 1-based, enumerable view of shapes (a page's, a layer's, a group's or a PowerClip's).</summary>
@@ -228,40 +236,12 @@ namespace Corel.Interop.VGCore
         public IEnumerator GetEnumerator() => _items().ToList().GetEnumerator();
     }
 
-    public class ExportFilter
+    /// <summary>A pending import or export; Finish does it.</summary>
+    public class Filter
     {
-        private readonly Document _doc;
-        private readonly string _file;
-        private readonly cdrFilter _filter;
-        private readonly cdrExportRange _range;
-        private readonly int _width, _height;
-        private readonly double _dpi;
-        private readonly bool _transparent, _cmyk;
-
-        internal ExportFilter(Document doc, string file, cdrFilter filter, cdrExportRange range, int width, int height, double dpi, bool transparent, bool cmyk)
-        {
-            _doc = doc; _file = file; _filter = filter; _range = range; _width = width; _height = height; _dpi = dpi; _transparent = transparent; _cmyk = cmyk;
-        }
-
-        /// <summary>Writes the file: the exported shapes drawn for bitmap filters, a listing of them for the others.</summary>
-        public void Finish() => Render.Export(_doc, _file, _filter, _range, _width, _height, _dpi, _transparent, _cmyk);
-    }
-
-    public class ImportFilter
-    {
-        private readonly Layer _layer;
-        private readonly string _file;
-        internal ImportFilter(Layer layer, string file) { _layer = layer; _file = file; }
-
-        /// <summary>Places the image on the layer at its own size, centred on the page, and selects it.</summary>
-        public void Finish()
-        {
-            if (!Render.TryReadImageSize(_file, out var w, out var h, _layer.Doc.App)) throw new InvalidOperationException("Formato de arquivo não suportado para importação: " + _file);
-            var page = _layer.Page;
-            var shape = _layer.Insert(Shape.Leaf(ShapeKind.Bitmap, page.Width / 2, page.Height / 2, w, h));
-            shape.Bitmap.File = System.IO.Path.GetFullPath(_file);
-            _layer.Doc.Selected = new List<Shape> { shape };
-        }
+        private readonly Action _finish;
+        internal Filter(Action finish) => _finish = finish;
+        public void Finish() => _finish();
     }
 
     internal static class Units
@@ -274,7 +254,7 @@ namespace Corel.Interop.VGCore
             _ => throw new ArgumentException("Unidade não suportada: " + unit)
         };
 
-        internal static double Out(Document doc, double inches) => inches * PerInch(doc?.Unit ?? 1);
-        internal static double In(Document doc, double value) => value / PerInch(doc?.Unit ?? 1);
+        internal static double Out(Document doc, double inches) => inches * PerInch(doc == null ? 1 : (int)doc.Unit);
+        internal static double In(Document doc, double value) => value / PerInch(doc == null ? 1 : (int)doc.Unit);
     }
 }

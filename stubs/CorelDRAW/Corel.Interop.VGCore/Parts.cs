@@ -25,7 +25,6 @@ namespace Corel.Interop.VGCore
         public int Count => _items.Count;
         public Shape Item(int index) => _items[index - 1];
         public void Add(object shape) { if (!_items.Contains((Shape)shape)) _items.Add((Shape)shape); }
-        public void AddRange(object range) { foreach (var s in ((ShapeRange)range)._items) Add(s); }
         public ShapeRange Duplicate() => new ShapeRange(_app, Stacked.Select(s => s.Duplicate()).ToList());
         public IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();
     }
@@ -103,7 +102,7 @@ namespace Corel.Interop.VGCore
         public string Text { get => _text; set { _text = value ?? ""; Fit(); } }
         public bool Bold { get => _bold; set { _bold = value; Fit(); } }
         public double Size { get => Points; set { Points = Math.Max(0.1, value); Fit(); } }
-        public string Font { get; set; } = "Arial";
+        internal string Font = "Arial";
         public override string ToString() => _text;
 
         internal TextStory CloneFor(Shape shape) => new TextStory(shape) { _text = _text, _bold = _bold, Points = Points, Font = Font };
@@ -119,19 +118,12 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public class Curve
+    /// <summary>A curve's sub-paths: one per joined piece, or the curve's own outline.</summary>
+    public class Curve : IEnumerable
     {
         private readonly Shape _shape;
         internal Curve(Shape shape) => _shape = shape;
-
-        /// <summary>One sub-path per joined piece (or the curve's own outline).</summary>
-        public SubPaths SubPaths => new SubPaths(_shape);
-    }
-
-    public class SubPaths : IEnumerable
-    {
-        private readonly Shape _shape;
-        internal SubPaths(Shape shape) => _shape = shape;
+        public Curve SubPaths => this;
         private List<SubPath> List => _shape.Children == null ? new List<SubPath> { new SubPath(_shape, null) } : _shape.Children.Select(c => new SubPath(_shape, c)).ToList();
         public int Count => List.Count;
         public SubPath Item(int index) => List[index - 1];
@@ -197,11 +189,11 @@ namespace Corel.Interop.VGCore
             bool mergeAdjacent = false, bool removeBackground = false, bool removeEntireBackColor = false)
         {
             if (_shape.Kind != ShapeKind.Bitmap || Image == null) throw new InvalidOperationException("O objeto não é um bitmap.");
-            return new TraceSettings(_shape) { Smoothing = smoothing, DetailLevelPercent = detail, RemoveBackground = removeBackground, RemoveEntireBackColor = removeEntireBackColor };
+            return new TraceSettings(_shape) { Smoothing = smoothing, DetailLevelPercent = detail, Colors = colors, RemoveBackground = removeBackground, RemoveEntireBackColor = removeEntireBackColor };
         }
     }
 
-    /// <summary>A pending trace of a bitmap: Finish makes curves over the bitmap's drawn pixels.</summary>
+    /// <summary>A pending trace of a bitmap: Finish makes one curve per colour area of the bitmap.</summary>
     public class TraceSettings
     {
         private readonly Shape _bitmap;
@@ -213,13 +205,14 @@ namespace Corel.Interop.VGCore
         public bool RemoveOverlap { get; set; }
         public int DetailLevelPercent { get; set; }
         public int Smoothing { get; set; }
+        public int Colors { get; set; }
 
         public ShapeRange Finish()
         {
             var layer = _bitmap.Layer;
             var result = new List<Shape>();
             var box = _bitmap.OwnBox();
-            foreach (var (rect, color) in Render.Regions(_bitmap.Bitmap.Image, RemoveBackground))
+            foreach (var (rect, color) in Render.Regions(_bitmap.Bitmap.Image, RemoveBackground, Colors, DetailLevelPercent))
             {
                 double sx = (box.r - box.l) / _bitmap.Bitmap.Image.Width, sy = (box.t - box.b) / _bitmap.Bitmap.Image.Height;
                 var shape = Shape.Leaf(ShapeKind.Curve, box.l + (rect.X + rect.Width / 2.0) * sx, box.t - (rect.Y + rect.Height / 2.0) * sy, rect.Width * sx, rect.Height * sy);

@@ -57,32 +57,57 @@ namespace Corel.Interop.VGCore
         }
 
         /// <summary>
-        /// The drawn part of an image and its mean colour: its opaque pixels, and when the background is to go and the
-        /// image has no transparent background, those unlike its corner colour.
+        /// Traces an image in a simple way: its pixels (read at most 400 across) are reduced to the given number of
+        /// colours and each connected area of one colour becomes a rectangle (in the image's pixels) of that colour,
+        /// largest first; the lower the detail (percent), the larger the specks left out. Transparent pixels, and the
+        /// corner colour when the background is to go, are left out.
         /// </summary>
-        internal static IEnumerable<(Rectangle rect, System.Drawing.Color color)> Regions(Image image, bool removeBackground)
+        internal static List<(RectangleF rect, System.Drawing.Color color)> Regions(Image image, bool removeBackground, int colors, int detail)
         {
-            var bitmap = (System.Drawing.Bitmap)image;
-            var corner = bitmap.GetPixel(0, 0);
-            (Rectangle, System.Drawing.Color)? Scan(bool skipCorner)
+            double step = Math.Max(1, Math.Max(image.Width, image.Height) / 400.0);
+            int w = Math.Max(1, (int)(image.Width / step)), h = Math.Max(1, (int)(image.Height / step));
+            var px = new int[w * h];
+            using (var small = new System.Drawing.Bitmap(w, h, PixelFormat.Format32bppArgb))
             {
-                int minX = int.MaxValue, minY = int.MaxValue, maxX = -1, maxY = -1;
-                long r = 0, g = 0, b = 0, n = 0;
-                for (int y = 0; y < bitmap.Height; y++)
-                    for (int x = 0; x < bitmap.Width; x++)
-                    {
-                        var p = bitmap.GetPixel(x, y);
-                        if (p.A < 128 || skipCorner && Math.Abs(p.R - corner.R) + Math.Abs(p.G - corner.G) + Math.Abs(p.B - corner.B) < 24) continue;
-                        minX = Math.Min(minX, x); minY = Math.Min(minY, y); maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
-                        r += p.R; g += p.G; b += p.B; n++;
-                    }
-                return n == 0 ? null : (Rectangle.FromLTRB(minX, minY, maxX + 1, maxY + 1), System.Drawing.Color.FromArgb((int)(r / n), (int)(g / n), (int)(b / n)));
+                using (var g = Graphics.FromImage(small)) { g.InterpolationMode = InterpolationMode.NearestNeighbor; g.DrawImage(image, 0, 0, w, h); }
+                var data = small.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, px, 0, px.Length);
+                small.UnlockBits(data);
             }
-            var region = (removeBackground && corner.A >= 128 ? Scan(true) : null) ?? Scan(false);
-            if (region != null) yield return region.Value;
+            int corner = px[0];
+            int Channel(int p, int shift) => (p >> shift) & 255;
+            bool Near(int p, int q) => Math.Abs(Channel(p, 16) - Channel(q, 16)) + Math.Abs(Channel(p, 8) - Channel(q, 8)) + Math.Abs(Channel(p, 0) - Channel(q, 0)) < 24;
+            bool Background(int p) => (p >>> 24) < 128 || removeBackground && (corner >>> 24) >= 128 && Near(p, corner);
+            var buckets = px.Where(p => !Background(p)).GroupBy(p => (p >> 5 & 7) | (p >> 10 & 56) | (p >> 15 & 448))
+                .OrderByDescending(b => b.Count()).Take(Math.Max(1, colors))
+                .Select(b => System.Drawing.Color.FromArgb((int)b.Average(p => Channel(p, 16)), (int)b.Average(p => Channel(p, 8)), (int)b.Average(p => Channel(p, 0)))).ToList();
+            if (buckets.Count == 0) return removeBackground ? Regions(image, false, colors, detail) : new List<(RectangleF, System.Drawing.Color)>();
+            var label = px.Select(p => Background(p) ? -1 : Enumerable.Range(0, buckets.Count)
+                .OrderBy(i => Math.Abs(Channel(p, 16) - buckets[i].R) + Math.Abs(Channel(p, 8) - buckets[i].G) + Math.Abs(Channel(p, 0) - buckets[i].B)).First()).ToArray();
+            var result = new List<(RectangleF rect, System.Drawing.Color color)>();
+            var stack = new Stack<int>();
+            for (int start = 0; start < label.Length; start++)
+            {
+                if (label[start] < 0) continue;
+                int colour = label[start], minX = w, minY = h, maxX = 0, maxY = 0, count = 0;
+                label[start] = -2;
+                stack.Push(start);
+                while (stack.Count > 0)
+                {
+                    int i = stack.Pop(), x = i % w, y = i / w;
+                    count++;
+                    minX = Math.Min(minX, x); maxX = Math.Max(maxX, x); minY = Math.Min(minY, y); maxY = Math.Max(maxY, y);
+                    foreach (int n in new[] { x > 0 ? i - 1 : -1, x < w - 1 ? i + 1 : -1, y > 0 ? i - w : -1, y < h - 1 ? i + w : -1 })
+                        if (n >= 0 && label[n] == colour) { label[n] = -2; stack.Push(n); }
+                }
+                if (count < Math.Max(1, (100 - Math.Min(100, detail)) * w * h / 20000)) continue;
+                double sx = image.Width / (double)w, sy = image.Height / (double)h;
+                result.Add((new RectangleF((float)(minX * sx), (float)(minY * sy), (float)((maxX - minX + 1) * sx), (float)((maxY - minY + 1) * sy)), buckets[colour]));
+            }
+            return result.OrderByDescending(r => r.rect.Width * r.rect.Height).ToList();
         }
 
-        internal static void Export(Document doc, string file, cdrFilter filter, cdrExportRange range, int width, int height, double dpi, bool transparent, bool cmyk)
+        internal static void Export(Document doc, string file, cdrFilter filter, cdrExportRange range, int width, int height, double dpi, bool transparent)
         {
             var page = doc.ActivePage;
             var selected = doc.Selected.Where(s => s.Layer != null).ToList();
@@ -109,25 +134,16 @@ namespace Corel.Interop.VGCore
                 foreach (var shape in Enumerable.Reverse(shapes)) Draw(g, view, shape, null);
             }
             doc.App.Exported[Path.GetFullPath(file)] = (width, height, dpi);
-            if (format == ImageFormat.Png) { bitmap.Save(file, format); return; }
-            using var opaque = new System.Drawing.Bitmap(width, height, PixelFormat.Format24bppRgb);
-            opaque.SetResolution((float)dpi, (float)dpi);
-            using (var g = Graphics.FromImage(opaque)) { g.Clear(System.Drawing.Color.White); g.DrawImage(bitmap, 0, 0, width, height); }
-            opaque.Save(file, format);
+            bitmap.Save(file, format);
         }
 
         /// <summary>Draws a shape; a joined curve's pieces take the curve's own fill and outline (style).</summary>
         private static void Draw(Graphics g, Matrix view, Shape shape, Shape style)
         {
             if (!shape.ShapeVisible) return;
-            if (shape.Kind == ShapeKind.Group || shape.Children != null && style == null && shape.Kind != ShapeKind.Curve)
-            {
-                foreach (var child in Enumerable.Reverse(shape.Children ?? new List<Shape>())) Draw(g, view, child, null);
-                return;
-            }
             if (shape.Children != null)
             {
-                foreach (var child in Enumerable.Reverse(shape.Children)) Draw(g, view, child, style ?? shape);
+                foreach (var child in Enumerable.Reverse(shape.Children)) Draw(g, view, child, shape.Kind == ShapeKind.Curve ? style ?? shape : style);
                 return;
             }
             style ??= shape;

@@ -18,11 +18,12 @@ namespace Corel.Interop.VGCore
         internal List<Shape> Stacked => Members.OrderBy(s => s.Layer?.Page.LayerList.IndexOf(s.Layer) ?? 0).ThenBy(s => s.Home?.IndexOf(s) ?? 0).ToList();
         internal abstract Document Doc { get; }
 
-        internal (double l, double b, double r, double t) Box()
+        internal (double l, double b, double r, double t) Box() => Union(Members);
+
+        internal static (double l, double b, double r, double t) Union(IEnumerable<Shape> shapes)
         {
-            var boxes = Members.Select(s => s.OwnBox()).ToList();
-            if (boxes.Count == 0) return (0, 0, 0, 0);
-            return (boxes.Min(x => x.l), boxes.Min(x => x.b), boxes.Max(x => x.r), boxes.Max(x => x.t));
+            var boxes = shapes.Select(s => s.OwnBox()).ToList();
+            return boxes.Count == 0 ? (0, 0, 0, 0) : (boxes.Min(x => x.l), boxes.Min(x => x.b), boxes.Max(x => x.r), boxes.Max(x => x.t));
         }
 
         private double Out(double inches) => Units.Out(Doc, inches);
@@ -182,24 +183,15 @@ namespace Corel.Interop.VGCore
         }
 
         /// <summary>Joins another shape to this one; both are replaced by the welded curve.</summary>
-        public Shape Weld(object target, bool leaveSource = false, bool leaveTarget = false)
-        {
-            var range = new ShapeRange(Doc?.App, new[] { this, (Shape)target });
-            var welded = range.Compose(ShapeKind.Curve);
-            return welded;
-        }
+        public Shape Weld(object target, bool leaveSource = false, bool leaveTarget = false) => new ShapeRange(Doc?.App, new[] { this, (Shape)target }).Compose(ShapeKind.Curve);
 
         public Effect CreateContour(int direction, double offset, int steps = 1, int blendType = 0, object outlineColor = null, object fillColor = null,
             object fillColor2 = null, int spacingAcceleration = 0, int colorAcceleration = 0, int endCapType = 0, int cornerType = 0, double miterLimit = 15)
-            => new Effect(this, direction == 1 ? Units.In(Doc, offset) * Math.Max(1, steps) : -Units.In(Doc, offset) * Math.Max(1, steps), outlineColor as Color);
+            => new Effect(this, (direction == 1 ? 1 : -1) * Units.In(Doc, offset) * Math.Max(1, steps), outlineColor as Color);
 
         internal (double l, double b, double r, double t) OwnBox()
         {
-            if (Children != null && Children.Count > 0)
-            {
-                var boxes = Children.Select(c => c.OwnBox()).ToList();
-                return (boxes.Min(x => x.l), boxes.Min(x => x.b), boxes.Max(x => x.r), boxes.Max(x => x.t));
-            }
+            if (Children != null && Children.Count > 0) return Union(Children);
             double a = Angle * Math.PI / 180, c = Math.Abs(Math.Cos(a)), s = Math.Abs(Math.Sin(a));
             double bw = W * c + H * s, bh = W * s + H * c;
             return (Cx - bw / 2, Cy - bh / 2, Cx + bw / 2, Cy + bh / 2);
