@@ -107,17 +107,9 @@ public sealed class LicenseGateTests(LicenseServerFixture server) : IClassFixtur
         while (DateTime.UtcNow < until && (done is null || !done())) { Application.DoEvents(); Thread.Sleep(20); }
     }
 
-    private static void RunSta(Action action)
+    private static void RunSta(Action action) => TestUi.Run(() =>
     {
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { action(); } catch (Exception ex) { error = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error is not null) throw new Xunit.Sdk.XunitException(error.ToString());
-    }
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        action();
+    });
 }

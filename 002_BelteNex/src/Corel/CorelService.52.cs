@@ -36,9 +36,9 @@ internal sealed partial class CorelService
         double segment = coveredWidth / count;
         // Spacing between placed strips is 2.5% of the covered length, held between 0.25 and 1.2.
         double gap = Math.Max(0.25, Math.Min(1.2, coveredWidth * 0.025));
-        // When the original is kept, strips go one height plus the gap below it so they do not
-        // cover it.
-        double baseBottom = keepOriginal ? bottom - height - gap : bottom;
+        // When the original is kept, strips go below it so they do not cover it: one height plus
+        // the gap for side-by-side strips, the whole stack (overlaps and gaps included) for stacked ones.
+        double baseBottom = keepOriginal ? bottom - (vertical ? height : height + (count - 1) * (overlap + gap)) - gap : bottom;
         dynamic result = _app.CreateShapeRange();
         for (int i = 0; i < count; i++)
         {

@@ -15,7 +15,7 @@ internal sealed partial class CorelService
         // gives 2.1.
         double lowerBound = Math.Min(3D, Math.Max(1.8D, initialSize * 0.35D));
         double size = initialSize;
-        text.Story.Text.Size = size;
+        text.Text.Story.Size = size;
         // At most 18 shrink steps; stops early once the box fits.
         for (int i = 0; i < 18 && !FitsTextBox(text, maxWidth, maxHeight); i++)
         {
@@ -30,7 +30,7 @@ internal sealed partial class CorelService
             // Each step shrinks by the fit ratio with 4% margin, kept between 45% and 92% of the
             // current size, so it always shrinks yet never collapses.
             size = (double)Math.Max(lowerBound, size * Math.Min(0.92D, Math.Max(0.45D, ratio * 0.96D)));
-            text.Story.Text.Size = size;
+            text.Text.Story.Size = size;
             if (size <= lowerBound + 0.01D)
             {
                 break;

@@ -32,8 +32,8 @@ internal sealed partial class CorelService
     private static void WriteCutTableDxf(string file, IReadOnlyList<CutTableItem> items, IReadOnlyList<CutTableMark> marks)
     {
         var sb = new StringBuilder();
-        // $INSUNITS 4 declares the drawing unit. If the header says something other than what the
-        // item coordinates are in, the cutter scales the whole job.
+        // $INSUNITS 4 declares millimetres, so the inch coordinates are written times 25.4. If the
+        // header says something other than what the coordinates are in, the cutter scales the job.
         Pair("0", "SECTION"); Pair("2", "HEADER"); Pair("9", "$INSUNITS"); Pair("70", "4"); Pair("0", "ENDSEC");
         Pair("0", "SECTION"); Pair("2", "ENTITIES");
 
@@ -42,8 +42,7 @@ internal sealed partial class CorelService
             foreach (var cut in item.Cuts)
             {
                 // Offsets are in millimetres and are divided by 25.4 to get inches, the unit of
-                // the item coordinates and of $INSUNITS 4. For example, a 3 mm offset becomes
-                // about 0.118.
+                // the item coordinates. For example, a 3 mm offset becomes about 0.118.
                 var offset = cut.OffsetMillimeters / 25.4;
                 // The offset grows the rectangle on every side, so width and height increase by
                 // twice the offset. A negative offset shrinks it inward.
@@ -75,15 +74,17 @@ internal sealed partial class CorelService
             Pair("0", "LINE"); Pair("8", layer);
             // Invariant culture keeps the decimal point a dot. A comma-decimal locale would make
             // the coordinates unreadable in DXF.
-            Pair("10", x1.ToString(CultureInfo.InvariantCulture)); Pair("20", y1.ToString(CultureInfo.InvariantCulture));
-            Pair("11", x2.ToString(CultureInfo.InvariantCulture)); Pair("21", y2.ToString(CultureInfo.InvariantCulture));
+            Pair("10", Mm(x1)); Pair("20", Mm(y1));
+            Pair("11", Mm(x2)); Pair("21", Mm(y2));
         }
 
         void DxfCircle(double x, double y, double radius)
         {
             Pair("0", "CIRCLE");
-            Pair("10", x.ToString(CultureInfo.InvariantCulture)); Pair("20", y.ToString(CultureInfo.InvariantCulture));
-            Pair("40", radius.ToString(CultureInfo.InvariantCulture));
+            Pair("10", Mm(x)); Pair("20", Mm(y));
+            Pair("40", Mm(radius));
         }
+
+        static string Mm(double inches) => (inches * 25.4).ToString("0.###", CultureInfo.InvariantCulture);
     }
 }

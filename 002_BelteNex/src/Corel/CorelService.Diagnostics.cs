@@ -103,6 +103,7 @@ private void AddGrommetMarks(
                 centerY + radius,
                 0);
             eyelet.Outline.SetProperties(0.25, null, 100.0, 100.0, new Cmyk100(0, 0, 0, 100), PenStyle.Solid);
+            MarkVisualFinish(eyelet);
             _app.CommandBars["Menu"].FindControl(tbrIndex: 5, Id: 59).Execute();
         }
         catch

@@ -14,8 +14,8 @@ internal sealed partial class MainForm : Form
         // swapped pair of doubles would still compile.
         return new JobOptions(product, _order.Text.Trim(), (int)_quantity.Value, _reseller.Checked, (double)_bleed.Value,
             (!_export.Visible) || _export.Checked, (int)_dpi.Value, _folder.Text, _artLine.Checked,
-            product == ProductType.Lona && _resize.Checked ? (double)_width.Value : null,
-            product == ProductType.Lona && _resize.Checked ? (double)_height.Value : null,
+            product == ProductType.Faixa && _resize.Checked ? (double)_width.Value : null,
+            product == ProductType.Faixa && _resize.Checked ? (double)_height.Value : null,
             structure ? (double)_structureWidth.Value : null, structure ? (double)_structureHeight.Value : null,
             structure ? (double)_tubeFace.Value : 0, structure ? (double)_structureGap.Value : 0,
             _structureMeasurement.SelectedIndex == 1 ? StructureMeasurementMode.External : StructureMeasurementMode.Internal,

@@ -9,10 +9,11 @@ internal sealed partial class MainForm : Form
 {
     async void RunClick(object? sender, EventArgs e)
     {
-        if ((!_export.Visible || _export.Checked) && string.IsNullOrWhiteSpace(_folder.Text)) { MessageBox.Show("Escolha a pasta de exportação."); return; }
         _run.Enabled = false;
         try
         {
+            // An empty order box takes the order number from the document name ("banner_pedido-123.cdr").
+            if (string.IsNullOrWhiteSpace(_order.Text)) _order.Text = _corel.TryGetOrderNumberFromDocumentName() ?? "";
             SetProgress(10, "Validando licença...");
             var entitlement = await _license.RevalidateBeforeOperationAsync();
             if (!entitlement.Allowed) { SetProgress(0, "Licença não liberada"); MessageBox.Show(entitlement.Message, "Licença", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -27,7 +28,7 @@ internal sealed partial class MainForm : Form
             var result = _corel.Execute(options, _preview.Enabled && _preview.Checked ? ApprovePreview : null);
             if (!result.Approved) { SetProgress(0, "Fechamento cancelado"); return; }
             await _license.ReportClosureAsync(SelectedFinishName, options.Quantity, SelectedEquipmentForReport());
-            SetProgress(100, "Fechamento concluído");
+            SetProgress(100, "Etapas concluídas");
             MessageBox.Show("Fechamento concluído." + (string.IsNullOrWhiteSpace(result.ExportedFile) ? "" : "\n\n" + result.ExportedFile), "BelteNex", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception error)
@@ -40,26 +41,37 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Prepares what the mode calls for (cut table, panels or fabric compensation) for the user to
-    /// check in CorelDRAW before exporting.
+    /// PREPARAR: prepares what the mode calls for (contour knife, cut table, lona or adhesive panels,
+    /// fabric compensation) for the user to check in CorelDRAW before exporting.
     /// </summary>
     async void PrepareSecondaryActionClick(object? sender, EventArgs e)
     {
-        var product = SelectedProduct;
-        await RunCorelActionAsync("Preparando...", () => Task.FromResult(
-            IsCutTableMode ? _corel.PrepareCutTable(CreateOptions(product))
-            : IsLonaPanelizeMode ? _corel.PrepareLonaPanels(CreateOptions(product))
-            : IsAdhesivePanelizeMode ? _corel.PrepareAdhesivePanels(CreateOptions(product))
-            : _corel.PrepareFabricCompensation(CreateOptions(product))));
+        if (SelectedProduct == ProductType.Etiqueta) { await ApplyContourAsync(); return; }
+        await RunCorelActionAsync("Preparando...", () =>
+        {
+            var options = CreateOptions(SelectedProduct);
+            return Task.FromResult(IsCutTableMode ? _corel.PrepareCutTable(options)
+                : IsLonaPanelizeMode ? _corel.PrepareLonaPanels(options)
+                : IsAdhesivePanelizeMode ? _corel.PrepareAdhesivePanels(options)
+                : _corel.PrepareFabricCompensation(options));
+        });
     }
 
     async void ApplyLonaFinishClick(object? sender, EventArgs e) =>
         await RunCorelActionAsync("Aplicando acabamento da lona...", () => Task.FromResult(_corel.ApplyLonaFinish(CreateOptions(ProductType.Lona))));
 
-    async void ApplyVisualFinishClick(object? sender, EventArgs e)
+    async void ApplyVisualFinishClick(object? sender, EventArgs e) =>
+        await RunCorelActionAsync("Aplicando acabamento...", () => _corel.ApplyVisualFinishAsync(CreateOptions(SelectedProduct)));
+
+    /// <summary>
+    /// Puts the chosen files side by side on the page; PREPARAR MESA then fits them to the material.
+    /// </summary>
+    async void ImportCutTableFilesClick(object? sender, EventArgs e)
     {
-        var options = CreateOptions(SelectedProduct);
-        await RunCorelActionAsync("Aplicando acabamento...", () => _corel.ApplyVisualFinishAsync(options));
+        using var dialog = new OpenFileDialog { Title = "Adicionar arquivos à mesa de corte", Multiselect = true, Filter = "Artes|*.png;*.jpg;*.jpeg;*.tif;*.tiff;*.bmp;*.pdf;*.eps;*.ai;*.svg;*.cdr|Todos os arquivos|*.*" };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        var files = dialog.FileNames;
+        await RunCorelActionAsync("Importando arquivos...", () => Task.FromResult(_corel.ImportFilesForCutTable(files, CreateOptions(SelectedProduct))));
     }
 
     private async Task RunCorelActionAsync(string progressText, Func<Task<string>> action)

@@ -29,6 +29,12 @@ internal sealed partial class MainForm : Form
             UpdateCustomerLogoButton();
             await SyncRemoteEquipmentAsync();
             UpdateAdvertisingVisibility();
+            // Created only after the awaits above, so rotation starts once the advertisement list
+            // has been loaded. Disposed when the form closes.
+            var rotation = new System.Windows.Forms.Timer { Interval = 20000 };
+            rotation.Tick += OnAdvertisementMessageTimerTick;
+            rotation.Start();
+            FormClosed += (_, _) => rotation.Dispose();
         }
         catch (Exception error) { ErrorLog.Write(error); }
     }

@@ -240,6 +240,7 @@ sealed partial class MainForm : Form
         _browseDxfFolder.Click += (_, _) => { var chosen = ChooseFolderWithExplorer(Directory.Exists(_cutDxfFolder.Text) ? _cutDxfFolder.Text : Directory.Exists(_folder.Text) ? _folder.Text : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Escolha a pasta do DXF"); if (chosen is not null) { _cutDxfFolder.Text = chosen; SaveSelectedEquipmentFolders(dxfFolder: chosen); } };
         _equipment.SelectedIndexChanged += (_, _) => ApplySelectedEquipment(remember: true);
         _manageEquipment.Click += (_, _) => ManageEquipmentProfiles();
+        _customerLogo.Click += (_, _) => ConfigureCustomerLogo(); _configureAi.Click += (_, _) => ConfigureOpenAiKey();
         _export.CheckedChanged += (_, _) => UpdateEnabledState();
         var productHelp = new ToolTip { AutomaticDelay = 250, AutoPopDelay = 9000, InitialDelay = 250, ReshowDelay = 100 };
         productHelp.SetToolTip(_boundaryLine, "Adiciona uma linha fina no limite da arte para facilitar recorte em artes com fundo branco.");
@@ -256,6 +257,8 @@ sealed partial class MainForm : Form
         _resize.CheckedChanged += (_, _) => { if (!_applyingSuggestedSize && _resize.Checked) TrySuggestFinalSizeFromDocumentName(); UpdateProductDefaults(); };
         _faixaExportSettings.Click += (_, _) => ConfigureFaixaExportRule();
         _run.Click += RunClick; _prepareCutTable.Click += PrepareSecondaryActionClick; _exportContour.Click += ExtraActionClick;
+        _cutImportFiles.Click += ImportCutTableFilesClick;
+        _toolImproveImage.Click += ImproveImageClick; _toolVectorizeImage.Click += VectorizeImageClick; _toolIconLibrary.Click += IconLibraryClick;
         // RowCount is 20, but rows 19 and 21 are used below; TableLayoutPanel adds rows as
         // controls are placed in them.
         var form = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(22, 18, 22, 8), AutoScroll = true, ColumnCount = 3, RowCount = 20 };
@@ -299,7 +302,7 @@ sealed partial class MainForm : Form
         // Footer and top bar are brought to the front so they draw over the scrolling form area.
         // The popup is added last but is not brought forward here.
         Controls.Add(form); Controls.Add(footer); Controls.Add(topBar); Controls.Add(_adPopup); footer.BringToFront(); topBar.BringToFront(); _refreshLayout = UpdateFormLayout;
-        _product.SelectedIndexChanged += (_,_) => UpdateProductDefaults();
+        _product.SelectedIndexChanged += OnProductChanged;
         // Resizing, a DPI change and first show all recompute the layout. Shown is needed because
         // the final client size is not known until then.
         ClientSizeChanged += (_,_) => { UpdateResponsiveLayout(); UpdateFormLayout(); };

@@ -212,7 +212,8 @@ namespace Corel.Interop.VGCore
             var layer = _bitmap.Layer;
             var result = new List<Shape>();
             var box = _bitmap.OwnBox();
-            foreach (var (rect, color) in Render.Regions(_bitmap.Bitmap.Image, RemoveBackground, Colors, DetailLevelPercent))
+            // Smallest first: each goes in just above the bitmap, so smaller areas end up in front of larger ones.
+            foreach (var (rect, color) in Enumerable.Reverse(Render.Regions(_bitmap.Bitmap.Image, RemoveBackground, Colors, DetailLevelPercent)))
             {
                 double sx = (box.r - box.l) / _bitmap.Bitmap.Image.Width, sy = (box.t - box.b) / _bitmap.Bitmap.Image.Height;
                 var shape = Shape.Leaf(ShapeKind.Curve, box.l + (rect.X + rect.Width / 2.0) * sx, box.t - (rect.Y + rect.Height / 2.0) * sy, rect.Width * sx, rect.Height * sy);

@@ -1,0 +1,33 @@
+using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
+using Xunit;
+
+// Window tests change process-wide state (XDG_DATA_HOME, the working directory) and show forms.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelteNex.Tests;
+
+/// <summary>
+/// Runs every window test on one STA thread: Mono's WinForms delivers posted continuations only to
+/// the first thread that created a control in the process.
+/// </summary>
+internal static class TestUi
+{
+    static readonly BlockingCollection<Action> Work = new();
+
+    static TestUi()
+    {
+        var thread = new Thread(() => { foreach (var action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public static void Run(Action action)
+    {
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() => { try { action(); } catch (Exception ex) { error = ex; } finally { done.Set(); } });
+        done.Wait();
+        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+}
