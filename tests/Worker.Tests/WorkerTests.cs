@@ -122,7 +122,7 @@ public sealed class WorkerTests : IDisposable
         {
             var app = new Stand.Application();
             app.CreateDocument().ActiveLayer.CreateRectangle2(1, 1, 20, 8).CreateSelection();
-            var before = app.ActivePage.Shapes.Count;
+            var before = Deep(app.ActivePage.Shapes);
             var corel = new CorelService(app);
             var exports = Directory.CreateDirectory(Path.Combine(home, "exports")).FullName;
             var options = Options(exports);
@@ -131,7 +131,7 @@ public sealed class WorkerTests : IDisposable
             Action<string, double, double, JobOptions> record = (f, w, h, o) => journal.Record(f, w, h, o, "local", "impressora");
 
             var created = OnDemandRunner.Run("create", options, corel, Guid.NewGuid(), record);
-            Assert.True(app.ActivePage.Shapes.Count > before);
+            Assert.True(Deep(app.ActivePage.Shapes) > before);
             Assert.True(File.Exists(created.OutputPath));
             Assert.StartsWith("PED_123_1UN_FAIXA_", Path.GetFileName(created.OutputPath));
             Assert.True(created.WidthCentimeters > 20 * 2.54);
@@ -146,4 +146,7 @@ public sealed class WorkerTests : IDisposable
         }
         finally { Environment.CurrentDirectory = previous; }
     }
+
+    // The finish may group the artwork with what it draws, so shapes are counted inside groups too.
+    static int Deep(Stand.Shapes shapes) => shapes.Cast<Stand.Shape>().Sum(shape => 1 + Deep(shape.Shapes));
 }
