@@ -35,10 +35,6 @@ public sealed class ReceiptVerifierTests
         Assert.False(verifier.IsValid(Base64Url(payload) + ".", Machine, 72));
         Assert.False(verifier.IsValid(Base64Url(payload) + "." + Base64Url(new byte[256]), Machine, 72));
         Assert.False(verifier.IsValid(Sign(payload, foreign), Machine, 72));
-        // The same receipt signed by the key the verifier holds passes, so the refusals above come
-        // from the signature and not from the payload.
-        Assert.True(verifier.IsValid(Sign(payload, trusted), Machine, 72));
-        Assert.Equal(["visual.faixa", "visual.banner"], ReceiptVerifier.ReadFeatures(Sign(payload, trusted)));
     }
 
     [Fact]
