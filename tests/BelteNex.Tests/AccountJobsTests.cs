@@ -18,7 +18,7 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
 
     public AccountJobsTests(LicenseServerFixture server)
     {
-        _server = server; _data = Get<string>(server, "_data");
+        _server = server; _data = TestUi.Field<string>(server, "_data");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home); Environment.SetEnvironmentVariable("BROWSER", "true");
         foreach (var old in new[] { EquipmentSettingsStore.FolderPath, Path.Combine(Home, "BelteNex", "production-preferences.json") })
         { if (Directory.Exists(old)) Directory.Delete(old, true); else if (File.Exists(old)) File.Delete(old); }
@@ -146,7 +146,7 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
         return _form;
     }
 
-    T F<T>(string name) => Get<T>(_form, name);
+    T F<T>(string name) => TestUi.Field<T>(_form, name);
     decimal N(string name) => F<NumericUpDown>(name).Value;
     int I(string name) => F<ComboBox>(name).SelectedIndex;
     string Text(string name) => F<TextBox>(name).Text;
@@ -175,7 +175,6 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
     void Sta(Action action) => TestUi.Run(() => { try { Answer(new HashSet<Form>()); action(); } finally { _finished = true; } });
 
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-    static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, All)!.GetValue(target)!;
     static object? Call(object target, string name, params object?[] args) => target.GetType().GetMethod(name, All)!.Invoke(target, args);
     static void Click(Control control) => Call(control, "OnClick", EventArgs.Empty);
     static Button Button(Control root, string text) => Find<Button>(root).First(b => b.Text.Replace("&", "") == text);

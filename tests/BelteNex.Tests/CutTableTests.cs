@@ -31,7 +31,7 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
         OnForm(app, "Mesa de corte", (form, corel) =>
         {
             Set(form, "_folder", _dir); Set(form, "_cutDxfFolder", "dxf");
-            F<CheckBox>(form, "_cutHalfCut").Checked = true;
+            TestUi.Field<CheckBox>(form, "_cutHalfCut").Checked = true;
             Assert.Equal("Selecione a pasta do DXF.", Assert.Throws<InvalidOperationException>(() => corel.Execute(Options(form))).Message);
             Set(form, "_cutDxfFolder", Path.Combine(_dir, "dxf"));
             Assert.StartsWith("Mesa preparada com 4 arte(s), 4 marca(s) de registro e 8", corel.PrepareCutTable(Options(form)));
@@ -72,13 +72,13 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
         var app = Doc((150, 80), (150, 80), (150, 80));
         OnForm(app, "Mesa de corte", (form, corel) =>
         {
-            F<NumericUpDown>(form, "_cutMaterialMaxHeight").Value = 200;
-            F<CheckBox>(form, "_cutAllowRotation").Checked = false;
+            TestUi.Field<NumericUpDown>(form, "_cutMaterialMaxHeight").Value = 200;
+            TestUi.Field<CheckBox>(form, "_cutAllowRotation").Checked = false;
             Assert.Contains("8 marca(s)", corel.PrepareCutTable(Options(form)));
         });
         OnForm(Doc((170, 100)), "Mesa de corte", (form, corel) =>
         {
-            F<CheckBox>(form, "_cutAllowRotation").Checked = false;
+            TestUi.Field<CheckBox>(form, "_cutAllowRotation").Checked = false;
             Assert.Equal("Uma das artes tem 170 cm de largura e não cabe no material de 160 cm.", Assert.Throws<InvalidOperationException>(() => corel.PrepareCutTable(Options(form))).Message);
         });
     }
@@ -103,7 +103,7 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
         var app = Doc((100, 250));
         OnForm(app, "Emendas e sobreposição", (form, corel) =>
         {
-            F<ComboBox>(form, "_lonaSeamGuide").SelectedIndex = 3;
+            TestUi.Field<ComboBox>(form, "_lonaSeamGuide").SelectedIndex = 3;
             Assert.StartsWith("Emendas preparadas", corel.PrepareLonaPanels(Options(form)));
             var parts = app.ActiveSelectionRange.Cast<Cdr.Shape>().ToList();
             // 250 cm in ceil(250 / 100) = 3 stacked parts of 83.33 cm, the first two with 5 cm more.
@@ -133,8 +133,8 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
         OnForm(app, "Arte sem acabamento", (form, corel) =>
         {
             Set(form, "_folder", _dir);
-            F<ComboBox>(form, "_labelOutput").SelectedIndex = 1;
-            F<NumericUpDown>(form, "_contourOffset").Value = 5;
+            TestUi.Field<ComboBox>(form, "_labelOutput").SelectedIndex = 1;
+            TestUi.Field<NumericUpDown>(form, "_contourOffset").Value = 5;
             var options = Options(form, ProductType.Etiqueta);
             corel.ApplyCutContour(options);
             var knife = Assert.Single(app.ActivePage.Shapes.Cast<Cdr.Shape>(), s => s.Name == "FACA_CORTE");
@@ -162,8 +162,7 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
         return Path.Combine(_dir, name);
     }
 
-    static T F<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, Any)!.GetValue(form)!;
-    static void Set(MainForm form, string name, string text) => F<Control>(form, name).Text = text;
+    static void Set(MainForm form, string name, string text) => TestUi.Field<Control>(form, name).Text = text;
     static JobOptions Options(MainForm form, ProductType? product = null) =>
         (JobOptions)typeof(MainForm).GetMethod("CreateOptions", Any)!.Invoke(form, [product ?? (ProductType)typeof(MainForm).GetProperty("SelectedProduct", Any)!.GetValue(form)!, false])!;
 
@@ -174,7 +173,7 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
             using var client = server.CreateClient();
             var corel = new CorelService(app);
             using var form = new MainForm(corel, client, ["visual.mesa_corte", "visual.adesivo", "visual.lona_ilhos"], "EMPRESA");
-            var product = F<ComboBox>(form, "_product");
+            var product = TestUi.Field<ComboBox>(form, "_product");
             product.SelectedIndex = product.Items.IndexOf(finish);
             body(form, corel);
         });

@@ -26,7 +26,7 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         var logo = Path.Combine(_folder, "logo.png");
         var (doc, result) = Run("arte_pedido-123_60x40.cdr", finish, main =>
         {
-            Field<ComboBox>(main, "_outputFormat").SelectedIndex = format;
+            TestUi.Field<ComboBox>(main, "_outputFormat").SelectedIndex = format;
             new Bitmap(80, 10).Save(logo);
             if (finish[0] == 'B') Set(main, "_equipmentSettings", new EquipmentSettings(null, logo, null, null, null, []));
         }, (corel, options) => corel.Execute(options));
@@ -53,8 +53,8 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
     {
         var (_, result) = Run("lona_pedido-123_60x40.cdr", "Emendas e sobreposição", main =>
         {
-            Field<ComboBox>(main, "_lonaPanelDirection").SelectedIndex = 1;
-            Field<NumericUpDown>(main, "_lonaPanelSize").Value = 25;
+            TestUi.Field<ComboBox>(main, "_lonaPanelDirection").SelectedIndex = 1;
+            TestUi.Field<NumericUpDown>(main, "_lonaPanelSize").Value = 25;
         }, (corel, options) => { corel.PrepareLonaPanels(options); return corel.Execute(options); });
 
         Assert.Equal(new[] { "01_DE_03_25x40", "02_DE_03_25x40", "03_DE_03_20x40" }.Select(part => Path.Combine(_folder, $"PED_123_1UN_LONA_COM_ILHOS_LONA_PARTE_{part}_100DPI.jpg")),
@@ -68,20 +68,20 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
     {
         var (_, result) = Run("faixa_pedido-77_300x90.cdr", "Faixa com acabamento", main =>
         {
-            Field<CheckBox>(main, "_resize").Checked = true;
-            Field<TextBox>(main, "_order").Text = "";
+            TestUi.Field<CheckBox>(main, "_resize").Checked = true;
+            TestUi.Field<TextBox>(main, "_order").Text = "";
             Assert.Equal("Licença não liberada | Licença", ClickRun(main));
-            Assert.Equal("77", Field<TextBox>(main, "_order").Text);
+            Assert.Equal("77", TestUi.Field<TextBox>(main, "_order").Text);
         }, (corel, options) => corel.Execute(options));
         Assert.EndsWith("PED_77_1UN_FAIXA_304x90_100DPI.jpg", result.ExportedFile);
 
         (_, result) = Run("lona_pedido-123_60x40.cdr", "Lona com reforço e ilhós", main =>
         {
-            Field<CheckBox>(main, "_calculateStructure").Checked = true;
-            Field<NumericUpDown>(main, "_structureWidth").Value = 70;
-            Field<NumericUpDown>(main, "_structureHeight").Value = 50;
-            Field<ComboBox>(main, "_tube").SelectedIndex = 7;
-            Assert.Equal("Lona pronta: 55.84 × 35.84 cm — impressão: 63.84 × 43.84 cm", Field<Label>(main, "_lonaResult").Text.Replace(',', '.'));
+            TestUi.Field<CheckBox>(main, "_calculateStructure").Checked = true;
+            TestUi.Field<NumericUpDown>(main, "_structureWidth").Value = 70;
+            TestUi.Field<NumericUpDown>(main, "_structureHeight").Value = 50;
+            TestUi.Field<ComboBox>(main, "_tube").SelectedIndex = 7;
+            Assert.Equal("Lona pronta: 55.84 × 35.84 cm — impressão: 63.84 × 43.84 cm", TestUi.Field<Label>(main, "_lonaResult").Text.Replace(',', '.'));
         }, (corel, options) => corel.Execute(options));
         Assert.EndsWith("PED_123_1UN_LONA_COM_ILHOS_64x44_100DPI.jpg", result.ExportedFile);
     }
@@ -110,17 +110,17 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         doc.Unit = Cdr.cdrUnit.cdrCentimeter;
         doc.ActiveLayer.CreateRectangle2(0, 0, 60, 40).CreateSelection();
         ExecutionResult? result = null;
-        RunSta(() =>
+        TestUi.Run(() =>
         {
             using var client = server.CreateClient();
             using var main = new MainForm(new CorelService(app), client, ["visual.faixa", "visual.banner", "visual.adesivo", "visual.lona_ilhos", "visual.cavalete"], "Grafica Teste");
             Set(main, "_equipmentSettings", new EquipmentSettings(null, null, null, null, null, []));
-            Field<ComboBox>(main, "_product").SelectedItem = finish;
-            Field<TextBox>(main, "_folder").Text = _folder;
-            Field<TextBox>(main, "_order").Text = "123";
-            Field<NumericUpDown>(main, "_bleed").Value = 4;
-            Field<NumericUpDown>(main, "_dpi").Value = 100;
-            Field<ComboBox>(main, "_outputFormat").SelectedIndex = 0;
+            TestUi.Field<ComboBox>(main, "_product").SelectedItem = finish;
+            TestUi.Field<TextBox>(main, "_folder").Text = _folder;
+            TestUi.Field<TextBox>(main, "_order").Text = "123";
+            TestUi.Field<NumericUpDown>(main, "_bleed").Value = 4;
+            TestUi.Field<NumericUpDown>(main, "_dpi").Value = 100;
+            TestUi.Field<ComboBox>(main, "_outputFormat").SelectedIndex = 0;
             setup(main);
             var product = (ProductType)typeof(MainForm).GetProperty("SelectedProduct", Private)!.GetValue(main)!;
             var options = (JobOptions)typeof(MainForm).GetMethod("CreateOptions", Private)!.Invoke(main, [product, false])!;
@@ -141,9 +141,9 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         };
         timer.Start();
         typeof(MainForm).GetMethod("RunClick", Private)!.Invoke(main, [null, EventArgs.Empty]);
-        var run = Field<Button>(main, "_run");
+        var run = TestUi.Field<Button>(main, "_run");
         for (var until = DateTime.UtcNow.AddSeconds(20); (!run.Enabled || dialogs.Count == 0) && DateTime.UtcNow < until; Thread.Sleep(20)) { queue.Drain(); Application.DoEvents(); }
-        return Field<Label>(main, "_status").Text + " | " + string.Join(", ", dialogs);
+        return TestUi.Field<Label>(main, "_status").Text + " | " + string.Join(", ", dialogs);
     }
 
     sealed class Queue : SynchronizationContext
@@ -155,8 +155,6 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
 
     static (double, double) P(double x, double y) => (Math.Round(x, 2), Math.Round(y, 2));
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-    static T Field<T>(MainForm main, string name) => (T)typeof(MainForm).GetField(name, Private)!.GetValue(main)!;
     static void Set(MainForm main, string name, object value) => typeof(MainForm).GetField(name, Private)!.SetValue(main, value);
 
-    static void RunSta(Action action) => TestUi.Run(action);
 }

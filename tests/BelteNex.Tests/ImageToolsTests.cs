@@ -125,19 +125,18 @@ public sealed class ImageToolsTests(LicenseServerFixture server) : IClassFixture
         {
             using var main = new MainForm(new CorelService(app), client, ["visual.faixa"], "EMPRESA");
             main.Show();
-            T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
             {
                 foreach (var dialog in Application.OpenForms.Cast<Form>().Where(form => form != main && form.Visible && !form.InvokeRequired).ToList()) { dialogs.Add(dialog.Text); dialog.Close(); }
             };
             timer.Start();
-            Field<Button>("_toolImproveImage").PerformClick();
-            dialogs.Add($"{Field<GroupBox>("_imageOptions").Visible}/{Field<GroupBox>("_vectorizeOptions").Visible}");
-            Field<Button>("_toolVectorizeImage").PerformClick();
-            dialogs.Add($"{Field<GroupBox>("_imageOptions").Visible}/{Field<GroupBox>("_vectorizeOptions").Visible}");
-            Field<Button>("_toolVectorizeImage").PerformClick();
-            dialogs.Add(Field<Label>("_status").Text);
+            TestUi.Field<Button>(main, "_toolImproveImage").PerformClick();
+            dialogs.Add($"{TestUi.Field<GroupBox>(main, "_imageOptions").Visible}/{TestUi.Field<GroupBox>(main, "_vectorizeOptions").Visible}");
+            TestUi.Field<Button>(main, "_toolVectorizeImage").PerformClick();
+            dialogs.Add($"{TestUi.Field<GroupBox>(main, "_imageOptions").Visible}/{TestUi.Field<GroupBox>(main, "_vectorizeOptions").Visible}");
+            TestUi.Field<Button>(main, "_toolVectorizeImage").PerformClick();
+            dialogs.Add(TestUi.Field<Label>(main, "_status").Text);
         }
         TestUi.Run(Click);
         Assert.Equal(["True/False", "False/True", "Licença", "Licença não liberada"], dialogs);

@@ -23,32 +23,32 @@ public sealed class MainFormLayoutTests(LicenseServerFixture server) : IClassFix
             ["Lona com reforço e ilhós"] = ["_lonaBox", "_calculateStructure", "_grommetSpacing", "_fabricShrink", "_exportContour", "_run"],
             ["Mesa de corte"] = ["_cutTableOptions", "_prepareCutTable", "_run"],
         };
-        RunSta(() =>
+        TestUi.Run(() =>
         {
             using var client = server.CreateClient();
             using var main = new MainForm(new CorelService(new Cdr.Application()), client, ["visual.lona_ilhos", "visual.faixa", "visual.mesa_corte", "visual.adesivo"], "Gráfica Teste");
             // Mono reports a child visible only once its form is shown.
             main.Show();
-            var product = Get<ComboBox>(main, "_product");
+            var product = TestUi.Field<ComboBox>(main, "_product");
             Assert.Equal(shown.Keys, product.Items.Cast<string>());
             Assert.Empty(typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(field => field.GetValue(main) is Control { Parent: null }).Select(field => field.Name));
-            Assert.Equal(["Arte sem acabamento", "Emendas e sobreposição", "Faixa com acabamento", "Lona com reforço e ilhós"], Get<ComboBox>(main, "_cutFinish").Items.Cast<string>());
-            Assert.Equal("Revisão ortográfica (upgrade)", Get<CheckBox>(main, "_spellCheck").Text);
-            Assert.True(Get<CheckBox>(main, "_cutTableToggle").Enabled);
-            Assert.Equal("Gráfica Teste", Get<TextBox>(main, "_companyName").Text);
+            Assert.Equal(["Arte sem acabamento", "Emendas e sobreposição", "Faixa com acabamento", "Lona com reforço e ilhós"], TestUi.Field<ComboBox>(main, "_cutFinish").Items.Cast<string>());
+            Assert.Equal("Revisão ortográfica (upgrade)", TestUi.Field<CheckBox>(main, "_spellCheck").Text);
+            Assert.True(TestUi.Field<CheckBox>(main, "_cutTableToggle").Enabled);
+            Assert.Equal("Gráfica Teste", TestUi.Field<TextBox>(main, "_companyName").Text);
             foreach (var finish in shown)
             {
                 product.SelectedItem = finish.Key;
-                foreach (var name in Watched) Assert.True(finish.Value.Contains(name) == Get<Control>(main, name).Visible, $"{finish.Key}: {name}");
+                foreach (var name in Watched) Assert.True(finish.Value.Contains(name) == TestUi.Field<Control>(main, name).Visible, $"{finish.Key}: {name}");
             }
 
             // An accordion box opens its group.
             product.SelectedItem = "Faixa com acabamento";
-            Get<CheckBox>(main, "_resize").Checked = true;
-            Assert.True(Get<Control>(main, "_faixaResizeOptions").Visible);
+            TestUi.Field<CheckBox>(main, "_resize").Checked = true;
+            Assert.True(TestUi.Field<Control>(main, "_faixaResizeOptions").Visible);
             product.SelectedItem = "Lona com reforço e ilhós";
-            Get<CheckBox>(main, "_calculateStructure").Checked = true;
-            Assert.True(Get<Control>(main, "_lonaStructureOptions").Visible);
+            TestUi.Field<CheckBox>(main, "_calculateStructure").Checked = true;
+            Assert.True(TestUi.Field<Control>(main, "_lonaStructureOptions").Visible);
             main.Close();
         });
     }
@@ -61,21 +61,19 @@ public sealed class MainFormLayoutTests(LicenseServerFixture server) : IClassFix
         File.WriteAllText(file, "");
         var corel = new Cdr.Application();
         corel.OpenDocument(file);
-        RunSta(() =>
+        TestUi.Run(() =>
         {
             using var client = server.CreateClient();
             using var main = new MainForm(new CorelService(corel), client, ["visual.faixa"], "Gráfica Teste");
             // Stored production preferences may hold another rule; the test sets its own.
             typeof(MainForm).GetField("_faixaStandardMinorSideEnabled", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(main, true);
             typeof(MainForm).GetField("_faixaStandardMinorSide", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(main, 69m);
-            Get<CheckBox>(main, "_resize").Checked = true;
-            Assert.Equal(300m, Get<NumericUpDown>(main, "_width").Value);
-            Assert.Equal(69m, Get<NumericUpDown>(main, "_height").Value);
+            TestUi.Field<CheckBox>(main, "_resize").Checked = true;
+            Assert.Equal(300m, TestUi.Field<NumericUpDown>(main, "_width").Value);
+            Assert.Equal(69m, TestUi.Field<NumericUpDown>(main, "_height").Value);
         });
         Directory.Delete(Path.GetDirectoryName(file)!, true);
     }
 
-    private static T Get<T>(MainForm main, string field) => (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
 
-    private static void RunSta(Action action) => TestUi.Run(action);
 }

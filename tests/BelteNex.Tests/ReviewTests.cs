@@ -132,7 +132,7 @@ public sealed class ReviewTests(LicenseServerFixture server) : IClassFixture<Lic
         var titles = new List<string>();
         var passed = false;
         using var client = server.CreateClient();
-        RunSta(() =>
+        TestUi.Run(() =>
         {
             using var main = new MainForm(new CorelService(app), client, ["review.spelling", "visual.faixa"], "EMPRESA");
             // Mono's WindowsFormsSynchronizationContext posts only to the first thread that made a
@@ -162,7 +162,6 @@ public sealed class ReviewTests(LicenseServerFixture server) : IClassFixture<Lic
 
     static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
-    static void RunSta(Action action) => TestUi.Run(action);
 
     sealed class QueueContext : SynchronizationContext
     {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Xunit;
 
@@ -30,4 +31,8 @@ internal static class TestUi
         done.Wait();
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
+
+    /// <summary>Reads a field the form or fixture keeps private.</summary>
+    public static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target)!;
 }
