@@ -14,9 +14,7 @@ internal sealed partial class MainForm : Form
         {
             // An empty order box takes the order number from the document name ("banner_pedido-123.cdr").
             if (string.IsNullOrWhiteSpace(_order.Text)) _order.Text = _corel.TryGetOrderNumberFromDocumentName() ?? "";
-            SetProgress(10, "Validando licença...");
-            var entitlement = await _license.RevalidateBeforeOperationAsync();
-            if (!entitlement.Allowed) { SetProgress(0, "Licença não liberada"); MessageBox.Show(entitlement.Message, "Licença", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (!await LicenseAllowsOperationAsync()) return;
             if (_spellCheck.Enabled && _spellCheck.Checked)
             {
                 SetProgress(25, "Revisando textos...");
@@ -74,14 +72,25 @@ internal sealed partial class MainForm : Form
         await RunCorelActionAsync("Importando arquivos...", () => Task.FromResult(_corel.ImportFilesForCutTable(files, CreateOptions(SelectedProduct))));
     }
 
+    /// <summary>
+    /// Revalidates the licence before an operation; a refusal is shown and stops the operation.
+    /// </summary>
+    private async Task<bool> LicenseAllowsOperationAsync()
+    {
+        SetProgress(10, "Validando licença...");
+        var entitlement = await _license.RevalidateBeforeOperationAsync();
+        if (entitlement.Allowed) return true;
+        SetProgress(0, "Licença não liberada");
+        MessageBox.Show(entitlement.Message, "Licença", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return false;
+    }
+
     private async Task RunCorelActionAsync(string progressText, Func<Task<string>> action)
     {
         _run.Enabled = _prepareCutTable.Enabled = _exportContour.Enabled = false;
         try
         {
-            SetProgress(10, "Validando licença...");
-            var entitlement = await _license.RevalidateBeforeOperationAsync();
-            if (!entitlement.Allowed) { SetProgress(0, "Licença não liberada"); MessageBox.Show(entitlement.Message, "Licença", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (!await LicenseAllowsOperationAsync()) return;
             SetProgress(45, progressText);
             await Task.Yield();
             var message = await action();

@@ -121,8 +121,9 @@ internal sealed partial class MainForm : Form
         if (ids.Count == 0) return;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(SeenMessagesPath(_license.ApiBaseUrl))!);
-            File.WriteAllText(SeenMessagesPath(_license.ApiBaseUrl), JsonSerializer.Serialize(_seenMessages));
+            var path = SeenMessagesPath(_license.ApiBaseUrl);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, JsonSerializer.Serialize(_seenMessages));
         }
         catch (Exception error) { ErrorLog.Write(error); }
         await _license.ReportAdImpressionsAsync(ids);
