@@ -7,8 +7,8 @@ namespace BelteNex.Licensing;
 /// <summary>
 /// Checks the offline receipt the licence server hands out with a successful validation. A receipt
 /// is "base64url(payload JSON).base64url(signature)", the signature made over the payload bytes
-/// with the server's key: RSA (PKCS#1 v1.5, SHA-256) or ECDSA (SHA-256, r||s), as the public key
-/// in ReceiptPublicKeyPem is. The payload carries "fingerprint", "issuedAt", "features" and
+/// with the server's RSA key (PKCS#1 v1.5, SHA-256), whose public half ReceiptPublicKeyPem holds
+/// ("RSA PUBLIC KEY" or "PUBLIC KEY"). The payload carries "fingerprint", "issuedAt", "features" and
 /// "companyName". Anything that cannot be read or checked is refused.
 /// </summary>
 internal sealed class ReceiptVerifier
@@ -88,23 +88,9 @@ internal sealed class ReceiptVerifier
         if (label != "PUBLIC KEY") return false;
         // SubjectPublicKeyInfo: SEQUENCE { SEQUENCE { algorithm OID, parameters }, BIT STRING key }
         var spki = new DerReader(der).Sequence();
-        var algorithm = spki.Sequence();
-        var oid = algorithm.Oid();
+        var oid = spki.Sequence().Oid();
         var key = spki.BitString();
-        if (oid == "1.2.840.113549.1.1.1") return VerifyRsa(ReadRsaPublicKey(key), payload, signature);
-        if (oid != "1.2.840.10045.2.1") return false;
-        var curve = algorithm.Oid() switch
-        {
-            "1.2.840.10045.3.1.7" => ECCurve.NamedCurves.nistP256,
-            "1.3.132.0.34" => ECCurve.NamedCurves.nistP384,
-            "1.3.132.0.35" => ECCurve.NamedCurves.nistP521,
-            _ => throw new CryptographicException("Curva não suportada.")
-        };
-        // Uncompressed point: 0x04 || X || Y.
-        if (key.Length < 3 || key[0] != 4 || (key.Length - 1) % 2 != 0) return false;
-        var size = (key.Length - 1) / 2;
-        using var ecdsa = ECDsa.Create(new ECParameters { Curve = curve, Q = new ECPoint { X = key.Skip(1).Take(size).ToArray(), Y = key.Skip(1 + size).ToArray() } });
-        return ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256);
+        return oid == "1.2.840.113549.1.1.1" && VerifyRsa(ReadRsaPublicKey(key), payload, signature);
     }
 
     private static RSAParameters ReadRsaPublicKey(byte[] der)
