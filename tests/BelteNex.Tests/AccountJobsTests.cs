@@ -43,7 +43,10 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
             var equipment = F<ComboBox>("_equipment");
             // A folder chosen goes into the selected equipment only, keeping its other folder.
             equipment.SelectedIndex = 0; Call(_form, "SaveSelectedEquipmentFolders", null, dxf); Call(_form, "SaveSelectedEquipmentFolders", a, null);
-            equipment.SelectedIndex = 1; Call(_form, "SaveSelectedEquipmentFolders", b, null);
+            // An equipment without a print folder exports to the default folder, not the previous one's.
+            equipment.SelectedIndex = 1;
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "BelteNex"), Text("_folder"));
+            Call(_form, "SaveSelectedEquipmentFolders", b, null);
             F<ComboBox>("_outputFormat").SelectedIndex = 1;
             equipment.SelectedIndex = 0;
             Assert.Equal((a, dxf, 0, 160m), (Text("_folder"), Text("_cutDxfFolder"), I("_outputFormat"), N("_cutMaterialWidth")));
@@ -107,6 +110,17 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
         Expect(dialog => { status.AddRange(Find<DataGridView>(dialog).First().Rows.Cast<DataGridViewRow>().Select(row => row.Cells[2].Value + "")); Button(dialog, "Fechar").PerformClick(); });
         Click(Find<Button>(form).First(b => b.Text == "Módulos habilitados"));
         Assert.Equal((FeatureCatalog.Items.Length, 2), (status.Count, status.Count(s => s == "Habilitado")));
+    });
+
+    [Fact]
+    public void Deactivation_without_a_stored_licence_closes_the_window() => Sta(() =>
+    {
+        var form = Open();
+        Expect(Reply(DialogResult.Yes), Ok);
+        Click(Find<Button>(form).First(b => b.Text == "Desativar licença neste computador"));
+        Pump(() => form.IsDisposed || !form.Visible);
+        Assert.Equal("Licença local já estava removida.", _shown.Last());
+        Assert.False(form.Visible);
     });
 
     [Fact]

@@ -30,10 +30,8 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
         var app = Doc((50, 30), (40, 40), (170, 20), (60, 25));
         OnForm(app, "Mesa de corte", (form, corel) =>
         {
-            Set(form, "_folder", _dir); Set(form, "_cutDxfFolder", "dxf");
+            Set(form, "_folder", _dir); Set(form, "_cutDxfFolder", Path.Combine(_dir, "dxf"));
             TestUi.Field<CheckBox>(form, "_cutHalfCut").Checked = true;
-            Assert.Equal("Selecione a pasta do DXF.", Assert.Throws<InvalidOperationException>(() => corel.Execute(Options(form))).Message);
-            Set(form, "_cutDxfFolder", Path.Combine(_dir, "dxf"));
             Assert.StartsWith("Mesa preparada com 4 arte(s), 4 marca(s) de registro e 8", corel.PrepareCutTable(Options(form)));
             var shapes = app.ActivePage.Shapes.Cast<Cdr.Shape>().ToList();
             var arts = shapes.Where(s => s.Name == "").ToList();
@@ -63,6 +61,9 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
             Assert.DoesNotContain("CIRCLE", dxf);
             var xs = Enumerable.Range(0, dxf.Count / 2).Where(i => dxf[2 * i] == "10").Select(i => double.Parse(dxf[2 * i + 1], System.Globalization.CultureInfo.InvariantCulture)).ToList();
             Assert.Equal(1182, Math.Round(xs.Max() - xs.Min()));
+            TestUi.Field<CheckBox>(form, "_cutIncludeMarksInDxf").Checked = true;
+            dxf = File.ReadAllLines(corel.Execute(Options(form)).ExportedFile!.Split('\n')[1].Trim()).Select(line => line.Trim()).ToList();
+            Assert.Equal(4, Enumerable.Range(0, dxf.Count - 2).Count(i => dxf[i] == "CIRCLE" && dxf[i + 1] == "8" && dxf[i + 2] == "REGISTRO"));
         });
     }
 

@@ -70,7 +70,7 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         {
             TestUi.Field<CheckBox>(main, "_resize").Checked = true;
             TestUi.Field<TextBox>(main, "_order").Text = "";
-            Assert.Equal("Licença não liberada | Licença", ClickRun(main));
+            Assert.Equal("Licença não liberada | Licença", ClickRun(main, "RunClick"));
             Assert.Equal("77", TestUi.Field<TextBox>(main, "_order").Text);
         }, (corel, options) => corel.Execute(options));
         Assert.EndsWith("PED_77_1UN_FAIXA_304x90_100DPI.jpg", result.ExportedFile);
@@ -86,6 +86,20 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         Assert.EndsWith("PED_123_1UN_LONA_COM_ILHOS_64x44_100DPI.jpg", result.ExportedFile);
     }
 
+    // The footer's "Exportar" stops at the licence; below it the lona gets its finish
+    // (ApplyLonaFinish) and the custom bleed its visual finish, drawn in the document for a check.
+    [Theory]
+    [InlineData("Lona com reforço e ilhós", 68, 48)]
+    [InlineData("Sobra personalizada", 70, 50)]
+    public void Export_button_draws_the_lona_and_custom_bleed_finish_in_the_document(string finish, double width, double height)
+    {
+        var (doc, result) = Run("arte_pedido-123_60x40.cdr", finish, main => Assert.Equal("Licença não liberada | Licença", ClickRun(main, "ExtraActionClick")),
+            (corel, options) => new ExecutionResult(true, finish[0] == 'L' ? corel.ApplyLonaFinish(options) : corel.ApplyVisualFinishAsync(options).GetAwaiter().GetResult()));
+        Assert.StartsWith("Acabamento aplicado", result.ExportedFile);
+        var output = (Cdr.Shape)doc.ActivePage.Shapes.Item(1);
+        Assert.Equal((width, height), P(output.SizeWidth, output.SizeHeight));
+    }
+
     [Fact]
     public void Rejected_preview_undoes_the_finish_and_an_empty_page_is_refused()
     {
@@ -96,8 +110,10 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         Assert.Equal(1, doc.ActivePage.Shapes.Count);
 
         var app = new Cdr.Application();
+        var options = new JobOptions(ProductType.Banner, "123", 1, false, 4, true, 100, _folder, true, null, null);
+        Assert.Equal("Abra um documento no CorelDRAW antes de executar o fechamento.", Assert.Throws<CorelUnavailableException>(() => new CorelService(app).Execute(options)).Message);
         app.CreateDocument();
-        var error = Assert.Throws<CorelUnavailableException>(() => new CorelService(app).Execute(new JobOptions(ProductType.Banner, "123", 1, false, 4, true, 100, _folder, true, null, null)));
+        var error = Assert.Throws<CorelUnavailableException>(() => new CorelService(app).Execute(options));
         Assert.Equal("A página ativa não possui objetos para fechar.", error.Message);
     }
 
@@ -130,7 +146,7 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         return (doc, result!);
     }
 
-    static string ClickRun(MainForm main)
+    static string ClickRun(MainForm main, string handler)
     {
         var (dialogs, queue) = (new List<string>(), new Queue());
         SynchronizationContext.SetSynchronizationContext(queue);
@@ -140,7 +156,7 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(form => form != main && form.Visible).ToList()) { dialogs.Add(dialog.Text); dialog.DialogResult = DialogResult.OK; }
         };
         timer.Start();
-        typeof(MainForm).GetMethod("RunClick", Private)!.Invoke(main, [null, EventArgs.Empty]);
+        typeof(MainForm).GetMethod(handler, Private)!.Invoke(main, [null, EventArgs.Empty]);
         var run = TestUi.Field<Button>(main, "_run");
         for (var until = DateTime.UtcNow.AddSeconds(20); (!run.Enabled || dialogs.Count == 0) && DateTime.UtcNow < until; Thread.Sleep(20)) { queue.Drain(); Application.DoEvents(); }
         return TestUi.Field<Label>(main, "_status").Text + " | " + string.Join(", ", dialogs);

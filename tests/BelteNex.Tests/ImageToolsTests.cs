@@ -96,6 +96,12 @@ public sealed class ImageToolsTests(LicenseServerFixture server) : IClassFixture
         var icon = Assert.Single(Named(app, "FP_ICONE_BIBLIOTECA"));
         Assert.Equal([0.75, 0.375, app.ActivePage.SizeWidth / 2, app.ActivePage.SizeHeight / 2], new[] { icon.SizeWidth, icon.SizeHeight, icon.CenterX, icon.CenterY }, (a, b) => Math.Abs(a - b) < 1e-6);
 
+        // An SVG goes through the other import: 48 x 24 px in its viewBox is 0.5 x 0.25 in.
+        var svg = Path.ChangeExtension(Path.GetTempFileName(), ".svg");
+        File.WriteAllText(svg, "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 48 24\"/>");
+        Assert.Equal("Ícone inserido no CorelDRAW.", corel.ImportIconFromFile(svg));
+        Assert.Equal((0.5, 0.25), (Math.Round(app.ActivePage.Shapes.Item(1).SizeWidth, 6), Math.Round(app.ActivePage.Shapes.Item(1).SizeHeight, 6)));
+
         var text = Path.ChangeExtension(Path.GetTempFileName(), ".txt");
         File.WriteAllText(text, "icone");
         Assert.Equal("Use ícones em SVG ou PNG.", Assert.Throws<InvalidOperationException>(() => corel.ImportIconFromFile(text)).Message);

@@ -4,6 +4,8 @@ internal sealed partial class CorelService
 {
     public ExecutionResult Execute(JobOptions options, Func<ProductionPreview, bool>? approvePreview = null)
     {
+        // With no document open, GetWorkingRange throws the code's own message before the unit is read.
+        if (_app.Documents.Count == 0) GetWorkingRange();
         dynamic document = _app.ActiveDocument;
         dynamic previousUnit = document.Unit;
         try

@@ -5,7 +5,7 @@ namespace BelteNex.Corel;
 internal sealed partial class CorelService
 {
     /// <summary>
-    /// Adesivo and BacklightEspecial jobs with FabricUseAi add the fabric compensation first, then
+    /// Adesivo and Lona jobs with FabricUseAi add the fabric compensation first, then
     /// the finish. Other jobs get only the finish.
     /// </summary>
     public async Task<string> ApplyVisualFinishAsync(JobOptions options, CancellationToken cancellationToken = default)

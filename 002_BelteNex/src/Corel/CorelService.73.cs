@@ -16,7 +16,7 @@ internal sealed partial class CorelService
         approved = true;
         // Folders are required only for the outputs that will actually be written.
         if (options.ExportJpeg && options.CutTableGeneratePrint && string.IsNullOrWhiteSpace(options.ExportFolder)) throw new InvalidOperationException("Selecione a pasta da impressão.");
-        if (options.ExportJpeg && options.CutTableGenerateDxf && (string.IsNullOrWhiteSpace(options.CutDxfFolder) || !Path.IsPathRooted(options.CutDxfFolder))) throw new InvalidOperationException("Selecione a pasta do DXF.");
+        if (options.ExportJpeg && options.CutTableGenerateDxf && string.IsNullOrWhiteSpace(options.CutDxfFolder)) throw new InvalidOperationException("Selecione a pasta do DXF.");
         if (options.MaterialWidthCentimeters <= 0) throw new InvalidOperationException("Informe a largura do material.");
         if (options.ExportJpeg && options.CutTableGeneratePrint) { Directory.CreateDirectory(options.ExportFolder); }
         if (options.ExportJpeg && options.CutTableGenerateDxf) { Directory.CreateDirectory(options.CutDxfFolder); }

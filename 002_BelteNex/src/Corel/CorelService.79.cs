@@ -74,14 +74,14 @@ internal sealed partial class CorelService
             Pair("0", "LINE"); Pair("8", layer);
             // Invariant culture keeps the decimal point a dot. A comma-decimal locale would make
             // the coordinates unreadable in DXF.
-            Pair("10", Mm(x1)); Pair("20", Mm(y1));
-            Pair("11", Mm(x2)); Pair("21", Mm(y2));
+            Pair("10", Mm(x1)); Pair("20", Mm(y1)); Pair("30", "0");
+            Pair("11", Mm(x2)); Pair("21", Mm(y2)); Pair("31", "0");
         }
 
         void DxfCircle(double x, double y, double radius)
         {
-            Pair("0", "CIRCLE");
-            Pair("10", Mm(x)); Pair("20", Mm(y));
+            Pair("0", "CIRCLE"); Pair("8", "REGISTRO");
+            Pair("10", Mm(x)); Pair("20", Mm(y)); Pair("30", "0");
             Pair("40", Mm(radius));
         }
 

@@ -206,12 +206,14 @@ namespace Corel.Interop.VGCore
 
         public Filter ImportEx(string file, cdrFilter filter, StructImportOptions options) => new Filter(() => Import(file));
 
-        /// <summary>Places the image at its own size, centred on the page, and selects it.</summary>
+        /// <summary>Places the image at its own size, centred on the page, and selects it; an SVG becomes one curve of its size.</summary>
         private void Import(string file)
         {
-            if (!Render.TryReadImageSize(file, out var w, out var h, Doc.App)) throw new InvalidOperationException("Formato de arquivo não suportado para importação: " + file);
-            var shape = Insert(Shape.Leaf(ShapeKind.Bitmap, Page.Width / 2, Page.Height / 2, w, h));
-            shape.Bitmap.File = System.IO.Path.GetFullPath(file);
+            var svg = string.Equals(System.IO.Path.GetExtension(file), ".svg", StringComparison.OrdinalIgnoreCase);
+            double w = 0, h = 0;
+            if (svg ? !Render.TryReadSvgSize(file, out w, out h) : !Render.TryReadImageSize(file, out w, out h, Doc.App)) throw new InvalidOperationException("Formato de arquivo não suportado para importação: " + file);
+            var shape = Insert(Shape.Leaf(svg ? ShapeKind.Curve : ShapeKind.Bitmap, Page.Width / 2, Page.Height / 2, w, h));
+            if (!svg) shape.Bitmap.File = System.IO.Path.GetFullPath(file);
             Doc.Selected = new List<Shape> { shape };
         }
     }

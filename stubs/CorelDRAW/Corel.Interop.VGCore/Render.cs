@@ -38,6 +38,29 @@ namespace Corel.Interop.VGCore
             catch (Exception e) when (e is ArgumentException || e is OutOfMemoryException || e is System.Runtime.InteropServices.ExternalException || e is IOException) { return false; }
         }
 
+        /// <summary>An SVG's size in inches from its width/height (px when no unit is given), else its viewBox in px.</summary>
+        internal static bool TryReadSvgSize(string file, out double width, out double height)
+        {
+            width = height = 0;
+            try
+            {
+                var root = System.Xml.Linq.XDocument.Load(file).Root;
+                var box = ((string)root.Attribute("viewBox") ?? "").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                width = SvgLength((string)root.Attribute("width")) ?? (box.Length == 4 ? SvgLength(box[2]) : null) ?? 0;
+                height = SvgLength((string)root.Attribute("height")) ?? (box.Length == 4 ? SvgLength(box[3]) : null) ?? 0;
+                return width > 0 && height > 0;
+            }
+            catch (Exception e) when (e is System.Xml.XmlException || e is IOException) { return false; }
+        }
+
+        private static double? SvgLength(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value) || value.EndsWith("%")) return null;
+            var unit = new[] { "px", "in", "cm", "mm", "pt" }.FirstOrDefault(value.Trim().EndsWith) ?? "";
+            if (!double.TryParse(value.Trim().Substring(0, value.Trim().Length - unit.Length), NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) return null;
+            return number / (unit == "in" ? 1 : unit == "cm" ? 2.54 : unit == "mm" ? 25.4 : unit == "pt" ? 72 : 96);
+        }
+
         private static GraphicsPath TextPath(string text, string font, double points, bool bold)
         {
             var path = new GraphicsPath();
