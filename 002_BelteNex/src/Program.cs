@@ -68,27 +68,7 @@ internal static class Program
                 // stay required.
                 foreach (var flag in new[] { "TileExportAfterCreation", "RemnantAddCutLine", "RemnantDynamicOrderNumber", "LonaAddIlhos", "DimensionsEnabled", "Nesting", "RegistrationMarks" }) option.GetProperty(flag).GetBoolean();
                 foreach (var text in new[] { "DimensionsPosition", "DimensionsColor" }) option.GetProperty(text).GetString();
-                var options = new JobOptions((ProductType)option.GetProperty("Product").GetInt32(),
-                    MaterialName: option.GetProperty("MaterialName").GetString()!, MaterialWidthCentimeters: !option.TryGetProperty("MaterialWidthCentimeters", out var materialWidth)
-                        ? 160 : materialWidth.ValueKind == JsonValueKind.Null ? 160 : materialWidth.GetDouble(), Quantity: option.GetProperty("Quantity").GetInt32(),
-                    BleedCentimeters: option.GetProperty("BleedCentimeters").GetDouble(), Dpi: option.GetProperty("Dpi").GetInt32(),
-                    FabricUseAi: option.GetProperty("FabricUseAi").GetBoolean(), FabricShrinkCompensation: option.GetProperty("FabricShrinkCompensation").GetBoolean(), FabricExtraCentimeters: option.GetProperty("FabricExtraCentimeters").GetDouble(),
-                    FabricSideExtraCentimeters: option.GetProperty("FabricSideExtraCentimeters").GetDouble(),
-                    LonaPanelize: option.GetProperty("LonaPanelize").GetBoolean(), LonaPanelSizeCentimeters: option.GetProperty("LonaPanelSizeCentimeters").GetDouble(), LonaPanelOverlapCentimeters: option.GetProperty("LonaPanelOverlapCentimeters").GetDouble(),
-                    GrommetSpacingCentimeters: option.TryGetProperty("GrommetSpacingCentimeters", out var s) ? s.GetDouble() : 30, GrommetEdgeOffsetCentimeters: option.TryGetProperty("GrommetEdgeOffsetCentimeters", out var o) ? o.GetDouble() : 2,
-                    CutTableGeneratePrint: option.TryGetProperty("CutTableGeneratePrint", out var printTable) ? printTable.GetBoolean() : true,
-                    CutTableGenerateDxf: option.TryGetProperty("CutTableGenerateDxf", out var dxfTable) ? dxfTable.GetBoolean() : false,
-                    CutTableFinish: option.TryGetProperty("CutTableFinish", out var finish) ? (ProductType)finish.GetInt32() : ProductType.Adesivo,
-                    CutDxfFolder: option.TryGetProperty("CutDxfFolder", out var dxfFolder) ? dxfFolder.GetString()! : "",
-                    ExportJpeg: option.GetProperty("ExportAfterCreation").GetBoolean(), ExportFolder: option.GetProperty("ExportFolder").GetString()!,
-                    HorizontalBleedCentimeters: option.TryGetProperty("HorizontalBleedCentimeters", out var horizontalBleed) && horizontalBleed.ValueKind != JsonValueKind.Null ? horizontalBleed.GetDouble() : null,
-                    VerticalBleedCentimeters: option.TryGetProperty("VerticalBleedCentimeters", out var verticalBleed) && verticalBleed.ValueKind != JsonValueKind.Null ? verticalBleed.GetDouble() : null,
-                    RegistrationMarkDiameterMillimeters: option.TryGetProperty("RegistrationMarkDiameterMillimeters", out var registrationMarkDiameter) ? registrationMarkDiameter.GetDouble() : 20,
-                    NestingGapCentimeters: option.TryGetProperty("NestingGapCentimeters", out var nestingGap) ? nestingGap.GetDouble() : 5,
-                    NestingVerticalGapCentimeters: option.TryGetProperty("NestingVerticalGapCentimeters", out var verticalGap) ? verticalGap.GetDouble() : 5,
-                    OrderNumber: option.TryGetProperty("OrderNumber", out var orderNumber) ? orderNumber.GetString()! : "",
-                    LabelOutput: BelteNex.LabelSpecificationStore.FromJson(option.TryGetProperty("LabelSpecification", out var labelSpec) && labelSpec.ValueKind != JsonValueKind.Null ? labelSpec.GetRawText() : null),
-                    IsReseller: false, AddArtworkLine: false, FinalWidthCentimeters: null, FinalHeightCentimeters: null);
+                var options = ReadOptions(option);
                 logged = options;
                 // The licence check runs before validation, so a product the licence does not
                 // cover is reported even if its settings are also invalid.
@@ -135,6 +115,49 @@ internal static class Program
         Application.Idle += begin;
         Application.Run(context);
     }
+
+    /// <summary>
+    /// The request's options, the docker's tool parameters among them, as the job's JobOptions.
+    /// </summary>
+    internal static JobOptions ReadOptions(JsonElement option) =>
+        new JobOptions((ProductType)option.GetProperty("Product").GetInt32(),
+            MaterialName: option.GetProperty("MaterialName").GetString()!, MaterialWidthCentimeters: !option.TryGetProperty("MaterialWidthCentimeters", out var materialWidth)
+                ? 160 : materialWidth.ValueKind == JsonValueKind.Null ? 160 : materialWidth.GetDouble(), Quantity: option.GetProperty("Quantity").GetInt32(),
+            BleedCentimeters: option.GetProperty("BleedCentimeters").GetDouble(), Dpi: option.GetProperty("Dpi").GetInt32(),
+            FabricUseAi: option.GetProperty("FabricUseAi").GetBoolean(), FabricShrinkCompensation: option.GetProperty("FabricShrinkCompensation").GetBoolean(), FabricExtraCentimeters: option.GetProperty("FabricExtraCentimeters").GetDouble(),
+            FabricSideExtraCentimeters: option.GetProperty("FabricSideExtraCentimeters").GetDouble(),
+            LonaPanelize: option.GetProperty("LonaPanelize").GetBoolean(), LonaPanelSizeCentimeters: option.GetProperty("LonaPanelSizeCentimeters").GetDouble(), LonaPanelOverlapCentimeters: option.GetProperty("LonaPanelOverlapCentimeters").GetDouble(),
+            GrommetSpacingCentimeters: option.TryGetProperty("GrommetSpacingCentimeters", out var s) ? s.GetDouble() : 30, GrommetEdgeOffsetCentimeters: option.TryGetProperty("GrommetEdgeOffsetCentimeters", out var o) ? o.GetDouble() : 2,
+            CutTableGeneratePrint: option.TryGetProperty("CutTableGeneratePrint", out var printTable) ? printTable.GetBoolean() : true,
+            CutTableGenerateDxf: option.TryGetProperty("CutTableGenerateDxf", out var dxfTable) ? dxfTable.GetBoolean() : false,
+            CutTableFinish: option.TryGetProperty("CutTableFinish", out var finish) ? (ProductType)finish.GetInt32() : ProductType.Adesivo,
+            CutDxfFolder: option.TryGetProperty("CutDxfFolder", out var dxfFolder) ? dxfFolder.GetString()! : "",
+            ExportJpeg: option.GetProperty("ExportAfterCreation").GetBoolean(), ExportFolder: option.GetProperty("ExportFolder").GetString()!,
+            HorizontalBleedCentimeters: option.TryGetProperty("HorizontalBleedCentimeters", out var horizontalBleed) && horizontalBleed.ValueKind != JsonValueKind.Null ? horizontalBleed.GetDouble() : null,
+            VerticalBleedCentimeters: option.TryGetProperty("VerticalBleedCentimeters", out var verticalBleed) && verticalBleed.ValueKind != JsonValueKind.Null ? verticalBleed.GetDouble() : null,
+            RegistrationMarkDiameterMillimeters: option.TryGetProperty("RegistrationMarkDiameterMillimeters", out var registrationMarkDiameter) ? registrationMarkDiameter.GetDouble() : 20,
+            NestingGapCentimeters: option.TryGetProperty("NestingGapCentimeters", out var nestingGap) ? nestingGap.GetDouble() : 5,
+            NestingVerticalGapCentimeters: option.TryGetProperty("NestingVerticalGapCentimeters", out var verticalGap) ? verticalGap.GetDouble() : 5,
+            OrderNumber: option.TryGetProperty("OrderNumber", out var orderNumber) ? orderNumber.GetString()! : "",
+            LabelOutput: BelteNex.LabelSpecificationStore.FromJson(option.TryGetProperty("LabelSpecification", out var labelSpec) && labelSpec.ValueKind != JsonValueKind.Null ? labelSpec.GetRawText() : null),
+            AddBoundaryLine: option.TryGetProperty("AddBoundaryLine", out var boundaryLine) && boundaryLine.GetBoolean(),
+            BoundaryLineThicknessMillimeters: option.TryGetProperty("BoundaryLineThicknessMillimeters", out var boundaryThickness) ? boundaryThickness.GetDouble() : 0.2,
+            FaixaAdditionalWoodMarks: option.TryGetProperty("FaixaAdditionalWoodMarks", out var woodMarks) && woodMarks.GetBoolean(),
+            FaixaAdditionalWoodCount: option.TryGetProperty("FaixaAdditionalWoodCount", out var woodCount) ? (int)woodCount.GetDouble() : 0,
+            FaixaWoodMarkMode: option.TryGetProperty("FaixaWoodMarkMode", out var woodMode) ? (FaixaWoodMarkMode)woodMode.GetInt32() : FaixaWoodMarkMode.Automatic,
+            FaixaAdditionalWoodPositionsCentimeters: option.TryGetProperty("FaixaAdditionalWoodPositionsCentimeters", out var woodPositions) ? woodPositions.GetString() : null,
+            LonaCornerReinforcementMarks: option.TryGetProperty("LonaCornerReinforcementMarks", out var cornerMarks) && cornerMarks.GetBoolean(),
+            LonaCornerReinforcementSpacingCentimeters: option.TryGetProperty("LonaCornerReinforcementSpacingCentimeters", out var cornerSpacing) ? cornerSpacing.GetDouble() : 5,
+            XBannerGrommetMarks: !option.TryGetProperty("XBannerGrommetMarks", out var xBannerMarks) || xBannerMarks.GetBoolean(),
+            XBannerGrommetEdgeCentimeters: option.TryGetProperty("XBannerGrommetEdgeCentimeters", out var xBannerEdge) ? xBannerEdge.GetDouble() : 2,
+            XBannerReinforcement: option.TryGetProperty("XBannerReinforcement", out var xBannerReinforcement) ? (XBannerReinforcementMode)xBannerReinforcement.GetInt32() : XBannerReinforcementMode.None,
+            XBannerReinforcementCentimeters: option.TryGetProperty("XBannerReinforcementCentimeters", out var xBannerReinforcementSize) ? xBannerReinforcementSize.GetDouble() : 0,
+            LonaPanelDirection: option.TryGetProperty("LonaPanelDirection", out var panelDirection) ? (PanelDirection)panelDirection.GetInt32() : PanelDirection.Vertical,
+            SeamGuide: option.TryGetProperty("SeamGuide", out var seamGuide) ? (SeamGuideMode)seamGuide.GetInt32() : SeamGuideMode.None,
+            SeamGuideColor: option.TryGetProperty("SeamGuideColor", out var seamGuideColor) ? seamGuideColor.GetString()! : "0,92,170",
+            SeamGuideMarkLengthCentimeters: option.TryGetProperty("SeamGuideMarkLengthCentimeters", out var seamGuideMark) ? seamGuideMark.GetDouble() : 1,
+            SeamGuideDashSpacingCentimeters: option.TryGetProperty("SeamGuideDashSpacingCentimeters", out var seamGuideSpacing) ? seamGuideSpacing.GetDouble() : 20,
+            IsReseller: false, AddArtworkLine: false, FinalWidthCentimeters: null, FinalHeightCentimeters: null);
 
     /// <summary>
     /// Validation rules run in this order, and the first failure wins. Fabric options and cut-table

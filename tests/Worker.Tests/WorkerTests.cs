@@ -125,13 +125,18 @@ public sealed class WorkerTests : IDisposable
             var before = Deep(app.ActivePage.Shapes);
             var corel = new CorelService(app);
             var exports = Directory.CreateDirectory(Path.Combine(home, "exports")).FullName;
-            var options = Options(exports);
+            // The options as the worker reads the docker's request: FAIXA with two additional woods.
+            var request = JsonDocument.Parse(Faixa(""","FaixaAdditionalWoodMarks":true,"FaixaAdditionalWoodCount":2""")).RootElement.GetProperty("options");
+            var read = typeof(LabelSpecificationStore).Assembly.GetType("Program")!.GetMethod("ReadOptions", BindingFlags.NonPublic | BindingFlags.Static)!;
+            var options = ((JobOptions)read.Invoke(null, [request])!) with { ExportFolder = exports, Dpi = 72 };
             var journal = new ExportJournal(Path.Combine(home, "history"), "conta");
             // As the worker joins them: each file the runner reports is journaled, then the final one of create.
             Action<string, double, double, JobOptions> record = (f, w, h, o) => journal.Record(f, w, h, o, "local", "impressora");
 
             var created = OnDemandRunner.Run("create", options, corel, Guid.NewGuid(), record);
             Assert.True(Deep(app.ActivePage.Shapes) > before);
+            // Each wood gets a 1 cm mark at the top and the bottom edge of the artwork.
+            Assert.Equal(4, Flat(app.ActivePage.Shapes).Count(shape => shape.SizeWidth == 0 && Math.Abs(shape.SizeHeight - 1 / 2.54) < 1e-6));
             Assert.True(File.Exists(created.OutputPath));
             Assert.StartsWith("PED_123_1UN_FAIXA_", Path.GetFileName(created.OutputPath));
             Assert.True(created.WidthCentimeters > 20 * 2.54);
@@ -148,5 +153,6 @@ public sealed class WorkerTests : IDisposable
     }
 
     // The finish may group the artwork with what it draws, so shapes are counted inside groups too.
-    static int Deep(Stand.Shapes shapes) => shapes.Cast<Stand.Shape>().Sum(shape => 1 + Deep(shape.Shapes));
+    static int Deep(Stand.Shapes shapes) => Flat(shapes).Count();
+    static IEnumerable<Stand.Shape> Flat(Stand.Shapes shapes) => shapes.Cast<Stand.Shape>().SelectMany(shape => Flat(shape.Shapes).Prepend(shape));
 }
