@@ -1,5 +1,5 @@
 <?xml version="1.0"?>
-<!-- BelteNex add-on: the docker 7f6c3da1-a0cb-4bbc-a90a-d06e37c9d871 hosting BelteNex.Laboratorio.LabDocker,
+<!-- BelteNex add-on: the docker 7f6c3da1-a0cb-4bbc-a90a-d06e37c9d871 hosting BelteNex.Laboratorio.LabDocker (in LabDockerWpfHost),
      and the button that shows it. CorelDRAW applies this file to its application UI config. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:frmwrk="Corel Framework Data">
   <xsl:output method="xml" encoding="UTF-8" indent="yes"/>
@@ -21,7 +21,7 @@
                 check="*Docker('7f6c3da1-a0cb-4bbc-a90a-d06e37c9d871')"
                 userCaption="BelteNex Comunicação Visual" enable="true"/>
       <itemData guid="b6d2e7a4-8c31-4f59-a0e2-5d7c9f1b3e84" type="wpfhost"
-                hostedType="Addons\BelteNexComunicacaoVisual\BelteNex.Laboratorio.dll,BelteNex.Laboratorio.LabDocker"
+                hostedType="Addons\BelteNexComunicacaoVisual\BelteNex.Laboratorio.dll,BelteNex.Laboratorio.LabDockerWpfHost"
                 enable="true"/>
     </xsl:copy>
   </xsl:template>

@@ -161,8 +161,14 @@ public class SetupTests : IDisposable
     public void LauncherRefusesWhenNothingInstalled()
     {
         Registry.LocalMachine.DeleteSubKeyTree(InstallEngine.RegistryPath, false);
+        Assert.Equal("Instale o Comunicação Visual para abrir o BelteNex dentro do Corel.", RunLauncher());
+    }
+
+    // Runs the launcher; returns the message it showed, read and closed from inside its modal loop
+    // (Mono's MessageBoxForm keeps the text in msgbox_text), or null.
+    private static string? RunLauncher()
+    {
         string? shown = null;
-        // Reads and closes the message box from inside its modal loop (Mono's MessageBoxForm keeps the text in msgbox_text).
         using var timer = new System.Windows.Forms.Timer { Interval = 200 };
         timer.Tick += (_, _) =>
         {
@@ -174,7 +180,28 @@ public class SetupTests : IDisposable
         };
         timer.Start();
         typeof(LegacyLauncher).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
-        Assert.Equal("Instale o Comunicação Visual para abrir o BelteNex dentro do Corel.", shown);
+        return shown;
+    }
+
+    [Fact]
+    public void LauncherStartsTheInstalledSetupToLaunchCorel()
+    {
+        string previous = Environment.CurrentDirectory, dir = Temp("launch");
+        // ProgramFiles is "" under Mono, so the expected install folder lies under the working directory.
+        Environment.CurrentDirectory = dir;
+        try
+        {
+            string root = Path.Combine(dir, "BelteNex", "ComunicacaoVisual"), started = Path.Combine(dir, "started");
+            Directory.CreateDirectory(root);
+            // A Setup.exe that only records how it was started.
+            File.WriteAllText(Path.Combine(root, "Setup.exe"), $"#!/bin/sh\necho \"$@\" > '{started}'\n");
+            Process.Start("chmod", $"+x \"{Path.Combine(root, "Setup.exe")}\"")!.WaitForExit();
+            Registry.LocalMachine.CreateSubKey(InstallEngine.RegistryPath)!.SetValue("InstallDir", root);
+            Assert.Null(RunLauncher());
+            for (var until = DateTime.UtcNow.AddSeconds(20); !File.Exists(started) && DateTime.UtcNow < until;) Thread.Sleep(50);
+            Assert.Equal("--launch-corel", File.ReadAllText(started).Trim());
+        }
+        finally { Registry.LocalMachine.DeleteSubKeyTree(InstallEngine.RegistryPath, false); Environment.CurrentDirectory = previous; }
     }
 
     [Theory]
