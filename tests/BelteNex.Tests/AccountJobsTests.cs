@@ -13,7 +13,7 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
 {
     static readonly string Home = Path.Combine(Path.GetTempPath(), "beltenex-account-" + Guid.NewGuid().ToString("N"));
     readonly LicenseServerFixture _server; readonly string _data;
-    readonly Queue<Action<Form>> _steps = new(); readonly List<string> _shown = new(); readonly Loop _loop = new();
+    readonly Queue<Action<Form>> _steps = new(); readonly List<string> _shown = new(); readonly TestUi.PostQueue _loop = new();
     MainForm _form = null!; bool _finished;
 
     public AccountJobsTests(LicenseServerFixture server)
@@ -198,14 +198,5 @@ public sealed class AccountJobsTests : IClassFixture<LicenseServerFixture>
     {
         var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
         while (DateTime.UtcNow < until && !done()) { _loop.Drain(); Application.DoEvents(); Thread.Sleep(20); }
-    }
-
-    /// <summary>Other tests leave their own context on the shared UI thread, so the form's awaits
-    /// continue here, drained by Pump.</summary>
-    sealed class Loop : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
-        public void Drain() { while (_posted.TryDequeue(out var item)) item.Item1(item.Item2); }
     }
 }

@@ -148,7 +148,7 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
 
     static string ClickRun(MainForm main, string handler)
     {
-        var (dialogs, queue) = (new List<string>(), new Queue());
+        var (dialogs, queue) = (new List<string>(), new TestUi.PostQueue());
         SynchronizationContext.SetSynchronizationContext(queue);
         using var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
@@ -160,13 +160,6 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         var run = TestUi.Field<Button>(main, "_run");
         for (var until = DateTime.UtcNow.AddSeconds(20); (!run.Enabled || dialogs.Count == 0) && DateTime.UtcNow < until; Thread.Sleep(20)) { queue.Drain(); Application.DoEvents(); }
         return TestUi.Field<Label>(main, "_status").Text + " | " + string.Join(", ", dialogs);
-    }
-
-    sealed class Queue : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
-        public void Drain() { while (_posted.TryDequeue(out var item)) item.Item1(item.Item2); }
     }
 
     static (double, double) P(double x, double y) => (Math.Round(x, 2), Math.Round(y, 2));

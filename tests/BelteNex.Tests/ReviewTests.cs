@@ -137,7 +137,7 @@ public sealed class ReviewTests(LicenseServerFixture server) : IClassFixture<Lic
             using var main = new MainForm(new CorelService(app), client, ["review.spelling", "visual.faixa"], "EMPRESA");
             // Mono's WindowsFormsSynchronizationContext posts only to the first thread that made a
             // control, so the review's awaits continue through a queue drained by the loop below.
-            var queue = new QueueContext();
+            var queue = new TestUi.PostQueue();
             SynchronizationContext.SetSynchronizationContext(queue);
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
@@ -161,17 +161,4 @@ public sealed class ReviewTests(LicenseServerFixture server) : IClassFixture<Lic
     }
 
     static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
-
-
-    sealed class QueueContext : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
-
-        public void Drain()
-        {
-            while (_posted.TryDequeue(out var item)) item.Callback(item.State);
-        }
-    }
 }

@@ -32,6 +32,17 @@ internal static class TestUi
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
+    /// <summary>
+    /// A context whose posts wait in a queue until a test's loop drains it: Mono's
+    /// WindowsFormsSynchronizationContext posts only to the first thread that made a control.
+    /// </summary>
+    public sealed class PostQueue : SynchronizationContext
+    {
+        readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+        public void Drain() { while (_posted.TryDequeue(out var item)) item.Callback(item.State); }
+    }
+
     /// <summary>Reads a field the form or fixture keeps private.</summary>
     public static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target)!;
