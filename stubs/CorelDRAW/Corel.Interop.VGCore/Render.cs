@@ -55,9 +55,10 @@ namespace Corel.Interop.VGCore
 
         private static double? SvgLength(string value)
         {
-            if (string.IsNullOrWhiteSpace(value) || value.EndsWith("%")) return null;
-            var unit = new[] { "px", "in", "cm", "mm", "pt" }.FirstOrDefault(value.Trim().EndsWith) ?? "";
-            if (!double.TryParse(value.Trim().Substring(0, value.Trim().Length - unit.Length), NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) return null;
+            value = value?.Trim();
+            if (string.IsNullOrEmpty(value) || value.EndsWith("%")) return null;
+            var unit = new[] { "px", "in", "cm", "mm", "pt" }.FirstOrDefault(value.EndsWith) ?? "";
+            if (!double.TryParse(value.Substring(0, value.Length - unit.Length), NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) return null;
             return number / (unit == "in" ? 1 : unit == "cm" ? 2.54 : unit == "mm" ? 25.4 : unit == "pt" ? 72 : 96);
         }
 
