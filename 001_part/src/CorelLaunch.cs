@@ -74,13 +74,19 @@ internal static class CorelLaunch
                         dynamic corel = app;
                         process.Refresh();
                         // Proceeds only when the COM object belongs to the tracked process,
-                        // compared by main window handle, so another instance is never driven.
+                        // compared by main window handle, so another instance is never driven;
+                        // another instance's object is released so the next poll looks again.
                         if ((long)corel.AppWindow.Handle == process.MainWindowHandle.ToInt64())
                         {
                             corel.FrameWork.ShowDocker(Docker);
                             // Success requires the panel to be visible, not just the show call to
                             // return.
                             if (corel.FrameWork.IsDockerVisible(Docker)) return true;
+                        }
+                        else
+                        {
+                            if (Marshal.IsComObject(app)) Marshal.ReleaseComObject(app);
+                            app = null;
                         }
                     }
                 }

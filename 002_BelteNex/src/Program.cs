@@ -107,10 +107,11 @@ internal static class Program
                 File.WriteAllBytes(Path.GetFullPath(requestPath) + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = false, error.Message }));
             }
             finally { context.ExitThread(); }
-            // Runs after ExitThread, so the message loop is already ending. The short delay comes
-            // before the finishing tool is launched with the output path. A launch failure is
-            // ignored because the job result is already written.
-            if (output != null) { try { await Task.Delay(300); Process.Start(new ProcessStartInfo("BelteNex.Laboratorio.exe") { ArgumentList = { "--visual-finish", output }, CreateNoWindow = true }); } catch { } }
+            // Runs after ExitThread, so the message loop is already ending: the short delay and the
+            // launch of the finishing tool with the output path are synchronous, since Main returns
+            // as soon as this handler gives the loop back. A launch failure is ignored because the
+            // job result is already written.
+            if (output != null) { try { Thread.Sleep(300); Process.Start(new ProcessStartInfo("BelteNex.Laboratorio.exe") { ArgumentList = { "--visual-finish", output }, CreateNoWindow = true }); } catch { } }
         };
         Application.Idle += begin;
         Application.Run(context);

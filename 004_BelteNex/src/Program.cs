@@ -8,7 +8,7 @@ namespace BelteNex;
 internal static class Program
 {
     [STAThread]
-    private static async Task Main()
+    private static void Main()
     {
         // Must run before any MessageBox or form is shown so they pick up the visual style and DPI
         // settings.
@@ -19,7 +19,9 @@ internal static class Program
             // The client lives for the whole run because MainForm receives it and uses it after
             // startup.
             using var licenseClient = new LicenseClient(settings, new SecureLicenseStore(), new MachineFingerprint());
-            var entitlement = await licenseClient.ValidateOrActivateAsync();
+            // Waited for on this STA thread, so the dialogs, the COM lookup and the message loop
+            // below stay on it.
+            var entitlement = licenseClient.ValidateOrActivateAsync().GetAwaiter().GetResult();
             if (!entitlement.Allowed)
             {
                 MessageBox.Show(entitlement.Message, "BelteNex — Licença", MessageBoxButtons.OK, MessageBoxIcon.Warning);

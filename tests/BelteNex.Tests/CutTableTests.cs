@@ -77,6 +77,15 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
             TestUi.Field<CheckBox>(form, "_cutAllowRotation").Checked = false;
             Assert.Contains("8 marca(s)", corel.PrepareCutTable(Options(form)));
         });
+        // The tall art still fits beside the short one in the second row, but not in the height left
+        // (the selection lists the arts front to back).
+        OnForm(Doc((40, 150), (40, 20), (150, 80)), "Mesa de corte", (form, corel) =>
+        {
+            TestUi.Field<NumericUpDown>(form, "_cutMaterialMaxHeight").Value = 200;
+            TestUi.Field<CheckBox>(form, "_cutAllowRotation").Checked = false;
+            TestUi.Field<CheckBox>(form, "_cutOptimizeAll").Checked = false;
+            Assert.Contains("8 marca(s)", corel.PrepareCutTable(Options(form)));
+        });
         OnForm(Doc((170, 100)), "Mesa de corte", (form, corel) =>
         {
             TestUi.Field<CheckBox>(form, "_cutAllowRotation").Checked = false;
@@ -143,6 +152,11 @@ public sealed class CutTableTests(LicenseServerFixture server) : IClassFixture<L
             Assert.Equal(6 + 10 / 25.4, knife.SizeWidth, 1);
             Assert.Equal(["ETIQUETA_ARTE_150DPI.jpg", "ETIQUETA_FACA_150DPI.jpg"], corel.ExportPreparedLabel(options).Split('\n').Select(f => Path.GetFileName(f.Trim())));
             Assert.Equal(2, Directory.GetFiles(_dir).Length);
+            // A failure before the command group opens undoes nothing: the page emptied since stays empty.
+            foreach (var shape in app.ActivePage.Shapes.Cast<Cdr.Shape>().ToList()) shape.Delete();
+            Assert.Throws<CorelUnavailableException>(() => corel.ApplyCutContour(options));
+            Assert.Throws<CorelUnavailableException>(() => corel.PrepareCutTable(options));
+            Assert.Equal(0, app.ActivePage.Shapes.Count);
         });
     }
 

@@ -100,6 +100,15 @@ public sealed class FinishingTests(LicenseServerFixture server) : IClassFixture<
         Assert.Equal((width, height), P(output.SizeWidth, output.SizeHeight));
     }
 
+    // With the fabric option an adhesive gets the compensation alone: it has no finish of its own.
+    [Fact]
+    public void Fabric_option_on_an_adhesive_applies_only_the_compensation()
+    {
+        var (_, result) = Run("arte_pedido-123_60x40.cdr", "Arte sem acabamento", _ => { },
+            (corel, options) => new ExecutionResult(true, Task.Run(() => corel.ApplyVisualFinishAsync(options with { FabricUseAi = true })).GetAwaiter().GetResult()));
+        Assert.StartsWith("Compensação aplicada", result.ExportedFile);
+    }
+
     [Fact]
     public void Rejected_preview_undoes_the_finish_and_an_empty_page_is_refused()
     {

@@ -147,6 +147,11 @@ public sealed class WorkerTests : IDisposable
             Assert.StartsWith("Exportação concluída: PED_123_1UN_FAIXA_", exported.Message);
             Assert.Equal(2, Directory.GetFiles(exports).Length);
             Assert.Equal(2, journal.Pending());
+            // Custom positions typed with a decimal comma, separated by ";" as the docker asks.
+            var custom = new Stand.Application();
+            custom.CreateDocument().ActiveLayer.CreateRectangle2(1, 1, 20, 8).CreateSelection();
+            OnDemandRunner.Run("create", options with { FaixaWoodMarkMode = FaixaWoodMarkMode.Custom, FaixaAdditionalWoodPositionsCentimeters = "10,5; 30,5" }, new CorelService(custom), Guid.NewGuid(), record);
+            Assert.Equal([10.5, 10.5, 30.5, 30.5], Flat(custom.ActivePage.Shapes).Where(shape => shape.SizeWidth == 0 && Math.Abs(shape.SizeHeight - 1 / 2.54) < 1e-6).Select(shape => Math.Round((shape.LeftX - 1) * 2.54, 2)).OrderBy(x => x));
             Assert.Throws<InvalidOperationException>(() => OnDemandRunner.Run("apagar", options, corel, Guid.NewGuid(), record));
         }
         finally { Environment.CurrentDirectory = previous; }

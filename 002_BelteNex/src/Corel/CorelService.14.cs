@@ -5,14 +5,15 @@ namespace BelteNex.Corel;
 internal sealed partial class CorelService
 {
     /// <summary>
-    /// Adesivo and Lona jobs with FabricUseAi add the fabric compensation first, then
-    /// the finish. Other jobs get only the finish.
+    /// Adesivo and Lona jobs with FabricUseAi add the fabric compensation first, then the Lona
+    /// gets the finish; Adesivo has no finish of its own. Other jobs get only the finish.
     /// </summary>
     public async Task<string> ApplyVisualFinishAsync(JobOptions options, CancellationToken cancellationToken = default)
     {
         if (options.FabricUseAi && options.Product is ProductType.Adesivo or ProductType.Lona)
         {
             var compensation = await PrepareFabricCompensationAsync(options, cancellationToken);
+            if (options.Product == ProductType.Adesivo) return compensation;
             // FabricUseAi is cleared so the finish does not act on the compensation a second time.
             var finish = ApplyVisualFinish(options with { FabricUseAi = false });
             return compensation + Environment.NewLine + finish;

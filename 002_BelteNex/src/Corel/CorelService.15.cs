@@ -32,8 +32,10 @@ internal sealed partial class CorelService
                 var cutTableOutput = PrepareAndExportCutTable(workingRange, options, approvePreview, out bool completed);
                 if (!completed)
                 {
-                    // The command group is still open here, so this Undo runs inside it; the catch
-                    // block only closes the group when commandGroupStarted is still true.
+                    // The group is closed first, so this Undo reverts the whole preparation as one
+                    // step and leaves no group open.
+                    document.EndCommandGroup();
+                    commandGroupStarted = false;
                     document.Undo();
                     return ExecutionResult.Canceled;
                 }
@@ -158,19 +160,19 @@ internal sealed partial class CorelService
                 usedExisting = true;
             }
 
-            // The group is closed before preview and export, so each later Undo reverts the whole
-            // preparation as one step.
-            document.EndCommandGroup();
-            commandGroupStarted = false;
-
             if (capturesVisualFinish)
             {
-                // This runs after the group is closed, so selecting and grouping the finish output
-                // is not part of the undone group.
+                // This runs before the group is closed, so selecting and grouping the finish output
+                // is part of the undone group.
                 SelectCapturedVisualFinishOutput(workingRange);
                 GroupActiveSelectionAsVisualFinish();
                 usedExisting = true;
             }
+
+            // The group is closed before preview and export, so each later Undo reverts the whole
+            // preparation as one step.
+            document.EndCommandGroup();
+            commandGroupStarted = false;
 
             if (!usedExisting)
             {

@@ -80,9 +80,9 @@ static string FaixaWoodInfo(JobOptions options) {
 
 static List<double> ParseCentimeterList(string? text) {
     if (string.IsNullOrWhiteSpace(text)) return new List<double>();
-    // Comma and slash also act as list separators here. Entries that do not parse, and values of
-    // zero or below, are dropped.
-    return text.Split(new[] { ';', ',', '|', '/', '\n', '\r', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+    // Slash also acts as a list separator here; a comma is a decimal mark, as in "50,5". Entries
+    // that do not parse, and values of zero or below, are dropped.
+    return text.Split(new[] { ';', '|', '/', '\n', '\r', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)
         .Select(part => double.TryParse(part.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0)
         .Where(value => value > 0)
         .ToList();

@@ -44,12 +44,13 @@ internal sealed partial class CorelService
             return;
         }
 
+        dynamic? copy = null;
         try
         {
             rollUp.Fill.ApplyNoFill();
             // Mirror mode: the strip itself stays unfilled, and a flipped duplicate shifted by one
             // artwork height is clipped inside it.
-            dynamic copy = sr.Duplicate();
+            copy = sr.Duplicate();
             TryFlipVertical(copy);
 
             double srBottom = Convert.ToDouble(sr.SizeHeight);
@@ -68,7 +69,9 @@ internal sealed partial class CorelService
         }
         catch
         {
-            // If mirroring fails anywhere, fall back to white fill.
+            // If mirroring fails anywhere, the flipped duplicate is removed and the strip falls
+            // back to white fill.
+            try { copy?.Delete(); } catch { }
             try
             {
                 rollUp.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);

@@ -5,15 +5,15 @@ internal sealed partial class CorelService
 {
     private void ImportAiFabricResult(dynamic sr, JobOptions o, AiFabricSource source)
     {
-        dynamic shapesBefore = Convert.ToInt32(_app.ActivePage.Shapes.Count);
+        dynamic shapesBefore = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
         dynamic imported = CorelInterop.ImportPng(_app, _app.ActiveLayer, source.ResultFile);
         imported.Finish();
-        dynamic shapes = _app.ActivePage.Shapes;
+        dynamic shapes = _app.ActiveLayer.Shapes;
         // A count that did not grow means the import added nothing, so the job stops here instead
         // of renaming or moving an existing shape.
         if (Convert.ToInt32(shapes.Count) <= shapesBefore) throw new InvalidOperationException("O CorelDRAW não retornou a imagem compensada pela IA.");
-        // Item(1) is taken to be the shape just imported, so this relies on the new shape landing
-        // at index 1 of the page's Shapes collection.
+        // Item(1) is taken to be the shape just imported: the import lands at index 1 of the
+        // active layer's Shapes collection.
         dynamic importedShape = shapes.Item(1);
         importedShape.Name = "FP_TECIDO_COMPENSADO_IA";
         if (o.Product == ProductType.Faixa)

@@ -18,6 +18,7 @@ namespace BelteNex.Corel
             // Declared outside the try so the catch can delete a strip that was already created
             // when a later step throws; stays null if creating the rectangle itself fails.
             dynamic s = null;
+            dynamic clipShape = null;
 
             try
             {
@@ -47,7 +48,7 @@ namespace BelteNex.Corel
                 s.Fill.ApplyNoFill();
 
                 // Duplica a arte para colocar dentro da faixa
-                dynamic clipShape = sr.Duplicate();
+                clipShape = sr.Duplicate();
 
                 // Move a cópia para acompanhar o deslocamento da arte
                 try
@@ -72,7 +73,8 @@ namespace BelteNex.Corel
             }
             catch
             {
-                // Se falhar, tenta limpar a forma criada e segue sem faixa
+                // Se falhar, tenta limpar as formas criadas e segue sem faixa
+                try { clipShape?.Delete(); } catch { }
                 try { s?.Delete(); } catch { }
                 // Null tells the caller to carry on without the strip.
                 return null;

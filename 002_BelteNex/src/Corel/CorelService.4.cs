@@ -15,6 +15,7 @@ internal sealed partial class CorelService
         dynamic oldUnit = doc.Unit;
         dynamic? group = null;
         var grouped = false;
+        var groupBegun = false;
         List<object> arrangedShapes;
         try
         {
@@ -23,7 +24,7 @@ internal sealed partial class CorelService
             // The command group opens only after the unit change, so undoing the step leaves the
             // unit alone; the finally block restores it instead.
             doc.BeginCommandGroup("BelteNex - preparar mesa de corte");
-            grouped = true;
+            grouped = groupBegun = true;
             group = ApplyCutTableFinishAndGroup(group, options);
             dynamic correctedGroup = ArrangeForCutTable(group, options, out arrangedShapes);
             dynamic output = CreateCutTableMarksForLayout(correctedGroup, options);
@@ -51,12 +52,13 @@ internal sealed partial class CorelService
         }
         catch
         {
-            // The group is closed before undoing so that Undo reverts the whole step at once.
+            // The group is closed before undoing so that Undo reverts the whole step at once; a
+            // failure before the group began undoes nothing.
             if (grouped)
             {
                 try { doc.EndCommandGroup(); } catch { }
             }
-            try { doc.Undo(); } catch { }
+            if (groupBegun) try { doc.Undo(); } catch { }
             throw;
         }
         finally

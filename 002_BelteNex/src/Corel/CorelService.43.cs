@@ -16,9 +16,9 @@ internal sealed partial class CorelService
         dynamic joinedSilhouette = connectedShapes[0];
         for (var index = 1; index < connectedShapes.Count; index++)
         {
-            // If Weld throws, Combine is tried instead. If both fail, the piece stays out of the
-            // outline.
-            try { joinedSilhouette = joinedSilhouette.Weld(connectedShapes[index], false, false); } catch { try { joinedSilhouette = joinedSilhouette.Combine(); } catch { } }
+            // If Weld throws, the outline and the piece are combined instead. If both fail, the
+            // piece stays out of the outline.
+            try { joinedSilhouette = joinedSilhouette.Weld(connectedShapes[index], false, false); } catch { try { var pair = _app.CreateShapeRange(); pair.Add(joinedSilhouette); pair.Add(connectedShapes[index]); joinedSilhouette = pair.Combine(); } catch { } }
         }
         var shapeRange = _app.CreateShapeRange();
         shapeRange.Add(joinedSilhouette);
@@ -49,10 +49,10 @@ internal sealed partial class CorelService
         {
             var cutMagenta = _app.CreateColor();
             cutMagenta.CMYKAssign(0, 100, 0, 0);
-            // A positive ContourOffsetMillimeters gives direction 1 and anything else gives 0. The
-            // magnitude comes from Math.Abs, so for example -3 mm becomes about 0.118 in, applied
-            // in direction 0.
-            var offsetDirection = options.ContourOffsetMillimeters > 0d ? 1 : 0;
+            // A positive ContourOffsetMillimeters gives direction 2 (outside) and anything else
+            // gives 1 (inside). The magnitude comes from Math.Abs, so for example -3 mm becomes
+            // about 0.118 in, applied inside.
+            var offsetDirection = options.ContourOffsetMillimeters > 0d ? 2 : 1;
             var offsetContour = comprehensiveShape.CreateContour(offsetDirection, offsetInches, 1, 0, cutMagenta, cutMagenta, cutMagenta, 0, 0, 0, 5, 15.0);
             var separatedContours = offsetContour.Separate();
             var contours = new List<object>();

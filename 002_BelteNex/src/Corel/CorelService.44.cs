@@ -90,7 +90,7 @@ internal sealed partial class CorelService
 
             int shapeCountBefore =
                 Convert.ToInt32(
-                    _app.ActivePage.Shapes.Count);
+                    _app.ActiveLayer.Shapes.Count);
 
             object importedMask =
                 CorelInterop.ImportPng(
@@ -103,7 +103,7 @@ internal sealed partial class CorelService
             importedMaskObject.Finish();
 
             dynamic importedShapes =
-                _app.ActivePage.Shapes;
+                _app.ActiveLayer.Shapes;
 
             // The import is only taken as successful if the page shape count grew.
             if (
@@ -114,7 +114,7 @@ internal sealed partial class CorelService
                     "máscara temporária importada.");
             }
 
-            // Assumes the newly imported shape is the first item in the page's shapes.
+            // The newly imported shape is the first item in the active layer's shapes.
             maskSelection =
                 importedShapes.Item(1);
 

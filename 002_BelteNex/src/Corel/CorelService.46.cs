@@ -11,14 +11,14 @@ internal sealed partial class CorelService
     {
         // The shape count before the import lets the check below detect an import that added
         // nothing.
-        dynamic before = Convert.ToInt32(_app.ActivePage.Shapes.Count);
+        dynamic before = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
         dynamic createdGroup = CorelInterop.ImportPng(_app, _app.ActiveLayer, preview.AfterFile);
         createdGroup.Finish();
-        dynamic shapes = _app.ActivePage.Shapes;
+        dynamic shapes = _app.ActiveLayer.Shapes;
         if (Convert.ToInt32(shapes.Count) <= before) throw new InvalidOperationException("O CorelDRAW não retornou a imagem otimizada.");
 
-        // The import is taken to be the first shape in the page collection, which the count check
-        // above only shows to have grown.
+        // The import is taken to be the first shape in the active layer's collection, which the
+        // count check above only shows to have grown.
         dynamic created = shapes.Item(1);
         created.Name = "FP_IMAGEM_OTIMIZADA";
         // Size is set before position, so LeftX and BottomY pin the final edges to the original
@@ -91,7 +91,9 @@ internal sealed partial class CorelService
         attributes.SetColorMatrix(new ColorMatrix(matrix));
         // Each color channel is scaled by 1.03, then 0.015 is subtracted. For example, 0.5 becomes
         // 0.5*1.03-0.015 = 0.5, 0.9 becomes about 0.912, and 0.1 becomes about 0.088, so contrast
-        // rises around mid-grey.
+        // rises around mid-grey. The sharpened pixels replace the plain copy rather than blend
+        // over it, so semi-transparent edges keep their alpha.
+        graphics.CompositingMode = CompositingMode.SourceCopy;
         graphics.DrawImage(source, new Rectangle(0, 0, enhanced.Width, enhanced.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
         return enhanced;
     }

@@ -26,15 +26,15 @@ internal sealed partial class CorelService
             selection.CreateSelection();
             var export = CorelInterop.ExportTransparentPng(_app, _app.ActiveDocument, tempPng, pixelWidth, pixelHeight, detail);
             export.Finish();
-            var shapesBefore = Convert.ToInt32(_app.ActivePage.Shapes.Count);
+            var shapesBefore = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
             var import = CorelInterop.ImportPng(_app, _app.ActiveLayer, tempPng);
             import.Finish();
-            var shapes = _app.ActivePage.Shapes;
+            var shapes = _app.ActiveLayer.Shapes;
             // An unchanged shape count means the import added nothing, and there is nothing to
             // trace.
             if (Convert.ToInt32(shapes.Count) <= shapesBefore) throw new InvalidOperationException("O CorelDRAW não retornou a imagem temporária para vetorizar.");
-            // Item(1) is taken to be the top shape, which the import has just added; the count
-            // check above ensures something new exists.
+            // Item(1) is taken to be the active layer's top shape, which the import has just added;
+            // the count check above ensures something new exists.
             imported = shapes.Item(1);
             imported.CenterX = centerX;
             imported.CenterY = centerY;

@@ -66,15 +66,15 @@ internal sealed partial class CorelService
         }
         catch
         {
+            // Rolls back the whole command group, so a failed run leaves none of the imported
+            // objects or deleted helpers behind, and a run that failed before the group opened
+            // undoes nothing; errors from the undo itself are swallowed so the original exception
+            // is rethrown.
             if (groupStarted)
             {
                 try { doc.EndCommandGroup(); } catch { }
+                try { doc.Undo(); } catch { }
             }
-
-            // Rolls back the whole command group, so a failed run leaves none of the imported
-            // objects or deleted helpers behind; errors from the undo itself are swallowed so the
-            // original exception is rethrown.
-            try { doc.Undo(); } catch { }
             throw;
         }
         finally

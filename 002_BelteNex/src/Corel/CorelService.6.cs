@@ -19,12 +19,12 @@ internal sealed partial class CorelService
             doc.Unit = 1;
             doc.BeginCommandGroup("BelteNex - inserir icone");
             group = true;
-            dynamic before = Convert.ToInt32(app.ActivePage.Shapes.Count);
+            dynamic before = Convert.ToInt32(app.ActiveLayer.Shapes.Count);
             dynamic imported = ext == ".png" ? CorelInterop.ImportPng(app, app.ActiveLayer, file) : CorelInterop.ImportFile(app, app.ActiveLayer, file);
             try { imported.Finish(); } catch { }
-            dynamic shapes = app.ActivePage.Shapes;
-            // Success needs the page shape count to rise above the count taken before the import.
-            // Item(1) is then taken as the new icon.
+            dynamic shapes = app.ActiveLayer.Shapes;
+            // Success needs the active layer's shape count to rise above the count taken before the
+            // import. Item(1), the layer's top shape, is then taken as the new icon.
             if (Convert.ToInt32(shapes.Count) <= before) throw new InvalidOperationException("O CorelDRAW não retornou o ícone importado.");
             dynamic icon = shapes.Item(1);
             // Each side is floored at 0.001, so the limit divisions below never divide by zero.
@@ -48,9 +48,8 @@ internal sealed partial class CorelService
         catch
         {
             // On failure, the group is closed before Undo so that the single Undo reverts the
-            // whole insert.
-            if (group) { try { doc.EndCommandGroup(); } catch { } }
-            try { doc.Undo(); } catch { }
+            // whole insert; without a group there is nothing to undo.
+            if (group) { try { doc.EndCommandGroup(); } catch { } try { doc.Undo(); } catch { } }
             throw;
         }
         finally { try { doc.Unit = previousUnit; } catch { } }

@@ -39,9 +39,9 @@ internal sealed partial class CorelService
             return preferredLogoPath is null ? AddClosedWithLabel(logoSignature, rotationDegrees) : logoSignature;
         }
 
-        // The text box swaps width and height when rotated, keeping its long side at the 40 mm
-        // logo width.
-        dynamic text = Text("BELTENEX APP", centerX, centerY, 8, rotationDegrees, rotationDegrees == 0 ? SignatureLogoWidthInches : 0.45, rotationDegrees == 0 ? 0.45 : SignatureLogoWidthInches);
+        // The text is fitted before it is rotated, so its box keeps the long side at the 40 mm
+        // logo width whatever the rotation.
+        dynamic text = Text("BELTENEX APP", centerX, centerY, 8, rotationDegrees, SignatureLogoWidthInches, 0.45);
         text.Text.Story.Bold = true;
         text.Fill.UniformColor.CMYKAssign(0, 0, 0, 100);
         return preferredLogoPath is null ? AddClosedWithLabel(text, rotationDegrees) : text;

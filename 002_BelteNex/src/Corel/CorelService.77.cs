@@ -105,16 +105,16 @@ internal sealed partial class CorelService
                 rowStartIndex = placedShapes.Count;
             }
 
-            // A new page starts only at the beginning of a row. A shape that overflows partway
-            // through a row first wraps to a new row, then moves to the next page on this check.
-            if (options.CutTableAutoPages && materialHeightCm > 0 && currentY - height < pageTopY - usableHeightCm && currentX == rowStartX)
+            // A shape that would pass the usable height starts the next page, also partway through
+            // a row; the shapes already in that row stay on the page before. Every page keeps the
+            // first page's top.
+            if (options.CutTableAutoPages && materialHeightCm > 0 && currentY - height < pageTopY - usableHeightCm)
             {
                 CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
                 pageIndex++;
                 pageOriginX = pageLeftX + pageIndex * (materialWidthCm + pageGap);
                 rowStartX = pageOriginX + leftMarginCm;
                 currentX = rowStartX;
-                pageTopY = Convert.ToDouble(selection.TopY) - topMarginCm;
                 currentY = pageTopY;
                 rowHeight = 0;
                 rowStartIndex = placedShapes.Count;

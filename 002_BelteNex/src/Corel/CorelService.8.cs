@@ -13,10 +13,10 @@ var groupOpen = false;
 try
 {
 // The command group is flagged open only after BeginCommandGroup succeeds, so the catch closes it
-// only if it was opened; Undo then rolls back whatever the partial edit left, and the original
+// and Undo rolls back whatever the partial edit left only if it was opened; the original
 // exception is rethrown.
 try { document.Unit = 1; dynamic selection = GetWorkingRange(); document.BeginCommandGroup("BelteNex — aplicar faca"); groupOpen = true; CreateCutContour(selection, options); document.EndCommandGroup(); groupOpen = false; }
-catch { if (groupOpen) { try { document.EndCommandGroup(); } catch { } } try { document.Undo(); } catch { } throw; }
+catch { if (groupOpen) { try { document.EndCommandGroup(); } catch { } try { document.Undo(); } catch { } } throw; }
 }
 finally { try { document.Unit = unit; } catch { } }
 }

@@ -9,7 +9,8 @@ internal sealed partial class CorelService
 {
     /// <summary>
     /// Restores the given selection, converts it to curves inside one undo step and copies the
-    /// result; on any failure the undo step is closed and the original exception is rethrown.
+    /// result; on any failure the undo step is closed and undone, and the original exception is
+    /// rethrown.
     /// </summary>
     private void CopySelectionAsCurvesFromOriginal(dynamic document, HashSet<long> originalSelectionIds)
     {
@@ -40,11 +41,18 @@ internal sealed partial class CorelService
         {
             if (groupAtivo)
             {
-                // A failure while closing the group is swallowed so the original exception is the
-                // one rethrown.
+                // A failure while closing or undoing the group is swallowed so the original
+                // exception is the one rethrown; the undo puts back what was already converted.
                 try
                 {
                     document.EndCommandGroup();
+                }
+                catch
+                {
+                }
+                try
+                {
+                    document.Undo();
                 }
                 catch
                 {

@@ -103,7 +103,8 @@ internal sealed partial class CorelService
 
         void Written(string text)
         {
-            var bytes = Encoding.ASCII.GetBytes(text);
+            // Latin-1 keeps the header's binary marker bytes; everything else is ASCII.
+            var bytes = Encoding.GetEncoding(28591).GetBytes(text);
             stream.Write(bytes, 0, bytes.Length);
         }
     }

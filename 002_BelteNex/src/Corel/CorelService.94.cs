@@ -30,11 +30,12 @@ internal sealed partial class CorelService
         await Task.Yield();
 
         Directory.CreateDirectory(options.OutputPath);
-        // Names are built from time to the second, so two jobs finishing in the same second write
-        // to the same file.
-        var pngPath = Path.Combine(options.OutputPath, $"output_{DateTime.UtcNow:yyyyMMdd_HHmmss}.png");
+        // Names are built from time to the second plus a unique suffix, so two jobs finishing in
+        // the same second never write to the same file.
+        var pngPath = Path.Combine(options.OutputPath, $"output_{DateTime.UtcNow:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.png");
 
         CoreDrawApplication? app = null;
+        dynamic? doc = null;
         object? aligned = null;
         try
         {
@@ -50,7 +51,7 @@ internal sealed partial class CorelService
 
             app.BeginCommandGroup("BelteNex");
             EnsureDocument(app);
-            var doc = app.ActiveDocument;
+            doc = app.ActiveDocument;
             var page = BuildPage(app, options);
 
             var countdown = CreateCounterText(page, "B", options.TicketCountdown);
@@ -83,21 +84,23 @@ internal sealed partial class CorelService
                 DrawCounters(page, options, orderToDraw, totalWidthCm);
             }
 
-            // Active layer is reset before the temporary "aligned" layer is removed, so the
-            // document is never left pointing at a deleted layer.
+            // Active layer is reset before the temporary guide rectangle is removed; the
+            // "aligned" layer itself stays, since the counters are drawn on it.
             doc.ActiveLayer = page.Layers[FirstLayerName(page)];
             if (aligned is not null)
             {
-                page.Layers["aligned"].Delete();
+                ((dynamic)aligned).Delete();
             }
 
             doc.Export(pngPath);
-            doc.Close();
 
             return pngPath;
         }
         finally
         {
+            // The document is closed on failure too, so the next job never reuses its shapes and
+            // layers.
+            try { doc?.Close(); } catch { }
             // Cleanup runs on success and failure alike; errors here are swallowed so they never
             // hide the exception or the result from the try block.
             try
@@ -353,18 +356,16 @@ internal sealed partial class CorelService
         {
             DrawMaskLine(0 - options.StrokeHalf, 0 - options.PaperHeight + options.SeparationOffset, 0.026 - options.PaperWidth, 0 - options.PaperHeight + options.SeparationOffset);
 
-            if (orderToDraw is not null)
+            // The slot lines need no order: only aligned jobs carry one.
+            for (var i = 1; i <= options.Count; i++)
             {
-                for (var i = 1; i <= options.Count; i++)
-                {
-                    // Shifts by half of a 0.021 width so the line is centered on the slot position
-                    // rather than starting at it.
-                    var xStart = SlotPosition(options.PaperWidth, options.Count, i) - options.PaperWidth - (0.021 / 2);
-                    DrawMaskLine(xStart, 0, xStart, 0.026 - options.PaperHeight + options.SeparationOffset);
-                }
+                // Shifts by half of a 0.021 width so the line is centered on the slot position
+                // rather than starting at it.
+                var xStart = SlotPosition(options.PaperWidth, options.Count, i) - options.PaperWidth - (0.021 / 2);
+                DrawMaskLine(xStart, 0, xStart, 0.026 - options.PaperHeight + options.SeparationOffset);
             }
         }
-        else if (options.MachineType == "old_modin" && orderToDraw is not null)
+        else if (options.MachineType == "old_modin")
         {
             for (var i = 1; i <= options.Count; i++)
             {

@@ -35,9 +35,10 @@ internal sealed partial class CorelService
             centerY,
             8.0,
             rotationDegrees,
-            rotationDegrees == 0.0 ? SignatureLogoWidthInches : 0.45,
-            rotationDegrees == 0.0 ? 0.45 : SignatureLogoWidthInches);
-        signature.Story.Text.Bold = true;
+            // Fitted before the rotation, so the long side stays at the logo width.
+            SignatureLogoWidthInches,
+            0.45);
+        signature.Text.Story.Bold = true;
         // CMYK 0,0,0,100 is solid black.
         signature.Fill.UniformColor.CMYKAssign(0, 0, 0, 100);
 

@@ -6,7 +6,7 @@ namespace BelteNex.Corel;
 /// Prepares the selected artwork as a cutting-table job and exports it; the result lists the
 /// generated files, one path per line.
 /// </summary>
-internal sealed class CorelService
+internal sealed partial class CorelService
 {
     private string PrepareAndExportCutTable(dynamic selection, JobOptions options, Func<ProductionPreview, bool>? approvePreview, out bool approved)
     {

@@ -98,15 +98,16 @@ private List<CutTableItem> ArrangeForCutTable(dynamic selection, JobOptions opti
             rowStartIndex = rowItems.Count;
         }
 
-        // A new page begins only at a row start, so a row is never split across pages.
-        if (options.CutTableAutoPages && materialMaxHeightInches > 0.0 && cursorY - cutHeight < pageTopY - usableMaterialHeight && cursorX == rowStartX)
+        // A shape that would pass the usable height begins a new page, also partway through a
+        // row; the shapes already in that row stay on the page before. Every page keeps the first
+        // page's top.
+        if (options.CutTableAutoPages && materialMaxHeightInches > 0.0 && cursorY - cutHeight < pageTopY - usableMaterialHeight)
         {
             CenterCutTableRow(rowItems, rowStartIndex, cursorX - gap, rowStartX, usableMaterialWidth, options.CutTableCenterOnMaterial);
             pageIndex++;
             pageLeft = selectionLeft + pageIndex * (materialWidthInches + pageGap);
             rowStartX = pageLeft + marginLeft;
             cursorX = rowStartX;
-            pageTopY = Convert.ToDouble(selection.TopY) - marginTop;
             cursorY = pageTopY;
             rowHeight = 0.0;
             rowStartIndex = rowItems.Count;

@@ -36,10 +36,12 @@ internal sealed partial class CorelService
                     options,
                     approvePreview,
                     out approved);
-                // The cut table path ends here; a rejected preview undoes the still-open group,
-                // and only an approved one closes it.
+                // The cut table path ends here; a rejected preview closes the group and undoes it,
+                // an approved one only closes it.
                 if (!approved)
                 {
+                    document.EndCommandGroup();
+                    commandGroupStarted = false;
                     document.Undo();
                     return ExecutionResult.Canceled;
                 }
@@ -158,18 +160,18 @@ internal sealed partial class CorelService
                     break;
             }
 
-            // The group must be closed before output selection, preview and export, so that the
-            // single Undo below rolls back the whole job.
-            document.EndCommandGroup();
-            commandGroupStarted = false;
-
             if (capturesVisualFinish)
             {
-                // Grouping the captured finish happens after the command group is closed.
+                // Grouping the captured finish happens before the command group is closed.
                 SelectCapturedVisualFinishOutput(sourceRange);
                 GroupActiveSelectionAsVisualFinish();
                 visualFinishOutputSelected = true;
             }
+
+            // The group must be closed before output selection, preview and export, so that the
+            // single Undo below rolls back the whole job.
+            document.EndCommandGroup();
+            commandGroupStarted = false;
 
             if (!visualFinishOutputSelected)
             {

@@ -21,13 +21,13 @@ internal sealed partial class CorelService
         {
             // The flag is true only while the command group is open, so it is closed before Undo
             // and the whole contour step is reverted as one action.
+            // A failure before the group opens undoes nothing; the original exception is then
+            // rethrown unchanged.
             if (endedGroup)
             {
                 try { document.EndCommandGroup(); } catch { }
+                try { document.Undo(); } catch { }
             }
-            // Any failure, even before the group opens, triggers one Undo; the original exception
-            // is then rethrown unchanged.
-            try { document.Undo(); } catch { }
             throw;
         }
         finally

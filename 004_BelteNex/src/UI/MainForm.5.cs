@@ -88,8 +88,7 @@ internal sealed partial class MainForm : Form
         Controls.Add(_main);
         Controls.Add(Footer());
         Controls.Add(_navPanel);
-        Controls.Add(_adSurface);
-        // Keeps the navigation panel above the other children added after it.
+        // Keeps the navigation panel above the other children.
         _navPanel.BringToFront();
         Load += async (_, _) =>
         {
@@ -157,6 +156,8 @@ internal sealed partial class MainForm : Form
     private void Nav()
     {
         var menu = new ContextMenuStrip();
+        // Disposed once it closes, after the clicked item's handler has run.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         // Each entry yields a string. An empty or null result means the screen opened quietly. A
         // non-empty one is shown to the user, and the form then goes back to the main state.
         var nav = new (string, Func<string>)[] { ("🧮 COMPOSIÇÃO DE SALÁRIO", Tela("COMPOSIÇÃO DE SALÁRIO", "Cálculo de composição de salário e encargos", Images.Aho)), ("⌨️ PROCESSAMENTOS DE FOLHA", Tela("PROCESSAMENTOS DE FOLHA", "Digitação da folha, férias e INSS", Images.Mensal)), ("📂 IMPORTAÇÕES", Modulo("IMPORTAÇÕES", new[] { ("📥 Gente & Gestão", Tela("IMPORTAÇÃO GENTE & GESTÃO", "Importação da base Gente & Gestão", Images.Gente)), ("📼 CTRL.M", Tela("IMPORTAÇÃO CTRL.M", "Fotos, crachás e dados do CTRL.M", Images.Ctrlm)), ("🛠 Acme", Tela("IMPORTAÇÃO ACME", "Importação de dados do Sistema Acme", Images.Acme)), ("🧾 Trix", Tela("IMPORTAÇÃO TRIX", "Importação de dados do Sistema Trix", Images.Trix)), ("📥 Mais importações", Tela("OUTRAS IMPORTAÇÕES", "Relógios, departamento pessoal e regras de escala", Images.Import))}, Images.Import)), ("⏱️ CONFERÊNCIA DE PONTO", Tela("CONFERÊNCIA DE PONTO", "Decretos de ponto, arquivos e automação web", Images.Clock)), ("📰 EDOCS", Tela("EDOCS", "Tributação, CAGED, DCTFWeb, FGTS, SEFIP, eSocial e centralização", Images.Edocs)), ("📝 NOTA 1510", Tela("NOTA 1510", "Documento de apuração eletrônica (DAE)", Images.Receita)), ("📊 SEFIP", Tela("SEFIP", "Arquivos SEFIP to Caixa e conectividade", Images.Sefip)), ("🛂 SPC", Tela("SPC", "Cálculo, apuração e itens do SPC por razão social", Images.SpcPanel)) }; foreach (var item in nav) { var child = new ToolStripMenuItem(item.Item1); child.Click += (_, _) => { var result = item.Item2(); if (!string.IsNullOrEmpty(result)) { MessageBox.Show(result); Go(FormState.Main); } }; menu.Items.Add(child); }
@@ -216,7 +217,7 @@ internal sealed partial class MainForm : Form
     private Control Footer()
     {
         var bg = new Panel { Dock = DockStyle.Bottom, Height = 32, BackColor = Color.FromArgb(35, 44, 80) };
-        bg.Paint += (_, e) => PaintSectionGradient(e.Graphics, bg.ClientRectangle, "#243157", "#FFFFFFFF"); Controls.Add(bg);
+        bg.Paint += (_, e) => PaintSectionGradient(e.Graphics, bg.ClientRectangle, "#FF243157", "#FFFFFFFF"); Controls.Add(bg);
         var left = new Label { ForeColor = Color.White, Location = new Point(14, 5), Parent = bg, Text = "BelteNex - Vértice Sistemas - Versão " + AppVersion.Current + " - " + DateTime.Now.ToString("HH:mm:ss") };
         _clock.Tick += (s, e) => { left.Text = "BelteNex - Vértice Sistemas - Versão " + AppVersion.Current + " - " + DateTime.Now.ToString("HH:mm:ss"); bg.Invalidate(); }; _clock.Start();
         // Positioned once from the panel's width at creation. The right anchor then keeps that
@@ -245,7 +246,7 @@ internal sealed partial class MainForm : Form
     {
         // Height grows by one scaled 70 px row per item above a 190 px base, and never drops below
         // the scaled 360.
-        var screen = new FeatureForm(title, string.Join("\n", items.Select(x => x.Item1))) { Icon = Images.Logo!, Size = new Size(PanelW(500), Math.Max(PanelW(360), 190 + items.Length * PanelW(70))), MinimumSize = new Size(0, PanelW(360)) };
+        var screen = new FeatureForm(title, string.Join("\n", items.Select(x => x.Item1))) { Icon = Icon.FromHandle(new Bitmap(Images.Logo!).GetHicon()), Size = new Size(PanelW(500), Math.Max(PanelW(360), 190 + items.Length * PanelW(70))), MinimumSize = new Size(0, PanelW(360)) };
         foreach (var item in items) { var b = Button(item.Item1, icon, Point.Empty, new Size(PanelW(375), PanelW(64)), (_, _) => { var result = item.Item2(); if (!string.IsNullOrEmpty(result)) MessageBox.Show(result); }); screen.Controls.Add(b); }
         return screen;
     }, FormState.Child);
@@ -315,8 +316,8 @@ internal sealed partial class MainForm : Form
             _adBanner.Visible = true;
             _ad.Visible = false;
             // The old image is disposed only after the new one is assigned, so the PictureBox
-            // never holds a disposed image.
-            previous?.Dispose();
+            // never holds a disposed image; the shared placeholder is never disposed.
+            if (previous != PlaceholderImage) previous?.Dispose();
         }
         catch
         {

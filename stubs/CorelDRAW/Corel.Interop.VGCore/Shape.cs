@@ -185,9 +185,10 @@ namespace Corel.Interop.VGCore
         /// <summary>Joins another shape to this one; both are replaced by the welded curve.</summary>
         public Shape Weld(object target, bool leaveSource = false, bool leaveTarget = false) => new ShapeRange(Doc?.App, new[] { this, (Shape)target }).Compose(ShapeKind.Curve);
 
+        /// <summary>A contour at the offset: direction 2 (outside) grows the shape, 1 (inside) and 0 (to centre) shrink it.</summary>
         public Effect CreateContour(int direction, double offset, int steps = 1, int blendType = 0, object outlineColor = null, object fillColor = null,
             object fillColor2 = null, int spacingAcceleration = 0, int colorAcceleration = 0, int endCapType = 0, int cornerType = 0, double miterLimit = 15)
-            => new Effect(this, (direction == 1 ? 1 : -1) * Units.In(Doc, offset) * Math.Max(1, steps), outlineColor as Color);
+            => new Effect(this, (direction == 2 ? 1 : -1) * Units.In(Doc, offset) * Math.Max(1, steps), outlineColor as Color);
 
         internal (double l, double b, double r, double t) OwnBox()
         {
