@@ -136,7 +136,7 @@ public sealed class WorkerTests : IDisposable
             var created = OnDemandRunner.Run("create", options, corel, Guid.NewGuid(), record);
             Assert.True(Deep(app.ActivePage.Shapes) > before);
             // Each wood gets a 1 cm mark at the top and the bottom edge of the artwork.
-            Assert.Equal(4, Flat(app.ActivePage.Shapes).Count(shape => shape.SizeWidth == 0 && Math.Abs(shape.SizeHeight - 1 / 2.54) < 1e-6));
+            Assert.Equal(4, Flat(app.ActivePage.Shapes).Count(IsWoodMark));
             Assert.True(File.Exists(created.OutputPath));
             Assert.StartsWith("PED_123_1UN_FAIXA_", Path.GetFileName(created.OutputPath));
             Assert.True(created.WidthCentimeters > 20 * 2.54);
@@ -151,7 +151,7 @@ public sealed class WorkerTests : IDisposable
             var custom = new Stand.Application();
             custom.CreateDocument().ActiveLayer.CreateRectangle2(1, 1, 20, 8).CreateSelection();
             OnDemandRunner.Run("create", options with { FaixaWoodMarkMode = FaixaWoodMarkMode.Custom, FaixaAdditionalWoodPositionsCentimeters = "10,5; 30,5" }, new CorelService(custom), Guid.NewGuid(), record);
-            Assert.Equal([10.5, 10.5, 30.5, 30.5], Flat(custom.ActivePage.Shapes).Where(shape => shape.SizeWidth == 0 && Math.Abs(shape.SizeHeight - 1 / 2.54) < 1e-6).Select(shape => Math.Round((shape.LeftX - 1) * 2.54, 2)).OrderBy(x => x));
+            Assert.Equal([10.5, 10.5, 30.5, 30.5], Flat(custom.ActivePage.Shapes).Where(IsWoodMark).Select(shape => Math.Round((shape.LeftX - 1) * 2.54, 2)).OrderBy(x => x));
             Assert.Throws<InvalidOperationException>(() => OnDemandRunner.Run("apagar", options, corel, Guid.NewGuid(), record));
         }
         finally { Environment.CurrentDirectory = previous; }
@@ -160,4 +160,6 @@ public sealed class WorkerTests : IDisposable
     // The finish may group the artwork with what it draws, so shapes are counted inside groups too.
     static int Deep(Stand.Shapes shapes) => Flat(shapes).Count();
     static IEnumerable<Stand.Shape> Flat(Stand.Shapes shapes) => shapes.Cast<Stand.Shape>().SelectMany(shape => Flat(shape.Shapes).Prepend(shape));
+    // A wood mark is a vertical line 1 cm long.
+    static bool IsWoodMark(Stand.Shape shape) => shape.SizeWidth == 0 && Math.Abs(shape.SizeHeight - 1 / 2.54) < 1e-6;
 }
