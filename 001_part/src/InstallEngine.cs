@@ -140,8 +140,8 @@ internal static class InstallEngine
         Directory.CreateDirectory(stage);
         report("Verificando pacote e preparando arquivos…");
         PackageManifest manifest = Verify(stage);
-        // A copy of the running setup goes into the install tree, presumably so it can be run
-        // again later from there.
+        // A copy of the running setup goes into the install tree, where the launcher starts it
+        // with --launch-corel.
         File.Copy(Application.ExecutablePath, Path.Combine(stage, "Setup.exe"), true);
         RequireCorelClosed();
         string addonParent = Path.Combine(Path.GetDirectoryName(corelExe)!, "Addons");
@@ -163,7 +163,7 @@ internal static class InstallEngine
             try {
             // Renaming the old CorelDrw.addon to ".disabled" keeps the application from loading
             // two copies of the add-on.
-            if (Directory.Exists(addon)) { Directory.Move(addon, oldAddon); addonMoved = true; string oldAddln = Path.Combine(oldAddon, "CorelDrw.addon"); if (File.Exists(oldAddln)) File.Move(oldAddln, oldAddln + ".disabled"); }
+            if (Directory.Exists(addon)) { Directory.Move(addon, oldAddon); addonMoved = true; string oldAddonMarker = Path.Combine(oldAddon, "CorelDrw.addon"); if (File.Exists(oldAddonMarker)) File.Move(oldAddonMarker, oldAddonMarker + ".disabled"); }
             Directory.CreateDirectory(addon); newAddon=true;
             foreach (string file in new[]{"AppUI.xslt","UserUI.xslt","BelteNex.Laboratorio.dll","CorelDrw.addon"}) File.Copy(Path.Combine(root,"addon",file), Path.Combine(addon,file), true);
             // The laboratory marker is renamed only if no migrated copy exists yet, so a second
@@ -174,7 +174,7 @@ internal static class InstallEngine
             registry.SetValue("InstallDir", root); registry.SetValue("Version", manifest.Version); registry.SetValue("Channel", manifest.Channel); registry.SetValue("CorelExe", corelExe);
             File.WriteAllText(Path.Combine(root,"installed.json"), JsonSerializer.Serialize(new{manifest.Version,manifest.Channel,CorelExe=corelExe,InstalledAt=DateTimeOffset.UtcNow},Json));
             }
-            catch { legacyTransition?.Rollback(); if (newAddon && Directory.Exists(addon)) { string addln=Path.Combine(addon,"CorelDrw.addon"); if(File.Exists(addln))File.Move(addln, addln+".failed"); Directory.Move(addon, addon + ".failed-" + tag); } if (addonMoved) { string oldAddln = Path.Combine(oldAddon, "CorelDrw.addon.disabled"); if (File.Exists(oldAddln)) File.Move(oldAddln, Path.Combine(oldAddon,"CorelDrw.addon")); Directory.Move(oldAddon, addon); } if (labDisabled) File.Move(disabledMarker, labMarker); foreach (var item in oldRegistry) { if(item.Value is null) registry.DeleteValue(item.Key,false); else registry.SetValue(item.Key,item.Value);} throw; }
+            catch { legacyTransition?.Rollback(); if (newAddon && Directory.Exists(addon)) { string addonMarker=Path.Combine(addon,"CorelDrw.addon"); if(File.Exists(addonMarker))File.Move(addonMarker, addonMarker+".failed"); Directory.Move(addon, addon + ".failed-" + tag); } if (addonMoved) { string oldAddonMarker = Path.Combine(oldAddon, "CorelDrw.addon.disabled"); if (File.Exists(oldAddonMarker)) File.Move(oldAddonMarker, Path.Combine(oldAddon,"CorelDrw.addon")); Directory.Move(oldAddon, addon); } if (labDisabled) File.Move(disabledMarker, labMarker); foreach (var item in oldRegistry) { if(item.Value is null) registry.DeleteValue(item.Key,false); else registry.SetValue(item.Key,item.Value);} throw; }
         });
         } finally { registry.Dispose(); }
         report("Instalação concluída. Licença e dados do usuário preservados.");
@@ -197,8 +197,7 @@ internal static class InstallEngine
         // These cases cover parent traversal, a rooted path, a drive prefix, an escape after a
         // valid segment, and a backslash separator.
         foreach (string unsafePath in new[]{"../escape","/absolute","C:/absolute","a/../../escape","a\\b"}) { bool blocked=false; try{Child(temp,unsafePath);}catch(IOException){blocked=true;} if(!blocked) throw new Exception("Caminho perigoso aceito"); }
-        object result = new{Ok=true,manifest.Version,manifest.Files.Count,PayloadMatches=true,RollbackRestored=true,UnsafePathsBlocked=true,LegacySwitchRestored=LegacyTransition.SelfTest(),Temp=temp};
-        return result;
+        return new{Ok=true,manifest.Version,manifest.Files.Count,PayloadMatches=true,RollbackRestored=true,UnsafePathsBlocked=true,LegacySwitchRestored=LegacyTransition.SelfTest(),Temp=temp};
     }
 }
 
@@ -219,16 +218,16 @@ internal sealed class LegacyTransition
     }
     internal static LegacyTransition ApplyFiles(string legacyRoot,string launcher,string tag)
     {
-        InstallEngine.NoLinks(legacyRoot);InstallEngine.NoLinks(launcher);string legacyExe=Path.Combine(legacyRoot,"BelteNex.exe");InstallEngine.NoLinks(legacyExe);string legacyBackup=Path.Combine(legacyRoot,"BelteNex.antes-corel-"+tag+".exe");bool existed=File.Exists(legacyExe);var lt=new LegacyTransition(legacyExe,legacyBackup,existed);
+        InstallEngine.NoLinks(legacyRoot);InstallEngine.NoLinks(launcher);string legacyExe=Path.Combine(legacyRoot,"BelteNex.exe");InstallEngine.NoLinks(legacyExe);string legacyBackup=Path.Combine(legacyRoot,"BelteNex.antes-corel-"+tag+".exe");bool existed=File.Exists(legacyExe);var transition=new LegacyTransition(legacyExe,legacyBackup,existed);
         if(File.Exists(legacyBackup))throw new IOException("Backup do acesso anterior já existe.");
         // Copying with overwrite false means an unexpected file at the legacy path fails rather
         // than being replaced.
-        try{if(existed){File.Move(legacyExe,legacyBackup);lt.oldMoved=true;}File.Copy(launcher,legacyExe,false);return lt;}catch{lt.Rollback();throw;}
+        try{if(existed){File.Move(legacyExe,legacyBackup);transition.oldMoved=true;}File.Copy(launcher,legacyExe,false);return transition;}catch{transition.Rollback();throw;}
     }
     /// <summary>
     /// The copied launcher is deleted only when it replaced a moved original or the path was empty
     /// before, and the original is moved back only if it was moved.
     /// </summary>
     internal void Rollback(){if((oldMoved||!existed)&&File.Exists(target))File.Delete(target);if(oldMoved&&File.Exists(backup)){File.Move(backup,target);oldMoved=false;}}
-    internal static bool SelfTest(){string d=Path.Combine(Path.GetTempPath(),"fp-legacy-switch-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(d);string oldExe=Path.Combine(d,"BelteNex.exe"),launcher=Path.Combine(d,"launcher.exe");File.WriteAllText(oldExe,"old synthetic application");File.WriteAllText(launcher,"new synthetic launcher");var t=ApplyFiles(d,launcher,"test");if(File.ReadAllText(oldExe)!="new synthetic launcher")throw new Exception("Acesso antigo não foi redirecionado");t.Rollback();if(File.ReadAllText(oldExe)!="old synthetic application")throw new Exception("Reversão do acesso antigo falhou");return true;}
+    internal static bool SelfTest(){string folder=Path.Combine(Path.GetTempPath(),"fp-legacy-switch-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(folder);string oldExe=Path.Combine(folder,"BelteNex.exe"),launcher=Path.Combine(folder,"launcher.exe");File.WriteAllText(oldExe,"old synthetic application");File.WriteAllText(launcher,"new synthetic launcher");var transition=ApplyFiles(folder,launcher,"test");if(File.ReadAllText(oldExe)!="new synthetic launcher")throw new Exception("Acesso antigo não foi redirecionado");transition.Rollback();if(File.ReadAllText(oldExe)!="old synthetic application")throw new Exception("Reversão do acesso antigo falhou");return true;}
 }
