@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 internal static class CorelLaunch
 {
-    private const string Docker = "7f6c3da1-a0cb-4bbc-a90a-d06e37c9d871";
+    private const string DockerId = "7f6c3da1-a0cb-4bbc-a90a-d06e37c9d871";
     [DllImport("ole32.dll", PreserveSig = false)]
     private static extern void CLSIDFromProgID([MarshalAs(UnmanagedType.LPWStr)] string name, out Guid id);
     [DllImport("oleaut32.dll", PreserveSig = false)]
@@ -78,10 +78,10 @@ internal static class CorelLaunch
                         // another instance's object is released so the next poll looks again.
                         if ((long)corel.AppWindow.Handle == process.MainWindowHandle.ToInt64())
                         {
-                            corel.FrameWork.ShowDocker(Docker);
+                            corel.FrameWork.ShowDocker(DockerId);
                             // Success requires the panel to be visible, not just the show call to
                             // return.
-                            if (corel.FrameWork.IsDockerVisible(Docker)) return true;
+                            if (corel.FrameWork.IsDockerVisible(DockerId)) return true;
                         }
                         else
                         {
