@@ -42,6 +42,6 @@ namespace BelteNex.Laboratorio {
         /// Every pass first resets each name to its default, so a name dropped from the dictionary
         /// stops applying.
         /// </summary>
-        public static void ApplyNames(IDictionary names) { foreach (var t in All) { t.Name = t.DefaultName; if (names != null && names.Contains(t.Id)) { string n = Convert.ToString(names[t.Id]).Trim(); if (n.Length > 0 && n.Length <= 50 && n.IndexOfAny(new[] { '\r', '\n', '\t', '<', '>' }) < 0) t.Name = n; } } }
+        public static void ApplyNames(IDictionary names) { foreach (var tool in All) { tool.Name = tool.DefaultName; if (names != null && names.Contains(tool.Id)) { string name = Convert.ToString(names[tool.Id]).Trim(); if (name.Length > 0 && name.Length <= 50 && name.IndexOfAny(new[] { '\r', '\n', '\t', '<', '>' }) < 0) tool.Name = name; } } }
     }
 }

@@ -29,7 +29,7 @@ namespace BelteNex.Laboratorio {
             var start = new ProcessStartInfo(Path.Combine(root, "worker-bin", "BelteNex.Lab.Worker.exe"), "\""+path+"\"") { UseShellExecute=false, CreateNoWindow=true, WorkingDirectory=root, RedirectStandardInput=credentials!=null };
             // Credentials go only through standard input, which is redirected only when
             // credentials are given; closing it signals end of input.
-            using(var p=Process.Start(start)) { if(credentials!=null) { await p.StandardInput.WriteAsync(serializer.Serialize(credentials)); p.StandardInput.Close(); } await Task.Run(()=>p.WaitForExit()); if(!File.Exists(path+".response")) throw new InvalidOperationException("O motor de produção encerrou sem resposta. Consulte o suporte."); }
+            using(var worker=Process.Start(start)) { if(credentials!=null) { await worker.StandardInput.WriteAsync(serializer.Serialize(credentials)); worker.StandardInput.Close(); } await Task.Run(()=>worker.WaitForExit()); if(!File.Exists(path+".response")) throw new InvalidOperationException("O motor de produção encerrou sem resposta. Consulte o suporte."); }
             var response=serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(path+".response")); File.Delete(path); File.Delete(path+".response");
             // A response with Ok false becomes an exception carrying the worker's message.
             if(!Convert.ToBoolean(response["Ok"])) throw new InvalidOperationException(Convert.ToString(response["Message"])); return response;
@@ -38,6 +38,6 @@ namespace BelteNex.Laboratorio {
         /// Deletes the session file only if it still holds this GUID, so another session's file is
         /// left alone.
         /// </summary>
-        public void Dispose() { if(cookie!=0) { RevokeActiveObject(cookie, IntPtr.Zero); cookie=0; try { var f=RuntimePaths.SessionFile; if(File.Exists(f) && File.ReadAllText(f)==guid.ToString()) File.Delete(f); } catch {} } }
+        public void Dispose() { if(cookie!=0) { RevokeActiveObject(cookie, IntPtr.Zero); cookie=0; try { var sessionFile=RuntimePaths.SessionFile; if(File.Exists(sessionFile) && File.ReadAllText(sessionFile)==guid.ToString()) File.Delete(sessionFile); } catch {} } }
     }
 }
