@@ -161,14 +161,14 @@ internal static class CorelInterop
         Type documentType = corelAssembly.GetType("Corel.Interop.VGCore.IVGDocument", true)!;
         // Uses Export instead of ExportEx but passes the same filter, range and options, so both
         // PDF paths keep colour profiles off.
-        object exportMethod = documentType.GetMethod("Export") ?? throw new MissingMethodException("Corel Export method not found.");
-        ParameterInfo[] parameters = ((MethodInfo)exportMethod).GetParameters();
+        MethodInfo exportMethod = documentType.GetMethod("Export") ?? throw new MissingMethodException("Corel Export method not found.");
+        ParameterInfo[] parameters = exportMethod.GetParameters();
         dynamic exportOptions = app.CreateStructExportOptions();
         exportOptions.UseColorProfile = false;
 
         try
         {
-            ((MethodInfo)exportMethod).Invoke(document, new object[]
+            exportMethod.Invoke(document, new object[]
             {
                 file,
                 Enum.ToObject(parameters[1].ParameterType, 1333),
@@ -260,8 +260,8 @@ internal static class CorelInterop
         int major = Convert.ToInt32(app.VersionMajor);
         Assembly corelAssembly = LoadForVersion(major);
         Type documentType = corelAssembly.GetType("Corel.Interop.VGCore.IVGDocument", true)!;
-        object method = documentType.GetMethod("ExportBitmap") ?? throw new MissingMethodException("Corel ExportBitmap method not found.");
-        var parameters = ((MethodInfo)method).GetParameters();
+        MethodInfo method = documentType.GetMethod("ExportBitmap") ?? throw new MissingMethodException("Corel ExportBitmap method not found.");
+        var parameters = method.GetParameters();
         // Any format other than Tiff, including the Jpeg default, uses the JPEG filter.
         int filter = format == ProductionFormat.Tiff ? 772 : 774; // Corel cdrTIF / cdrJPEG
 
@@ -287,7 +287,7 @@ internal static class CorelInterop
 
         try
         {
-            return ((MethodInfo)method).Invoke(document, args)!;
+            return method.Invoke(document, args)!;
         }
         catch (TargetInvocationException exception) when (exception.InnerException is not null)
         {
