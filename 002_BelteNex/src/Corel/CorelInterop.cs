@@ -220,7 +220,7 @@ internal static class CorelInterop
             // A string value is only ever used to pick an enum member whose name mentions X1 or
             // PDFX; if none matches, or the property is not an enum, the property is left
             // untouched.
-            if (value is string s && pi.PropertyType != typeof(string))
+            if (value is string && pi.PropertyType != typeof(string))
             {
                 if (pi.PropertyType.IsEnum)
                 {
