@@ -36,8 +36,8 @@ internal static class Program
             JobOptions? logged = null;
             try
             {
-                var root = Path.GetFullPath(requestPath);
-                using var request = JsonDocument.Parse(File.ReadAllText(root));
+                var requestFile = Path.GetFullPath(requestPath);
+                using var request = JsonDocument.Parse(File.ReadAllText(requestFile));
                 var action = request.RootElement.GetProperty("action").GetString();
                 // On-demand module actions skip option parsing, licensing and CorelDRAW entirely.
                 if (action is ("ondemand-toggle" or "ondemand-finalize"))
@@ -56,7 +56,7 @@ internal static class Program
                         if (!file.StartsWith(Path.Combine(VisionPaths.Store, "requests") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(file)) throw new InvalidOperationException("Arquivo de pacote substituído ou movido.");
                         module.FinalizePackageAfterConfirmation(File.Exists(file), r => output = r);
                     }
-                    File.WriteAllBytes(root + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = true, Message = "Concluído.", Output = output }));
+                    File.WriteAllBytes(requestFile + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = true, Message = "Concluído.", Output = output }));
                     context.ExitThread();
                     return;
                 }
@@ -76,8 +76,8 @@ internal static class Program
                 Validate(options, action!);
                 var sessionId = request.RootElement.GetProperty("session").GetGuid();
                 var journal = new ExportJournal();
-                var equipmentId = request.RootElement.TryGetProperty("equipmentId", out var e) ? e.GetString() : null;
-                var equipmentType = request.RootElement.TryGetProperty("equipmentType", out var t) ? t.GetString() : null;
+                var equipmentId = request.RootElement.TryGetProperty("equipmentId", out var equipmentIdElement) ? equipmentIdElement.GetString() : null;
+                var equipmentType = request.RootElement.TryGetProperty("equipmentType", out var equipmentTypeElement) ? equipmentTypeElement.GetString() : null;
 
                 // Attaches to the CorelDRAW host the add-on registered in the running object table
                 // under the session GUID. With PreserveSig false, a failure HRESULT is thrown as an
@@ -90,7 +90,7 @@ internal static class Program
                 // journaled as it happens.
                 var result = await Task.Run(() => OnDemandRunner.Run(action!, options, corel, sessionId, (file, w, h, o) => journal.Record(file, w, h, o, equipmentId, equipmentType)));
                 // The answer the add-on waits for is written beside the request as <request>.response.
-                File.WriteAllBytes(root + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = true, result.Message, Output = result.OutputPath }));
+                File.WriteAllBytes(requestFile + ".response", JsonSerializer.SerializeToUtf8Bytes(new { Ok = true, result.Message, Output = result.OutputPath }));
                 output = result.OutputPath;
                 // For "create", the final document is journaled after the response file is written.
                 if (action == "create" && result.OutputPath != null) journal.Record(result.OutputPath, result.WidthCentimeters, result.HeightCentimeters, options, equipmentId, equipmentType);
