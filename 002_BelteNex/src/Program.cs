@@ -128,7 +128,7 @@ internal static class Program
             FabricUseAi: option.GetProperty("FabricUseAi").GetBoolean(), FabricShrinkCompensation: option.GetProperty("FabricShrinkCompensation").GetBoolean(), FabricExtraCentimeters: option.GetProperty("FabricExtraCentimeters").GetDouble(),
             FabricSideExtraCentimeters: option.GetProperty("FabricSideExtraCentimeters").GetDouble(),
             LonaPanelize: option.GetProperty("LonaPanelize").GetBoolean(), LonaPanelSizeCentimeters: option.GetProperty("LonaPanelSizeCentimeters").GetDouble(), LonaPanelOverlapCentimeters: option.GetProperty("LonaPanelOverlapCentimeters").GetDouble(),
-            GrommetSpacingCentimeters: option.TryGetProperty("GrommetSpacingCentimeters", out var s) ? s.GetDouble() : 30, GrommetEdgeOffsetCentimeters: option.TryGetProperty("GrommetEdgeOffsetCentimeters", out var o) ? o.GetDouble() : 2,
+            GrommetSpacingCentimeters: option.TryGetProperty("GrommetSpacingCentimeters", out var grommetSpacing) ? grommetSpacing.GetDouble() : 30, GrommetEdgeOffsetCentimeters: option.TryGetProperty("GrommetEdgeOffsetCentimeters", out var grommetEdgeOffset) ? grommetEdgeOffset.GetDouble() : 2,
             CutTableGeneratePrint: option.TryGetProperty("CutTableGeneratePrint", out var printTable) ? printTable.GetBoolean() : true,
             CutTableGenerateDxf: option.TryGetProperty("CutTableGenerateDxf", out var dxfTable) ? dxfTable.GetBoolean() : false,
             CutTableFinish: option.TryGetProperty("CutTableFinish", out var finish) ? (ProductType)finish.GetInt32() : ProductType.Adesivo,
@@ -164,34 +164,34 @@ internal static class Program
     /// Validation rules run in this order, and the first failure wins. Fabric options and cut-table
     /// jobs are always rejected here.
     /// </summary>
-    private static void Validate(JobOptions o, string action)
+    private static void Validate(JobOptions options, string action)
     {
-        if ((o.FabricUseAi || o.FabricShrinkCompensation || o.MaterialName?.Contains("tecido", StringComparison.OrdinalIgnoreCase) == true))
+        if ((options.FabricUseAi || options.FabricShrinkCompensation || options.MaterialName?.Contains("tecido", StringComparison.OrdinalIgnoreCase) == true))
             throw new InvalidOperationException("Tecido não faz parte desta ferramenta.");
-        if (o.Product == ProductType.MesaCorte) throw new InvalidOperationException("Mesa de corte não faz parte desta versão de comunicação.");
+        if (options.Product == ProductType.MesaCorte) throw new InvalidOperationException("Mesa de corte não faz parte desta versão de comunicação.");
         // Called only for its throw on products that have no feature.
-        _ = OperationAccess.Feature(o);
-        if (string.IsNullOrWhiteSpace(o.OrderNumber) || o.OrderNumber.Length > 80 || o.OrderNumber.Any(char.IsControl))
+        _ = OperationAccess.Feature(options);
+        if (string.IsNullOrWhiteSpace(options.OrderNumber) || options.OrderNumber.Length > 80 || options.OrderNumber.Any(char.IsControl))
             throw new InvalidOperationException("Informe um pedido válido de até 80 caracteres.");
-        if (o.Quantity < 1 || o.Quantity > 10000) throw new InvalidOperationException("Quantidade inválida.");
-        if (double.IsNaN(o.BleedCentimeters) || double.IsInfinity(o.BleedCentimeters) || o.BleedCentimeters < 0 || o.BleedCentimeters > 100) throw new InvalidOperationException("Área de acabamento: 0 a 100 cm.");
-        if (o.Dpi is < 36 or > 1200) throw new InvalidOperationException("Resolução: 36 a 1200 DPI.");
-        if (o.FabricExtraCentimeters < 0 || o.FabricSideExtraCentimeters < 0 || o.FabricExtraCentimeters > 100 || o.FabricSideExtraCentimeters > 100) throw new InvalidOperationException("Compensação: 0 a 100 cm.");
+        if (options.Quantity < 1 || options.Quantity > 10000) throw new InvalidOperationException("Quantidade inválida.");
+        if (double.IsNaN(options.BleedCentimeters) || double.IsInfinity(options.BleedCentimeters) || options.BleedCentimeters < 0 || options.BleedCentimeters > 100) throw new InvalidOperationException("Área de acabamento: 0 a 100 cm.");
+        if (options.Dpi is < 36 or > 1200) throw new InvalidOperationException("Resolução: 36 a 1200 DPI.");
+        if (options.FabricExtraCentimeters < 0 || options.FabricSideExtraCentimeters < 0 || options.FabricExtraCentimeters > 100 || options.FabricSideExtraCentimeters > 100) throw new InvalidOperationException("Compensação: 0 a 100 cm.");
         // Missing bleed overrides count as 0. Each distance must be finite and fall between 0 and
         // 100000.
-        double[] distances = [o.GrommetSpacingCentimeters, o.GrommetEdgeOffsetCentimeters, o.HorizontalBleedCentimeters ?? 0, o.VerticalBleedCentimeters ?? 0, o.LonaPanelSizeCentimeters, o.LonaPanelOverlapCentimeters, o.MaterialWidthCentimeters, o.NestingGapCentimeters, o.NestingVerticalGapCentimeters, o.RegistrationMarkDiameterMillimeters];
+        double[] distances = [options.GrommetSpacingCentimeters, options.GrommetEdgeOffsetCentimeters, options.HorizontalBleedCentimeters ?? 0, options.VerticalBleedCentimeters ?? 0, options.LonaPanelSizeCentimeters, options.LonaPanelOverlapCentimeters, options.MaterialWidthCentimeters, options.NestingGapCentimeters, options.NestingVerticalGapCentimeters, options.RegistrationMarkDiameterMillimeters];
         if (distances.Any(v => double.IsNaN(v) || double.IsInfinity(v) || v < 0 || v > 100000)) throw new InvalidOperationException("Medidas inválidas para o fechamento.");
         // With panelizing, a 100 cm part allows an overlap of at most 99.x cm. Overlap equal to
         // the part size is rejected.
-        if (o.LonaPanelize && (o.LonaPanelSizeCentimeters <= 0 || o.LonaPanelOverlapCentimeters >= o.LonaPanelSizeCentimeters))
+        if (options.LonaPanelize && (options.LonaPanelSizeCentimeters <= 0 || options.LonaPanelOverlapCentimeters >= options.LonaPanelSizeCentimeters))
             throw new InvalidOperationException("A sobreposição deve ser menor que o tamanho da parte.");
-        if (o.Product == ProductType.MesaCorte && !o.CutTableGeneratePrint && !o.CutTableGenerateDxf)
+        if (options.Product == ProductType.MesaCorte && !options.CutTableGeneratePrint && !options.CutTableGenerateDxf)
             throw new InvalidOperationException("Escolha impressão ou DXF para a mesa de corte.");
-        if (o.Product == ProductType.MesaCorte && o.CutTableGenerateDxf && (string.IsNullOrWhiteSpace(o.CutDxfFolder) || !Path.IsPathRooted(o.CutDxfFolder)))
+        if (options.Product == ProductType.MesaCorte && options.CutTableGenerateDxf && (string.IsNullOrWhiteSpace(options.CutDxfFolder) || !Path.IsPathRooted(options.CutDxfFolder)))
             throw new InvalidOperationException("Escolha a pasta local dos arquivos DXF.");
-        if (string.IsNullOrWhiteSpace(o.MaterialName)) throw new InvalidOperationException("Escolha a mídia da impressão.");
+        if (string.IsNullOrWhiteSpace(options.MaterialName)) throw new InvalidOperationException("Escolha a mídia da impressão.");
         // Only the export action requires a fully qualified output folder.
-        if (action == "export" && (string.IsNullOrWhiteSpace(o.ExportFolder) || !Path.IsPathRooted(o.ExportFolder)))
+        if (action == "export" && (string.IsNullOrWhiteSpace(options.ExportFolder) || !Path.IsPathRooted(options.ExportFolder)))
             throw new InvalidOperationException("Escolha uma pasta de saída com caminho completo.");
     }
 }
