@@ -41,9 +41,9 @@ internal sealed class ExportJournal
     /// </summary>
     public static string AccountFor(StoredLicense stored) => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(stored.Email.Trim().ToLowerInvariant() + "\n" + stored.Key)));
 
-    public void Record(string file, double widthCm, double heightCm, JobOptions o, string equipmentId, string equipmentType)
+    public void Record(string file, double widthCm, double heightCm, JobOptions options, string equipmentId, string equipmentType)
     {
-        if (string.IsNullOrWhiteSpace(o.MaterialName))
+        if (string.IsNullOrWhiteSpace(options.MaterialName))
             throw new InvalidOperationException("Mídia obrigatória para registrar a exportação.");
         var info = new FileInfo(file);
         if (!info.Exists || info.Length == 0) throw new IOException("Arquivo exportado ausente ou vazio.");
@@ -51,12 +51,12 @@ internal sealed class ExportJournal
         var sha = Convert.ToHexString(SHA256.HashData(stream));
         // XBanner is recorded as "lona" and a panelized Lona as "adesivo"; every other product
         // uses its enum name in lower case.
-        var product = o.Product == ProductType.XBanner ? "lona"
-            : o.Product == ProductType.Lona && o.LonaPanelize ? "adesivo"
-            : o.Product.ToString().ToLowerInvariant();
+        var product = options.Product == ProductType.XBanner ? "lona"
+            : options.Product == ProductType.Lona && options.LonaPanelize ? "adesivo"
+            : options.Product.ToString().ToLowerInvariant();
         var receipt = new ExportReceipt(Guid.NewGuid(), account, Path.GetFullPath(file), sha, info.Length,
-            DateTimeOffset.UtcNow, o.OrderNumber, product, o.FinishDisplayName ?? o.Product.ToString(), o.MaterialName.Trim(),
-            o.CopyTotal > 1 ? 1 : o.Quantity, equipmentId, o.EquipmentName, equipmentType, widthCm, heightCm, o.OutputFormat.ToString(), o.Dpi);
+            DateTimeOffset.UtcNow, options.OrderNumber, product, options.FinishDisplayName ?? options.Product.ToString(), options.MaterialName.Trim(),
+            options.CopyTotal > 1 ? 1 : options.Quantity, equipmentId, options.EquipmentName, equipmentType, widthCm, heightCm, options.OutputFormat.ToString(), options.Dpi);
         Save(receipt);
     }
 
