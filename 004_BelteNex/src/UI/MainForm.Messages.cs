@@ -6,7 +6,7 @@ namespace BelteNex.UI;
 
 /// <summary>
 /// Start-up sequence and the messages/ads popup. The Load steps and ShowAdvertisementAsync come
-/// from MainForm.5.cs, which is another form and stays out of the build.
+/// from MainForm.PayrollLayout.cs, which is another form and stays out of the build.
 /// </summary>
 internal sealed partial class MainForm : Form
 {
