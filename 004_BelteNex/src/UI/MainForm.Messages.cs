@@ -5,8 +5,7 @@ using BelteNex.Licensing;
 namespace BelteNex.UI;
 
 /// <summary>
-/// Start-up sequence and the messages/ads popup. The Load steps and ShowAdvertisementAsync come
-/// from MainForm.PayrollLayout.cs, which is another form and stays out of the build.
+/// Start-up sequence and the messages/ads popup.
 /// </summary>
 internal sealed partial class MainForm : Form
 {

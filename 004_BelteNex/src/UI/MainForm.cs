@@ -176,8 +176,8 @@ sealed partial class MainForm : Form
     private readonly Label _newsCount = new() { Text = "1", AutoSize = false, Width = 26, Height = 20, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.White, BackColor = Color.Crimson, Cursor = Cursors.Hand };
     private List<InAppAd> _advertisements = new();
     /// <summary>
-    /// 69 cm is the default for the smaller side of a standard faixa. Where it is used and whether
-    /// it is changed cannot be seen in this constructor.
+    /// 69 cm is the default for the smaller side of a standard faixa; the faixa export rule dialog
+    /// and the saved production preferences change it.
     /// </summary>
     private decimal _faixaStandardMinorSide = 69m;
 
