@@ -69,7 +69,7 @@ sealed partial class MainForm : Form
         // Clearing the key forces the next suggestion to be recalculated with the new rule, rather
         // than being skipped as already shown.
         _lastSizeSuggestionKey = null;
-        if (SelectedProduct == BelteNex.Corel.ProductType.Faixa) TrySuggestFinalSizeFromDocumentName();
+        if (SelectedProduct == ProductType.Faixa) TrySuggestFinalSizeFromDocumentName();
     }
 
     void UpdateFaixaExportSettingsText()
@@ -230,7 +230,7 @@ sealed partial class MainForm : Form
             // Yields once so the progress text can paint before the synchronous call, which blocks
             // the UI thread.
             await Task.Yield();
-            _corel.ApplyCutContour(CreateOptions(BelteNex.Corel.ProductType.Etiqueta, false));
+            _corel.ApplyCutContour(CreateOptions(ProductType.Etiqueta, false));
             SetProgress(100, "Faca aplicada");
             MessageBox.Show("Faca de corte aplicada ao redor da silhueta selecionada.", "Corte de contorno", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
@@ -260,7 +260,7 @@ sealed partial class MainForm : Form
             if (!entitlement.Allowed) { MessageBox.Show(entitlement.Message, "Licença", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             SetProgress(45, "Preparando exportação...");
             await Task.Yield();
-            var files = _corel.ExportPreparedLabel(CreateOptions(BelteNex.Corel.ProductType.Etiqueta, false));
+            var files = _corel.ExportPreparedLabel(CreateOptions(ProductType.Etiqueta, false));
             SetProgress(100, "Exportação concluída");
             MessageBox.Show("Exportação concluída.\n\n" + files, "Corte de contorno", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
@@ -277,7 +277,7 @@ sealed partial class MainForm : Form
     {
         // Lona outside cut-table mode takes the finish action first. The visual preview check
         // comes second, and contour export is the fallback.
-        if (SelectedProduct == BelteNex.Corel.ProductType.Lona && !IsCutTableMode)
+        if (SelectedProduct == ProductType.Lona && !IsCutTableMode)
         {
             ApplyLonaFinishClick(sender, e);
         }
@@ -330,7 +330,7 @@ sealed partial class MainForm : Form
                 // OCR lines get negative ids counting down from -1000, so each has a distinct id
                 // that stays apart from editable text items when issues are traced back to their
                 // source.
-                var visualItems = visual.Lines.Select((line, index) => new BelteNex.Corel.CorelTextItem(-1000 - index, line));
+                var visualItems = visual.Lines.Select((line, index) => new CorelTextItem(-1000 - index, line));
                 // Words already flagged in editable text are not reported again from OCR. The
                 // comparison ignores case, so "Banner" and "banner" count as one issue, and the
                 // editable-text entry is the one kept.
