@@ -78,16 +78,16 @@ internal sealed class EnvironmentChoiceForm : Form
             try { Process.Start(new ProcessStartInfo(upgradeUrl) { UseShellExecute = true }); } catch { }
         };
 
-        var footer = new Panel { Dock = DockStyle.Fill, Padding = new Padding(24, 8, 24, 18) };
+        var choices = new Panel { Dock = DockStyle.Fill, Padding = new Padding(24, 8, 24, 18) };
         // Top-docked controls stack in reverse order of adding, so visual, added last, ends up on
         // top, then a spacer, textile, a spacer and upgrade.
-        footer.Controls.Add(upgrade);
-        footer.Controls.Add(new Panel { Height = 12, Dock = DockStyle.Top });
-        footer.Controls.Add(textile);
-        footer.Controls.Add(new Panel { Height = 12, Dock = DockStyle.Top });
-        footer.Controls.Add(visual);
-        Controls.Add(footer);
-        // The title is added after the Fill footer so that it docks first and the footer fills
+        choices.Controls.Add(upgrade);
+        choices.Controls.Add(new Panel { Height = 12, Dock = DockStyle.Top });
+        choices.Controls.Add(textile);
+        choices.Controls.Add(new Panel { Height = 12, Dock = DockStyle.Top });
+        choices.Controls.Add(visual);
+        Controls.Add(choices);
+        // The title is added after the Fill panel so that it docks first and the panel fills
         // only the space below it.
         Controls.Add(title);
         // Enter chooses Visual.
