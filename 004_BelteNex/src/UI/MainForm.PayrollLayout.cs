@@ -143,14 +143,14 @@ internal sealed partial class MainForm : Form
     /// Static so field initializers can call it. Every button shares the header colours and an 11pt
     /// bold font, and the caller's handler is attached once.
     /// </summary>
-    private static Button Button(string text, Image? icon, Point p, Size s, EventHandler a)
+    private static Button Button(string text, Image? icon, Point location, Size size, EventHandler click)
     {
-        var b = new Button
+        var button = new Button
         {
-            Text = text, Image = icon, Bounds = new Rectangle(p, s), ImageAlign = ContentAlignment.MiddleLeft, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.FromArgb(33, 42, 76), ForeColor = Color.White, Cursor = Cursors.Hand, FlatStyle = FlatStyle.Flat, Padding = new Padding(8, 0, 8, 0), Font = new Font(SystemFonts.DefaultFont.FontFamily, 11, FontStyle.Bold)
+            Text = text, Image = icon, Bounds = new Rectangle(location, size), ImageAlign = ContentAlignment.MiddleLeft, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.FromArgb(33, 42, 76), ForeColor = Color.White, Cursor = Cursors.Hand, FlatStyle = FlatStyle.Flat, Padding = new Padding(8, 0, 8, 0), Font = new Font(SystemFonts.DefaultFont.FontFamily, 11, FontStyle.Bold)
         };
-        b.Click += a;
-        return b;
+        button.Click += click;
+        return button;
     }
 
     private void Nav()
@@ -167,7 +167,7 @@ internal sealed partial class MainForm : Form
 
     private Control Banner()
     {
-        _role = Text1(); _licenseLabel = Text2(); _customer = Text3(); _registered = Text4(); _cpu = Text5(); _version = Text6();
+        _role = RoleLabel(); _licenseLabel = LicenseLabel(); _customer = CustomerLabel(); _registered = RegisteredLabel(); _cpu = CpuLabel(); _version = VersionLabel();
         _banner = new PictureBox { Anchor = AnchorStyles.None, SizeMode = PictureBoxSizeMode.StretchImage, BackColor = Color.White };
         _ad.BackColor = Color.White; _ad.ForeColor = Color.DimGray; _ad.FlatStyle = FlatStyle.Flat; _ad.Cursor = Cursors.Hand;
         _ad.Anchor = AnchorStyles.None;
@@ -178,11 +178,11 @@ internal sealed partial class MainForm : Form
         _adBanner.Image = PlaceholderImage;
         // The label timer keeps the default interval of 100 ms. These timers are never stopped or
         // disposed here, so they live as long as the form.
-        Timer t = new() { Interval = 4500 }; t.Tick += ChangeAd; t.Start(); Timer label = new() { Enabled = true }; label.Tick += (_, _) => UpdateLabels();
+        Timer adTimer = new() { Interval = 4500 }; adTimer.Tick += ChangeAd; adTimer.Start(); Timer labelTimer = new() { Enabled = true }; labelTimer.Tick += (_, _) => UpdateLabels();
         _adSurface.Controls.Add(_ad);
         _adSurface.Controls.Add(_adBanner);
         // Twelve equal columns. Each row's spans add to 12: 2 + 7 + 3.
-        var panel = new TableLayoutPanel { Dock = DockStyle.Top, Height = PanelW(205), BackColor = Color.White, ColumnCount = 12 };
+        var panel = new TableLayoutPanel { Dock = DockStyle.Top, Height = Scaled(205), BackColor = Color.White, ColumnCount = 12 };
         for (var i = 0; i < 12; i++) panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / 12f));
         panel.Controls.Add(_role, 0, 0); panel.SetColumnSpan(_role, 2); panel.Controls.Add(_customer, 2, 0); panel.SetColumnSpan(_customer, 7);
         panel.Controls.Add(_version, 9, 0); panel.SetColumnSpan(_version, 3);
@@ -192,19 +192,19 @@ internal sealed partial class MainForm : Form
         return panel;
     }
 
-    private Label Text1(params string[] items) => Text(items.Length > 0 ? items : new[] { Environment.MachineName });
+    private Label RoleLabel(params string[] items) => InfoLabel(items.Length > 0 ? items : new[] { Environment.MachineName });
 
-    private Label Text(params string[] items)
+    private Label InfoLabel(params string[] items)
     {
-        var l = new NativeLabel { AutoEllipsis = true, Font = new Font(SystemFonts.DefaultFont.FontFamily, PanelW(9f), FontStyle.Bold), ForeColor = Color.FromArgb(98, 103, 108), Padding = new Padding(PanelW(6), PanelW(4), PanelW(6), PanelW(4)), Text = string.Join("\n", items), TextAlign = ContentAlignment.TopCenter };
-        if (items.Length == 1) l.Text = items[0]; if (items.Length == 2) l.Text = $"{items[0]}\n{items[1]}"; return l;
+        var label = new NativeLabel { AutoEllipsis = true, Font = new Font(SystemFonts.DefaultFont.FontFamily, Scaled(9f), FontStyle.Bold), ForeColor = Color.FromArgb(98, 103, 108), Padding = new Padding(Scaled(6), Scaled(4), Scaled(6), Scaled(4)), Text = string.Join("\n", items), TextAlign = ContentAlignment.TopCenter };
+        if (items.Length == 1) label.Text = items[0]; if (items.Length == 2) label.Text = $"{items[0]}\n{items[1]}"; return label;
     }
 
-    private Label Text2() => Text(Environment.MachineName);
-    private Label Text3() => Text(FixedLabel?.Text ?? _settings.Customer, "");
-    private Label Text4() => Text(LicenseRegistryValues(HardwareSerialNumber()).Split('/')[0], LicenseRegistryValues(HardwareSerialNumber()).Split('/')[1]);
-    private Label Text5() => Text("ESN: " + HardwareSerialNumber());
-    private Label Text6() { var l = Text("Versão " + AppVersion.Current); l.AutoEllipsis = false; l.AutoSize = false; l.Font = new Font(SystemFonts.DefaultFont.FontFamily, PanelW(9.5f), FontStyle.Bold); l.ForeColor = Color.Black; l.Padding = new Padding(PanelW(10), PanelW(9), PanelW(10), PanelW(9)); l.TextAlign = ContentAlignment.TopCenter; l.UseCompatibleTextRendering = true; l.Height = PanelW(56); return l; }
+    private Label LicenseLabel() => InfoLabel(Environment.MachineName);
+    private Label CustomerLabel() => InfoLabel(FixedLabel?.Text ?? _settings.Customer, "");
+    private Label RegisteredLabel() => InfoLabel(LicenseRegistryValues(HardwareSerialNumber()).Split('/')[0], LicenseRegistryValues(HardwareSerialNumber()).Split('/')[1]);
+    private Label CpuLabel() => InfoLabel("ESN: " + HardwareSerialNumber());
+    private Label VersionLabel() { var label = InfoLabel("Versão " + AppVersion.Current); label.AutoEllipsis = false; label.AutoSize = false; label.Font = new Font(SystemFonts.DefaultFont.FontFamily, Scaled(9.5f), FontStyle.Bold); label.ForeColor = Color.Black; label.Padding = new Padding(Scaled(10), Scaled(9), Scaled(10), Scaled(9)); label.TextAlign = ContentAlignment.TopCenter; label.UseCompatibleTextRendering = true; label.Height = Scaled(56); return label; }
 
     /// <summary>
     /// Scales a design size measured against a 1360x720 client area, using the tighter of the two
@@ -212,7 +212,7 @@ internal sealed partial class MainForm : Form
     /// value is computed at call time, so controls built before the final resize keep the earlier
     /// scale.
     /// </summary>
-    private int PanelW(int value) => Convert.ToInt32(value * Math.Min((double)ClientSize.Width / 1360d, (double)ClientSize.Height / 720d));
+    private int Scaled(int value) => Convert.ToInt32(value * Math.Min((double)ClientSize.Width / 1360d, (double)ClientSize.Height / 720d));
 
     private Control Footer()
     {
@@ -230,24 +230,24 @@ internal sealed partial class MainForm : Form
     /// Colour strings are parsed as base-16 ints and handed to FromArgb. Eight hex digits above
     /// 7FFFFFFF come back negative, which FromArgb still accepts as ARGB.
     /// </summary>
-    private void PaintSectionGradient(Graphics g, Rectangle r, string start, string end, int angle = 0)
+    private void PaintSectionGradient(Graphics graphics, Rectangle bounds, string start, string end, int angle = 0)
     {
-        using var brush = new LinearGradientBrush(r, Color.FromArgb(Convert.ToInt32(start.TrimStart('#'), 16)), Color.FromArgb(Convert.ToInt32(end.TrimStart('#'), 16)), angle);
-        g.FillRectangle(brush, r);
+        using var brush = new LinearGradientBrush(bounds, Color.FromArgb(Convert.ToInt32(start.TrimStart('#'), 16)), Color.FromArgb(Convert.ToInt32(end.TrimStart('#'), 16)), angle);
+        graphics.FillRectangle(brush, bounds);
     }
 
     /// <summary>
     /// Returns a deferred opener. Nothing is built until a menu item is clicked, and the sizes are
     /// scaled at that moment.
     /// </summary>
-    private Func<string> Tela(string title, string informacoes, Image icon) => () => Go(() => new FeatureForm(title, informacoes, PanelW(500), PanelW(360), icon), FormState.Child);
+    private Func<string> Tela(string title, string informacoes, Image icon) => () => Go(() => new FeatureForm(title, informacoes, Scaled(500), Scaled(360), icon), FormState.Child);
 
     private Func<string> Modulo(string title, (string, Func<string>)[] items, Image icon) => () => Go(() =>
     {
         // Height grows by one scaled 70 px row per item above a 190 px base, and never drops below
         // the scaled 360.
-        var screen = new FeatureForm(title, string.Join("\n", items.Select(x => x.Item1))) { Icon = Icon.FromHandle(new Bitmap(Images.Logo!).GetHicon()), Size = new Size(PanelW(500), Math.Max(PanelW(360), 190 + items.Length * PanelW(70))), MinimumSize = new Size(0, PanelW(360)) };
-        foreach (var item in items) { var b = Button(item.Item1, icon, Point.Empty, new Size(PanelW(375), PanelW(64)), (_, _) => { var result = item.Item2(); if (!string.IsNullOrEmpty(result)) MessageBox.Show(result); }); screen.Controls.Add(b); }
+        var screen = new FeatureForm(title, string.Join("\n", items.Select(x => x.Item1))) { Icon = Icon.FromHandle(new Bitmap(Images.Logo!).GetHicon()), Size = new Size(Scaled(500), Math.Max(Scaled(360), 190 + items.Length * Scaled(70))), MinimumSize = new Size(0, Scaled(360)) };
+        foreach (var item in items) { var button = Button(item.Item1, icon, Point.Empty, new Size(Scaled(375), Scaled(64)), (_, _) => { var result = item.Item2(); if (!string.IsNullOrEmpty(result)) MessageBox.Show(result); }); screen.Controls.Add(button); }
         return screen;
     }, FormState.Child);
 
