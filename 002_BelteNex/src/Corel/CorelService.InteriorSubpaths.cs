@@ -12,29 +12,29 @@ internal sealed partial class CorelService
         {
             try
             {
-                dynamic S = shape.Curve.SubPaths;
-                var qc = Convert.ToInt32(S.Count);
+                dynamic subPaths = shape.Curve.SubPaths;
+                var count = Convert.ToInt32(subPaths.Count);
                 // With zero or one sub-path there is no hole to remove.
-                if (qc <= 1) return;
+                if (count <= 1) return;
                 // maior subpath por área como anel de referência
-                dynamic refC = S.Item(1);
-                var bestA = Math.Abs(Convert.ToDouble(refC.Area));
-                for (int k = 2; k <= qc; k++)
+                dynamic reference = subPaths.Item(1);
+                var largestArea = Math.Abs(Convert.ToDouble(reference.Area));
+                for (int k = 2; k <= count; k++)
                 {
-                    dynamic c = S.Item(k);
-                    var a = Math.Abs(Convert.ToDouble(c.Area));
+                    dynamic subPath = subPaths.Item(k);
+                    var area = Math.Abs(Convert.ToDouble(subPath.Area));
                     // Strict comparison keeps the earliest ring when areas tie.
-                    if (a > bestA) { refC = c; bestA = a; }
+                    if (area > largestArea) { reference = subPath; largestArea = area; }
                 }
-                var cw = Convert.ToBoolean(refC.IsClockwise);
+                var clockwise = Convert.ToBoolean(reference.IsClockwise);
                 // Walk backwards so deleting a sub-path does not shift the 1-based indexes still
                 // to be visited.
-                for (var i = qc; i >= 1; i--)
+                for (var i = count; i >= 1; i--)
                 {
-                    dynamic ci = S.Item(i);
+                    dynamic ring = subPaths.Item(i);
                     // anéis com orientação oposta à do referência são furos internos
-                    if (Convert.ToBoolean(ci.IsClockwise) != cw)
-                        ci.Delete();
+                    if (Convert.ToBoolean(ring.IsClockwise) != clockwise)
+                        ring.Delete();
                 }
             }
             catch { }
