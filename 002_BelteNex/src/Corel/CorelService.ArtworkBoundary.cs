@@ -5,23 +5,22 @@ internal sealed partial class CorelService
     private object AddArtworkBoundary(object selection, double thicknessMillimeters)
 
     {
-        dynamic app = _app;
         dynamic source = selection;
 
         // Rectangle matches the selection's bounding box: left, bottom, width, height.
-        dynamic magenta = app.ActiveLayer.CreateRectangle2(
+        dynamic boundary = _app.ActiveLayer.CreateRectangle2(
             Convert.ToDouble(source.LeftX),
             Convert.ToDouble(source.BottomY),
             Convert.ToDouble(source.SizeWidth),
             Convert.ToDouble(source.SizeHeight));
 
-        magenta.Name = "FP_LIMITE_DA_ARTE";
-        magenta.Fill.ApplyNoFill();
+        boundary.Name = "FP_LIMITE_DA_ARTE";
+        boundary.Fill.ApplyNoFill();
         // Converts millimetres to inches (2.54 mm becomes 0.1); the 0.001 floor keeps a zero or
         // negative thickness from producing an invisible outline.
-        magenta.Outline.Width = Math.Max(0.001, thicknessMillimeters / 25.4);
-        magenta.Outline.Color.CMYKAssign(0, 0, 0, 100);
+        boundary.Outline.Width = Math.Max(0.001, thicknessMillimeters / 25.4);
+        boundary.Outline.Color.CMYKAssign(0, 0, 0, 100);
 
-        return magenta;
+        return boundary;
     }
 }
