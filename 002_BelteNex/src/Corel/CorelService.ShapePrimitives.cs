@@ -40,23 +40,21 @@ internal sealed partial class CorelService
     /// </summary>
     private object Rectangle(double x, double y, double w, double h, bool toBack)
     {
-        dynamic a = _app;
-        dynamic s = a.ActiveLayer.CreateRectangle2(x, y, w, h);
-        s.Fill.ApplyNoFill();
-        s.Outline.Width = 0.01;
-        s.Outline.Color.CMYKAssign(0, 0, 0, 100);
+        dynamic rectangle = _app.ActiveLayer.CreateRectangle2(x, y, w, h);
+        rectangle.Fill.ApplyNoFill();
+        rectangle.Outline.Width = 0.01;
+        rectangle.Outline.Color.CMYKAssign(0, 0, 0, 100);
         // Optional reordering puts the frame behind existing shapes on the layer.
-        if (toBack) s.OrderToBack();
-        return s;
+        if (toBack) rectangle.OrderToBack();
+        return rectangle;
     }
 
     private object Line(double x1, double y1, double x2, double y2)
     {
-        dynamic a = _app;
         // Same thin black outline as the rectangles.
-        dynamic s = a.ActiveLayer.CreateLineSegment(x1, y1, x2, y2);
-        s.Outline.Width = 0.01;
-        s.Outline.Color.CMYKAssign(0, 0, 0, 100);
-        return s;
+        dynamic line = _app.ActiveLayer.CreateLineSegment(x1, y1, x2, y2);
+        line.Outline.Width = 0.01;
+        line.Outline.Color.CMYKAssign(0, 0, 0, 100);
+        return line;
     }
 }
