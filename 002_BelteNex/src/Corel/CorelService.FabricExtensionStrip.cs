@@ -17,35 +17,35 @@ namespace BelteNex.Corel
         {
             // Declared outside the try so the catch can delete a strip that was already created
             // when a later step throws; stays null if creating the rectangle itself fails.
-            dynamic s = null;
+            dynamic strip = null;
             dynamic clipShape = null;
 
             try
             {
                 // Cria a faixa na camada ativa, como âncora de recorte
-                s = _app.ActiveLayer.CreateRectangle2(x, y, w, h);
+                strip = _app.ActiveLayer.CreateRectangle2(x, y, w, h);
 
 
                 // Nome simples para diagnóstico (não é contrato de leitura)
-                s.Name = "FP_TECIDO_COMPENSACAO";
+                strip.Name = "FP_TECIDO_COMPENSACAO";
 
 
                 // Estilo visual neutro:
                 // como essa faixa NÃO é item real, ela precisa ficar invisível para o operador
-                s.Outline.Width = 0;
+                strip.Outline.Width = 0;
 
                 // Tries SetNoOutline first and falls back to ApplyNoOutline, swallowing both
                 // failures, so a missing outline call never aborts the strip.
                 try
                 {
-                    s.Outline.SetNoOutline();
+                    strip.Outline.SetNoOutline();
                 }
                 catch
                 {
-                    try { s.Outline.ApplyNoOutline(); } catch { }
+                    try { strip.Outline.ApplyNoOutline(); } catch { }
                 }
 
-                s.Fill.ApplyNoFill();
+                strip.Fill.ApplyNoFill();
 
                 // Duplica a arte para colocar dentro da faixa
                 clipShape = sr.Duplicate();
@@ -64,18 +64,18 @@ namespace BelteNex.Corel
                 }
 
                 // Aplica o PowerClip colocando a cópia dentro da faixa
-                clipShape.AddToPowerClip(s, false);
+                clipShape.AddToPowerClip(strip, false);
 
                 // Joga a faixa para trás da arte
-                s.OrderToBack();
+                strip.OrderToBack();
 
-                return s;
+                return strip;
             }
             catch
             {
                 // Se falhar, tenta limpar as formas criadas e segue sem faixa
                 try { clipShape?.Delete(); } catch { }
-                try { s?.Delete(); } catch { }
+                try { strip?.Delete(); } catch { }
                 // Null tells the caller to carry on without the strip.
                 return null;
             }

@@ -10,21 +10,20 @@ internal sealed partial class CorelService
     {
         try
         {
-            dynamic app = _app;
             // Rectangle goes on whichever layer is active at call time.
-            dynamic r = app.ActiveLayer.CreateRectangle2(x, y, w, h);
+            dynamic strip = _app.ActiveLayer.CreateRectangle2(x, y, w, h);
 
             // satisfaz regra do plugin
-            r.Name = "FP_TECIDO_COMPENSACAO";
+            strip.Name = "FP_TECIDO_COMPENSACAO";
 
             // CMYK zerado + contorno 0
-            r.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);
-            r.Outline.Width = 0;
+            strip.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);
+            strip.Outline.Width = 0;
 
             // Sent to back last, so the styled strip sits behind every existing shape on the
             // layer.
-            r.OrderToBack();
-            return r;
+            strip.OrderToBack();
+            return strip;
         }
         catch
         {
