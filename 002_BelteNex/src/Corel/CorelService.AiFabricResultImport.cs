@@ -3,7 +3,7 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private void ImportAiFabricResult(dynamic sr, JobOptions o, AiFabricSource source)
+    private void ImportAiFabricResult(dynamic selection, JobOptions options, AiFabricSource source)
     {
         dynamic shapesBefore = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
         dynamic imported = CorelInterop.ImportPng(_app, _app.ActiveLayer, source.ResultFile);
@@ -16,7 +16,7 @@ internal sealed partial class CorelService
         // active layer's Shapes collection.
         dynamic importedShape = shapes.Item(1);
         importedShape.Name = "FP_TECIDO_COMPENSADO_IA";
-        if (o.Product == ProductType.Faixa)
+        if (options.Product == ProductType.Faixa)
         {
             // Faixa gets the margin on both sides: width 10 with extra 0.5 gives 11, and LeftX
             // shifts left by 0.5 to keep it centred.
@@ -32,7 +32,7 @@ internal sealed partial class CorelService
             importedShape.LeftX = source.LeftX;
             importedShape.BottomY = source.BottomY - source.ExtraInches;
         }
-        HideRange(sr);
+        HideRange(selection);
         importedShape.CreateSelection();
     }
 }

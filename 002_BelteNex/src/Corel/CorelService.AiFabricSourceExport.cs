@@ -6,7 +6,7 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private AiFabricSource ExportAiFabricSource(dynamic sr, JobOptions options)
+    private AiFabricSource ExportAiFabricSource(dynamic selection, JobOptions options)
     {
         var apiKey = new OpenAiKeyStore().Load();
         if (string.IsNullOrWhiteSpace(apiKey))
@@ -15,10 +15,10 @@ internal sealed partial class CorelService
         // Divides by 2.54, so the margin is in inches. For example, 5 cm gives about 1.97. A zero
         // or negative margin is rejected below.
         var padCm = options.FabricExtraCentimeters / 2.54;
-        var leftX = Convert.ToDouble(sr.LeftX);
-        var bottomY = Convert.ToDouble(sr.BottomY);
-        var width = Convert.ToDouble(sr.SizeWidth);
-        var height = Convert.ToDouble(sr.SizeHeight);
+        var leftX = Convert.ToDouble(selection.LeftX);
+        var bottomY = Convert.ToDouble(selection.BottomY);
+        var width = Convert.ToDouble(selection.SizeWidth);
+        var height = Convert.ToDouble(selection.SizeHeight);
         if (width <= 0 || height <= 0 || padCm <= 0)
             throw new InvalidOperationException("A arte selecionada não possui tamanho válido para compensar com IA.");
 
@@ -31,7 +31,7 @@ internal sealed partial class CorelService
             var exportDpi = Math.Max(96, Math.Min(200, options.Dpi));
             int pixelWidth = Math.Max(64, (int)Math.Round(width * exportDpi));
             int pixelHeight = Math.Max(64, (int)Math.Round(height * exportDpi));
-            sr.CreateSelection();
+            selection.CreateSelection();
             var exported = CorelInterop.ExportTransparentPng(_app, _app.ActiveDocument, original, pixelWidth, pixelHeight, exportDpi);
             exported.Finish();
 

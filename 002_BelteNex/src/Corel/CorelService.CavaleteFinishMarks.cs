@@ -6,28 +6,28 @@ namespace BelteNex.Corel
     internal sealed partial class CorelService
     {
         /// <summary>
-        /// Draws the finishing marks around shape range sr: bleed frame, optional artwork outline,
+        /// Draws the finishing marks around the selection: bleed frame, optional artwork outline,
         /// rotated info text in the side bleeds, and signatures in the top and bottom bleeds. The
         /// incoming info value is always replaced.
         /// </summary>
-        private void CloseCavalete(dynamic sr, JobOptions o, string info)
+        private void CloseCavalete(dynamic selection, JobOptions options, string info)
         {
             // Per-axis bleed falls back to the shared bleed; centimeters are divided by 2.54 to
             // get document units in inches, e.g. 0.5 cm gives about 0.197.
             double horizontalBleed =
-                (o.HorizontalBleedCentimeters ?? o.BleedCentimeters) / 2.54;
+                (options.HorizontalBleedCentimeters ?? options.BleedCentimeters) / 2.54;
             double verticalBleed =
-                (o.VerticalBleedCentimeters ?? o.BleedCentimeters) / 2.54;
-            double left = sr.LeftX - horizontalBleed;
-            double bottom = sr.BottomY - verticalBleed;
-            double width = sr.SizeWidth + (horizontalBleed * 2d);
-            double height = sr.SizeHeight + (verticalBleed * 2d);
+                (options.VerticalBleedCentimeters ?? options.BleedCentimeters) / 2.54;
+            double left = selection.LeftX - horizontalBleed;
+            double bottom = selection.BottomY - verticalBleed;
+            double width = selection.SizeWidth + (horizontalBleed * 2d);
+            double height = selection.SizeHeight + (verticalBleed * 2d);
             // Sizes are clamped to at least 0.01 before converting back to centimeters, so the
             // text never reports zero or negative dimensions.
             info = BuildInfoText(
-                o,
-                Math.Max(0.01d, Convert.ToDouble(sr.SizeWidth)) * 2.54,
-                Math.Max(0.01d, Convert.ToDouble(sr.SizeHeight)) * 2.54,
+                options,
+                Math.Max(0.01d, Convert.ToDouble(selection.SizeWidth)) * 2.54,
+                Math.Max(0.01d, Convert.ToDouble(selection.SizeHeight)) * 2.54,
                 Math.Max(0.01d, width) * 2.54,
                 Math.Max(0.01d, height) * 2.54);
 
@@ -38,13 +38,13 @@ namespace BelteNex.Corel
                 height,
                 true));
 
-            if (o.AddArtworkLine)
+            if (options.AddArtworkLine)
             {
                 MarkVisualFinish(Rectangle(
-                    sr.LeftX,
-                    sr.BottomY,
-                    sr.SizeWidth,
-                    sr.SizeHeight,
+                    selection.LeftX,
+                    selection.BottomY,
+                    selection.SizeWidth,
+                    selection.SizeHeight,
                     false));
             }
             // Side text is skipped when the bleed is 0.04 or less, too narrow to hold it; it is
@@ -80,18 +80,18 @@ namespace BelteNex.Corel
                     left + (width / 2d),
                     topCenter,
                     0d,
-                    o));
-                MarkVisualFinish(HasCustomerSignature(o)
+                    options));
+                MarkVisualFinish(HasCustomerSignature(options)
                     ? SignatureAt(
                         left + (width / 2d),
                         bottomCenter,
                         0d,
-                        o.SignatureLogoPath)
+                        options.SignatureLogoPath)
                     : BrandSignatureAt(
                         left + (width / 2d),
                         bottomCenter,
                         0d,
-                        o));
+                        options));
             }
         }
     }

@@ -5,22 +5,22 @@ namespace BelteNex.Corel;
 internal sealed partial class CorelService
 {
     /// <summary>
-    /// Groups the shapes of sr with the given extension shapes into one group named
+    /// Groups the shapes of the selection with the given extension shapes into one group named
     /// FP_TECIDO_COMPENSADO and selects it; any COM failure is swallowed.
     /// </summary>
-    private void UnifyFabricCompensation(dynamic sr, IReadOnlyList<dynamic> extensions)
+    private void UnifyFabricCompensation(dynamic selection, IReadOnlyList<dynamic> extensions)
     {
         if (extensions.Count == 0) return;
 
         var forms = _app.CreateShapeRange();
         try
         {
-            for (int i = 1; i <= Convert.ToInt32(sr.Count); i++) forms.Add(sr.Item(i));
+            for (int i = 1; i <= Convert.ToInt32(selection.Count); i++) forms.Add(selection.Item(i));
         }
         catch
         {
-            // If sr cannot be enumerated by index, it is added as a single shape instead.
-            try { forms.Add(sr); } catch { }
+            // If the selection cannot be enumerated by index, it is added as a single shape instead.
+            try { forms.Add(selection); } catch { }
         }
 
         foreach (var ext in extensions)

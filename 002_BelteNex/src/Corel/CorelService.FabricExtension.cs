@@ -11,27 +11,27 @@ namespace BelteNex.Corel;
 internal sealed partial class CorelService
 {
     /// <summary>
-    /// Adds shrink-compensation strips around the selection sr and merges them into it; does
+    /// Adds shrink-compensation strips around the selection and merges them into it; does
     /// nothing unless compensation is on and the product is Faixa or Baner.
     /// </summary>
-    private void ApplyFabricExtension(dynamic sr, JobOptions o)
+    private void ApplyFabricExtension(dynamic selection, JobOptions options)
     {
-        if (!o.FabricShrinkCompensation || (o.Product != ProductType.Faixa && o.Product != ProductType.Banner)) return;
+        if (!options.FabricShrinkCompensation || (options.Product != ProductType.Faixa && options.Product != ProductType.Banner)) return;
         // This path is synchronous only; AI compensation must go through the async routine, so
         // reaching here with it set is an error.
-        if (o.FabricUseAi) throw new InvalidOperationException("Use a rotina assincrona para compensacao com IA.");
-        double widthInches = FabricExtraInches(o, o.Product);
-        double heightInches = FabricSideExtraInches(o, o.Product);
-        double originalLeft = Convert.ToDouble(sr.LeftX);
-        double originalBottom = Convert.ToDouble(sr.BottomY);
-        double originalWidth = Convert.ToDouble(sr.SizeWidth);
-        double originalHeight = Convert.ToDouble(sr.SizeHeight);
+        if (options.FabricUseAi) throw new InvalidOperationException("Use a rotina assincrona para compensacao com IA.");
+        double widthInches = FabricExtraInches(options, options.Product);
+        double heightInches = FabricSideExtraInches(options, options.Product);
+        double originalLeft = Convert.ToDouble(selection.LeftX);
+        double originalBottom = Convert.ToDouble(selection.BottomY);
+        double originalWidth = Convert.ToDouble(selection.SizeWidth);
+        double originalHeight = Convert.ToDouble(selection.SizeHeight);
         // A zero or negative artwork size, or no positive extra on either axis, is rejected rather
         // than skipped silently.
         if (originalWidth <= 0 || originalHeight <= 0 || (widthInches <= 0 && heightInches <= 0)) throw new InvalidOperationException("A arte selecionada não possui tamanho válido para compensar.");
         var items = new List<dynamic>();
 
-        if (o.Product == ProductType.Faixa)
+        if (options.Product == ProductType.Faixa)
         {
             if (heightInches > 0)
             {
@@ -41,13 +41,13 @@ internal sealed partial class CorelService
                 double extension = Math.Min(heightInches * .25, .03);
                 // The left strip sits fully outside the left edge and reaches back in by the
                 // overlap; the last two arguments are the x/y offset applied to the cut piece.
-                dynamic left = TryCreateFabricExtensionStrip(sr, originalLeft - heightInches, originalBottom, heightInches + extension, originalHeight, -heightInches, 0);
+                dynamic left = TryCreateFabricExtensionStrip(selection, originalLeft - heightInches, originalBottom, heightInches + extension, originalHeight, -heightInches, 0);
                 // When no strip can be cut from the artwork, a plain fill strip of the same
                 // rectangle takes its place.
                 if (left == null) left = CreateFabricFallbackStrip(originalLeft - heightInches, originalBottom, heightInches + extension, originalHeight);
                 // The right strip starts the overlap inside the right edge so its total width ends
                 // the extra beyond it.
-                dynamic right = TryCreateFabricExtensionStrip(sr, originalLeft + originalWidth - extension, originalBottom, heightInches + extension, originalHeight, heightInches, 0);
+                dynamic right = TryCreateFabricExtensionStrip(selection, originalLeft + originalWidth - extension, originalBottom, heightInches + extension, originalHeight, heightInches, 0);
                 if (right == null) right = CreateFabricFallbackStrip(originalLeft + originalWidth - extension, originalBottom, heightInches + extension, originalHeight);
                 if (left != null) items.Add(left);
                 if (right != null) items.Add(right);
@@ -57,9 +57,9 @@ internal sealed partial class CorelService
                 double extension = Math.Min(widthInches * .25, .03);
                 // Top and bottom strips use the width extra along the vertical axis, mirroring the
                 // side strips.
-                dynamic top = TryCreateFabricExtensionStrip(sr, originalLeft, originalBottom + originalHeight - extension, originalWidth, widthInches + extension, 0, widthInches);
+                dynamic top = TryCreateFabricExtensionStrip(selection, originalLeft, originalBottom + originalHeight - extension, originalWidth, widthInches + extension, 0, widthInches);
                 if (top == null) top = CreateFabricFallbackStrip(originalLeft, originalBottom + originalHeight - extension, originalWidth, widthInches + extension);
-                dynamic bottom = TryCreateFabricExtensionStrip(sr, originalLeft, originalBottom - widthInches, originalWidth, widthInches + extension, 0, -widthInches);
+                dynamic bottom = TryCreateFabricExtensionStrip(selection, originalLeft, originalBottom - widthInches, originalWidth, widthInches + extension, 0, -widthInches);
                 if (bottom == null) bottom = CreateFabricFallbackStrip(originalLeft, originalBottom - widthInches, originalWidth, widthInches + extension);
                 if (top != null) items.Add(top);
                 if (bottom != null) items.Add(bottom);
@@ -71,9 +71,9 @@ internal sealed partial class CorelService
             if (heightInches > 0)
             {
                 double extension = Math.Min(heightInches * .25, .03);
-                dynamic left = TryCreateFabricExtensionStrip(sr, originalLeft - heightInches, originalBottom, heightInches + extension, originalHeight, -heightInches, 0);
+                dynamic left = TryCreateFabricExtensionStrip(selection, originalLeft - heightInches, originalBottom, heightInches + extension, originalHeight, -heightInches, 0);
                 if (left == null) left = CreateFabricFallbackStrip(originalLeft - heightInches, originalBottom, heightInches + extension, originalHeight);
-                dynamic right = TryCreateFabricExtensionStrip(sr, originalLeft + originalWidth - extension, originalBottom, heightInches + extension, originalHeight, heightInches, 0);
+                dynamic right = TryCreateFabricExtensionStrip(selection, originalLeft + originalWidth - extension, originalBottom, heightInches + extension, originalHeight, heightInches, 0);
                 if (right == null) right = CreateFabricFallbackStrip(originalLeft + originalWidth - extension, originalBottom, heightInches + extension, originalHeight);
                 if (left != null) items.Add(left);
                 if (right != null) items.Add(right);
@@ -81,9 +81,9 @@ internal sealed partial class CorelService
             if (widthInches > 0)
             {
                 double extension = Math.Min(widthInches * .25, .03);
-                dynamic top = TryCreateFabricExtensionStrip(sr, originalLeft, originalBottom + originalHeight - extension, originalWidth, widthInches + extension, 0, widthInches);
+                dynamic top = TryCreateFabricExtensionStrip(selection, originalLeft, originalBottom + originalHeight - extension, originalWidth, widthInches + extension, 0, widthInches);
                 if (top == null) top = CreateFabricFallbackStrip(originalLeft, originalBottom + originalHeight - extension, originalWidth, widthInches + extension);
-                dynamic bottom = TryCreateFabricExtensionStrip(sr, originalLeft, originalBottom - widthInches, originalWidth, widthInches + extension, 0, -widthInches);
+                dynamic bottom = TryCreateFabricExtensionStrip(selection, originalLeft, originalBottom - widthInches, originalWidth, widthInches + extension, 0, -widthInches);
                 if (bottom == null) bottom = CreateFabricFallbackStrip(originalLeft, originalBottom - widthInches, originalWidth, widthInches + extension);
                 if (top != null) items.Add(top);
                 if (bottom != null) items.Add(bottom);
@@ -91,6 +91,6 @@ internal sealed partial class CorelService
         }
 
         // Every created strip, cut or fallback, is merged with the artwork in one step at the end.
-        UnifyFabricCompensation(sr, items);
+        UnifyFabricCompensation(selection, items);
     }
 }

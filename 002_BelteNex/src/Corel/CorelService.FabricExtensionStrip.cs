@@ -7,7 +7,7 @@ namespace BelteNex.Corel
         // Cria uma faixa rect simples no CorelDraw, SOMENTE para enquadramento (compensação).
         // Retorna o objeto de forma criado ou null se falhar.
         private object TryCreateFabricExtensionStrip(
-            dynamic sr,
+            dynamic selection,
             double x,
             double y,
             double w,
@@ -48,7 +48,7 @@ namespace BelteNex.Corel
                 strip.Fill.ApplyNoFill();
 
                 // Duplica a arte para colocar dentro da faixa
-                clipShape = sr.Duplicate();
+                clipShape = selection.Duplicate();
 
                 // Move a cópia para acompanhar o deslocamento da arte
                 try

@@ -24,13 +24,13 @@ internal sealed partial class CorelService
     /// Applies only when compensation is on and the job's product matches; zero or negative
     /// centimeters give 0. Example: 5 cm / 2.54 ≈ 1.97 in.
     /// </summary>
-    private static double FabricExtraInches(JobOptions o, ProductType product)
-        => o.FabricShrinkCompensation && o.Product == product && o.FabricExtraCentimeters > 0
-            ? o.FabricExtraCentimeters / 2.54
+    private static double FabricExtraInches(JobOptions options, ProductType product)
+        => options.FabricShrinkCompensation && options.Product == product && options.FabricExtraCentimeters > 0
+            ? options.FabricExtraCentimeters / 2.54
             : 0;
 
-    private static double FabricSideExtraInches(JobOptions o, ProductType product)
-        => o.FabricShrinkCompensation && o.Product == product && o.FabricSideExtraCentimeters > 0
-            ? o.FabricSideExtraCentimeters / 2.54
+    private static double FabricSideExtraInches(JobOptions options, ProductType product)
+        => options.FabricShrinkCompensation && options.Product == product && options.FabricSideExtraCentimeters > 0
+            ? options.FabricSideExtraCentimeters / 2.54
             : 0;
 }

@@ -4,26 +4,26 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    void CloseLona(dynamic sr, JobOptions o, string info)
+    void CloseLona(dynamic selection, JobOptions options, string info)
     {
         // Bleed is entered in centimeters but the document works in inches; for example 5 cm
         // becomes about 1.97 in. All later *2.54 factors convert back to centimeters for the
         // printed text.
-        double bleed = o.BleedCentimeters / 2.54;
-        double x = sr.LeftX - bleed, y = sr.BottomY - bleed, width = sr.SizeWidth + bleed * 2, height = sr.SizeHeight + bleed * 2;
+        double bleed = options.BleedCentimeters / 2.54;
+        double x = selection.LeftX - bleed, y = selection.BottomY - bleed, width = selection.SizeWidth + bleed * 2, height = selection.SizeHeight + bleed * 2;
         // The incoming info argument is discarded and rebuilt here. Sizes are floored at 0.01 so
         // the text never reports zero or negative dimensions.
-        info = BuildInfoText(o, Math.Max(0.01, Convert.ToDouble(sr.SizeWidth)) * 2.54, Math.Max(0.01, Convert.ToDouble(sr.SizeHeight)) * 2.54, Math.Max(0.01, width) * 2.54, Math.Max(0.01, height) * 2.54);
+        info = BuildInfoText(options, Math.Max(0.01, Convert.ToDouble(selection.SizeWidth)) * 2.54, Math.Max(0.01, Convert.ToDouble(selection.SizeHeight)) * 2.54, Math.Max(0.01, width) * 2.54, Math.Max(0.01, height) * 2.54);
         MarkVisualFinish(Rectangle(x, y, width, height, true));
-        if (o.AddArtworkLine) MarkVisualFinish(Rectangle(sr.LeftX, sr.BottomY, sr.SizeWidth, sr.SizeHeight, false));
+        if (options.AddArtworkLine) MarkVisualFinish(Rectangle(selection.LeftX, selection.BottomY, selection.SizeWidth, selection.SizeHeight, false));
         // Edge offset is held to at least 0.25 cm and reinforcement spacing to at least 0.1 cm
         // before conversion.
-        if (o.GrommetSpacingCentimeters > 0) AddGrommetMarks(sr.LeftX,sr.BottomY,sr.SizeWidth,sr.SizeHeight,o.GrommetSpacingCentimeters/2.54,Math.Max(0.25,o.GrommetEdgeOffsetCentimeters)/2.54,o.LonaCornerReinforcementMarks,Math.Max(0.1,o.LonaCornerReinforcementSpacingCentimeters)/2.54);
+        if (options.GrommetSpacingCentimeters > 0) AddGrommetMarks(selection.LeftX,selection.BottomY,selection.SizeWidth,selection.SizeHeight,options.GrommetSpacingCentimeters/2.54,Math.Max(0.25,options.GrommetEdgeOffsetCentimeters)/2.54,options.LonaCornerReinforcementMarks,Math.Max(0.1,options.LonaCornerReinforcementSpacingCentimeters)/2.54);
         // The text is centred in the top bleed strip and limited to 94% of the frame width and 80%
         // of the bleed height.
         MarkVisualFinish(Text(info, x + width / 2, y + height - bleed / 2, 15, 0, width * .94, bleed * .8));
         MarkVisualFinish(Text(info, x + width / 2, y + bleed / 2, 15, 0, width * .94, bleed * .8));
         // Logos sit in the side bleed strips, so they are skipped when there is no bleed.
-        if (bleed > 0) { MarkVisualFinish(LonaSignatureAt(x + bleed / 2, y + height / 2, o.BrandSignatureLogoPath)); if (HasCustomerSignature(o)) MarkVisualFinish(LonaSignatureAt(x + width - bleed / 2, y + height / 2, o.SignatureLogoPath)); }
+        if (bleed > 0) { MarkVisualFinish(LonaSignatureAt(x + bleed / 2, y + height / 2, options.BrandSignatureLogoPath)); if (HasCustomerSignature(options)) MarkVisualFinish(LonaSignatureAt(x + width - bleed / 2, y + height / 2, options.SignatureLogoPath)); }
     }
 }

@@ -4,7 +4,7 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private void ImportAiFabricResult(dynamic sr, JobOptions o, AiFabricSource source)
+    private void ImportAiFabricResult(dynamic selection, JobOptions options, AiFabricSource source)
     {
         // Shape count taken before import; if it has not grown afterwards, the import is treated
         // as failed rather than renaming and resizing whatever shape already sits first.
@@ -17,7 +17,7 @@ internal sealed partial class CorelService
         // Takes the active layer's first shape as the imported image.
         dynamic oi = shapes.Item(1);
         oi.Name = "FP_TECIDO_COMPENSADO_IA";
-        if (o.Product == ProductType.Faixa)
+        if (options.Product == ProductType.Faixa)
         {
             // Faixas get the bleed on left and right, ExtraInches per side; e.g. 40 wide with 0.5
             // extra becomes 41, shifted 0.5 left.
@@ -33,7 +33,7 @@ internal sealed partial class CorelService
             oi.BottomY = source.BottomY - source.ExtraInches;
         }
 
-        HideRange(sr);
+        HideRange(selection);
         oi.CreateSelection();
     }
 }

@@ -17,19 +17,19 @@ internal sealed partial class CorelService
     /// </summary>
     private const double SignatureLogoEdgeOffsetInches = 0.7874015748031495;
 
-    private void CloseCavalete(dynamic sr, JobOptions o, string info)
+    private void CloseCavalete(dynamic selection, JobOptions options, string info)
     {
         // Bleeds are stored in centimetres and converted to inches; a null side-specific bleed
         // falls back to the shared BleedCentimeters.
-        var visualLeftInches = (o.HorizontalBleedCentimeters ?? o.BleedCentimeters) / 2.54;
-        var visualBottomInches = (o.VerticalBleedCentimeters ?? o.BleedCentimeters) / 2.54;
+        var visualLeftInches = (options.HorizontalBleedCentimeters ?? options.BleedCentimeters) / 2.54;
+        var visualBottomInches = (options.VerticalBleedCentimeters ?? options.BleedCentimeters) / 2.54;
         // The outer rectangle grows by the bleed on both sides, e.g. a 1.27 cm bleed adds 0.5 in
         // left and right, so width gains 1 in.
-        double x = sr.LeftX - visualLeftInches, y = sr.BottomY - visualBottomInches, width = sr.SizeWidth + visualLeftInches * 2, height = sr.SizeHeight + visualBottomInches * 2;
+        double x = selection.LeftX - visualLeftInches, y = selection.BottomY - visualBottomInches, width = selection.SizeWidth + visualLeftInches * 2, height = selection.SizeHeight + visualBottomInches * 2;
         MarkVisualFinish(Rectangle(x, y, width, height, true));
-        if (o.AddArtworkLine)
+        if (options.AddArtworkLine)
         {
-            MarkVisualFinish(Rectangle(sr.LeftX, sr.BottomY, sr.SizeWidth, sr.SizeHeight, false));
+            MarkVisualFinish(Rectangle(selection.LeftX, selection.BottomY, selection.SizeWidth, selection.SizeHeight, false));
         }
         // Text is drawn only when the margin exceeds 0.04 in; a zero or tiny bleed leaves no room
         // for the info.
@@ -45,7 +45,7 @@ internal sealed partial class CorelService
             MarkVisualFinish(Text(info, x + width / 2, y + height - visualBottomInches / 2, 15, 0, width * .94, visualBottomInches * .8));
             MarkVisualFinish(Text(info, x + width / 2, y + visualBottomInches / 2, 15, 0, width * .94, visualBottomInches * .8));
         }
-        if (HasCustomerSignature(o)) MarkVisualFinish(SignatureAt(x + 0.08 + SignatureLogoEdgeOffsetInches, y + height - 0.08 - 0.22, 0, o.SignatureLogoPath));
-        MarkVisualFinish(Signature(x, y, width, height, o.BrandSignatureLogoPath));
+        if (HasCustomerSignature(options)) MarkVisualFinish(SignatureAt(x + 0.08 + SignatureLogoEdgeOffsetInches, y + height - 0.08 - 0.22, 0, options.SignatureLogoPath));
+        MarkVisualFinish(Signature(x, y, width, height, options.BrandSignatureLogoPath));
     }
 }

@@ -5,20 +5,20 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private void UnifyFabricCompensation(dynamic sr, IReadOnlyList<dynamic> extensions)
+    private void UnifyFabricCompensation(dynamic selection, IReadOnlyList<dynamic> extensions)
     {
         if (extensions.Count == 0) return;
         dynamic compensationRange = _app!.CreateShapeRange();
         try
         {
             // Collections are indexed from 1, so the loop runs 1 through Count inclusive; each
-            // shape of sr is added on its own.
-            for (var i = 1; i <= Convert.ToInt32(sr.Count); i++) compensationRange.Add(sr.Item(i));
+            // shape of the selection is added on its own.
+            for (var i = 1; i <= Convert.ToInt32(selection.Count); i++) compensationRange.Add(selection.Item(i));
         }
         catch
         {
-            // If sr cannot be walked as a collection, it is added whole as a single shape.
-            try { compensationRange.Add(sr); } catch { }
+            // If the selection cannot be walked as a collection, it is added whole as a single shape.
+            try { compensationRange.Add(selection); } catch { }
         }
         foreach (var extension in extensions)
         {

@@ -9,23 +9,23 @@ internal sealed partial class CorelService
     /// shrinkage; only UV and DTF jobs are handled, and the AI path must go through the async
     /// routine instead.
     /// </summary>
-    private void ApplyFabricExtension(dynamic sr, JobOptions o)
+    private void ApplyFabricExtension(dynamic selection, JobOptions options)
     {
-        if (!o.FabricShrinkCompensation || o.Product is not (ProductType.Uv or ProductType.Dtf))
+        if (!options.FabricShrinkCompensation || options.Product is not (ProductType.Uv or ProductType.Dtf))
         {
             return;
         }
-        if (o.FabricUseAi)
+        if (options.FabricUseAi)
         {
             throw new InvalidOperationException("Use a rotina assincrona para compensacao com IA.");
         }
 
-        double horizontalExtra = FabricExtraInches(o, o.Product);
-        double verticalExtra = FabricSideExtraInches(o, o.Product);
-        dynamic left = Convert.ToDouble(sr.LeftX);
-        dynamic bottom = Convert.ToDouble(sr.BottomY);
-        dynamic width = Convert.ToDouble(sr.SizeWidth);
-        dynamic height = Convert.ToDouble(sr.SizeHeight);
+        double horizontalExtra = FabricExtraInches(options, options.Product);
+        double verticalExtra = FabricSideExtraInches(options, options.Product);
+        dynamic left = Convert.ToDouble(selection.LeftX);
+        dynamic bottom = Convert.ToDouble(selection.BottomY);
+        dynamic width = Convert.ToDouble(selection.SizeWidth);
+        dynamic height = Convert.ToDouble(selection.SizeHeight);
         // Rejects empty or degenerate selections and the case where the product yields no margin
         // on either axis, rather than doing nothing silently.
         if (width <= 0 || height <= 0 || (horizontalExtra <= 0 && verticalExtra <= 0))
@@ -34,7 +34,7 @@ internal sealed partial class CorelService
         }
 
         var extensionObjects = new List<dynamic>();
-        if (o.Product == ProductType.Uv)
+        if (options.Product == ProductType.Uv)
         {
             if (verticalExtra > 0)
             {
@@ -44,11 +44,11 @@ internal sealed partial class CorelService
                 double side = Math.Min(verticalExtra * 0.25, 0.03);
                 // A cloned strip is tried first, falling back to a plain strip of the same bounds;
                 // a null from both is skipped.
-                dynamic? leftStrip = TryCreateFabricExtensionStrip(sr, left - verticalExtra, bottom, verticalExtra + side, height, -verticalExtra, 0)
+                dynamic? leftStrip = TryCreateFabricExtensionStrip(selection, left - verticalExtra, bottom, verticalExtra + side, height, -verticalExtra, 0)
                     ?? CreateFabricFallbackStrip(left - verticalExtra, bottom, verticalExtra + side, height);
                 // The right strip starts inside the art by the overlap and is shifted outward by
                 // the full extra.
-                dynamic? rightStrip = TryCreateFabricExtensionStrip(sr, left + width - side, bottom, verticalExtra + side, height, verticalExtra, 0)
+                dynamic? rightStrip = TryCreateFabricExtensionStrip(selection, left + width - side, bottom, verticalExtra + side, height, verticalExtra, 0)
                     ?? CreateFabricFallbackStrip(left + width - side, bottom, verticalExtra + side, height);
                 if (leftStrip is not null) extensionObjects.Add(leftStrip);
                 if (rightStrip is not null) extensionObjects.Add(rightStrip);
@@ -58,24 +58,24 @@ internal sealed partial class CorelService
                 double side = Math.Min(horizontalExtra * 0.25, 0.03);
                 // Top and bottom strips use the horizontal extra as their height, mirroring the
                 // sides with the vertical extra.
-                dynamic? topStrip = TryCreateFabricExtensionStrip(sr, left, bottom + height - side, width, horizontalExtra + side, 0, horizontalExtra)
+                dynamic? topStrip = TryCreateFabricExtensionStrip(selection, left, bottom + height - side, width, horizontalExtra + side, 0, horizontalExtra)
                     ?? CreateFabricFallbackStrip(left, bottom + height - side, width, horizontalExtra + side);
-                dynamic? bottomStrip = TryCreateFabricExtensionStrip(sr, left, bottom - horizontalExtra, width, horizontalExtra + side, 0, -horizontalExtra)
+                dynamic? bottomStrip = TryCreateFabricExtensionStrip(selection, left, bottom - horizontalExtra, width, horizontalExtra + side, 0, -horizontalExtra)
                     ?? CreateFabricFallbackStrip(left, bottom - horizontalExtra, width, horizontalExtra + side);
                 if (topStrip is not null) extensionObjects.Add(topStrip);
                 if (bottomStrip is not null) extensionObjects.Add(bottomStrip);
             }
             // Merges whatever strips were created with the artwork, even if the list is empty.
-            UnifyFabricCompensation(sr, extensionObjects);
+            UnifyFabricCompensation(selection, extensionObjects);
             return;
         }
 
         if (verticalExtra > 0)
         {
             double side = Math.Min(verticalExtra * 0.25, 0.03);
-            dynamic? leftStrip = TryCreateFabricExtensionStrip(sr, left - verticalExtra, bottom, verticalExtra + side, height, -verticalExtra, 0)
+            dynamic? leftStrip = TryCreateFabricExtensionStrip(selection, left - verticalExtra, bottom, verticalExtra + side, height, -verticalExtra, 0)
                 ?? CreateFabricFallbackStrip(left - verticalExtra, bottom, verticalExtra + side, height);
-            dynamic? rightStrip = TryCreateFabricExtensionStrip(sr, left + width - side, bottom, verticalExtra + side, height, verticalExtra, 0)
+            dynamic? rightStrip = TryCreateFabricExtensionStrip(selection, left + width - side, bottom, verticalExtra + side, height, verticalExtra, 0)
                 ?? CreateFabricFallbackStrip(left + width - side, bottom, verticalExtra + side, height);
             if (leftStrip is not null) extensionObjects.Add(leftStrip);
             if (rightStrip is not null) extensionObjects.Add(rightStrip);
@@ -83,13 +83,13 @@ internal sealed partial class CorelService
         if (horizontalExtra > 0)
         {
             double side = Math.Min(horizontalExtra * 0.25, 0.03);
-            dynamic? topStrip = TryCreateFabricExtensionStrip(sr, left, bottom + height - side, width, horizontalExtra + side, 0, horizontalExtra)
+            dynamic? topStrip = TryCreateFabricExtensionStrip(selection, left, bottom + height - side, width, horizontalExtra + side, 0, horizontalExtra)
                 ?? CreateFabricFallbackStrip(left, bottom + height - side, width, horizontalExtra + side);
-            dynamic? bottomStrip = TryCreateFabricExtensionStrip(sr, left, bottom - horizontalExtra, width, horizontalExtra + side, 0, -horizontalExtra)
+            dynamic? bottomStrip = TryCreateFabricExtensionStrip(selection, left, bottom - horizontalExtra, width, horizontalExtra + side, 0, -horizontalExtra)
                 ?? CreateFabricFallbackStrip(left, bottom - horizontalExtra, width, horizontalExtra + side);
             if (topStrip is not null) extensionObjects.Add(topStrip);
             if (bottomStrip is not null) extensionObjects.Add(bottomStrip);
         }
-        UnifyFabricCompensation(sr, extensionObjects);
+        UnifyFabricCompensation(selection, extensionObjects);
     }
 }

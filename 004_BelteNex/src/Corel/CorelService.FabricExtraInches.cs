@@ -9,17 +9,17 @@ namespace BelteNex.Corel
         /// Returns 0 unless compensation is on, the job matches product, and the extra is positive;
         /// !(x &gt; 0) also zeroes NaN. Example: 5.08 cm gives 2 inches.
         /// </summary>
-        private static double FabricExtraInches(JobOptions o, ProductType product)
-            => !o.FabricShrinkCompensation || o.Product != product || !(o.FabricExtraCentimeters > 0d)
+        private static double FabricExtraInches(JobOptions options, ProductType product)
+            => !options.FabricShrinkCompensation || options.Product != product || !(options.FabricExtraCentimeters > 0d)
                 ? 0d
-                : o.FabricExtraCentimeters / 2.54;
+                : options.FabricExtraCentimeters / 2.54;
 
         /// <summary>
         /// Same guards for the side allowance, converted at 2.54 cm per inch.
         /// </summary>
-        private static double FabricSideExtraInches(JobOptions o, ProductType product)
-            => !o.FabricShrinkCompensation || o.Product != product || !(o.FabricSideExtraCentimeters > 0d)
+        private static double FabricSideExtraInches(JobOptions options, ProductType product)
+            => !options.FabricShrinkCompensation || options.Product != product || !(options.FabricSideExtraCentimeters > 0d)
                 ? 0d
-                : o.FabricSideExtraCentimeters / 2.54;
+                : options.FabricSideExtraCentimeters / 2.54;
     }
 }
