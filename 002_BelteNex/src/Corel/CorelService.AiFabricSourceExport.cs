@@ -14,12 +14,12 @@ internal sealed partial class CorelService
 
         // Divides by 2.54, so the margin is in inches. For example, 5 cm gives about 1.97. A zero
         // or negative margin is rejected below.
-        var padCm = options.FabricExtraCentimeters / 2.54;
+        var extraInches = options.FabricExtraCentimeters / 2.54;
         var leftX = Convert.ToDouble(selection.LeftX);
         var bottomY = Convert.ToDouble(selection.BottomY);
         var width = Convert.ToDouble(selection.SizeWidth);
         var height = Convert.ToDouble(selection.SizeHeight);
-        if (width <= 0 || height <= 0 || padCm <= 0)
+        if (width <= 0 || height <= 0 || extraInches <= 0)
             throw new InvalidOperationException("A arte selecionada não possui tamanho válido para compensar com IA.");
 
         var original = Path.Combine(Path.GetTempPath(), $"BelteNex-ai-original-{Guid.NewGuid():N}.png");
@@ -35,7 +35,7 @@ internal sealed partial class CorelService
             var exported = CorelInterop.ExportTransparentPng(_app, _app.ActiveDocument, original, pixelWidth, pixelHeight, exportDpi);
             exported.Finish();
 
-            return new AiFabricSource(apiKey.Trim(), original, mask, leftX, bottomY, width, height, padCm);
+            return new AiFabricSource(apiKey.Trim(), original, mask, leftX, bottomY, width, height, extraInches);
         }
         catch
         {
