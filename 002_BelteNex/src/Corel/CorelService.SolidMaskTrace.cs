@@ -15,12 +15,12 @@ internal sealed partial class CorelService
         dynamic selection,
         List<object> temporaryShapes)
     {
-        double unit =
+        double width =
             Math.Max(
                 0.01,
                 Convert.ToDouble(selection.SizeWidth));
 
-        double trimmedUnit =
+        double height =
             Math.Max(
                 0.01,
                 Convert.ToDouble(selection.SizeHeight));
@@ -34,21 +34,21 @@ internal sealed partial class CorelService
                     600,
                     Math.Floor(
                         Math.Min(
-                            2600d / unit,
-                            2600d / trimmedUnit))));
+                            2600d / width,
+                            2600d / height))));
 
         // At least 8 pixels per side; 10 units at 260 dpi gives 2600 pixels.
         int bitmapWidth =
             Math.Max(
                 8,
                 (int)Math.Round(
-                    unit * dpi));
+                    width * dpi));
 
         int bitmapHeight =
             Math.Max(
                 8,
                 (int)Math.Round(
-                    trimmedUnit * dpi));
+                    height * dpi));
 
         // Center is read before the export and import so the traced mask can be placed back over
         // the original selection.
@@ -71,7 +71,7 @@ internal sealed partial class CorelService
             // first.
             selection.CreateSelection();
 
-            object exportTask =
+            dynamic exportedMask =
                 CorelInterop.ExportTransparentPng(
                     _app,
                     _app.ActiveDocument,
@@ -79,8 +79,6 @@ internal sealed partial class CorelService
                     bitmapWidth,
                     bitmapHeight,
                     dpi);
-
-            dynamic exportedMask = exportTask;
 
             exportedMask.Finish();
 
@@ -92,15 +90,13 @@ internal sealed partial class CorelService
                 Convert.ToInt32(
                     _app.ActiveLayer.Shapes.Count);
 
-            object importedMask =
+            dynamic importedMask =
                 CorelInterop.ImportPng(
                     _app,
                     _app.ActiveLayer,
                     maskPath);
 
-            dynamic importedMaskObject = importedMask;
-
-            importedMaskObject.Finish();
+            importedMask.Finish();
 
             dynamic importedShapes =
                 _app.ActiveLayer.Shapes;
@@ -125,14 +121,11 @@ internal sealed partial class CorelService
                     "máscara temporária.");
             }
 
-            dynamic importedMaskProperties =
-                maskSelection;
-
-            importedMaskProperties.CenterX = centerX;
-            importedMaskProperties.CenterY = centerY;
+            maskSelection.CenterX = centerX;
+            maskSelection.CenterY = centerY;
 
             dynamic mask =
-                importedMaskProperties.Bitmap.Trace(
+                maskSelection.Bitmap.Trace(
                     1,
                     (short)5,
                     (short)95,
