@@ -7,19 +7,19 @@ internal sealed partial class CorelService
         JobOptions options)
     {
         // The 0.01 floor keeps sizes positive even for degenerate selections.
-        var selectionWidthMm = Math.Max(0.01, Convert.ToDouble(selection.SizeWidth));
-        var selectionHeightMm = Math.Max(0.01, Convert.ToDouble(selection.SizeHeight));
-        var selectionLeftMm = Convert.ToDouble(selection.LeftX);
-        var selectionBottomMm = Convert.ToDouble(selection.BottomY);
+        var selectionWidth = Math.Max(0.01, Convert.ToDouble(selection.SizeWidth));
+        var selectionHeight = Math.Max(0.01, Convert.ToDouble(selection.SizeHeight));
+        var selectionLeft = Convert.ToDouble(selection.LeftX);
+        var selectionBottom = Convert.ToDouble(selection.BottomY);
         var dpi = Math.Max(72, Math.Min(180, options.Dpi));
         var upscale = Math.Max(1, Math.Min(4, options.ImageUpscaleFactor));
         var previewDpi = dpi;
         var maxWidth = Math.Max(
             16,
-            (int)Math.Round(selectionWidthMm * previewDpi));
+            (int)Math.Round(selectionWidth * previewDpi));
         var maxHeight = Math.Max(
             16,
-            (int)Math.Round(selectionHeightMm * previewDpi));
+            (int)Math.Round(selectionHeight * previewDpi));
         // The longest side is capped at 9000 divided by the upscale factor, so the upscaled copy
         // stays near 9000 on its longest side. For example, upscale 4 gives 2250; a 4500-wide
         // export scales by 0.5.
@@ -37,11 +37,11 @@ internal sealed partial class CorelService
         var sourcePath = Path.Combine(Path.GetTempPath(), $"BelteNex-image-source-{Guid.NewGuid():N}.png");
         var optimizedPath = Path.Combine(Path.GetTempPath(), $"BelteNex-image-optimized-{Guid.NewGuid():N}.png");
 
-        ((dynamic)selection).CreateSelection();
+        selection.CreateSelection();
         var pngFilter = CorelInterop.ExportTransparentPng(_app, _app.ActiveDocument, sourcePath, maxWidth, maxHeight, previewDpi);
-        ((dynamic)pngFilter).Finish();
+        pngFilter.Finish();
         OptimizeBitmapFile(sourcePath, optimizedPath, upscale, options.ImageSmoothPixels, options.ImageSharpen);
 
-        return new ImageOptimizationPreview(sourcePath, optimizedPath, selectionLeftMm, selectionBottomMm, selectionWidthMm, selectionHeightMm);
+        return new ImageOptimizationPreview(sourcePath, optimizedPath, selectionLeft, selectionBottom, selectionWidth, selectionHeight);
     }
 }
