@@ -7,8 +7,8 @@ internal sealed partial class CorelService
 {
     private object CreateCutContour(dynamic selection, JobOptions options)
     {
-        var savedPositions = new List<object>();
-        var silhouette = CreateSolidMaskTrace(selection, savedPositions);
+        var temporaryShapes = new List<object>();
+        var silhouette = CreateSolidMaskTrace(selection, temporaryShapes);
         if (System.Convert.ToInt32(silhouette.Count) == 0) throw new InvalidOperationException("Não foi possível identificar a silhueta da seleção.");
         try { silhouette = silhouette.UngroupAllEx(); } catch { }
         var connectedShapes = new List<object>();
@@ -27,9 +27,9 @@ internal sealed partial class CorelService
         var comprehensiveShape = shapeRange.CreateBoundary(comprehensiveCenterX, comprehensiveCenterY, true, false);
         // The temporary trace objects are deleted only after CreateBoundary has built the boundary
         // from them.
-        foreach (dynamic savedPosition in savedPositions)
+        foreach (dynamic temporaryShape in temporaryShapes)
         {
-            try { savedPosition.Delete(); } catch { }
+            try { temporaryShape.Delete(); } catch { }
         }
         try
         {
