@@ -33,7 +33,7 @@ internal sealed partial class CorelService
     {
         // Only " - " separated labels with more than four non-blank trimmed parts are shortened;
         // otherwise the original string is returned untouched.
-        var parts = value.Split(" - ", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray().ToList();
+        var parts = value.Split(" - ", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToList();
         if (parts.Count <= 4)
             return value;
 

@@ -73,6 +73,6 @@ internal sealed partial class CorelService
         }
 
         // When no item matches, the range itself is checked as a single shape.
-        return (bool)HasVisualFinishShape(range);
+        return HasVisualFinishShape(range);
     }
 }
