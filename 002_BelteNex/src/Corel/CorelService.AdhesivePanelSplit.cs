@@ -45,8 +45,8 @@ internal sealed partial class CorelService
             part.Outline.Width = 0.01;
             part.Outline.Color.CMYKAssign(0, 0, 0, 100);
 
-            dynamic original = selection.Duplicate();
-            original.AddToPowerClip(part, false);
+            dynamic clone = selection.Duplicate();
+            clone.AddToPowerClip(part, false);
             try
             {
                 part.Move(targetLeft - partLeft, baseY - y);

@@ -12,8 +12,8 @@ internal sealed partial class CorelService
         // The shape count before the import lets the check below detect an import that added
         // nothing.
         dynamic before = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
-        dynamic createdGroup = CorelInterop.ImportPng(_app, _app.ActiveLayer, preview.AfterFile);
-        createdGroup.Finish();
+        dynamic import = CorelInterop.ImportPng(_app, _app.ActiveLayer, preview.AfterFile);
+        import.Finish();
         dynamic shapes = _app.ActiveLayer.Shapes;
         if (Convert.ToInt32(shapes.Count) <= before) throw new InvalidOperationException("O CorelDRAW não retornou a imagem otimizada.");
 
