@@ -16,15 +16,15 @@ internal sealed partial class CorelService
         // Resolution is chosen so the longer side stays near 2600 pixels, then clamped to 96..300.
         // A 10 x 5 selection gives min(260, 520) = 260, so the image is 2600 x 1300; a 40-wide one
         // gives 65, raised to 96.
-        int detail = Math.Max(96, (int)Math.Min(300, Math.Floor(Math.Min(2600d / width, 2600d / height))));
-        int pixelWidth = Math.Max(32, (int)Math.Round(width * detail));
-        int pixelHeight = Math.Max(32, (int)Math.Round(height * detail));
+        int dpi = Math.Max(96, (int)Math.Min(300, Math.Floor(Math.Min(2600d / width, 2600d / height))));
+        int pixelWidth = Math.Max(32, (int)Math.Round(width * dpi));
+        int pixelHeight = Math.Max(32, (int)Math.Round(height * dpi));
         var tempPng = Path.Combine(Path.GetTempPath(), $"BelteNex-vectorize-{Guid.NewGuid():N}.png");
         dynamic? imported = null;
         try
         {
             selection.CreateSelection();
-            var export = CorelInterop.ExportTransparentPng(_app, _app.ActiveDocument, tempPng, pixelWidth, pixelHeight, detail);
+            var export = CorelInterop.ExportTransparentPng(_app, _app.ActiveDocument, tempPng, pixelWidth, pixelHeight, dpi);
             export.Finish();
             var shapesBefore = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
             var import = CorelInterop.ImportPng(_app, _app.ActiveLayer, tempPng);
