@@ -8,13 +8,13 @@ internal sealed partial class CorelService
     /// Adds the named roll-up bleed strip at (x, y, w, h), below the artwork or above it when top
     /// is true; options.RollUpFill decides empty, white or mirrored fill.
     /// </summary>
-    private void AddRollUpBleedFill(dynamic sr, JobOptions options, double x, double y, double w, double h, bool top)
+    private void AddRollUpBleedFill(dynamic selection, JobOptions options, double x, double y, double w, double h, bool top)
     {
-        dynamic rollUp = _app.ActiveLayer.CreateRectangle2(x, y, w, h);
-        rollUp.Name = top ? "FP_ROLLUP_SOBRA_SUPERIOR" : "FP_ROLLUP_SOBRA_INFERIOR";
-        rollUp.Outline.Width = 0.01;
-        rollUp.Outline.Color.CMYKAssign(0, 0, 0, 100);
-        MarkVisualFinish(rollUp);
+        dynamic strip = _app.ActiveLayer.CreateRectangle2(x, y, w, h);
+        strip.Name = top ? "FP_ROLLUP_SOBRA_SUPERIOR" : "FP_ROLLUP_SOBRA_INFERIOR";
+        strip.Outline.Width = 0.01;
+        strip.Outline.Color.CMYKAssign(0, 0, 0, 100);
+        MarkVisualFinish(strip);
 
         // The outlined, named strip is created even at zero or negative height; only the fill is
         // skipped.
@@ -22,7 +22,7 @@ internal sealed partial class CorelService
 
         if (options.RollUpFill == RollUpFillMode.None)
         {
-            rollUp.Fill.ApplyNoFill();
+            strip.Fill.ApplyNoFill();
             return;
         }
 
@@ -30,13 +30,13 @@ internal sealed partial class CorelService
         {
             try
             {
-                rollUp.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);
+                strip.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);
             }
             catch
             {
                 try
                 {
-                    rollUp.Fill.ApplyUniformFill(_app.CreateCMYKColor(0, 0, 0, 0));
+                    strip.Fill.ApplyUniformFill(_app.CreateCMYKColor(0, 0, 0, 0));
                 }
                 catch { }
             }
@@ -47,24 +47,24 @@ internal sealed partial class CorelService
         dynamic? copy = null;
         try
         {
-            rollUp.Fill.ApplyNoFill();
+            strip.Fill.ApplyNoFill();
             // Mirror mode: the strip itself stays unfilled, and a flipped duplicate shifted by one
             // artwork height is clipped inside it.
-            copy = sr.Duplicate();
+            copy = selection.Duplicate();
             TryFlipVertical(copy);
 
-            double srBottom = Convert.ToDouble(sr.SizeHeight);
-            try { copy.Move(0, top ? srBottom : -srBottom); }
+            double selectionHeight = Convert.ToDouble(selection.SizeHeight);
+            try { copy.Move(0, top ? selectionHeight : -selectionHeight); }
             catch
             {
-                double tempCopyBottom = Convert.ToDouble(copy.CenterY);
-                copy.CenterY = tempCopyBottom + (top ? srBottom : -srBottom);
+                double copyCenterY = Convert.ToDouble(copy.CenterY);
+                copy.CenterY = copyCenterY + (top ? selectionHeight : -selectionHeight);
             }
 
-            copy.AddToPowerClip(rollUp, false);
+            copy.AddToPowerClip(strip, false);
             // Strip behind, source artwork in front, so the original is never covered.
-            rollUp.OrderToBack();
-            try { sr.OrderToFront(); }
+            strip.OrderToBack();
+            try { selection.OrderToFront(); }
             catch { }
         }
         catch
@@ -74,7 +74,7 @@ internal sealed partial class CorelService
             try { copy?.Delete(); } catch { }
             try
             {
-                rollUp.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);
+                strip.Fill.UniformColor.CMYKAssign(0, 0, 0, 0);
             }
             catch { }
         }
