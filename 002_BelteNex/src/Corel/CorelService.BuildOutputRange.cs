@@ -9,7 +9,7 @@ internal sealed partial class CorelService
     {
         dynamic range = _app.CreateShapeRange();
         dynamic shapes = _app.ActivePage.Shapes.All;
-        int totalShapes = (int)Convert.ToInt32(shapes.Count);
+        int totalShapes = Convert.ToInt32(shapes.Count);
 
         // COM shape collections are 1-based, so the loop runs from 1 to Count inclusive.
         for (int shapeIndex = 1; shapeIndex <= totalShapes; shapeIndex++)

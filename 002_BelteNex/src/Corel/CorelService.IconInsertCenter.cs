@@ -15,18 +15,16 @@ internal sealed partial class CorelService
     {
         try
         {
-            dynamic sel = ((dynamic)_app).ActiveSelectionRange;
-            if (Convert.ToInt32(sel.Count) > 0)
-                return ((double)Convert.ToDouble(sel.CenterX), (double)Convert.ToDouble(sel.CenterY));
+            dynamic selection = _app.ActiveSelectionRange;
+            if (Convert.ToInt32(selection.Count) > 0)
+                return (Convert.ToDouble(selection.CenterX), Convert.ToDouble(selection.CenterY));
         }
         catch { }
         // Half of width and height, e.g. a 210 x 297 page gives (105, 148.5).
         try
         {
-            dynamic page = ((dynamic)_app).ActivePage;
-            double w = (double)(Convert.ToDouble(page.SizeWidth) / 2.0);
-            double h = (double)(Convert.ToDouble(page.SizeHeight) / 2.0);
-            return (w, h);
+            dynamic page = _app.ActivePage;
+            return (Convert.ToDouble(page.SizeWidth) / 2.0, Convert.ToDouble(page.SizeHeight) / 2.0);
         }
         catch { return (0, 0); }
     }

@@ -21,9 +21,9 @@ internal sealed partial class CorelService
         dynamic hasPreparedFinish
     ) InspectNamedDocument()
     {
-        dynamic doc = _app!.ActiveDocument;
+        dynamic doc = _app.ActiveDocument;
         var sizeFromName = TryGetSizeFromDocumentName();
-        dynamic selectionCount = Convert.ToInt32(_app!.ActiveSelectionRange.Count);
+        dynamic selectionCount = Convert.ToInt32(_app.ActiveSelectionRange.Count);
         // Selection size is only read when something is selected, otherwise the finish reports
         // zero by zero.
         var finish = selectionCount > 0
@@ -39,7 +39,7 @@ internal sealed partial class CorelService
             finish.Item1,
             finish.Item2,
             selectionCount,
-            selectionCount > 0 && HasPreparedFinish(_app!.ActiveSelectionRange)
+            selectionCount > 0 && HasPreparedFinish(_app.ActiveSelectionRange)
         );
     }
 

@@ -37,7 +37,7 @@ internal sealed partial class CorelService
                 shapes.Add((dynamic)shape);
             }
             AddHelperShapesToRange(shapes);
-            ((dynamic)_app.ActiveDocument).ClearSelection();
+            _app.ActiveDocument.ClearSelection();
             shapes.CreateSelection();
             doc.EndCommandGroup();
             // Cleared right after closing, so a later failure does not end the command group a

@@ -19,10 +19,10 @@ namespace BelteNex.Corel
             try
             {
                 // Range que receberá os shapes a serem selecionados novamente
-                dynamic range = ((dynamic)_app).CreateShapeRange();
+                dynamic range = _app.CreateShapeRange();
 
                 // Obtém todos os shapes da página ativa
-                dynamic shapes = ((dynamic)_app).ActivePage.Shapes.All;
+                dynamic shapes = _app.ActivePage.Shapes.All;
 
                 // Percorre os shapes e separa os que pertenciam à seleção original
                 dynamic shapeCount = Convert.ToInt32(shapes.Count);
@@ -50,7 +50,7 @@ namespace BelteNex.Corel
                 // the current selection is left untouched.
                 if (Convert.ToInt32(range.Count) > 0)
                 {
-                    ((dynamic)_app).ActiveDocument.ClearSelection();
+                    _app.ActiveDocument.ClearSelection();
                     range.CreateSelection();
                 }
             }

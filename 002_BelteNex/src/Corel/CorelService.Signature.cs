@@ -18,7 +18,7 @@ namespace BelteNex.Corel
             try
             {
                 // conclui o traco visual para aplicar fills/outline sem erro
-                MarkVisualFinish((dynamic)signature);
+                MarkVisualFinish(signature);
             }
             catch
             {

@@ -47,8 +47,8 @@ internal sealed partial class CorelService
             doc.Unit = 1; // cdrInch
             // The document unit is forced to inches so sizes convert by the exact factor 2.54; a
             // 10 x 4 inch selection reports 25.4 x 10.16 cm.
-            var widthCm = (double)(Convert.ToDouble(shapeRange.SizeWidth) * 2.54);
-            var heightCm = (double)(Convert.ToDouble(shapeRange.SizeHeight) * 2.54);
+            var widthCm = Convert.ToDouble(shapeRange.SizeWidth) * 2.54;
+            var heightCm = Convert.ToDouble(shapeRange.SizeHeight) * 2.54;
             return (widthCm, heightCm);
         }
         finally

@@ -12,7 +12,7 @@ internal sealed partial class CorelService
         // Any marking failure is swallowed so the shape is still returned.
         try
         {
-            MarkVisualFinish((dynamic)signature);
+            MarkVisualFinish(signature);
         }
         catch
         {
