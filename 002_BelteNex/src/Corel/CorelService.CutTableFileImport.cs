@@ -13,8 +13,7 @@ internal sealed partial class CorelService
         if (files.Count == 0) throw new InvalidOperationException("Selecione pelo menos um arquivo para importar.");
 
         dynamic doc = _app.ActiveDocument;
-        var unit = doc.Unit;
-        var oldUnit = unit;
+        var oldUnit = doc.Unit;
         bool groupStarted = false;
 
         try

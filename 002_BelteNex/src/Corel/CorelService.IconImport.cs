@@ -8,8 +8,7 @@ internal sealed partial class CorelService
         if (string.IsNullOrWhiteSpace(file) || !File.Exists(file)) throw new InvalidOperationException("Ícone não encontrado.");
         string ext = Path.GetExtension(file).ToLowerInvariant();
         if (ext is not ".svg" and not ".png") throw new InvalidOperationException("Use ícones em SVG ou PNG.");
-        dynamic app = _app;
-        dynamic doc = app.ActiveDocument;
+        dynamic doc = _app.ActiveDocument;
         object previousUnit = doc.Unit;
         bool group = false;
         try
@@ -19,10 +18,10 @@ internal sealed partial class CorelService
             doc.Unit = 1;
             doc.BeginCommandGroup("BelteNex - inserir icone");
             group = true;
-            dynamic before = Convert.ToInt32(app.ActiveLayer.Shapes.Count);
-            dynamic imported = ext == ".png" ? CorelInterop.ImportPng(app, app.ActiveLayer, file) : CorelInterop.ImportFile(app, app.ActiveLayer, file);
+            dynamic before = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);
+            dynamic imported = ext == ".png" ? CorelInterop.ImportPng(_app, _app.ActiveLayer, file) : CorelInterop.ImportFile(_app, _app.ActiveLayer, file);
             try { imported.Finish(); } catch { }
-            dynamic shapes = app.ActiveLayer.Shapes;
+            dynamic shapes = _app.ActiveLayer.Shapes;
             // Success needs the active layer's shape count to rise above the count taken before the
             // import. Item(1), the layer's top shape, is then taken as the new icon.
             if (Convert.ToInt32(shapes.Count) <= before) throw new InvalidOperationException("O CorelDRAW não retornou o ícone importado.");

@@ -21,8 +21,7 @@ internal sealed partial class CorelService
 
     public (double WidthCm, double HeightCm) GetSelectionSize()
     {
-        dynamic app = _app;
-        dynamic doc = app.ActiveDocument;
+        dynamic doc = _app.ActiveDocument;
         var previousUnit = doc.Unit;
         try
         {

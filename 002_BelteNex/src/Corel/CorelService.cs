@@ -49,8 +49,7 @@ internal sealed partial class CorelService
 
     private string? TryGetActiveDocumentBaseName()
     {
-        dynamic app = _app;
-        dynamic document = app.ActiveDocument;
+        dynamic document = _app.ActiveDocument;
         dynamic fileName = Convert.ToString(document.FullFileName);
         // Falls back to the document name when the full file name is empty.
         if (string.IsNullOrWhiteSpace(fileName)) fileName = Convert.ToString(document.Name);

@@ -6,8 +6,7 @@ namespace BelteNex.Corel
     {
         public ImageOptimizationPreview CreateImageOptimizationPreview(JobOptions options)
         {
-            dynamic app = _app!;
-            dynamic doc = app.ActiveDocument;
+            dynamic doc = _app.ActiveDocument;
             var previousUnit = doc.Unit;
             try
             {
@@ -30,8 +29,7 @@ namespace BelteNex.Corel
 
         public string ApplyImageOptimizationPreview(ImageOptimizationPreview preview, JobOptions options)
         {
-            dynamic app = _app!;
-            dynamic doc = app.ActiveDocument;
+            dynamic doc = _app.ActiveDocument;
             var previousUnit = doc.Unit;
             try
             {
@@ -62,8 +60,7 @@ namespace BelteNex.Corel
 
         public string VectorizeSelectedImage(JobOptions options)
         {
-            dynamic app = _app!;
-            dynamic doc = app.ActiveDocument;
+            dynamic doc = _app.ActiveDocument;
             var previousUnit = doc.Unit;
             try
             {
