@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace BelteNex.Corel;
 
 /// <summary>
-/// Helpers that the other CorelService parts call and that no part defined.
+/// Small helpers that the other CorelService parts call.
 /// </summary>
 internal sealed partial class CorelService
 {
