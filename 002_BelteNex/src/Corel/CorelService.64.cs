@@ -36,7 +36,7 @@ internal sealed partial class CorelService
         {
             // The labelled frame is added only when no logo path was passed in; callers passing a
             // path get the bare shape.
-            return preferredLogoPath is null ? AddClosedWithLabel(logoSignature, rotationDegrees) : logoSignature;
+            return preferredLogoPath is null ? MarkSignatureAsVisualFinish(logoSignature, rotationDegrees) : logoSignature;
         }
 
         // The text is fitted before it is rotated, so its box keeps the long side at the 40 mm
@@ -44,6 +44,6 @@ internal sealed partial class CorelService
         dynamic text = Text("BELTENEX APP", centerX, centerY, 8, rotationDegrees, SignatureLogoWidthInches, 0.45);
         text.Text.Story.Bold = true;
         text.Fill.UniformColor.CMYKAssign(0, 0, 0, 100);
-        return preferredLogoPath is null ? AddClosedWithLabel(text, rotationDegrees) : text;
+        return preferredLogoPath is null ? MarkSignatureAsVisualFinish(text, rotationDegrees) : text;
     }
 }

@@ -14,7 +14,7 @@ internal sealed partial class CorelService
         {
             // A wrapper is added only when no logo path was passed; an explicit path returns the
             // logo as imported.
-            return preferredLogoPath is null ? AddClosedWithLabel(importedLogoRange, 0) : importedLogoRange;
+            return preferredLogoPath is null ? MarkSignatureAsVisualFinish(importedLogoRange, 0) : importedLogoRange;
         }
 
         var pad = 0.08;
@@ -83,6 +83,6 @@ internal sealed partial class CorelService
         AddSignatureStroke(range, stroke, centerX - markSize * 0.55, centerY, centerX - markSize * 0.12, centerY - markSize * 0.4, stroke * 1.15);
         AddSignatureStroke(range, stroke, centerX - markSize * 0.12, centerY - markSize * 0.4, centerX + markSize * 0.62, centerY + markSize * 0.48, stroke * 1.15);
 
-        return preferredLogoPath is null ? AddClosedWithLabel(range.Group(), 0) : range.Group();
+        return preferredLogoPath is null ? MarkSignatureAsVisualFinish(range.Group(), 0) : range.Group();
     }
 }

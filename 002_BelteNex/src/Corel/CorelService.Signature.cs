@@ -11,7 +11,7 @@ namespace BelteNex.Corel
         /// Ignores rotationDegrees and always returns the same signature object, whether or not the
         /// finishing step succeeds.
         /// </summary>
-        private object AddClosedWithLabel(object signature, double rotationDegrees)
+        private object MarkSignatureAsVisualFinish(object signature, double rotationDegrees)
         {
             // Swallows every exception, including a failed dynamic dispatch, so callers never see
             // an error here.

@@ -26,7 +26,7 @@ internal sealed partial class CorelService
                 return logoSignature;
             }
 
-            return AddClosedWithLabel(logoSignature, rotationDegrees);
+            return MarkSignatureAsVisualFinish(logoSignature, rotationDegrees);
         }
 
         dynamic signature = Text(
@@ -42,6 +42,6 @@ internal sealed partial class CorelService
         // CMYK 0,0,0,100 is solid black.
         signature.Fill.UniformColor.CMYKAssign(0, 0, 0, 100);
 
-        return preferredLogoPath is not null ? signature : AddClosedWithLabel(signature, rotationDegrees);
+        return preferredLogoPath is not null ? signature : MarkSignatureAsVisualFinish(signature, rotationDegrees);
     }
 }

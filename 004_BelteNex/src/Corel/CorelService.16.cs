@@ -14,7 +14,7 @@ internal sealed partial class CorelService
                 return imported;
             }
 
-            return AddClosedWithLabel(imported, 0);
+            return MarkSignatureAsVisualFinish(imported, 0);
         }
 
         var badgeW = 0.08;
@@ -105,6 +105,6 @@ internal sealed partial class CorelService
             return range.Group();
         }
 
-        return AddClosedWithLabel(range.Group(), 0);
+        return MarkSignatureAsVisualFinish(range.Group(), 0);
     }
 }

@@ -7,7 +7,7 @@ internal sealed partial class CorelService
     /// <summary>
     /// Returns signature unchanged; rotationDegrees is not read here.
     /// </summary>
-    private object AddClosedWithLabel(object signature, double rotationDegrees)
+    private object MarkSignatureAsVisualFinish(object signature, double rotationDegrees)
     {
         // Any marking failure is swallowed so the shape is still returned.
         try
