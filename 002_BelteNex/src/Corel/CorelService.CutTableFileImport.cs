@@ -25,7 +25,7 @@ internal sealed partial class CorelService
 
             DeleteAllCutTableHelpers();
 
-            dynamic data = _app.CreateShapeRange();
+            dynamic importedShapes = _app.CreateShapeRange();
             int imported = 0;
             double x = 0;
             double y = 0;
@@ -39,15 +39,15 @@ internal sealed partial class CorelService
                 dynamic import = CorelInterop.ImportFile(_app, _app.ActiveLayer, file);
                 import.Finish();
 
-                foreach (dynamic s in ShapesAddedSince(before))
+                foreach (dynamic shape in ShapesAddedSince(before))
                 {
-                    s.LeftX = x;
-                    s.TopY = y;
-                    data.Add(s);
+                    shape.LeftX = x;
+                    shape.TopY = y;
+                    importedShapes.Add(shape);
 
                     // Next object starts after this one's width plus the gap; with a 1 cm gap, 1 /
                     // 2.54 ≈ 0.39 in, while a gap under 0.508 cm falls back to 0.2 in.
-                    x += Convert.ToDouble(s.SizeWidth) + margin;
+                    x += Convert.ToDouble(shape.SizeWidth) + margin;
                     imported++;
                 }
             }
@@ -57,7 +57,7 @@ internal sealed partial class CorelService
                 throw new InvalidOperationException("Nenhum objeto foi importado para o CorelDRAW.");
 
             _app.ActiveDocument.ClearSelection();
-            data.CreateSelection();
+            importedShapes.CreateSelection();
             doc.EndCommandGroup();
             groupStarted = false;
 

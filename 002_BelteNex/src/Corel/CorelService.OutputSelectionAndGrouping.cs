@@ -28,14 +28,14 @@ namespace BelteNex.Corel
         {
             try
             {
-                dynamic sel = _app.ActiveSelectionRange;
-                int count = Convert.ToInt32(sel.Count);
+                dynamic selection = _app.ActiveSelectionRange;
+                int count = Convert.ToInt32(selection.Count);
                 if (count <= 0) return;
                 // A single shape is marked as it stands, without being wrapped in a one-member
                 // group.
                 if (count <= 1)
                 {
-                    dynamic child = sel.Item(1);
+                    dynamic child = selection.Item(1);
                     MarkVisualFinish(child);
                     child.CreateSelection();
                 }
@@ -43,7 +43,7 @@ namespace BelteNex.Corel
                 {
                     // Two or more shapes become one group, so the mark covers the whole finish as
                     // a single element.
-                    dynamic group = sel.Group();
+                    dynamic group = selection.Group();
                     MarkVisualFinish(group);
                     group.CreateSelection();
                 }

@@ -27,9 +27,9 @@ internal sealed partial class CorelService
             grouped = groupBegun = true;
             group = ApplyCutTableFinishAndGroup(group, options);
             dynamic correctedGroup = ArrangeForCutTable(group, options, out arrangedShapes);
-            dynamic output = CreateCutTableMarksForLayout(correctedGroup, options);
+            dynamic marks = CreateCutTableMarksForLayout(correctedGroup, options);
             DeleteAllCutTableHelpers();
-            AddCutTableMarks(output, null);
+            AddCutTableMarks(marks, null);
             AddCutTableLines(correctedGroup, null);
             dynamic shapes = _app.CreateShapeRange();
             foreach (object shape in arrangedShapes)
@@ -48,7 +48,7 @@ internal sealed partial class CorelService
             {
                 lineCount += shape.Cuts.Count;
             }
-            return $"Mesa preparada com {arrangedShapes.Count} arte(s), {output.Count} marca(s) de registro e {lineCount} camada(s) de corte.";
+            return $"Mesa preparada com {arrangedShapes.Count} arte(s), {marks.Count} marca(s) de registro e {lineCount} camada(s) de corte.";
         }
         catch
         {

@@ -19,8 +19,8 @@ internal sealed partial class CorelService
             {
                 try
                 {
-                    dynamic s = range.Item(i);
-                    ids.Add(Convert.ToInt64(s.StaticID));
+                    dynamic shape = range.Item(i);
+                    ids.Add(Convert.ToInt64(shape.StaticID));
                 }
                 catch { /* ignora shapes inválidos */ }
             }
@@ -38,12 +38,12 @@ internal sealed partial class CorelService
         int total = Convert.ToInt32(shapes.Count);
         for (int i = 1; i <= total; i++)
         {
-            dynamic s = shapes.Item(i);
+            dynamic shape = shapes.Item(i);
             try
             {
-                long id = Convert.ToInt64(s.StaticID);
+                long id = Convert.ToInt64(shape.StaticID);
                 // A shape whose StaticID cannot be read is left out of the result.
-                if (!previousIds.Contains(id)) added.Add(s);
+                if (!previousIds.Contains(id)) added.Add(shape);
             }
             catch { /* ignora */ }
         }

@@ -13,7 +13,7 @@ namespace BelteNex.Corel
         /// </summary>
         private static void UpdateVisualFinishInfoText(dynamic range, string text)
         {
-            string end;
+            string shapeText;
 
             try
             {
@@ -36,9 +36,9 @@ namespace BelteNex.Corel
 
             try
             {
-                if (TryGetShapeText(range, out end) && LooksLikeProductionInfo(end))
+                if (TryGetShapeText(range, out shapeText) && LooksLikeProductionInfo(shapeText))
                 {
-                    UpdateInfoInsideExistingBox(range, end, text);
+                    UpdateInfoInsideExistingBox(range, shapeText, text);
                 }
             }
             catch
