@@ -18,39 +18,39 @@ internal sealed partial class CorelService
         return _app.ActiveSelectionRange;
     }
 
-    internal static LonaInstallationSize CalculateLonaInstallation(JobOptions o)
+    internal static LonaInstallationSize CalculateLonaInstallation(JobOptions options)
     {
-        if (o.StructureOuterWidthCentimeters is not > 0
-            || o.StructureOuterHeightCentimeters is not > 0)
+        if (options.StructureOuterWidthCentimeters is not > 0
+            || options.StructureOuterHeightCentimeters is not > 0)
         {
             throw new InvalidOperationException(
-                o.StructureMeasurement == StructureMeasurementMode.Internal
+                options.StructureMeasurement == StructureMeasurementMode.Internal
                     ? "Informe a largura e a altura internas da estrutura."
                     : "Informe a largura e a altura externas da estrutura.");
         }
 
-        if (o.TubeFaceCentimeters <= 0)
+        if (options.TubeFaceCentimeters <= 0)
             throw new InvalidOperationException("Informe a medida da face do tubo.");
 
-        if (o.StructureGapCentimeters < 0)
+        if (options.StructureGapCentimeters < 0)
             throw new InvalidOperationException("A folga da estrutura não pode ser negativa.");
 
         // In Internal mode the entered width is used as is; otherwise one tube face per side is
         // subtracted. Example: 200 cm outer, 3 cm face gives 194 cm.
-        double externalWidth = o.StructureMeasurement == StructureMeasurementMode.Internal
-            ? o.StructureOuterWidthCentimeters.Value
-            : o.StructureOuterWidthCentimeters.Value - o.TubeFaceCentimeters * 2;
+        double externalWidth = options.StructureMeasurement == StructureMeasurementMode.Internal
+            ? options.StructureOuterWidthCentimeters.Value
+            : options.StructureOuterWidthCentimeters.Value - options.TubeFaceCentimeters * 2;
 
-        double externalHeight = o.StructureMeasurement == StructureMeasurementMode.Internal
-            ? o.StructureOuterHeightCentimeters.Value
-            : o.StructureOuterHeightCentimeters.Value - o.TubeFaceCentimeters * 2;
+        double externalHeight = options.StructureMeasurement == StructureMeasurementMode.Internal
+            ? options.StructureOuterHeightCentimeters.Value
+            : options.StructureOuterHeightCentimeters.Value - options.TubeFaceCentimeters * 2;
 
         // The gap is taken once per side, then bleed is added once per side: 194 cm with 1 cm gap
         // and 2 cm bleed gives 192 cm finished and 196 cm fabric.
-        double finishedWidth = externalWidth - o.StructureGapCentimeters * 2;
-        double finishedHeight = externalHeight - o.StructureGapCentimeters * 2;
-        double fabricWidth = finishedWidth + (o.BleedCentimeters * 2);
-        double fabricHeight = finishedHeight + (o.BleedCentimeters * 2);
+        double finishedWidth = externalWidth - options.StructureGapCentimeters * 2;
+        double finishedHeight = externalHeight - options.StructureGapCentimeters * 2;
+        double fabricWidth = finishedWidth + (options.BleedCentimeters * 2);
+        double fabricHeight = finishedHeight + (options.BleedCentimeters * 2);
 
         // Bleed is not checked for sign here, so only the finished size is guarded against a
         // non-positive result.
