@@ -14,7 +14,7 @@ internal sealed partial class CorelService
     public string ApplyVisualFinish(JobOptions options)
     {
         var document = _app.ActiveDocument;
-        var sourceText = document.Unit;
+        var previousUnit = document.Unit;
         // Work in unit 1 so the sizes passed below are in that unit; the caller's unit is restored
         // in the finally block even when the finish fails.
         document.Unit = 1;
@@ -84,7 +84,7 @@ internal sealed partial class CorelService
         }
         finally
         {
-            try { document.Unit = sourceText; } catch { }
+            try { document.Unit = previousUnit; } catch { }
         }
     }
 
@@ -94,8 +94,8 @@ internal sealed partial class CorelService
         {
             var compensationInfo = await PrepareFabricCompensationAsync(options, cancellationToken);
             // Compensation runs once here, so the finish is applied with FabricUseAi turned off.
-            var apply = ApplyVisualFinish(options with { FabricUseAi = false });
-            return compensationInfo + Environment.NewLine + apply;
+            var finish = ApplyVisualFinish(options with { FabricUseAi = false });
+            return compensationInfo + Environment.NewLine + finish;
         }
 
         return ApplyVisualFinish(options);

@@ -6,16 +6,16 @@ internal sealed partial class CorelService
     {
         dynamic document = _app.ActiveDocument;
         var previousUnit = document.Unit;
-        var endedGroup = false;
+        var groupOpen = false;
         try
         {
             document.Unit = 1;
             var range = GetWorkingRange();
             document.BeginCommandGroup("BelteNex — aplicar faca");
-            endedGroup = true;
+            groupOpen = true;
             CreateCutContour(range, options);
             document.EndCommandGroup();
-            endedGroup = false;
+            groupOpen = false;
         }
         catch
         {
@@ -23,7 +23,7 @@ internal sealed partial class CorelService
             // and the whole contour step is reverted as one action.
             // A failure before the group opens undoes nothing; the original exception is then
             // rethrown unchanged.
-            if (endedGroup)
+            if (groupOpen)
             {
                 try { document.EndCommandGroup(); } catch { }
                 try { document.Undo(); } catch { }
