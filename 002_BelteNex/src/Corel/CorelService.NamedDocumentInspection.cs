@@ -13,10 +13,10 @@ internal sealed partial class CorelService
         bool success,
         string? orderNumber,
         dynamic fullPath,
-        double? widthMm,
-        double? heightMm,
-        double finishWidthMm,
-        double finishHeightMm,
+        double? widthCm,
+        double? heightCm,
+        double finishWidthCm,
+        double finishHeightCm,
         dynamic selectionCount,
         dynamic hasPreparedFinish
     ) InspectNamedDocument()

@@ -17,7 +17,7 @@ internal sealed partial class CorelService
         var size = TryGetSizeFromDocumentName()
                    ?? throw new InvalidOperationException("Medida não encontrada no nome do documento.");
 
-        if (size.WidthInches > 10000 || size.HeightInches > 10000)
+        if (size.WidthCm > 10000 || size.HeightCm > 10000)
             throw new InvalidOperationException("Medida do nome fora do limite de 10000 cm.");
 
         if (HasPreparedFinish(_app.ActiveSelectionRange))
@@ -36,7 +36,7 @@ internal sealed partial class CorelService
             {
                 // Sizes in the name are in centimetres and the document unit is inches here, so
                 // divide by 2.54; a 254 x 127 cm name gives 100 x 50 in.
-                _app.ActiveSelectionRange.SetSize(size.WidthInches / 2.54, size.HeightInches / 2.54);
+                _app.ActiveSelectionRange.SetSize(size.WidthCm / 2.54, size.HeightCm / 2.54);
             }
             finally
             {

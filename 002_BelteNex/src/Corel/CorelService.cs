@@ -27,7 +27,7 @@ internal sealed partial class CorelService
         catch { return null; }
     }
 
-    public (double WidthInches, double HeightInches)? TryGetSizeFromDocumentName()
+    public (double WidthCm, double HeightCm)? TryGetSizeFromDocumentName()
     {
         try
         {
