@@ -14,7 +14,7 @@ internal sealed partial class CorelService
         dynamic doc = _app.ActiveDocument;
         dynamic oldUnit = doc.Unit;
         dynamic? group = null;
-        var grouped = false;
+        var groupOpen = false;
         var groupBegun = false;
         List<object> arrangedShapes;
         try
@@ -24,7 +24,7 @@ internal sealed partial class CorelService
             // The command group opens only after the unit change, so undoing the step leaves the
             // unit alone; the finally block restores it instead.
             doc.BeginCommandGroup("BelteNex - preparar mesa de corte");
-            grouped = groupBegun = true;
+            groupOpen = groupBegun = true;
             group = ApplyCutTableFinishAndGroup(group, options);
             dynamic correctedGroup = ArrangeForCutTable(group, options, out arrangedShapes);
             dynamic marks = CreateCutTableMarksForLayout(correctedGroup, options);
@@ -42,7 +42,7 @@ internal sealed partial class CorelService
             doc.EndCommandGroup();
             // Cleared right after closing, so a later failure does not end the command group a
             // second time.
-            grouped = false;
+            groupOpen = false;
             var lineCount = 0;
             foreach (dynamic shape in (IEnumerable)correctedGroup)
             {
@@ -54,7 +54,7 @@ internal sealed partial class CorelService
         {
             // The group is closed before undoing so that Undo reverts the whole step at once; a
             // failure before the group began undoes nothing.
-            if (grouped)
+            if (groupOpen)
             {
                 try { doc.EndCommandGroup(); } catch { }
             }
