@@ -5,9 +5,9 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private void AddFaixaAdditionalWoodMarksIfNeeded(JobOptions options, double artworkLeft, double y, double artworkWidth, double h)
+    private void AddFaixaAdditionalWoodMarksIfNeeded(JobOptions options, double artworkLeft, double artworkBottom, double artworkWidth, double artworkHeight)
     {
-        if (!options.FaixaAdditionalWoodMarks || options.FaixaAdditionalWoodCount <= 0 || artworkWidth <= 0 || h <= 0) return;
+        if (!options.FaixaAdditionalWoodMarks || options.FaixaAdditionalWoodCount <= 0 || artworkWidth <= 0 || artworkHeight <= 0) return;
 
         var count = Math.Max(1, options.FaixaAdditionalWoodCount);
         var centimeterPositions = options.FaixaWoodMarkMode == FaixaWoodMarkMode.Custom
@@ -30,9 +30,9 @@ internal sealed partial class CorelService
             var x = artworkLeft + distanceCm / 2.54;
             // Marks on or beyond either artwork edge are skipped.
             if (x <= artworkLeft || x >= artworkLeft + artworkWidth) continue;
-            AddVerticalMarkFromTemplate(x, y, true);
-            // Each position gets a paired mark: top at y, bottom at y + h.
-            AddVerticalMarkFromTemplate(x, y + h, false);
+            AddVerticalMarkFromTemplate(x, artworkBottom, true);
+            // Each position gets a pair: a mark up from the bottom edge, one down from the top.
+            AddVerticalMarkFromTemplate(x, artworkBottom + artworkHeight, false);
         }
     }
 }
