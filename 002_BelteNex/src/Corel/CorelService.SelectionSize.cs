@@ -27,9 +27,9 @@ internal sealed partial class CorelService
         {
             // Sizes are read in inches and scaled by 2.54, so 4 in becomes 10.16 cm.
             doc.Unit = (int)cdrUnit.cdrInch;
-            dynamic raw = GetWorkingRange();
-            double width = Convert.ToDouble(raw.SizeWidth) * 2.54;
-            double height = Convert.ToDouble(raw.SizeHeight) * 2.54;
+            dynamic shapeRange = GetWorkingRange();
+            double width = Convert.ToDouble(shapeRange.SizeWidth) * 2.54;
+            double height = Convert.ToDouble(shapeRange.SizeHeight) * 2.54;
             return (width, height);
         }
         finally
