@@ -21,16 +21,15 @@ internal sealed partial class CorelService
 
     public (double WidthCm, double HeightCm) GetSelectionSize()
     {
-        dynamic app = _app;
-        dynamic doc = app.ActiveDocument;
+        dynamic doc = _app.ActiveDocument;
         var previousUnit = doc.Unit;
         try
         {
             // Sizes are read in inches and scaled by 2.54, so 4 in becomes 10.16 cm.
             doc.Unit = (int)cdrUnit.cdrInch;
-            dynamic raw = GetWorkingRange();
-            double width = Convert.ToDouble(raw.SizeWidth) * 2.54;
-            double height = Convert.ToDouble(raw.SizeHeight) * 2.54;
+            dynamic shapeRange = GetWorkingRange();
+            double width = Convert.ToDouble(shapeRange.SizeWidth) * 2.54;
+            double height = Convert.ToDouble(shapeRange.SizeHeight) * 2.54;
             return (width, height);
         }
         finally

@@ -14,7 +14,7 @@ internal sealed partial class CorelService
         dynamic doc = _app.ActiveDocument;
         dynamic oldUnit = doc.Unit;
         dynamic? group = null;
-        var grouped = false;
+        var groupOpen = false;
         var groupBegun = false;
         List<object> arrangedShapes;
         try
@@ -24,12 +24,12 @@ internal sealed partial class CorelService
             // The command group opens only after the unit change, so undoing the step leaves the
             // unit alone; the finally block restores it instead.
             doc.BeginCommandGroup("BelteNex - preparar mesa de corte");
-            grouped = groupBegun = true;
+            groupOpen = groupBegun = true;
             group = ApplyCutTableFinishAndGroup(group, options);
             dynamic correctedGroup = ArrangeForCutTable(group, options, out arrangedShapes);
-            dynamic output = CreateCutTableMarksForLayout(correctedGroup, options);
+            dynamic marks = CreateCutTableMarksForLayout(correctedGroup, options);
             DeleteAllCutTableHelpers();
-            AddCutTableMarks(output, null);
+            AddCutTableMarks(marks, null);
             AddCutTableLines(correctedGroup, null);
             dynamic shapes = _app.CreateShapeRange();
             foreach (object shape in arrangedShapes)
@@ -37,24 +37,24 @@ internal sealed partial class CorelService
                 shapes.Add((dynamic)shape);
             }
             AddHelperShapesToRange(shapes);
-            ((dynamic)_app.ActiveDocument).ClearSelection();
+            _app.ActiveDocument.ClearSelection();
             shapes.CreateSelection();
             doc.EndCommandGroup();
             // Cleared right after closing, so a later failure does not end the command group a
             // second time.
-            grouped = false;
+            groupOpen = false;
             var lineCount = 0;
             foreach (dynamic shape in (IEnumerable)correctedGroup)
             {
                 lineCount += shape.Cuts.Count;
             }
-            return $"Mesa preparada com {arrangedShapes.Count} arte(s), {output.Count} marca(s) de registro e {lineCount} camada(s) de corte.";
+            return $"Mesa preparada com {arrangedShapes.Count} arte(s), {marks.Count} marca(s) de registro e {lineCount} camada(s) de corte.";
         }
         catch
         {
             // The group is closed before undoing so that Undo reverts the whole step at once; a
             // failure before the group began undoes nothing.
-            if (grouped)
+            if (groupOpen)
             {
                 try { doc.EndCommandGroup(); } catch { }
             }
