@@ -15,8 +15,8 @@ internal sealed partial class CorelService
         double height = Math.Max(0.001, Convert.ToDouble(signature.SizeHeight));
         // 0.984251968503937 in is 25 mm; the logo was imported rotated 90°, so the size read back
         // already has the turned proportions.
-        const double height2 = 0.984251968503937;
-        signature.SetSize(width * height2 / height, height2);
+        const double targetHeight = 0.984251968503937;
+        signature.SetSize(width * targetHeight / height, targetHeight);
         // SetSize may move the shape, so the center is restored afterwards.
         signature.CenterX = centerX;
         signature.CenterY = centerY;

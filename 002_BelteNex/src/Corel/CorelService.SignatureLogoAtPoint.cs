@@ -17,8 +17,7 @@ internal sealed partial class CorelService
             // Snapshot dos shapes ANTES do Import.
             var idsBefore = PageShapeIds();
 
-            dynamic s = _app;
-            var result = CorelInterop.ImportFile(s, (object)s.ActiveLayer, logoPath);
+            var result = CorelInterop.ImportFile(_app, _app.ActiveLayer, logoPath);
 
             try { result.Finish(); } catch { /* ignorado */ }
 
@@ -28,31 +27,31 @@ internal sealed partial class CorelService
             // logo to return.
             if (newShapes.Count == 0) return null;
 
-            var srAll = s.CreateShapeRange();
-            foreach (var sh in newShapes) srAll.Add(sh);
+            var range = _app.CreateShapeRange();
+            foreach (var shape in newShapes) range.Add(shape);
             // With several new shapes they are grouped so sizing, rotation and centring act on the
             // logo as one unit; a single shape is used as is.
-            var srToUse = Convert.ToInt32(srAll.Count) > 1 ? srAll.Group() : srAll.Item(1);
+            var logo = Convert.ToInt32(range.Count) > 1 ? range.Group() : range.Item(1);
 
             // Tamanho alvo: largura fixa, altura proporcional (mínimo de 0.001 evita divisão por zero).
-            var width = Math.Max(0.001, Convert.ToDouble(srToUse.SizeWidth));
-            var height = Math.Max(0.001, Convert.ToDouble(srToUse.SizeHeight));
+            var width = Math.Max(0.001, Convert.ToDouble(logo.SizeWidth));
+            var height = Math.Max(0.001, Convert.ToDouble(logo.SizeHeight));
             // Height is scaled by the same factor as width to keep proportions, e.g. a 50×20 logo
             // with target width 100 gives scale 2 and a 100×40 result.
             var scale = targetWidth / width;
-            srToUse.SetSize(targetWidth, height * scale);
+            logo.SetSize(targetWidth, height * scale);
 
             if (Math.Abs(rotationDegrees) > 0.01)
-                srToUse.Rotate(rotationDegrees);
+                logo.Rotate(rotationDegrees);
 
             // Centring happens after rotation so the rotated bounding box, not the unrotated one,
             // lands on the requested point.
-            srToUse.CenterX = centerX;
-            srToUse.CenterY = centerY;
-            srToUse.Name    = "FP_ASSINATURA_LOGO";
+            logo.CenterX = centerX;
+            logo.CenterY = centerY;
+            logo.Name    = "FP_ASSINATURA_LOGO";
 
-            MarkVisualFinish(srToUse);
-            return srToUse;
+            MarkVisualFinish(logo);
+            return logo;
         }
         catch (Exception ex)
         {

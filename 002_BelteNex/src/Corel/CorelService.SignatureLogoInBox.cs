@@ -20,14 +20,11 @@ internal sealed partial class CorelService
             // Snapshot the page's shape ids first; the import result is not used to find the new
             // shapes, only the difference afterwards.
             var before = PageShapeIds();
-            dynamic app = _app;
-            var logoLayer = app.ActiveLayer;
-            dynamic importResult = CorelInterop.ImportFile(app, logoLayer, logoPath);
+            dynamic importResult = CorelInterop.ImportFile(_app, _app.ActiveLayer, logoPath);
 
             try
             {
-                dynamic finished = importResult;
-                finished.Finish();
+                importResult.Finish();
             }
             catch
             {
@@ -38,7 +35,7 @@ internal sealed partial class CorelService
             if (added.Count == 0)
                 return null;
 
-            dynamic range = app.CreateShapeRange();
+            dynamic range = _app.CreateShapeRange();
             foreach (var shape in added)
                 range.Add(shape);
 

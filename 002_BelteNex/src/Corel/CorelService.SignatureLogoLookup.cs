@@ -25,7 +25,7 @@ internal sealed partial class CorelService
         var ids = new HashSet<long>();
         try
         {
-            dynamic shapes = ((dynamic)_app).ActivePage.Shapes.All;
+            dynamic shapes = _app.ActivePage.Shapes.All;
             var count = Convert.ToInt32(shapes.Count);
             // The shape collection is 1-based, so indexing runs from 1 through Count inclusive.
             for (int i = 1; i <= count; i++)

@@ -17,9 +17,9 @@ internal sealed partial class CorelService
             return AddClosedWithLabel(imported, 0);
         }
 
-        var badgeW = 0.08;
-        var rightX = x + w - badgeW;
-        var topY = y + h - badgeW;
+        var pad = 0.08;
+        var rightX = x + w - pad;
+        var topY = y + h - pad;
         // Badge width is clamped to the range 0.85–1.95 and otherwise follows 42% of the area
         // width, so w=3 gives 1.26.
         var badgeSize = Math.Max(0.85, Math.Min(w * 0.42, 1.95));
@@ -30,30 +30,30 @@ internal sealed partial class CorelService
 
         // The label's measured size drives the icon, so the text has to exist before any geometry
         // is computed.
-        var penta = Convert.ToDouble(header.SizeWidth);
-        var pentaH = Convert.ToDouble(header.SizeHeight);
+        var textW = Convert.ToDouble(header.SizeWidth);
+        var textH = Convert.ToDouble(header.SizeHeight);
         // Icon size tracks 1.35 times the text height, kept between 0.16 and 0.26.
-        var iconSize = Math.Min(0.26, Math.Max(0.16, pentaH * 1.35));
+        var iconSize = Math.Min(0.26, Math.Max(0.16, textH * 1.35));
         var gap = 0.045;
-        var totalWidth = iconSize + gap + penta;
+        var totalWidth = iconSize + gap + textW;
         // If the icon and label together are wider than the badge, the font shrinks to fit, with a
         // 4% margin and a floor of 5. The label is then measured again and the icon resized.
         if (totalWidth > badgeSize)
         {
             var scale = badgeSize / totalWidth;
             header.Text.Story.Size = Math.Max(5.0, Convert.ToDouble(header.Text.Story.Size) * scale * 0.96);
-            penta = Convert.ToDouble(header.SizeWidth);
-            pentaH = Convert.ToDouble(header.SizeHeight);
-            iconSize = Math.Min(0.26, Math.Max(0.16, pentaH * 1.35));
+            textW = Convert.ToDouble(header.SizeWidth);
+            textH = Convert.ToDouble(header.SizeHeight);
+            iconSize = Math.Min(0.26, Math.Max(0.16, textH * 1.35));
         }
 
         header.RightX = rightX;
         // When the icon is taller than the text, the label drops by half the difference so both
         // are centred vertically.
-        header.TopY = topY - Math.Max(0, (iconSize - pentaH) / 2);
+        header.TopY = topY - Math.Max(0, (iconSize - textH) / 2);
 
         // The icon sits to the left of the right-aligned label, separated by the gap.
-        var frameRight = rightX - penta - gap;
+        var frameRight = rightX - textW - gap;
         var frameLeft = frameRight - iconSize;
         var frameBottom = topY - iconSize;
         var centerX = (frameLeft + frameRight) / 2;
