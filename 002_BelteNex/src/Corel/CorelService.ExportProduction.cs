@@ -47,17 +47,17 @@ internal sealed partial class CorelService
         var h = selection.SizeHeight;
         // Width and height are treated as inches here. They become whole centimetres for the name;
         // for example, 10 × 2.5 in gives 25x6.
-        long p = (long)Math.Round((double)w * 2.54), r = (long)Math.Round((double)h * 2.54);
+        long widthCm = (long)Math.Round((double)w * 2.54), heightCm = (long)Math.Round((double)h * 2.54);
         // Pixel size is inches times DPI; for example, 10 in at 300 DPI is 3000 px. The checked
         // cast throws if the result exceeds the int range.
-        int pw = checked((int)Math.Round((double)w * o.Dpi)), ph = checked((int)Math.Round((double)h * o.Dpi));
+        int pixelWidth = checked((int)Math.Round((double)w * o.Dpi)), pixelHeight = checked((int)Math.Round((double)h * o.Dpi));
         var productionName = string.IsNullOrWhiteSpace(order)
             ? material
             : $"PED_{order}_{o.Quantity}UN{copyPart}_{material}";
-        var baseName = Path.Combine(o.ExportFolder, $"{productionName}_{p}x{r}_{o.Dpi}DPI{ext}");
+        var baseName = Path.Combine(o.ExportFolder, $"{productionName}_{widthCm}x{heightCm}_{o.Dpi}DPI{ext}");
         // Reserving a unique path keeps an existing file from being overwritten.
         var final = ReserveUniqueFilePath(baseName);
-        ExportCurrentSelectionAndRecord(final, pw, ph, o);
+        ExportCurrentSelectionAndRecord(final, pixelWidth, pixelHeight, o);
         return final;
     }
 }

@@ -15,7 +15,7 @@ internal sealed partial class CorelService
     private System.Collections.Generic.List<PanelizedExportPart> FindPanelizedPartRanges(object rangeObject, string partPrefix, string labelPrefix)
     {
         dynamic range = rangeObject;
-        var discoveredIndexes = new List<dynamic>();
+        var shapes = new List<dynamic>();
         try
         {
             // A collection exposes Count and a 1-based Item; a single shape throws on Count or
@@ -23,16 +23,16 @@ internal sealed partial class CorelService
             var count = Convert.ToInt32(range.Count);
             for (int i = 1; i <= count; i++)
             {
-                discoveredIndexes.Add(range.Item(i));
+                shapes.Add(range.Item(i));
             }
         }
         catch
         {
-            discoveredIndexes.Add(range);
+            shapes.Add(range);
         }
 
         var grouped = new List<PanelizedExportPart>();
-        foreach (var shapeCandidate in discoveredIndexes)
+        foreach (var shapeCandidate in shapes)
         {
             var shapeName = ShapeName(shapeCandidate);
             if (!(shapeName.StartsWith(partPrefix, StringComparison.OrdinalIgnoreCase)))
@@ -41,23 +41,23 @@ internal sealed partial class CorelService
             }
 
             var partIndex = ParsePanelPartIndex(shapeName, partPrefix);
-            dynamic labelShape = _app.CreateShapeRange();
-            labelShape.Add(shapeCandidate);
+            dynamic partRange = _app.CreateShapeRange();
+            partRange.Add(shapeCandidate);
 
-            foreach (var shapeCandidate2 in discoveredIndexes)
+            foreach (var labelCandidate in shapes)
             {
-                var shapeName2 = ShapeName(shapeCandidate2);
-                if (!(shapeName2.StartsWith(labelPrefix, StringComparison.OrdinalIgnoreCase)))
+                var labelName = ShapeName(labelCandidate);
+                if (!(labelName.StartsWith(labelPrefix, StringComparison.OrdinalIgnoreCase)))
                 {
                     continue;
                 }
 
-                if (ParsePanelLabelIndex(shapeName2, labelPrefix) == partIndex)
+                if (ParsePanelLabelIndex(labelName, labelPrefix) == partIndex)
                 {
                     try
                     {
                         // A label that cannot be added is skipped without failing the part.
-                        labelShape.Add(shapeCandidate2);
+                        partRange.Add(labelCandidate);
                     }
                     catch
                     {
@@ -66,8 +66,8 @@ internal sealed partial class CorelService
             }
 
             // Only a leading "FP_" is dropped, so "FP_12" gives "12".
-            var value = shapeName.StartsWith("FP_", StringComparison.OrdinalIgnoreCase) ? shapeName.Substring(3) : shapeName;
-            grouped.Add(new PanelizedExportPart(partIndex, value, labelShape));
+            var label = shapeName.StartsWith("FP_", StringComparison.OrdinalIgnoreCase) ? shapeName.Substring(3) : shapeName;
+            grouped.Add(new PanelizedExportPart(partIndex, label, partRange));
         }
 
         return grouped;

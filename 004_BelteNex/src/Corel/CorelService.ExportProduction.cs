@@ -14,8 +14,8 @@ internal sealed partial class CorelService
         // own selection.
         if (o.Product == ProductType.Etiqueta && o.LabelOutput == LabelOutputMode.ArtworkAndCutSeparate)
             return ExportLabelSeparately(o);
-        dynamic sel = ((dynamic)_app).ActiveSelectionRange;
-        if (Convert.ToInt32(sel.Count) == 0) throw new InvalidOperationException("Selecione a arte que deseja fechar/exportar no CorelDRAW.");
+        dynamic selection = _app.ActiveSelectionRange;
+        if (Convert.ToInt32(selection.Count) == 0) throw new InvalidOperationException("Selecione a arte que deseja fechar/exportar no CorelDRAW.");
         // Each character that is invalid in a file name becomes '_'.
         string safeOrder = string.Concat(o.OrderNumber.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
         string mode = o.Product switch { ProductType.Lona => "LONA_COM_ILHOS", ProductType.Adesivo => NoFinishMaterialName(o.Material) + "_SEM_ACABAMENTO", ProductType.MesaCorte => "MESA_DE_CORTE", ProductType.Imagem => "IMAGEM_OTIMIZADA", _ => o.Product.ToString().ToUpperInvariant() };
@@ -25,17 +25,17 @@ internal sealed partial class CorelService
         string ext = o.OutputFormat == ProductionFormat.Pdf ? ".pdf" : o.OutputFormat == ProductionFormat.Tiff ? ".tif" : ".jpg";
         // A non-empty result means the panel routine already wrote the files, so the single-file
         // export below is skipped.
-        dynamic panelized = ExportPanelizedPartsIfNeeded(sel, o, safeOrder, mode, copySuffix, ext);
+        dynamic panelized = ExportPanelizedPartsIfNeeded(selection, o, safeOrder, mode, copySuffix, ext);
         if (!string.IsNullOrWhiteSpace(panelized)) return (string)panelized;
-        long sourceWidthMm = (long)Math.Round((double)sel.SizeWidth * 2.54);
-        long sourceHeightMm = (long)Math.Round((double)sel.SizeHeight * 2.54);
+        long widthCm = (long)Math.Round((double)selection.SizeWidth * 2.54);
+        long heightCm = (long)Math.Round((double)selection.SizeHeight * 2.54);
         // checked makes an oversized width times DPI throw OverflowException instead of wrapping
         // to a bad pixel count; for example, 10 × 300 gives 3000 px.
-        int px = checked((int)Math.Round((double)sel.SizeWidth * o.Dpi)), py = checked((int)Math.Round((double)sel.SizeHeight * o.Dpi));
+        int pixelWidth = checked((int)Math.Round((double)selection.SizeWidth * o.Dpi)), pixelHeight = checked((int)Math.Round((double)selection.SizeHeight * o.Dpi));
         // Without an order number, the file is named by mode only.
         string baseName = string.IsNullOrWhiteSpace(safeOrder) ? mode : $"PED_{safeOrder}_{o.Quantity}UN{copySuffix}_{mode}";
-        string path = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, $"{baseName}_{sourceWidthMm}x{sourceHeightMm}_{o.Dpi}DPI{ext}"));
-        ExportCurrentSelection(path, px, py, o);
+        string path = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, $"{baseName}_{widthCm}x{heightCm}_{o.Dpi}DPI{ext}"));
+        ExportCurrentSelection(path, pixelWidth, pixelHeight, o);
         return path;
     }
 }

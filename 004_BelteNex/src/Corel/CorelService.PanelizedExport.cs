@@ -25,24 +25,23 @@ namespace BelteNex.Corel
 
             foreach (var part in parts.OrderBy(p => p.Index))
             {
-                dynamic d = ((dynamic)_app).ActiveDocument;
                 // Each part must be the only selection, because the export and the size readings
                 // both use the active selection.
-                d.ClearSelection();
+                _app.ActiveDocument.ClearSelection();
                 ((dynamic)part.Range).CreateSelection();
-                dynamic sr = ((dynamic)_app).ActiveSelectionRange;
+                dynamic selectedRange = _app.ActiveSelectionRange;
                 // The selection size is taken as inches, so multiplying by 2.54 gives whole
                 // centimetres for the file name, e.g. 10 in becomes 25.4 and rounds to 25.
-                long pw = (long)Math.Round(Convert.ToDouble(sr.SizeWidth) * 2.54);
-                long ph = (long)Math.Round(Convert.ToDouble(sr.SizeHeight) * 2.54);
+                long width = (long)Math.Round(Convert.ToDouble(selectedRange.SizeWidth) * 2.54);
+                long height = (long)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * 2.54);
                 // Pixel size is inches times DPI, e.g. 10 in at 150 DPI is 1500 px; checked makes
                 // an oversized panel throw instead of wrapping.
-                int vw = checked((int)Math.Round(Convert.ToDouble(sr.SizeWidth) * o.Dpi));
-                int vh = checked((int)Math.Round(Convert.ToDouble(sr.SizeHeight) * o.Dpi));
+                int pxW = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeWidth) * o.Dpi));
+                int pxH = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * o.Dpi));
                 string partName = SafeFilePart(part.Label);
-                string p = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, finalBase + "_" + partName + "_" + pw + "x" + ph + "_" + o.Dpi + "DPI" + extension));
-                ExportCurrentSelection(p, vw, vh, o);
-                created.Add(p);
+                string file = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, finalBase + "_" + partName + "_" + width + "x" + height + "_" + o.Dpi + "DPI" + extension));
+                ExportCurrentSelection(file, pxW, pxH, o);
+                created.Add(file);
             }
             // The caller gets every exported path, one per line; null means the caller should not
             // treat this as a panel.
