@@ -38,32 +38,32 @@ internal sealed partial class CorelService
 
         arrangedShapes = shapes;
 
-        // The option values are divided by 2.54 to give the document unit, despite the Cm names.
-        // For example, 60 cm becomes 23.62.
-        var materialWidthCm = options.MaterialWidthCentimeters / 2.54;
+        // The option values are divided by 2.54 to give inches, the document unit. For example,
+        // 60 cm becomes 23.62.
+        var materialWidth = options.MaterialWidthCentimeters / 2.54;
         // A maximum height of zero or less means no height limit. The usable height is then
         // double.MaxValue and no page checks apply.
-        var materialHeightCm = Math.Max(0, options.MaterialMaxHeightCentimeters) / 2.54;
-        var gapCm = Math.Max(0, options.NestingGapCentimeters) / 2.54;
-        var verticalGapCm = Math.Max(0, options.NestingVerticalGapCentimeters) / 2.54;
-        var leftMarginCm = Math.Max(0, options.MaterialMarginCentimeters) / 2.54;
-        var rightMarginCm = Math.Max(0, options.MaterialMarginRightCentimeters) / 2.54;
-        var topMarginCm = Math.Max(0, options.MaterialMarginTopCentimeters) / 2.54;
-        var bottomMarginCm = Math.Max(0, options.MaterialMarginBottomCentimeters) / 2.54;
-        var usableWidthCm = Math.Max(0.1, materialWidthCm - leftMarginCm - rightMarginCm);
-        var usableHeightCm = materialHeightCm > 0
-            ? Math.Max(0.1, materialHeightCm - topMarginCm - bottomMarginCm)
+        var materialHeight = Math.Max(0, options.MaterialMaxHeightCentimeters) / 2.54;
+        var gap = Math.Max(0, options.NestingGapCentimeters) / 2.54;
+        var verticalGap = Math.Max(0, options.NestingVerticalGapCentimeters) / 2.54;
+        var leftMargin = Math.Max(0, options.MaterialMarginCentimeters) / 2.54;
+        var rightMargin = Math.Max(0, options.MaterialMarginRightCentimeters) / 2.54;
+        var topMargin = Math.Max(0, options.MaterialMarginTopCentimeters) / 2.54;
+        var bottomMargin = Math.Max(0, options.MaterialMarginBottomCentimeters) / 2.54;
+        var usableWidth = Math.Max(0.1, materialWidth - leftMargin - rightMargin);
+        var usableHeight = materialHeight > 0
+            ? Math.Max(0.1, materialHeight - topMargin - bottomMargin)
             : double.MaxValue;
 
         var pageLeftX = Convert.ToDouble(selection.LeftX);
         // The gap between pages is four nesting gaps, and never less than 50 mm (about 1.97
         // units).
-        var pageGap = Math.Max(gapCm * 4, 50.0 / 25.4);
+        var pageGap = Math.Max(gap * 4, 50.0 / 25.4);
         var pageIndex = 0;
         var pageOriginX = pageLeftX;
-        var rowStartX = pageOriginX + leftMarginCm;
+        var rowStartX = pageOriginX + leftMargin;
         var currentX = rowStartX;
-        var pageTopY = Convert.ToDouble(selection.TopY) - topMarginCm;
+        var pageTopY = Convert.ToDouble(selection.TopY) - topMargin;
         var currentY = pageTopY;
         double rowHeight = 0;
         var placedShapes = new List<(object Shape, CutTableItem Item)>();
@@ -77,30 +77,30 @@ internal sealed partial class CorelService
         {
             var width = Convert.ToDouble(cut.SizeWidth);
             var height = Convert.ToDouble(cut.SizeHeight);
-            var columnsThatFit = ColumnsThatFit(usableWidthCm, width, gapCm);
-            var columnsAfterRotation = options.CutTableAllowRotation ? ColumnsThatFit(usableWidthCm, height, gapCm) : 0;
+            var columnsThatFit = ColumnsThatFit(usableWidth, width, gap);
+            var columnsAfterRotation = options.CutTableAllowRotation ? ColumnsThatFit(usableWidth, height, gap) : 0;
 
             // A shape is rotated when only the rotated shape fits, when rotation fits more
             // columns, or when the shape is wider than the usable width.
-            if (columnsAfterRotation > 0 && (columnsThatFit == 0 || columnsAfterRotation > columnsThatFit || width > usableWidthCm))
+            if (columnsAfterRotation > 0 && (columnsThatFit == 0 || columnsAfterRotation > columnsThatFit || width > usableWidth))
             {
                 TryRotateShape(cut, 90);
                 width = Convert.ToDouble(cut.SizeWidth);
                 height = Convert.ToDouble(cut.SizeHeight);
             }
 
-            if (width > usableWidthCm)
+            if (width > usableWidth)
             {
                 throw new InvalidOperationException(
                     $"Uma das artes tem {width * 2.54:0.##} cm de largura e não cabe no material de {options.MaterialWidthCentimeters:0.##} cm.");
             }
 
             // A row that is still empty never wraps, so a single shape can start each row.
-            if (currentX > rowStartX && currentX + width > rowStartX + usableWidthCm)
+            if (currentX > rowStartX && currentX + width > rowStartX + usableWidth)
             {
-                CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
+                CenterCutTableRow(placedShapes, rowStartIndex, currentX - gap, rowStartX, usableWidth, options.CutTableCenterOnMaterial);
                 currentX = rowStartX;
-                currentY -= rowHeight + verticalGapCm;
+                currentY -= rowHeight + verticalGap;
                 rowHeight = 0;
                 rowStartIndex = placedShapes.Count;
             }
@@ -108,18 +108,18 @@ internal sealed partial class CorelService
             // A shape that would pass the usable height starts the next page, also partway through
             // a row; the shapes already in that row stay on the page before. Every page keeps the
             // first page's top.
-            if (options.CutTableAutoPages && materialHeightCm > 0 && currentY - height < pageTopY - usableHeightCm)
+            if (options.CutTableAutoPages && materialHeight > 0 && currentY - height < pageTopY - usableHeight)
             {
-                CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
+                CenterCutTableRow(placedShapes, rowStartIndex, currentX - gap, rowStartX, usableWidth, options.CutTableCenterOnMaterial);
                 pageIndex++;
-                pageOriginX = pageLeftX + pageIndex * (materialWidthCm + pageGap);
-                rowStartX = pageOriginX + leftMarginCm;
+                pageOriginX = pageLeftX + pageIndex * (materialWidth + pageGap);
+                rowStartX = pageOriginX + leftMargin;
                 currentX = rowStartX;
                 currentY = pageTopY;
                 rowHeight = 0;
                 rowStartIndex = placedShapes.Count;
             }
-            else if (!options.CutTableAutoPages && materialHeightCm > 0 && currentY - height < pageTopY - usableHeightCm)
+            else if (!options.CutTableAutoPages && materialHeight > 0 && currentY - height < pageTopY - usableHeight)
             {
                 throw new InvalidOperationException("A montagem ultrapassa a altura máxima configurada para o material.");
             }
@@ -134,12 +134,11 @@ internal sealed partial class CorelService
             var item = new CutTableItem(left, bottom, width, height, contours, pageIndex);
             placedShapes.Add((cut, item));
 
-            currentX += width + gapCm;
+            currentX += width + gap;
             rowHeight = Math.Max(rowHeight, height);
         }
 
-        CenterCutTableRow(placedShapes, rowStartIndex, currentX - gapCm, rowStartX, usableWidthCm, options.CutTableCenterOnMaterial);
-        var tableItems = placedShapes.Select(item => item.Item).ToList();
-        return tableItems;
+        CenterCutTableRow(placedShapes, rowStartIndex, currentX - gap, rowStartX, usableWidth, options.CutTableCenterOnMaterial);
+        return placedShapes.Select(item => item.Item).ToList();
     }
 }

@@ -21,16 +21,16 @@ internal sealed partial class CorelService
         if (options.ExportJpeg && options.CutTableGeneratePrint) { Directory.CreateDirectory(options.ExportFolder); }
         if (options.ExportJpeg && options.CutTableGenerateDxf) { Directory.CreateDirectory(options.CutDxfFolder); }
         selection = ApplyCutTableFinishAndGroup(selection, options);
-        var result = ArrangeForCutTable(selection, options, out List<object> shapes);
-        if (result.Count == 0) throw new InvalidOperationException("Selecione uma ou mais artes para montar a mesa de corte.");
-        var helpers = CreateCutTableMarksForLayout(result, options);
+        var items = ArrangeForCutTable(selection, options, out List<object> shapes);
+        if (items.Count == 0) throw new InvalidOperationException("Selecione uma ou mais artes para montar a mesa de corte.");
+        var marks = CreateCutTableMarksForLayout(items, options);
         // Marks are computed from the new layout first, then the helpers on the page are cleared
         // and the marks are added to finalSelection so they export with the art.
         DeleteAllCutTableHelpers();
         dynamic finalSelection = _app.CreateShapeRange();
         foreach (var item in shapes) finalSelection.Add(item);
-        AddCutTableMarks(helpers, finalSelection);
-        AddCutTableLines(result, null);
+        AddCutTableMarks(marks, finalSelection);
+        AddCutTableLines(items, null);
         _app.ActiveDocument.ClearSelection();
         // The print export works on the current selection, so the selection is rebuilt from the
         // arranged shapes plus the marks.
@@ -63,7 +63,7 @@ internal sealed partial class CorelService
         if (options.CutTableGenerateDxf)
         {
             var dxfPath = ReserveUniqueFilePath(Path.Combine(options.CutDxfFolder, baseName + "_CUT.dxf"));
-            WriteCutTableDxf(dxfPath, result, options.CutTableIncludeMarksInDxf ? helpers : new List<CutTableMark>());
+            WriteCutTableDxf(dxfPath, items, options.CutTableIncludeMarksInDxf ? marks : new List<CutTableMark>());
             files.Add(dxfPath);
         }
         return string.Join(Environment.NewLine, files);

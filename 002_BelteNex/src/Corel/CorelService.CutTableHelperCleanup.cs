@@ -13,16 +13,16 @@ internal sealed partial class CorelService
     {
         // Collect first, because deleting inside the index loop would shift the positions of later
         // shapes.
-        var tmp = new List<dynamic>();
+        var helpers = new List<dynamic>();
         dynamic all = _app.ActivePage.Shapes.All;
         for (int i = 1; i <= Convert.ToInt32(all.Count); i++)
         {
-            dynamic sh = all.Item(i);
-            if (IsCutTableHelper(sh))
-                tmp.Add(sh);
+            dynamic shape = all.Item(i);
+            if (IsCutTableHelper(shape))
+                helpers.Add(shape);
         }
         // A failed delete leaves that shape in place while the remaining helpers are still
         // removed.
-        foreach (dynamic sh in tmp) { try { sh.Delete(); } catch { } }
+        foreach (dynamic helper in helpers) { try { helper.Delete(); } catch { } }
     }
 }

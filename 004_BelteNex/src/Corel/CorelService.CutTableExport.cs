@@ -28,12 +28,12 @@ internal sealed partial class CorelService
         // arranged art.
         DeleteAllCutTableHelpers();
 
-        dynamic helperShapes = _app.CreateShapeRange();
-        foreach (var shape in arrangedShapes) helperShapes.Add(shape);
-        AddCutTableMarks(marks, helperShapes);
+        dynamic finalSelection = _app.CreateShapeRange();
+        foreach (var shape in arrangedShapes) finalSelection.Add(shape);
+        AddCutTableMarks(marks, finalSelection);
         AddCutTableLines(selectedArts, null);
         _app.ActiveDocument.ClearSelection();
-        helperShapes.CreateSelection();
+        finalSelection.CreateSelection();
         if (approvePreview != null)
         {
             var preview = CreateProductionPreview(options);
@@ -57,8 +57,8 @@ internal sealed partial class CorelService
         var baseName = string.IsNullOrWhiteSpace(safeOrder) ? "MESA_CORTE" : "PED_" + safeOrder;
         // Sizes times 2.54 give whole centimetres for the file name, assuming inch units: 39.37
         // becomes 100.
-        long width = (long)Math.Round(Convert.ToDouble(helperShapes.SizeWidth) * 2.54);
-        long height = (long)Math.Round(Convert.ToDouble(helperShapes.SizeHeight) * 2.54);
+        long width = (long)Math.Round(Convert.ToDouble(finalSelection.SizeWidth) * 2.54);
+        long height = (long)Math.Round(Convert.ToDouble(finalSelection.SizeHeight) * 2.54);
         var generated = new List<string>();
 
         if (options.CutTableGeneratePrint)
@@ -67,8 +67,8 @@ internal sealed partial class CorelService
             var printPath = ReserveUniqueFilePath(Path.Combine(options.ExportFolder, $"{baseName}_PRINT_{width}x{height}_{options.Dpi}DPI{extension}"));
             // Pixels are inches times DPI, at least 1; checked throws rather than wrapping on huge
             // layouts.
-            int pixelWidth = checked((int)Math.Max(1, Math.Round(Convert.ToDouble(helperShapes.SizeWidth) * options.Dpi)));
-            int pixelHeight = checked((int)Math.Max(1, Math.Round(Convert.ToDouble(helperShapes.SizeHeight) * options.Dpi)));
+            int pixelWidth = checked((int)Math.Max(1, Math.Round(Convert.ToDouble(finalSelection.SizeWidth) * options.Dpi)));
+            int pixelHeight = checked((int)Math.Max(1, Math.Round(Convert.ToDouble(finalSelection.SizeHeight) * options.Dpi)));
             ExportCurrentSelection(printPath, pixelWidth, pixelHeight, options);
             generated.Add(printPath);
         }

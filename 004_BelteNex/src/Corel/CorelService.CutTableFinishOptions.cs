@@ -23,7 +23,7 @@ internal sealed partial class CorelService
         // Tarpaulins (Lona) get at least 30 cm between eyelets and at least 1 cm from the edge;
         // larger values pass through, e.g. 20 becomes 30 and 45 stays 45. Other products keep
         // their spacing and offset unchanged.
-        JobOptions adjusted = options with
+        return options with
         {
             Product = productType,
             BleedCentimeters = bleedCentimeters,
@@ -35,7 +35,5 @@ internal sealed partial class CorelService
                 ? Math.Max(1, options.GrommetEdgeOffsetCentimeters)
                 : options.GrommetEdgeOffsetCentimeters
         };
-
-        return adjusted;
     }
 }
