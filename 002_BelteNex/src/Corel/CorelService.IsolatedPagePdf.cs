@@ -18,28 +18,28 @@ internal sealed partial class CorelService
             tempDoc.Activate();
 
             dynamic shapes = tempDoc.ActivePage.Shapes.All;
-            var layerIndexs = new HashSet<int>();
+            var cutShapeIndexes = new HashSet<int>();
 
             for (var i = 1; i <= Convert.ToInt32(shapes.Count); i++)
             {
                 var name = Convert.ToString(shapes.Item(i).Name);
                 if (string.Equals(name, "FACA_CORTE", StringComparison.OrdinalIgnoreCase))
                 {
-                    layerIndexs.Add(i);
+                    cutShapeIndexes.Add(i);
                 }
             }
 
             // With no shape named FACA_CORTE on a non-empty page, the first shape is taken as the
             // cut line, so cutOnly still shows one shape.
-            if (layerIndexs.Count == 0 && Convert.ToInt32(shapes.Count) > 0)
+            if (cutShapeIndexes.Count == 0 && Convert.ToInt32(shapes.Count) > 0)
             {
-                layerIndexs.Add(1);
+                cutShapeIndexes.Add(1);
             }
 
             for (var i = 1; i <= Convert.ToInt32(shapes.Count); i++)
             {
                 dynamic shape = shapes.Item(i);
-                var visible = layerIndexs.Contains(i);
+                var visible = cutShapeIndexes.Contains(i);
                 shape.Visible = cutOnly ? visible : !visible;
             }
 

@@ -6,11 +6,11 @@ internal sealed partial class CorelService
 {
     private string ExportLabelSeparately(JobOptions o)
     {
-        dynamic doc = _app!.ActivePage.Shapes.All;
+        dynamic shapes = _app!.ActivePage.Shapes.All;
         dynamic art = _app.CreateShapeRange(); dynamic cut = _app.CreateShapeRange();
         // Shapes whose name matches "FACA_CORTE" in any letter case form the cut outline; every
         // other shape on the active page goes to the artwork range.
-        for (int i = 1; i <= Convert.ToInt32(doc.Count); i++) { dynamic s = doc.Item(i); if (string.Equals(Convert.ToString(s.Name), "FACA_CORTE", StringComparison.OrdinalIgnoreCase)) cut.Add(s); else art.Add(s); }
+        for (int i = 1; i <= Convert.ToInt32(shapes.Count); i++) { dynamic shape = shapes.Item(i); if (string.Equals(Convert.ToString(shape.Name), "FACA_CORTE", StringComparison.OrdinalIgnoreCase)) cut.Add(shape); else art.Add(shape); }
         // Exporting requires at least one cut shape, so a page without one throws instead of
         // producing files.
         if (Convert.ToInt32(cut.Count) == 0) throw new InvalidOperationException("A linha de corte não foi criada.");

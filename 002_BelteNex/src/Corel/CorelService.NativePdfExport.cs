@@ -10,7 +10,7 @@ internal sealed partial class CorelService
     /// </summary>
     private void ExportSelectionAsNativePdf(string file)
     {
-        dynamic selection = _app.ActiveDocument;
+        dynamic document = _app.ActiveDocument;
         dynamic sourceSelection = _app.ActiveSelectionRange;
 
         if (System.Convert.ToInt32(sourceSelection.Count) == 0)
@@ -36,15 +36,15 @@ internal sealed partial class CorelService
         dynamic? tempDocument = null;
 
         bool savedSuccessfully = false;
-        bool tempDocumentCreated = false;
+        bool originalConverted = false;
 
         try
         {
             CopySelectionAsCurvesFromOriginal(
-                selection,
+                document,
                 sourceIds);
 
-            tempDocumentCreated = true;
+            originalConverted = true;
 
             try
             {
@@ -112,21 +112,21 @@ internal sealed partial class CorelService
         finally
         {
             CloseTemporaryDocument(tempDocument);
-            SafeActivateDocument(selection);
+            SafeActivateDocument(document);
 
             // The copy step converts the original to curves before copying, so one Undo on the
             // original reverts it; the flag is set only after that step returns.
-            if (tempDocumentCreated)
+            if (originalConverted)
             {
                 try
                 {
-                    selection.Undo();
+                    document.Undo();
                 }
                 catch
                 {
                 }
 
-                SafeActivateDocument(selection);
+                SafeActivateDocument(document);
             }
 
             RestoreSelectionByIds(sourceIds);

@@ -14,7 +14,7 @@ internal sealed partial class CorelService
     /// </summary>
     private void CopySelectionAsCurvesFromOriginal(dynamic document, HashSet<long> originalSelectionIds)
     {
-        var groupAtivo = false;
+        var commandGroupOpen = false;
         try
         {
             SafeActivateDocument(document);
@@ -22,10 +22,10 @@ internal sealed partial class CorelService
             document.BeginCommandGroup("BelteNex - PDF em curvas");
             // Set only after BeginCommandGroup succeeds, so the catch closes just a group that was
             // actually opened.
-            groupAtivo = true;
+            commandGroupOpen = true;
             ConvertActiveSelectionToCurves();
 
-            dynamic selection = ((dynamic)this._app!).ActiveSelectionRange;
+            dynamic selection = _app.ActiveSelectionRange;
             // Conversion can leave nothing selected; copying then would put no shapes on the
             // clipboard.
             if (Convert.ToInt32(selection.Count) == 0)
@@ -35,11 +35,11 @@ internal sealed partial class CorelService
 
             selection.Copy();
             document.EndCommandGroup();
-            groupAtivo = false;
+            commandGroupOpen = false;
         }
         catch
         {
-            if (groupAtivo)
+            if (commandGroupOpen)
             {
                 // A failure while closing or undoing the group is swallowed so the original
                 // exception is the one rethrown; the undo puts back what was already converted.

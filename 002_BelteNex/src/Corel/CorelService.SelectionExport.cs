@@ -38,7 +38,7 @@ internal sealed partial class CorelService
             return;
         }
         dynamic doc = _app.ActiveDocument;
-        var opts = CorelInterop.ExportBitmap(_app, doc, file, widthPx, heightPx, o.Dpi, o.ConvertOutputToCmyk, o.OutputFormat);
-        opts.Finish();
+        var export = CorelInterop.ExportBitmap(_app, doc, file, widthPx, heightPx, o.Dpi, o.ConvertOutputToCmyk, o.OutputFormat);
+        export.Finish();
     }
 }

@@ -111,7 +111,7 @@ internal sealed partial class CorelService
                         : parameter.HasDefaultValue ? parameter.DefaultValue
                         : Type.Missing)
                     .ToArray();
-                closeMethod.Invoke((dynamic)document, arguments);
+                closeMethod.Invoke(document, arguments);
             }
         }
         catch

@@ -8,8 +8,8 @@ internal sealed partial class CorelService
 {
     private string ExportLabelSeparately(JobOptions o)
     {
-        var pages = _app.ActivePage;
-        var shapes = pages.Shapes.All();
+        var page = _app.ActivePage;
+        var shapes = page.Shapes.All();
         var artGroup = _app.CreateShapeRange();
         var cutGroup = _app.CreateShapeRange();
         for (int i = 1; i <= Convert.ToInt32(shapes.Count); i++)
@@ -27,26 +27,26 @@ internal sealed partial class CorelService
         // "PED_12_3_ETIQUETA".
         string orderNumber = new string(o.OrderNumber.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
         string baseName = string.IsNullOrWhiteSpace(orderNumber) ? "ETIQUETA" : $"PED_{orderNumber}_ETIQUETA";
-        var artPath = new List<string>();
+        var paths = new List<string>();
         // Two passes over the same shapes: artwork first, then the cut line, each written to its
         // own file.
-        foreach (var items in new[] { new { Visible = artGroup, Hidden = cutGroup, Suffix = "ARTE" }, new { Visible = cutGroup, Hidden = artGroup, Suffix = "FACA" } })
+        foreach (var pass in new[] { new { Visible = artGroup, Hidden = cutGroup, Suffix = "ARTE" }, new { Visible = cutGroup, Hidden = artGroup, Suffix = "FACA" } })
         {
             _app.ActiveDocument.ClearSelection();
-            items.Visible.CreateSelection();
+            pass.Visible.CreateSelection();
             // Size is multiplied by DPI and clamped to at least 1 pixel, e.g. 2.5 × 300 = 750.
-            int width = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(items.Visible.SizeWidth) * o.Dpi)));
-            int height = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(items.Visible.SizeHeight) * o.Dpi)));
+            int width = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(pass.Visible.SizeWidth) * o.Dpi)));
+            int height = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(pass.Visible.SizeHeight) * o.Dpi)));
 
-			string path = ReserveUniqueFilePath(System.IO.Path.Combine(o.ExportFolder, $"{baseName}_{items.Suffix}_{o.Dpi}DPI{extension}"));
+			string path = ReserveUniqueFilePath(System.IO.Path.Combine(o.ExportFolder, $"{baseName}_{pass.Suffix}_{o.Dpi}DPI{extension}"));
 			if (o.OutputFormat == ProductionFormat.Pdf)
-				ExportIsolatedPageAsPdf(items.Suffix == "FACA", path);
+				ExportIsolatedPageAsPdf(pass.Suffix == "FACA", path);
 			else
 				ExportCurrentSelection(path, width, height, o);
 
-			artPath.Add(path);
+			paths.Add(path);
         }
         // All produced paths are returned, one per line.
-        return string.Join(Environment.NewLine, artPath);
+        return string.Join(Environment.NewLine, paths);
     }
 }
