@@ -28,8 +28,8 @@ internal sealed partial class CorelService
         try
         {
             dynamic s = shape;
-            object col = s.Shapes;
-            this.ConvertOutlinesToObjects(col, visibleOnly);
+            object children = s.Shapes;
+            ConvertOutlinesToObjects(children, visibleOnly);
         }
         catch { }
 
@@ -37,9 +37,9 @@ internal sealed partial class CorelService
         try
         {
             dynamic s = shape;
-            object pc = s.PowerClip;
-            object col = ((dynamic)pc).Shapes;
-            this.ConvertOutlinesToObjects(col, visibleOnly);
+            object powerClip = s.PowerClip;
+            object contents = ((dynamic)powerClip).Shapes;
+            ConvertOutlinesToObjects(contents, visibleOnly);
         }
         catch { }
     }
@@ -48,19 +48,19 @@ internal sealed partial class CorelService
     {
         try
         {
-            dynamic o = ((dynamic)shape).Outline;
+            dynamic outline = ((dynamic)shape).Outline;
 
             try
             {
                 // Zero or negative width counts as no outline. A Width that can't be read or
                 // converted is ignored, and the shape may still count as outlined.
-                if (Convert.ToDouble(o.Width, System.Globalization.CultureInfo.InvariantCulture) <= 0) return false;
+                if (Convert.ToDouble(outline.Width, System.Globalization.CultureInfo.InvariantCulture) <= 0) return false;
             }
             catch { }
 
             try
             {
-                if (Convert.ToBoolean(o.IsNoOutline)) return false;
+                if (Convert.ToBoolean(outline.IsNoOutline)) return false;
             }
             catch { }
 

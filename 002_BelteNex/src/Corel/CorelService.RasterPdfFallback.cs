@@ -10,8 +10,8 @@ internal sealed partial class CorelService
         // Return on success so a converted shape's children are not walked again. If it fails, try
         // group children, then PowerClip contents, each ignoring its own failure.
         try { shape.ConvertToCurves(); return; } catch { ; }
-        try { dynamic s = shape.Shapes; ConvertShapesToCurves(s, visibleOnly); } catch { ; }
-        try { dynamic pc = shape.PowerClip.Shapes; ConvertShapesToCurves(pc, visibleOnly); } catch { ; }
+        try { dynamic children = shape.Shapes; ConvertShapesToCurves(children, visibleOnly); } catch { ; }
+        try { dynamic contents = shape.PowerClip.Shapes; ConvertShapesToCurves(contents, visibleOnly); } catch { ; }
     }
 
     static bool IsShapeVisible(dynamic shape)
@@ -39,8 +39,8 @@ internal sealed partial class CorelService
         try
         {
             var doc = _app.ActiveDocument;
-            var f = CorelInterop.ExportBitmap(_app, doc, tempJpg, widthPx, heightPx, o.Dpi, false, ProductionFormat.Jpeg);
-            f.Finish();
+            var export = CorelInterop.ExportBitmap(_app, doc, tempJpg, widthPx, heightPx, o.Dpi, false, ProductionFormat.Jpeg);
+            export.Finish();
             // PDF points are 1/72 inch, so 3000 px at 300 dpi gives a 720 pt (10 inch) page.
             // Math.Max keeps a zero or negative Dpi from dividing by zero.
             CreatePdfFromJpeg(tempJpg, file, widthPx * 72d / Math.Max(1, o.Dpi), heightPx * 72d / Math.Max(1, o.Dpi));
