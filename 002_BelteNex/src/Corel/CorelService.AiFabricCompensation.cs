@@ -30,7 +30,7 @@ internal sealed partial class CorelService
             dynamic material = ExportAiFabricSource(range, options);
             try
             {
-                dynamic processTask = AiImageExtensionService.ExtendAsync(
+                await AiImageExtensionService.ExtendAsync(
                     material.ApiKey,
                     material.OriginalFile,
                     material.ResultFile,
@@ -39,7 +39,6 @@ internal sealed partial class CorelService
                     material.HeightInches,
                     material.ExtraInches,
                     cancellationToken);
-                await processTask;
 
                 // The import is opened as one command group so a single undo removes it.
                 doc.BeginCommandGroup("BelteNex - compensar tecido IA");

@@ -4,23 +4,23 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private void DrawRegistrationTarget(double cx, double cy, ref co b)
+    private void DrawRegistrationTarget(double cx, double cy, ref RegistrationTargetContext target)
     {
         // Each stroke is drawn twice: a thick white stroke first, then a thin black one over it,
         // so the target stays visible on any background. Keep the white call before the black one.
-        DrawTargetCircle(cx, cy, 0.026, 0, 0, 0, 0, ref b);
-        DrawTargetCircle(cx, cy, 0.008, 0, 0, 0, 100, ref b);
+        DrawTargetCircle(cx, cy, 0.026, 0, 0, 0, 0, ref target);
+        DrawTargetCircle(cx, cy, 0.008, 0, 0, 0, 100, ref target);
         // Arms reach 0.55 of the radius each way from the centre, so with radius 10 a line runs
         // from cx-5.5 to cx+5.5 and stays inside the circle.
-        DrawTargetLine(cx - b.radius * 0.55, cy, cx + b.radius * 0.55, cy, 0.026, 0, 0, 0, 0, ref b);
-        DrawTargetLine(cx, cy - b.radius * 0.55, cx, cy + b.radius * 0.55, 0.026, 0, 0, 0, 0, ref b);
-        DrawTargetLine(cx - b.radius * 0.55, cy, cx + b.radius * 0.55, cy, 0.008, 0, 0, 0, 100, ref b);
-        DrawTargetLine(cx, cy - b.radius * 0.55, cx, cy + b.radius * 0.55, 0.008, 0, 0, 0, 100, ref b);
+        DrawTargetLine(cx - target.radius * 0.55, cy, cx + target.radius * 0.55, cy, 0.026, 0, 0, 0, 0, ref target);
+        DrawTargetLine(cx, cy - target.radius * 0.55, cx, cy + target.radius * 0.55, 0.026, 0, 0, 0, 0, ref target);
+        DrawTargetLine(cx - target.radius * 0.55, cy, cx + target.radius * 0.55, cy, 0.008, 0, 0, 0, 100, ref target);
+        DrawTargetLine(cx, cy - target.radius * 0.55, cx, cy + target.radius * 0.55, 0.008, 0, 0, 0, 100, ref target);
     }
 
-    private void DrawTargetCircle(double x, double y, double width, int c, int m, int yellow, int k, ref co b)
+    private void DrawTargetCircle(double x, double y, double width, int c, int m, int yellow, int k, ref RegistrationTargetContext target)
     {
-        dynamic shape = _app.ActiveLayer.CreateEllipse2(x, y, b.radius, b.radius, 0.0, 360.0, false);
+        dynamic shape = _app.ActiveLayer.CreateEllipse2(x, y, target.radius, target.radius, 0.0, 360.0, false);
         shape.Fill.ApplyNoFill();
         shape.Outline.Width = width;
         shape.Outline.Color.CMYKAssign(c, m, yellow, k);
@@ -29,7 +29,7 @@ internal sealed partial class CorelService
         try { shape.OrderToFront(); } catch { }
     }
 
-    private void DrawTargetLine(double x1, double y1, double x2, double y2, double width, int c, int m, int yellow, int k, ref co b)
+    private void DrawTargetLine(double x1, double y1, double x2, double y2, double width, int c, int m, int yellow, int k, ref RegistrationTargetContext target)
     {
         dynamic segment = _app.ActiveLayer.CreateLineSegment(x1, y1, x2, y2);
         segment.Outline.Width = width;
@@ -38,16 +38,16 @@ internal sealed partial class CorelService
         try { segment.OrderToFront(); } catch { }
     }
 
-    private static void MarkOutsidePixel(int x, int y, ref cp b, ref cq c)
+    private static void MarkOutsidePixel(int x, int y, ref BitmapContext image, ref OutsideFillContext fill)
     {
         // Row-major index: with width 100, pixel (3,2) maps to 203. x must lie in [0, width).
-        int num = y * b.bitmap.Width + x;
+        int index = y * image.bitmap.Width + x;
         // Checking outside before enqueueing keeps each pixel in the queue at most once, so the
         // fill terminates.
-        if (!c.occupied[num] && !c.outside[num])
+        if (!fill.occupied[index] && !fill.outside[index])
         {
-            c.outside[num] = true;
-            c.queue.Enqueue(num);
+            fill.outside[index] = true;
+            fill.queue.Enqueue(index);
         }
     }
 }
