@@ -69,14 +69,14 @@ internal sealed partial class CorelService
         var placedShapes = new List<(object Shape, CutTableItem Item)>();
         var rowStartIndex = 0;
 
-        var cutOrder = options.CutTableOptimizeAll
+        var placementOrder = options.CutTableOptimizeAll
             ? shapes.OrderByDescending(s => Math.Max(Convert.ToDouble(((dynamic)s).SizeWidth), Convert.ToDouble(((dynamic)s).SizeHeight))).ToList()
             : shapes;
 
-        foreach (dynamic cut in cutOrder)
+        foreach (dynamic shape in placementOrder)
         {
-            var width = Convert.ToDouble(cut.SizeWidth);
-            var height = Convert.ToDouble(cut.SizeHeight);
+            var width = Convert.ToDouble(shape.SizeWidth);
+            var height = Convert.ToDouble(shape.SizeHeight);
             var columnsThatFit = ColumnsThatFit(usableWidth, width, gap);
             var columnsAfterRotation = options.CutTableAllowRotation ? ColumnsThatFit(usableWidth, height, gap) : 0;
 
@@ -84,9 +84,9 @@ internal sealed partial class CorelService
             // columns, or when the shape is wider than the usable width.
             if (columnsAfterRotation > 0 && (columnsThatFit == 0 || columnsAfterRotation > columnsThatFit || width > usableWidth))
             {
-                TryRotateShape(cut, 90);
-                width = Convert.ToDouble(cut.SizeWidth);
-                height = Convert.ToDouble(cut.SizeHeight);
+                TryRotateShape(shape, 90);
+                width = Convert.ToDouble(shape.SizeWidth);
+                height = Convert.ToDouble(shape.SizeHeight);
             }
 
             if (width > usableWidth)
@@ -124,15 +124,15 @@ internal sealed partial class CorelService
                 throw new InvalidOperationException("A montagem ultrapassa a altura máxima configurada para o material.");
             }
 
-            cut.LeftX = currentX;
-            cut.TopY = currentY;
+            shape.LeftX = currentX;
+            shape.TopY = currentY;
 
-            var left = Convert.ToDouble(cut.LeftX);
+            var left = Convert.ToDouble(shape.LeftX);
             // BottomY is read after moving the shape, so the item records its final position.
-            var bottom = Convert.ToDouble(cut.BottomY);
+            var bottom = Convert.ToDouble(shape.BottomY);
             var contours = CreateCutTableCuts(options);
             var item = new CutTableItem(left, bottom, width, height, contours, pageIndex);
-            placedShapes.Add((cut, item));
+            placedShapes.Add((shape, item));
 
             currentX += width + gap;
             rowHeight = Math.Max(rowHeight, height);
