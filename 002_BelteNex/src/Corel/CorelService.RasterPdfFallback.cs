@@ -62,46 +62,46 @@ internal sealed partial class CorelService
         // Index 0 holds a placeholder so objectOffsets[n] is the offset of object n. This only
         // holds if ObjectStart is called for objects 1 to 5 in order.
         var objectOffsets = new List<long> { 0 };
-        Written("%PDF-1.4\n%âãÏÓ\n");
+        Write("%PDF-1.4\n%âãÏÓ\n");
         ObjectStart(1);
-        Written("<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+        Write("<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
         ObjectStart(2);
-        Written("<< /Type /Pages /Count 1 /Kids [3 0 R] >>\nendobj\n");
+        Write("<< /Type /Pages /Count 1 /Kids [3 0 R] >>\nendobj\n");
         ObjectStart(3);
         // Invariant formatting keeps a period as the decimal separator, which PDF requires, under
         // any culture.
-        Written(FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pageWidthPoints:0.###} {pageHeightPoints:0.###}] /Resources << /XObject << /Im0 4 0 R >> >> /Contents 5 0 R >>\nendobj\n"));
+        Write(FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pageWidthPoints:0.###} {pageHeightPoints:0.###}] /Resources << /XObject << /Im0 4 0 R >> >> /Contents 5 0 R >>\nendobj\n"));
         ObjectStart(4);
-        Written(FormattableString.Invariant($"<< /Type /XObject /Subtype /Image /Width {imageWidth} /Height {imageHeight} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpegBytes.Length} >>\nstream\n"));
+        Write(FormattableString.Invariant($"<< /Type /XObject /Subtype /Image /Width {imageWidth} /Height {imageHeight} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpegBytes.Length} >>\nstream\n"));
         stream.Write(jpegBytes, 0, jpegBytes.Length);
-        Written("\nendstream\nendobj\n");
+        Write("\nendstream\nendobj\n");
 
         // The cm operator scales the image's unit square to fill the whole MediaBox.
         var content = FormattableString.Invariant($"q\n{pageWidthPoints:0.###} 0 0 {pageHeightPoints:0.###} 0 0 cm\n/Im0 Do\nQ\n");
         var contentBytes = Encoding.ASCII.GetBytes(content);
         ObjectStart(5);
-        Written($"<< /Length {contentBytes.Length} >>\nstream\n");
+        Write($"<< /Length {contentBytes.Length} >>\nstream\n");
         stream.Write(contentBytes, 0, contentBytes.Length);
-        Written("endstream\nendobj\n");
+        Write("endstream\nendobj\n");
 
         // startxref must give the byte offset where the xref table begins, so capture it before
         // writing the table.
         var xrefOffset = stream.Position;
-        Written("xref\n0 6\n0000000000 65535 f \n");
+        Write("xref\n0 6\n0000000000 65535 f \n");
         // Each xref entry must be exactly 20 bytes, which the ten-digit offset and the trailing
         // space before the newline provide.
         for (var objectNumber = 1; objectNumber <= 5; objectNumber++)
-            Written($"{objectOffsets[objectNumber]:0000000000} 00000 n \n");
+            Write($"{objectOffsets[objectNumber]:0000000000} 00000 n \n");
 
-        Written($"trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n{xrefOffset}\n%%EOF\n");
+        Write($"trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n{xrefOffset}\n%%EOF\n");
 
         void ObjectStart(int objectNumber)
         {
             objectOffsets.Add(stream.Position);
-            Written($"{objectNumber} 0 obj\n");
+            Write($"{objectNumber} 0 obj\n");
         }
 
-        void Written(string text)
+        void Write(string text)
         {
             // Latin-1 keeps the header's binary marker bytes; everything else is ASCII.
             var bytes = Encoding.GetEncoding(28591).GetBytes(text);
