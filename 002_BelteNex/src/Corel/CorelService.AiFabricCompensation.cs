@@ -21,7 +21,7 @@ internal sealed partial class CorelService
         {
             // Unit is forced here so the inch sizes from ExportAiFabricSource line up. The outer
             // finally always puts the saved unit back, even on return or failure.
-            doc.Unit = 1;
+            doc.Unit = cdrUnit.cdrInch;
             dynamic range = GetWorkingRange();
             // This guard keeps compensation from being applied twice to the same artwork.
             if (HasFabricCompensation(range))

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System.Text.Json;
 
 namespace BelteNex.Corel;
@@ -11,7 +12,7 @@ internal sealed partial class CorelService
 
         try
         {
-            doc.Unit = 1;
+            doc.Unit = cdrUnit.cdrInch;
             dynamic? range = GetWorkingRange();
             // Returns before the command group opens, so a repeat click adds no empty undo step.
             if (HasVisualFinish(range)) return "Este acabamento ja foi aplicado. Confira no CorelDRAW e depois clique em Fatiar ou Exportar.";

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System;
 
 namespace BelteNex.Corel;
@@ -16,7 +17,7 @@ internal sealed partial class CorelService
         try
         {
             _app.Optimization = true;
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
 
             dynamic range = GetWorkingRange();
             // Returning here skips the command group, so running this twice never stacks a second

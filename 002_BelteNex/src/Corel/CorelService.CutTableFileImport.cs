@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -19,7 +21,7 @@ internal sealed partial class CorelService
         try
         {
             // Polegada como unidade interna do documento.
-            doc.Unit = 1;
+            doc.Unit = cdrUnit.cdrInch;
             doc.BeginCommandGroup("BelteNex - importar arquivos para mesa de corte");
             groupStarted = true;
 

@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -10,7 +12,7 @@ internal sealed partial class CorelService
         dynamic previousUnit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             if (options.ExportJpeg && options.ExportEachQuantityCopy && options.Quantity > 1)
             {
                 var files = new List<string>();

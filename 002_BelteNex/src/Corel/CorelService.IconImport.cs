@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System.Text.Json;
 using Microsoft.Win32;
 namespace BelteNex.Corel;
@@ -15,7 +16,7 @@ internal sealed partial class CorelService
         {
             // Sizes and positions below are read in this unit. The finally block restores the
             // previous unit.
-            doc.Unit = 1;
+            doc.Unit = cdrUnit.cdrInch;
             doc.BeginCommandGroup("BelteNex - inserir icone");
             group = true;
             dynamic before = Convert.ToInt32(_app.ActiveLayer.Shapes.Count);

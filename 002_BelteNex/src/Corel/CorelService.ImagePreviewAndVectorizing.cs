@@ -14,7 +14,7 @@ internal sealed partial class CorelService
         {
             // The unit is set to 1 before the working range is read and is always restored in
             // finally.
-            activeDocument.Unit = 1;
+            activeDocument.Unit = CorelDRAW.cdrUnit.cdrInch;
             var workingRange = GetWorkingRange();
             // Only an original image can be previewed. An already enhanced one is refused, and the
             // user must select the original to compare again.
@@ -46,7 +46,7 @@ internal sealed partial class CorelService
 
         try
         {
-            activeDocument.Unit = 1;
+            activeDocument.Unit = CorelDRAW.cdrUnit.cdrInch;
             var workingRange = GetWorkingRange();
 
             // The import runs inside one command group so it undoes as a single step.
@@ -84,7 +84,7 @@ internal sealed partial class CorelService
 
         try
         {
-            activeDocument.Unit = 1;
+            activeDocument.Unit = CorelDRAW.cdrUnit.cdrInch;
             var workingRange = GetWorkingRange();
 
             // Vectorizing is grouped so it undoes as a single step.

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 
 namespace BelteNex.Corel;
 
@@ -15,7 +16,7 @@ try
 // The command group is flagged open only after BeginCommandGroup succeeds, so the catch closes it
 // and Undo rolls back whatever the partial edit left only if it was opened; the original
 // exception is rethrown.
-try { document.Unit = 1; dynamic selection = GetWorkingRange(); document.BeginCommandGroup("BelteNex — aplicar faca"); groupOpen = true; CreateCutContour(selection, options); document.EndCommandGroup(); groupOpen = false; }
+try { document.Unit = cdrUnit.cdrInch; dynamic selection = GetWorkingRange(); document.BeginCommandGroup("BelteNex — aplicar faca"); groupOpen = true; CreateCutContour(selection, options); document.EndCommandGroup(); groupOpen = false; }
 catch { if (groupOpen) { try { document.EndCommandGroup(); } catch { } try { document.Undo(); } catch { } } throw; }
 }
 finally { try { document.Unit = unit; } catch { } }
@@ -27,7 +28,7 @@ finally { try { document.Unit = unit; } catch { } }
         dynamic unit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             return ExportProduction(options);
         }
         finally
@@ -42,7 +43,7 @@ finally { try { document.Unit = unit; } catch { } }
         dynamic unit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             dynamic selection = GetWorkingRange();
             // A selection already optimized returns early, before any command group opens, so
             // nothing is changed or left to undo.

@@ -55,7 +55,7 @@ internal sealed partial class CorelService
                 tempDocument = _app.Documents.Add();
             }
 
-            tempDocument.Unit = 1;
+            tempDocument.Unit = VGCore.cdrUnit.cdrInch;
 
             TrySetPageSize(
                 tempDocument.ActivePage,

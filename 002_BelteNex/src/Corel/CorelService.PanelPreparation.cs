@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -13,7 +15,7 @@ internal sealed partial class CorelService
         var unit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             dynamic workingRange = GetWorkingRange();
             // Returns before opening a command group, so a repeat click changes nothing and adds
             // no undo step.
@@ -46,7 +48,7 @@ internal sealed partial class CorelService
         var unit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             dynamic workingRange = GetWorkingRange();
             if (HasLonaPanels(workingRange)) return "As emendas já estão preparadas. Confira no CorelDRAW e clique em Exportar.";
             document.BeginCommandGroup("BelteNex - emendas e sobreposicao");

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -19,7 +20,7 @@ internal sealed partial class CorelService
         List<object> arrangedShapes;
         try
         {
-            doc.Unit = 1;
+            doc.Unit = cdrUnit.cdrInch;
             group = GetWorkingRange();
             // The command group opens only after the unit change, so undoing the step leaves the
             // unit alone; the finally block restores it instead.

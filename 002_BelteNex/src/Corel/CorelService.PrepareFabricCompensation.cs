@@ -28,7 +28,7 @@ internal sealed partial class CorelService
         var unidadeAnterior = documento.Unit;
         try
         {
-            documento.Unit = 1;
+            documento.Unit = CorelDRAW.cdrUnit.cdrInch;
             var working = GetWorkingRange();
             // Returns before the command group opens, so a repeat run changes nothing and leaves
             // no empty undo step.

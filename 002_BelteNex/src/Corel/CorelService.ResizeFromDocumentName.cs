@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -29,7 +31,7 @@ internal sealed partial class CorelService
 
         try
         {
-            doc.Unit = 1; // inches
+            doc.Unit = cdrUnit.cdrInch;
             doc.BeginCommandGroup("BelteNex - medida do nome do arquivo");
 
             try

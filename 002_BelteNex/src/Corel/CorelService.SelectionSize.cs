@@ -26,7 +26,7 @@ internal sealed partial class CorelService
         try
         {
             // Sizes are read in inches and scaled by 2.54, so 4 in becomes 10.16 cm.
-            doc.Unit = (int)cdrUnit.cdrInch;
+            doc.Unit = cdrUnit.cdrInch;
             dynamic shapeRange = GetWorkingRange();
             double width = Convert.ToDouble(shapeRange.SizeWidth) * 2.54;
             double height = Convert.ToDouble(shapeRange.SizeHeight) * 2.54;

@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -14,7 +16,7 @@ internal sealed partial class CorelService
 
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             dynamic searchRange = GetWorkingRange();
             if (HasVisualFinish(searchRange))
             {

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System;
 using System.Drawing.Imaging;
 using System.Net.Http;
@@ -17,7 +18,7 @@ internal sealed partial class CorelService
         var previousUnit = document.Unit;
         // Work in unit 1 so the sizes passed below are in that unit; the caller's unit is restored
         // in the finally block even when the finish fails.
-        document.Unit = 1;
+        document.Unit = cdrUnit.cdrInch;
         try
         {
             var range = GetWorkingRange();

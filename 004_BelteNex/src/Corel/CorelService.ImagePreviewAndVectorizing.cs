@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System;
 
 namespace BelteNex.Corel
@@ -12,7 +13,7 @@ namespace BelteNex.Corel
             {
                 // Unit 1 is set before reading the selection, so the helper methods always measure
                 // in one fixed unit whatever the document used.
-                doc.Unit = 1;
+                doc.Unit = cdrUnit.cdrInch;
                 dynamic selection = GetWorkingRange();
                 // Refuses to build a preview from an image that is already optimized; the user
                 // must select the original to compare again.
@@ -33,7 +34,7 @@ namespace BelteNex.Corel
             var previousUnit = doc.Unit;
             try
             {
-                doc.Unit = 1;
+                doc.Unit = cdrUnit.cdrInch;
                 dynamic selection = GetWorkingRange();
                 // Grouping makes the import a single undo step in the document.
                 doc.BeginCommandGroup("BelteNex - aplicar imagem melhorada");
@@ -64,7 +65,7 @@ namespace BelteNex.Corel
             var previousUnit = doc.Unit;
             try
             {
-                doc.Unit = 1;
+                doc.Unit = cdrUnit.cdrInch;
                 dynamic selection = GetWorkingRange();
                 doc.BeginCommandGroup("BelteNex - vetorizar imagem");
                 try

@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -9,7 +11,7 @@ internal sealed partial class CorelService
         var groupOpen = false;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             var range = GetWorkingRange();
             document.BeginCommandGroup("BelteNex — aplicar faca");
             groupOpen = true;
@@ -45,7 +47,7 @@ internal sealed partial class CorelService
         var previousUnit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             return ExportProduction(options);
         }
         finally
@@ -61,7 +63,7 @@ internal sealed partial class CorelService
         var previousUnit = document.Unit;
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             var range = GetWorkingRange();
             // Returns early so the same image is never improved twice.
             if (HasOptimizedImage(range))

@@ -1,3 +1,5 @@
+using Corel.Interop.VGCore;
+
 namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
@@ -16,7 +18,7 @@ internal sealed partial class CorelService
         {
             // Measurements below assume this document unit; the caller's unit is restored in
             // finally.
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             var range = GetWorkingRange();
             if (HasAdhesivePanels(range))
                 return "Este adesivo ja esta fatiado. Confira no CorelDRAW e clique em Exportar.";
@@ -67,7 +69,7 @@ internal sealed partial class CorelService
 
         try
         {
-            document.Unit = 1;
+            document.Unit = cdrUnit.cdrInch;
             var range = GetWorkingRange();
             if (HasLonaPanels(range))
                 return "As emendas já estão preparadas. Confira no CorelDRAW e clique em Exportar.";

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using System.Threading;
 using System.Threading.Tasks;
 using BelteNex.Services;
@@ -15,7 +16,7 @@ internal sealed partial class CorelService
         {
             // Unit 1 is set before reading the range, so the compensation check and the extension
             // both work in the same unit.
-            doc.Unit = 1;
+            doc.Unit = cdrUnit.cdrInch;
             dynamic workingRange = GetWorkingRange();
             if (HasFabricCompensation(workingRange))
             {

@@ -1,3 +1,4 @@
+using Corel.Interop.VGCore;
 using BelteNex.Models;
 
 namespace BelteNex.Corel;
@@ -44,7 +45,7 @@ internal sealed partial class CorelService
 
         try
         {
-            doc.Unit = 1; // cdrInch
+            doc.Unit = cdrUnit.cdrInch;
             // The document unit is forced to inches so sizes convert by the exact factor 2.54; a
             // 10 x 4 inch selection reports 25.4 x 10.16 cm.
             var widthCm = Convert.ToDouble(shapeRange.SizeWidth) * 2.54;
