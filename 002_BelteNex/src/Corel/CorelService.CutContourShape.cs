@@ -22,9 +22,9 @@ internal sealed partial class CorelService
         }
         var shapeRange = _app.CreateShapeRange();
         shapeRange.Add(joinedSilhouette);
-        var comprehensiveCenterX = System.Convert.ToDouble(shapeRange.CenterX);
-        var comprehensiveCenterY = System.Convert.ToDouble(shapeRange.CenterY);
-        var comprehensiveShape = shapeRange.CreateBoundary(comprehensiveCenterX, comprehensiveCenterY, true, false);
+        var centerX = System.Convert.ToDouble(shapeRange.CenterX);
+        var centerY = System.Convert.ToDouble(shapeRange.CenterY);
+        var cutOutline = shapeRange.CreateBoundary(centerX, centerY, true, false);
         // The temporary trace objects are deleted only after CreateBoundary has built the boundary
         // from them.
         foreach (dynamic temporaryShape in temporaryShapes)
@@ -36,13 +36,13 @@ internal sealed partial class CorelService
             joinedSilhouette.Delete();
         }
         catch { }
-        RemoveInteriorSubpaths(comprehensiveShape);
-        comprehensiveShape.Name = "FACA_CORTE";
-        comprehensiveShape.Fill.ApplyNoFill();
+        RemoveInteriorSubpaths(cutOutline);
+        cutOutline.Name = "FACA_CORTE";
+        cutOutline.Fill.ApplyNoFill();
         // Millimetres are converted to inches and clamped to at least 0.001 in, so a thickness of
         // 0 or below still leaves a visible line. For example, 0.5 mm becomes about 0.0197 in.
-        comprehensiveShape.Outline.Width = Math.Max(0.001, options.ContourThicknessMillimeters / 25.4);
-        comprehensiveShape.Outline.Color.CMYKAssign(0, 100, 0, 0);
+        cutOutline.Outline.Width = Math.Max(0.001, options.ContourThicknessMillimeters / 25.4);
+        cutOutline.Outline.Color.CMYKAssign(0, 100, 0, 0);
         var offsetInches = Math.Abs(options.ContourOffsetMillimeters) / 25.4;
         // Offsets under about 0.00025 mm count as zero and keep the traced boundary unchanged.
         if (offsetInches > 1e-05)
@@ -53,7 +53,7 @@ internal sealed partial class CorelService
             // gives 1 (inside). The magnitude comes from Math.Abs, so for example -3 mm becomes
             // about 0.118 in, applied inside.
             var offsetDirection = options.ContourOffsetMillimeters > 0d ? 2 : 1;
-            var offsetContour = comprehensiveShape.CreateContour(offsetDirection, offsetInches, 1, 0, cutMagenta, cutMagenta, cutMagenta, 0, 0, 0, 5, 15.0);
+            var offsetContour = cutOutline.CreateContour(offsetDirection, offsetInches, 1, 0, cutMagenta, cutMagenta, cutMagenta, 0, 0, 0, 5, 15.0);
             var separatedContours = offsetContour.Separate();
             var contours = new List<object>();
             // Collects the separated contour pieces into a list; Count is compared to the index so
@@ -73,19 +73,19 @@ internal sealed partial class CorelService
             }
             try
             {
-                comprehensiveShape.Delete();
+                cutOutline.Delete();
             }
             catch { }
-            comprehensiveShape = cutShape;
-            comprehensiveShape.Name = "FACA_CORTE";
-            try { comprehensiveShape.ConvertToCurves(); } catch { }
-            comprehensiveShape.Outline.Width = Math.Max(0.001, options.ContourThicknessMillimeters / 25.4);
-            comprehensiveShape.Outline.Color.CMYKAssign(0, 100, 0, 0);
+            cutOutline = cutShape;
+            cutOutline.Name = "FACA_CORTE";
+            try { cutOutline.ConvertToCurves(); } catch { }
+            cutOutline.Outline.Width = Math.Max(0.001, options.ContourThicknessMillimeters / 25.4);
+            cutOutline.Outline.Color.CMYKAssign(0, 100, 0, 0);
         }
         if (options.ContourHasFill)
-            comprehensiveShape.Fill.UniformColor.CMYKAssign(0, 100, 0, 0);
+            cutOutline.Fill.UniformColor.CMYKAssign(0, 100, 0, 0);
         else
-            comprehensiveShape.Fill.ApplyNoFill();
-        return comprehensiveShape;
+            cutOutline.Fill.ApplyNoFill();
+        return cutOutline;
     }
 }
