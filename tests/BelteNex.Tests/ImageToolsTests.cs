@@ -73,7 +73,7 @@ public sealed class ImageToolsTests(LicenseServerFixture server) : IClassFixture
     public void Vectorize_with_8_colours_traces_the_colour_areas_below_the_original()
     {
         var (app, original) = Document(Png(60, 20, Color.Red, Color.Lime, Color.Blue));
-        var message = new CorelService(app).VectorizeSelectedImage(Options(ProductType.Vetorizar) with { VectorizeColors = 8, VectorizePlaceRight = true });
+        var message = new CorelService(app).VectorizeSelectedImage(Options(ProductType.Vetorizar) with { VectorizeColors = 8, VectorizePlaceBelow = true });
 
         Assert.Equal("Imagem vetorizada. O vetor foi criado no CorelDRAW para conferencia.", message);
         var traced = Named(app, "FP_IMAGEM_VETORIZADA");

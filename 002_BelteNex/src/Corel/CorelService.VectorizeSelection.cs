@@ -80,7 +80,7 @@ internal sealed partial class CorelService
             }
             if (Convert.ToInt32(shapeRange.Count) == 0) { throw new InvalidOperationException("O CorelDRAW não gerou vetores para esta imagem."); }
 
-            if (options.VectorizePlaceRight)
+            if (options.VectorizePlaceBelow)
             {
                 // The gap is 8% of the height but never below 0.25, so a selection 5 high gets
                 // 0.4.

@@ -90,6 +90,6 @@ internal sealed record JobOptions(
     int VectorizeSmoothing = 5,
     bool VectorizeReduceNodes = true,
     bool VectorizeRemoveBackground = true,
-    bool VectorizePlaceRight = true,
+    bool VectorizePlaceBelow = true,
     string? SignatureLogoPath = null,
     string? BrandSignatureLogoPath = null);

@@ -52,7 +52,7 @@ internal sealed partial class MainForm : Form
             product == ProductType.Lona ? CutColorPayload(_lonaSeamGuideColor.BackColor) : CutColorPayload(_adhesiveSeamGuideColor.BackColor),
             (int)_imageUpscaleFactor.Value, _imageSmoothPixels.Checked, _imageSharpen.Checked, _imageReplaceOriginal.Checked,
             (int)_vectorizeColors.Value, (int)_vectorizeSmoothing.Value, _vectorizeReduceNodes.Checked,
-            _vectorizeRemoveBackground.Checked, _vectorizePlaceRight.Checked,
+            _vectorizeRemoveBackground.Checked, _vectorizePlaceBelow.Checked,
             _reseller.Checked ? null : _equipmentSettings.CustomerLogoPath,
             _equipmentSettings.BrandLogoPath);
     }

@@ -107,7 +107,7 @@ sealed partial class MainForm : Form
     private readonly NumericUpDown _vectorizeSmoothing = new() { Minimum = 0, Maximum = 10, Increment = 1, Value = 5 };
     private readonly CheckBox _vectorizeReduceNodes = new() { Text = "Reduzir nós / simplificar curvas", Checked = true, AutoSize = true };
     private readonly CheckBox _vectorizeRemoveBackground = new() { Text = "Remover fundo branco/transparente", Checked = true, AutoSize = true };
-    private readonly CheckBox _vectorizePlaceRight = new() { Text = "Criar cópia vetorizada abaixo da original", Checked = true, AutoSize = true };
+    private readonly CheckBox _vectorizePlaceBelow = new() { Text = "Criar cópia vetorizada abaixo da original", Checked = true, AutoSize = true };
     private readonly GroupBox _toolsOptions = new() { Text = "🧰 Ferramentas", AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(10, 6, 10, 10) };
     private readonly Button _toolImproveImage = new() { Text = "🖼\uFE0F Melhorar imagem", AutoSize = true, Height = 38 };
     private readonly Button _toolVectorizeImage = new() { Text = "🧰 Vetorizar imagem", AutoSize = true, Height = 38 };
