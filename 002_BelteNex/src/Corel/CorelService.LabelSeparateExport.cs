@@ -4,7 +4,7 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private string ExportLabelSeparately(JobOptions o)
+    private string ExportLabelSeparately(JobOptions options)
     {
         dynamic shapes = _app!.ActivePage.Shapes.All;
         dynamic art = _app.CreateShapeRange(); dynamic cut = _app.CreateShapeRange();
@@ -14,17 +14,17 @@ internal sealed partial class CorelService
         // Exporting requires at least one cut shape, so a page without one throws instead of
         // producing files.
         if (Convert.ToInt32(cut.Count) == 0) throw new InvalidOperationException("A linha de corte não foi criada.");
-        var extension = o.OutputFormat == ProductionFormat.Pdf ? ".pdf" : ".jpg";
+        var extension = options.OutputFormat == ProductionFormat.Pdf ? ".pdf" : ".jpg";
         // Invalid file-name characters become '_'; a blank order number falls back to the plain
         // "ETIQUETA" base name.
-        var sanitized = new string(o.OrderNumber.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()); var baseName = string.IsNullOrWhiteSpace(sanitized) ? "ETIQUETA" : $"PED_{sanitized}_ETIQUETA";
+        var sanitized = new string(options.OrderNumber.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()); var baseName = string.IsNullOrWhiteSpace(sanitized) ? "ETIQUETA" : $"PED_{sanitized}_ETIQUETA";
         var exports = new List<string>();
         foreach (var (source, other, suffix) in new[] { (art, cut, "ARTE"), (cut, art, "FACA") })
         {
             // Pixel size is the selection size times Dpi, e.g. 2.5 × 300 = 750, never below 1;
             // checked makes an oversized result throw instead of wrapping.
-            _app!.ActiveDocument.ClearSelection(); source.CreateSelection(); int w = Math.Max(1, checked((int)Math.Round(Convert.ToDouble(source.SizeWidth) * o.Dpi))); int h = Math.Max(1, checked((int)Math.Round(Convert.ToDouble(source.SizeHeight) * o.Dpi))); var path = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, $"{baseName}_{suffix}_{o.Dpi}DPI{extension}"));
-            if (o.OutputFormat == ProductionFormat.Pdf) ExportIsolatedPageAsPdf(suffix == "FACA", path); else ExportCurrentSelectionAndRecord(path, w, h, o); exports.Add(path);
+            _app!.ActiveDocument.ClearSelection(); source.CreateSelection(); int w = Math.Max(1, checked((int)Math.Round(Convert.ToDouble(source.SizeWidth) * options.Dpi))); int h = Math.Max(1, checked((int)Math.Round(Convert.ToDouble(source.SizeHeight) * options.Dpi))); var path = ReserveUniqueFilePath(Path.Combine(options.ExportFolder, $"{baseName}_{suffix}_{options.Dpi}DPI{extension}"));
+            if (options.OutputFormat == ProductionFormat.Pdf) ExportIsolatedPageAsPdf(suffix == "FACA", path); else ExportCurrentSelectionAndRecord(path, w, h, options); exports.Add(path);
         }
         return string.Join(Environment.NewLine, exports);
     }

@@ -6,18 +6,18 @@ internal sealed partial class CorelService
 {
     private string ExportPanelizedPartsIfNeeded(
         object range,
-        JobOptions o,
+        JobOptions options,
         string safeOrder,
         string finishName,
         string copySuffix,
         string extension)
     {
-        if (o.Product is ProductType.Lona or ProductType.Adesivo)
+        if (options.Product is ProductType.Lona or ProductType.Adesivo)
         {
-            var partMarkerPrefix = o.Product == ProductType.Adesivo
+            var partMarkerPrefix = options.Product == ProductType.Adesivo
                 ? "FP_ADESIVO_PARTE_"
                 : "FP_LONA_PARTE_";
-            var identifierStampPrefix = o.Product == ProductType.Adesivo
+            var identifierStampPrefix = options.Product == ProductType.Adesivo
                 ? "FP_ADESIVO_IDENTIFICACAO_"
                 : "FP_LONA_IDENTIFICACAO_";
             var parts = FindPanelizedPartRanges(range, partMarkerPrefix, identifierStampPrefix);
@@ -28,7 +28,7 @@ internal sealed partial class CorelService
             var exported = new List<string>();
             var orderName = string.IsNullOrWhiteSpace(safeOrder)
                 ? finishName
-                : $"PED_{safeOrder}_{o.Quantity}UN{copySuffix}_{finishName}";
+                : $"PED_{safeOrder}_{options.Quantity}UN{copySuffix}_{finishName}";
 
             foreach (var part in parts.OrderBy(p => p.Index))
             {
@@ -43,16 +43,16 @@ internal sealed partial class CorelService
                 long height = (long)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * 2.54);
                 // Pixel size is inches times DPI, so 10 in at 150 DPI gives 1500 px. A checked
                 // cast throws instead of wrapping when the result exceeds int.
-                int pxW = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeWidth) * o.Dpi));
-                int pxH = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * o.Dpi));
+                int pxW = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeWidth) * options.Dpi));
+                int pxH = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * options.Dpi));
                 var partLabel = SafeFilePart(part.Label);
                 var file = Path.Combine(
-                    o.ExportFolder,
-                    $"{orderName}_{partLabel}_{width}x{height}_{o.Dpi}DPI{extension}");
+                    options.ExportFolder,
+                    $"{orderName}_{partLabel}_{width}x{height}_{options.Dpi}DPI{extension}");
                 // A reserved unique path keeps parts with the same label and size from overwriting
                 // each other.
                 var uniqueFile = ReserveUniqueFilePath(file);
-                ExportCurrentSelectionAndRecord(uniqueFile, pxW, pxH, o);
+                ExportCurrentSelectionAndRecord(uniqueFile, pxW, pxH, options);
                 exported.Add(uniqueFile);
             }
 

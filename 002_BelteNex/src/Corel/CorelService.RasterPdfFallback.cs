@@ -33,17 +33,17 @@ internal sealed partial class CorelService
         try { page.SizeHeight = heightInches; } catch { ; }
     }
 
-    private void ExportRasterPdfFallback(string file, int widthPx, int heightPx, JobOptions o)
+    private void ExportRasterPdfFallback(string file, int widthPx, int heightPx, JobOptions options)
     {
         var tempJpg = Path.Combine(Path.GetTempPath(), $"beltenex-pdf-{Guid.NewGuid():N}.jpg");
         try
         {
             var doc = _app.ActiveDocument;
-            var export = CorelInterop.ExportBitmap(_app, doc, tempJpg, widthPx, heightPx, o.Dpi, false, ProductionFormat.Jpeg);
+            var export = CorelInterop.ExportBitmap(_app, doc, tempJpg, widthPx, heightPx, options.Dpi, false, ProductionFormat.Jpeg);
             export.Finish();
             // PDF points are 1/72 inch, so 3000 px at 300 dpi gives a 720 pt (10 inch) page.
             // Math.Max keeps a zero or negative Dpi from dividing by zero.
-            CreatePdfFromJpeg(tempJpg, file, widthPx * 72d / Math.Max(1, o.Dpi), heightPx * 72d / Math.Max(1, o.Dpi));
+            CreatePdfFromJpeg(tempJpg, file, widthPx * 72d / Math.Max(1, options.Dpi), heightPx * 72d / Math.Max(1, options.Dpi));
         }
         finally
         {

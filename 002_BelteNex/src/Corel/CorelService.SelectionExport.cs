@@ -23,9 +23,9 @@ internal sealed partial class CorelService
         ExportCompleted?.Invoke(file, wCm, hCm, options);
     }
 
-    private void ExportCurrentSelection(string file, int widthPx, int heightPx, JobOptions o)
+    private void ExportCurrentSelection(string file, int widthPx, int heightPx, JobOptions options)
     {
-        if (o.OutputFormat == ProductionFormat.Pdf)
+        if (options.OutputFormat == ProductionFormat.Pdf)
         {
             try { ExportSelectionAsNativePdf(file); }
             catch (Exception ex)
@@ -38,7 +38,7 @@ internal sealed partial class CorelService
             return;
         }
         dynamic doc = _app.ActiveDocument;
-        var export = CorelInterop.ExportBitmap(_app, doc, file, widthPx, heightPx, o.Dpi, o.ConvertOutputToCmyk, o.OutputFormat);
+        var export = CorelInterop.ExportBitmap(_app, doc, file, widthPx, heightPx, options.Dpi, options.ConvertOutputToCmyk, options.OutputFormat);
         export.Finish();
     }
 }

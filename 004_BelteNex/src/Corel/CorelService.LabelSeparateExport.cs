@@ -6,7 +6,7 @@ namespace BelteNex.Corel;
 
 internal sealed partial class CorelService
 {
-    private string ExportLabelSeparately(JobOptions o)
+    private string ExportLabelSeparately(JobOptions options)
     {
         var page = _app.ActivePage;
         var shapes = page.Shapes.All();
@@ -22,10 +22,10 @@ internal sealed partial class CorelService
         }
         if (Convert.ToInt32(cutGroup.Count) == 0) throw new InvalidOperationException("A linha de corte não foi criada.");
 
-        string extension = o.OutputFormat == ProductionFormat.Pdf ? ".pdf" : ".jpg";
+        string extension = options.OutputFormat == ProductionFormat.Pdf ? ".pdf" : ".jpg";
         // Characters not allowed in file names become underscores, so an order "12/3" yields
         // "PED_12_3_ETIQUETA".
-        string orderNumber = new string(o.OrderNumber.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+        string orderNumber = new string(options.OrderNumber.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
         string baseName = string.IsNullOrWhiteSpace(orderNumber) ? "ETIQUETA" : $"PED_{orderNumber}_ETIQUETA";
         var paths = new List<string>();
         // Two passes over the same shapes: artwork first, then the cut line, each written to its
@@ -35,14 +35,14 @@ internal sealed partial class CorelService
             _app.ActiveDocument.ClearSelection();
             pass.Visible.CreateSelection();
             // Size is multiplied by DPI and clamped to at least 1 pixel, e.g. 2.5 × 300 = 750.
-            int width = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(pass.Visible.SizeWidth) * o.Dpi)));
-            int height = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(pass.Visible.SizeHeight) * o.Dpi)));
+            int width = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(pass.Visible.SizeWidth) * options.Dpi)));
+            int height = Math.Max(1, Convert.ToInt32(Math.Round(Convert.ToDouble(pass.Visible.SizeHeight) * options.Dpi)));
 
-			string path = ReserveUniqueFilePath(System.IO.Path.Combine(o.ExportFolder, $"{baseName}_{pass.Suffix}_{o.Dpi}DPI{extension}"));
-			if (o.OutputFormat == ProductionFormat.Pdf)
+			string path = ReserveUniqueFilePath(System.IO.Path.Combine(options.ExportFolder, $"{baseName}_{pass.Suffix}_{options.Dpi}DPI{extension}"));
+			if (options.OutputFormat == ProductionFormat.Pdf)
 				ExportIsolatedPageAsPdf(pass.Suffix == "FACA", path);
 			else
-				ExportCurrentSelection(path, width, height, o);
+				ExportCurrentSelection(path, width, height, options);
 
 			paths.Add(path);
         }

@@ -8,11 +8,11 @@ namespace BelteNex.Corel
 {
     internal sealed partial class CorelService
     {
-        private string ExportPanelizedPartsIfNeeded(object range, JobOptions o, string safeOrder, string finishName, string copySuffix, string extension)
+        private string ExportPanelizedPartsIfNeeded(object range, JobOptions options, string safeOrder, string finishName, string copySuffix, string extension)
         {
-            if (o.Product != ProductType.Lona && o.Product != ProductType.Adesivo) return null;
-            string partPrefix = o.Product == ProductType.Adesivo ? "FP_ADESIVO_PARTE_" : "FP_LONA_PARTE_";
-            string identPrefix = o.Product == ProductType.Adesivo ? "FP_ADESIVO_IDENTIFICACAO_" : "FP_LONA_IDENTIFICACAO_";
+            if (options.Product != ProductType.Lona && options.Product != ProductType.Adesivo) return null;
+            string partPrefix = options.Product == ProductType.Adesivo ? "FP_ADESIVO_PARTE_" : "FP_LONA_PARTE_";
+            string identPrefix = options.Product == ProductType.Adesivo ? "FP_ADESIVO_IDENTIFICACAO_" : "FP_LONA_IDENTIFICACAO_";
             var parts = FindPanelizedPartRanges(range, partPrefix, identPrefix);
 
             // Quando o grupo for realmente um painel composto por partes, exportamos cada parte.
@@ -21,7 +21,7 @@ namespace BelteNex.Corel
             var created = new List<string>();
             string finalBase = string.IsNullOrWhiteSpace(safeOrder)
                 ? finishName
-                : "PED_" + safeOrder + "_" + o.Quantity + "UN" + copySuffix + "_" + finishName;
+                : "PED_" + safeOrder + "_" + options.Quantity + "UN" + copySuffix + "_" + finishName;
 
             foreach (var part in parts.OrderBy(p => p.Index))
             {
@@ -36,11 +36,11 @@ namespace BelteNex.Corel
                 long height = (long)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * 2.54);
                 // Pixel size is inches times DPI, e.g. 10 in at 150 DPI is 1500 px; checked makes
                 // an oversized panel throw instead of wrapping.
-                int pxW = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeWidth) * o.Dpi));
-                int pxH = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * o.Dpi));
+                int pxW = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeWidth) * options.Dpi));
+                int pxH = checked((int)Math.Round(Convert.ToDouble(selectedRange.SizeHeight) * options.Dpi));
                 string partName = SafeFilePart(part.Label);
-                string file = ReserveUniqueFilePath(Path.Combine(o.ExportFolder, finalBase + "_" + partName + "_" + width + "x" + height + "_" + o.Dpi + "DPI" + extension));
-                ExportCurrentSelection(file, pxW, pxH, o);
+                string file = ReserveUniqueFilePath(Path.Combine(options.ExportFolder, finalBase + "_" + partName + "_" + width + "x" + height + "_" + options.Dpi + "DPI" + extension));
+                ExportCurrentSelection(file, pxW, pxH, options);
                 created.Add(file);
             }
             // The caller gets every exported path, one per line; null means the caller should not
