@@ -161,7 +161,7 @@ internal sealed partial class CorelService
         foreach (var mark in marks)
         {
             var radius = mark.Diameter / 2;
-            dynamic shape = ((dynamic)_app).ActiveLayer.CreateEllipse2(mark.X, mark.Y, radius, radius, 0d, 360d, false);
+            dynamic shape = _app.ActiveLayer.CreateEllipse2(mark.X, mark.Y, radius, radius, 0d, 360d, false);
             shape.Name = CutTableMarkName;
             shape.Outline.Width = 0;
             shape.Fill.UniformColor.CMYKAssign(0, 0, 0, 100);

@@ -65,14 +65,14 @@ internal sealed partial class CorelService
         range.Add(header);
 
         // These eight segments draw an L-shaped bracket at each corner of the icon square.
-        DrawSignatureLine(range, stroke, (double)frameLeft, topY, (double)(frameLeft + cornerLength), topY, null);
-        DrawSignatureLine(range, stroke, (double)frameLeft, topY, (double)frameLeft, (double)(topY - cornerLength), null);
-        DrawSignatureLine(range, stroke, (double)(frameRight - cornerLength), topY, (double)frameRight, topY, null);
-        DrawSignatureLine(range, stroke, (double)frameRight, topY, (double)frameRight, (double)(topY - cornerLength), null);
-        DrawSignatureLine(range, stroke, (double)frameLeft, (double)(frameBottom + cornerLength), (double)frameLeft, (double)frameBottom, null);
-        DrawSignatureLine(range, stroke, (double)frameLeft, (double)frameBottom, (double)(frameLeft + cornerLength), (double)frameBottom, null);
-        DrawSignatureLine(range, stroke, (double)frameRight, (double)(frameBottom + cornerLength), (double)frameRight, (double)frameBottom, null);
-        DrawSignatureLine(range, stroke, (double)(frameRight - cornerLength), (double)frameBottom, (double)frameRight, (double)frameBottom, null);
+        DrawSignatureLine(range, stroke, frameLeft, topY, frameLeft + cornerLength, topY, null);
+        DrawSignatureLine(range, stroke, frameLeft, topY, frameLeft, topY - cornerLength, null);
+        DrawSignatureLine(range, stroke, frameRight - cornerLength, topY, frameRight, topY, null);
+        DrawSignatureLine(range, stroke, frameRight, topY, frameRight, topY - cornerLength, null);
+        DrawSignatureLine(range, stroke, frameLeft, frameBottom + cornerLength, frameLeft, frameBottom, null);
+        DrawSignatureLine(range, stroke, frameLeft, frameBottom, frameLeft + cornerLength, frameBottom, null);
+        DrawSignatureLine(range, stroke, frameRight, frameBottom + cornerLength, frameRight, frameBottom, null);
+        DrawSignatureLine(range, stroke, frameRight - cornerLength, frameBottom, frameRight, frameBottom, null);
 
         var radius = iconSize * 0.25;
         var circle = _app.ActiveLayer.CreateEllipse2(centerX, centerY, radius, radius, 0.0, 360.0, false);
@@ -85,19 +85,19 @@ internal sealed partial class CorelService
         DrawSignatureLine(
             range,
             stroke,
-            (double)(centerX - radius * 0.55),
-            (double)centerY,
-            (double)(centerX - radius * 0.12),
-            (double)(centerY - radius * 0.4),
-            (double?)(stroke * 1.15));
+            centerX - radius * 0.55,
+            centerY,
+            centerX - radius * 0.12,
+            centerY - radius * 0.4,
+            stroke * 1.15);
         DrawSignatureLine(
             range,
             stroke,
-            (double)(centerX - radius * 0.12),
-            (double)(centerY - radius * 0.4),
-            (double)(centerX + radius * 0.62),
-            (double)(centerY + radius * 0.48),
-            (double?)(stroke * 1.15));
+            centerX - radius * 0.12,
+            centerY - radius * 0.4,
+            centerX + radius * 0.62,
+            centerY + radius * 0.48,
+            stroke * 1.15);
 
         // A preferred logo path skips the closing label, both here and for an imported logo.
         if (preferredLogoPath is not null)
