@@ -198,7 +198,8 @@ public class SetupTests : IDisposable
             Process.Start("chmod", $"+x \"{Path.Combine(root, "Setup.exe")}\"")!.WaitForExit();
             Registry.LocalMachine.CreateSubKey(InstallEngine.RegistryPath)!.SetValue("InstallDir", root);
             Assert.Null(RunLauncher());
-            for (var until = DateTime.UtcNow.AddSeconds(20); !File.Exists(started) && DateTime.UtcNow < until;) Thread.Sleep(50);
+            // The shell creates the file before it writes the line, so the wait is for its content.
+            for (var until = DateTime.UtcNow.AddSeconds(20); (!File.Exists(started) || new FileInfo(started).Length == 0) && DateTime.UtcNow < until;) Thread.Sleep(50);
             Assert.Equal("--launch-corel", File.ReadAllText(started).Trim());
         }
         finally { Registry.LocalMachine.DeleteSubKeyTree(InstallEngine.RegistryPath, false); Environment.CurrentDirectory = previous; }
